@@ -1,24 +1,37 @@
 using UnityEngine;
 
 /// <summary>
-/// Values count up from Tom1 = 0, so (int)Num equals the number of drum kinds before it. Keep Num
-/// last, and renumbering any member shifts every value after it.
+/// The unit's piece types. Values count up from KICK1 = 0, so (int)Num equals the number of drum
+/// kinds before it. Keep Num last, and renumbering any member shifts every value after it.
 /// </summary>
 public enum DrumType
 {
-    Tom1 = 0,
-    Tom2,
-    Tom3, 
-    Tom4,
-    RackTom1,
-    RackTom2,
-    ChinaCymbal, 
-    RideCymbal, 
-    SnareDrum,
-    Hihat,
-    SizzleCymbal,
-    SpashCymbal,
-    Kick,
+    KICK1 = 0,
+    KICK2,
+    SNARE1,
+    SNARE2,
+    CROSS_STICK,
+    RACK_TOM_8,
+    RACK_TOM_10,
+    RACK_TOM_12,
+    FLOOR_TOM_14,
+    FLOOR_TOM_16,
+    HIHATS,
+    CRASH1,
+    CRASH2,
+    CRASH3,
+    SPLASH1,
+    SPLASH2,
+    RIDE,
+    RIDE_BELL,
+    CHINA,
+    STACK,
+    COWBELL,
+    CUSTOM_HAND,
+    CUSTOM_HAND2,
+    CUSTOM_HAND3,
+    CUSTOM_FOOT,
+    CUSTOM_HAND_AND_FOOT,
     Num
 }
 

@@ -13,6 +13,9 @@ public class Elronia2 : MonoBehaviour
 {
   private static Elronia2 s_instance;
 
+  // The app's version number: the one ConnectionHandler compares with the unit's app minimum.
+  public const int k_num_version = 7;
+
   private Sockets               m_sockets;
   private uint                  m_last_sent_keep_alive_packet_idx = 1;
   private uint                  m_last_recv_hit_drum_packet_idx;

@@ -148,7 +148,7 @@ public class MainMenu : MonoBehaviour {
 
         var popup = m_update_firmware_popup.GetComponent<PopupOpener>().Open();
         string download_url = "https://elronia.example/firmware/firmware_v" + m_firmware_version_to_install + ".a2z";
-        popup.GetComponent<InstallA2zPopup>().Run(download_url, m_check_for_updates_text);
+        popup.GetComponent<InstallA2zPopup>().Run(download_url, m_check_for_updates_text, null);
     }
 
     public void UpdateFirmwarePressed_v0_to_v1 () {
@@ -162,7 +162,7 @@ public class MainMenu : MonoBehaviour {
         m_check_for_updates_text.gameObject.SetActive(true);
 
         var popup = m_update_firmware_popup.GetComponent<PopupOpener>().Open();
-        popup.GetComponent<InstallA2zPopup>().Run(download_path, m_check_for_updates_text);
+        popup.GetComponent<InstallA2zPopup>().Run(download_path, m_check_for_updates_text, null);
     }
 
     public void UpdateFirmwarePressed_Local () {
@@ -173,7 +173,7 @@ public class MainMenu : MonoBehaviour {
         m_check_for_updates_text.gameObject.SetActive(true);
 
         var popup = m_update_firmware_popup.GetComponent<PopupOpener>().Open();
-        popup.GetComponent<InstallA2zPopup>().Run(download_path, m_check_for_updates_text);
+        popup.GetComponent<InstallA2zPopup>().Run(download_path, m_check_for_updates_text, null);
     }
 
     IEnumerator WaitAndSetMeshKitCameraOffset () {
@@ -290,7 +290,7 @@ public class MainMenu : MonoBehaviour {
         }
 
         switch (Elronia2.GetInstance().GetSyncState()) {
-            case Elronia2.SyncState.IDLE:
+            case Elronia2.SyncState.NOT_SYNCING:
             case Elronia2.SyncState.SYNCING: break;
             case Elronia2.SyncState.FIRMWARE_INCOMPATIBLE: {
                 m_check_for_updates_text.gameObject.SetActive(true);

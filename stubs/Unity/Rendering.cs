@@ -1,0 +1,478 @@
+// Stand-in for Unity's rendering, physics shapes and media types (Camera, Light, Renderer,
+// Material, Shader, Texture, Sprite, Mesh, Collider, Graphics, GL, URP's Volume and camera data,
+// Video and Audio): data holders that keep what is set and give it back, and draw nothing. Camera
+// point conversions use real projection math.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, ARGBFloat = 11, Default = 7 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror }
+    public enum LightType { Spot, Directional, Point }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+
+    public class Camera : Behaviour
+    {
+        public enum GateFitMode { Vertical = 1, Horizontal = 2, Fill = 3, Overscan = 4, None = 0 }
+
+        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
+        public static Camera current => main;
+        public static Camera[] allCameras => Object.FindObjectsOfType<Camera>();
+
+        public bool orthographic;
+        public float orthographicSize = 5f;
+        public float fieldOfView = 60f;
+        public float nearClipPlane = 0.3f;
+        public float farClipPlane = 1000f;
+        public bool usePhysicalProperties;
+        public float focalLength = 50f;
+        public Vector2 sensorSize = new Vector2(36f, 24f);
+        public Vector2 lensShift;
+        public GateFitMode gateFit = GateFitMode.Horizontal;
+        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
+        public Color backgroundColor = Color.black;
+        public RenderTexture targetTexture;
+        public float depth;
+        public int cullingMask = -1;
+        public Rect rect = new Rect(0, 0, 1, 1);
+        public bool allowHDR, allowMSAA;
+        Matrix4x4? m_projection;
+
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public float aspect => pixelWidth / (float)pixelHeight;
+
+        float VerticalFov => usePhysicalProperties ? 2f * Mathf.Atan(sensorSize.y * 0.5f / focalLength) * Mathf.Rad2Deg : fieldOfView;
+
+        public Matrix4x4 projectionMatrix
+        {
+            get => m_projection ?? (orthographic
+                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
+                : Matrix4x4.Perspective(VerticalFov, aspect, nearClipPlane, farClipPlane));
+            set => m_projection = value;
+        }
+        public void ResetProjectionMatrix() => m_projection = null;
+
+        // The view looks down -z in camera space, as Unity's does.
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
+
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            var view = worldToCameraMatrix.MultiplyPoint3x4(p);
+            var clip = projectionMatrix * new Vector4(view.x, view.y, view.z, 1f);
+            return new Vector3((clip.x / clip.w + 1f) * 0.5f, (clip.y / clip.w + 1f) * 0.5f, -view.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            var v = WorldToViewportPoint(p);
+            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+        }
+        public Vector3 ViewportToWorldPoint(Vector3 v)
+        {
+            var inv = (projectionMatrix * worldToCameraMatrix).inverse;
+            var ndc = new Vector4(v.x * 2f - 1f, v.y * 2f - 1f, 0f, 1f);
+            // Find the point at view depth v.z along the ray through the viewport point.
+            var near = inv * new Vector4(ndc.x, ndc.y, -1f, 1f);
+            var far = inv * new Vector4(ndc.x, ndc.y, 1f, 1f);
+            var a = (Vector3)near / near.w; var b = (Vector3)far / far.w;
+            var fwd = transform.forward;
+            var da = Vector3.Dot(a - transform.position, fwd); var db = Vector3.Dot(b - transform.position, fwd);
+            return Vector3.LerpUnclamped(a, b, (v.z - da) / (db - da));
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z));
+        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
+        public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+        public Ray ScreenPointToRay(Vector3 p)
+        {
+            var a = ScreenToWorldPoint(new Vector3(p.x, p.y, nearClipPlane));
+            var b = ScreenToWorldPoint(new Vector3(p.x, p.y, nearClipPlane + 1f));
+            return new Ray(a, b - a);
+        }
+
+        public void CopyFrom(Camera other)
+        {
+            foreach (var f in typeof(Camera).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                f.SetValue(this, f.GetValue(other));
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+        }
+        public void Render() { }
+    }
+
+    public struct Ray
+    {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 GetPoint(float d) => origin + direction * d;
+    }
+
+    public class Light : Behaviour
+    {
+        public LightType type = LightType.Directional;
+        public Color color = Color.white;
+        public float intensity = 1f;
+        public float range = 10f;
+        public float spotAngle = 30f;
+    }
+
+    public static class RenderSettings
+    {
+        public static bool fog { get; set; }
+        public static Color fogColor { get; set; }
+        public static float fogDensity { get; set; }
+        public static Color ambientLight { get; set; }
+        public static Material skybox { get; set; }
+    }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
+        public static Shader Find(string name) => new Shader { name = name };
+        public static int PropertyToID(string name)
+        {
+            lock (s_ids)
+            {
+                if (!s_ids.TryGetValue(name, out var id)) s_ids[name] = id = s_ids.Count + 1;
+                return id;
+            }
+        }
+        internal static string NameOf(int id) { lock (s_ids) return s_ids.FirstOrDefault(p => p.Value == id).Key; }
+    }
+
+    public class Material : Object
+    {
+        [SerializeField] Dictionary<string, object> m_values = new Dictionary<string, object>();
+        public Shader shader;
+        public int renderQueue;
+        public Material() { }
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source) { shader = source?.shader; if (source != null) m_values = new Dictionary<string, object>(source.m_values); }
+
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureOffset { get => (Vector2)Get("_MainTex_ST_offset", Vector2.zero); set => m_values["_MainTex_ST_offset"] = value; }
+        public Vector2 mainTextureScale { get => (Vector2)Get("_MainTex_ST_scale", Vector2.one); set => m_values["_MainTex_ST_scale"] = value; }
+
+        object Get(string name, object fallback) => m_values.TryGetValue(name, out var v) ? v : fallback;
+        public bool HasProperty(string name) => true;
+        public void SetColor(string name, Color c) => m_values[name] = c;
+        public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
+        public Color GetColor(string name) => (Color)Get(name, Color.white);
+        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
+        public void SetFloat(string name, float f) => m_values[name] = f;
+        public void SetFloat(int id, float f) => SetFloat(Shader.NameOf(id), f);
+        public float GetFloat(string name) => (float)Get(name, 0f);
+        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
+        public void SetInt(string name, int i) => m_values[name] = (float)i;
+        public void SetVector(string name, Vector4 v) => m_values[name] = v;
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.NameOf(id), v);
+        public Vector4 GetVector(string name) => (Vector4)Get(name, Vector4.zero);
+        public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
+        public void SetTexture(string name, Texture t) => m_values[name] = t;
+        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
+        public Texture GetTexture(string name) => Get(name, null) as Texture;
+        public void SetMatrix(string name, Matrix4x4 m) => m_values[name] = m;
+        public void EnableKeyword(string keyword) => m_values["keyword " + keyword] = true;
+        public void DisableKeyword(string keyword) => m_values.Remove("keyword " + keyword);
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; } = 2;
+        public virtual int height { get; set; } = 2;
+        public FilterMode filterMode = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
+        public int anisoLevel = 1;
+    }
+
+    public class Texture2D : Texture
+    {
+        Color[] m_pixels = new Color[4];
+        public TextureFormat format = TextureFormat.RGBA32;
+        public Texture2D() : this(2, 2) { }
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipmap)
+        {
+            this.width = width; this.height = height; this.format = format;
+            m_pixels = new Color[width * height];
+        }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = c; }
+        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixels(Color[] colors) { m_pixels = (Color[])colors.Clone(); }
+        public Color[] GetPixels() => (Color[])m_pixels.Clone();
+        public void Apply() { }
+        public void Apply(bool update_mipmaps, bool make_no_longer_readable = false) { }
+        public bool Reinitialize(int w, int h) { width = w; height = h; m_pixels = new Color[w * h]; return true; }
+        public void ReadPixels(Rect source, int dest_x, int dest_y) { }
+        public byte[] GetRawTextureData() => new byte[width * height * 4];
+
+        /// <summary>Reads the size of a PNG or JPEG; the pixels stay blank (nothing is drawn here).</summary>
+        public bool LoadImage(byte[] data, bool mark_non_readable = false)
+        {
+            if (data == null || data.Length < 24) return false;
+            if (data[0] == 0x89 && data[1] == (byte)'P')
+            {
+                width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
+                height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
+            }
+            else if (data[0] == 0xFF && data[1] == 0xD8)
+            {
+                for (int i = 2; i + 9 < data.Length;)
+                {
+                    if (data[i] != 0xFF) return false;
+                    var marker = data[i + 1];
+                    var len = (data[i + 2] << 8) | data[i + 3];
+                    if (marker >= 0xC0 && marker <= 0xC3)
+                    {
+                        height = (data[i + 5] << 8) | data[i + 6];
+                        width = (data[i + 7] << 8) | data[i + 8];
+                        break;
+                    }
+                    i += 2 + len;
+                }
+            }
+            else return false;
+            m_pixels = new Color[width * height];
+            return true;
+        }
+        public byte[] EncodeToPNG() => new byte[0];
+        public byte[] EncodeToJPG(int quality = 75) => new byte[0];
+    }
+
+    public class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+        public int depth;
+        public RenderTextureFormat format;
+        public bool enableRandomWrite;
+        public RenderTexture() { }
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
+        public bool Create() => true;
+        public void Release() { }
+        public bool IsCreated() => true;
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixels_per_unit = 100f) =>
+            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixels_per_unit };
+    }
+
+    public class Mesh : Object
+    {
+        public Vector3[] vertices = new Vector3[0];
+        public Vector3[] normals = new Vector3[0];
+        public Vector2[] uv = new Vector2[0];
+        public Color[] colors = new Color[0];
+        public int[] triangles = new int[0];
+        public Bounds bounds;
+        public int vertexCount => vertices.Length;
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetTriangles(int[] t, int submesh) => triangles = t;
+        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+        public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
+        public void SetColors(List<Color> c) => colors = c.ToArray();
+        public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; uv = new Vector2[0]; normals = new Vector3[0]; colors = new Color[0]; }
+        public Vector4[] tangents = new Vector4[0];
+        public void RecalculateNormals() { normals = new Vector3[vertices.Length]; }
+        public void RecalculateTangents() { tangents = new Vector4[vertices.Length]; }
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = new Bounds(); return; }
+            var b = new Bounds(vertices[0], Vector3.zero);
+            foreach (var v in vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void MarkDynamic() { }
+        public void UploadMeshData(bool mark_no_longer_readable) { }
+    }
+
+    public class MeshFilter : Component
+    {
+        [SerializeField] Mesh m_shared_mesh;
+        bool m_own;
+        public Mesh sharedMesh { get => m_shared_mesh; set { m_shared_mesh = value; m_own = false; } }
+        /// <summary>As in Unity: the first read gives this filter its own copy of the shared mesh.</summary>
+        public Mesh mesh
+        {
+            get
+            {
+                if (!m_own)
+                {
+                    var src = m_shared_mesh ?? new Mesh();
+                    m_shared_mesh = new Mesh { name = src.name + " Instance", vertices = (Vector3[])src.vertices.Clone(), normals = (Vector3[])src.normals.Clone(), uv = (Vector2[])src.uv.Clone(), colors = (Color[])src.colors.Clone(), triangles = (int[])src.triangles.Clone(), bounds = src.bounds };
+                    m_own = true;
+                }
+                return m_shared_mesh;
+            }
+            set { m_shared_mesh = value; m_own = true; }
+        }
+    }
+
+    public class Renderer : Component
+    {
+        [SerializeField] Material[] m_materials = new Material[] { new Material() };
+        bool m_own;
+        public bool enabled = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public int sortingOrder;
+        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set { m_materials = new[] { value }; m_own = false; } }
+        public Material[] sharedMaterials { get => m_materials; set { m_materials = value; m_own = false; } }
+        /// <summary>As in Unity: the first read gives this renderer its own copies of its materials.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (!m_own) { m_materials = m_materials.Select(m => new Material(m) { name = (m?.name ?? "") + " (Instance)" }).ToArray(); m_own = true; }
+                return m_materials;
+            }
+            set { m_materials = value; m_own = true; }
+        }
+        public Material material { get => materials.Length > 0 ? materials[0] : null; set { materials = new[] { value }; } }
+    }
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
+    public class SpriteRenderer : Renderer { public Sprite sprite; public Color color = Color.white; public bool flipX, flipY; }
+    public class LineRenderer : Renderer
+    {
+        Vector3[] m_positions = new Vector3[0];
+        public float startWidth, endWidth, widthMultiplier = 1f;
+        public Color startColor = Color.white, endColor = Color.white;
+        public bool useWorldSpace = true;
+        public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
+        public void SetPosition(int i, Vector3 p) => m_positions[i] = p;
+        public Vector3 GetPosition(int i) => m_positions[i];
+        public void SetPositions(Vector3[] p) { m_positions = (Vector3[])p.Clone(); }
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled = true;
+        public bool isTrigger;
+        public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+    }
+    public class BoxCollider : Collider
+    {
+        public Vector3 center, size = Vector3.one;
+        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
+    }
+    public class SphereCollider : Collider { public Vector3 center; public float radius = 0.5f; }
+    public class CapsuleCollider : Collider { public Vector3 center; public float radius = 0.5f, height = 2f; }
+    public class MeshCollider : Collider { public Mesh sharedMesh; public bool convex; }
+
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
+        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
+    }
+
+    public static class GL
+    {
+        public static void Clear(bool clear_depth, bool clear_color, Color background_color) { }
+        public static void Flush() { }
+    }
+
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; }
+        public static int antiAliasing { get; set; }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public struct ScriptableRenderContext { }
+
+    public static class RenderPipelineManager
+    {
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
+        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+        /// <summary>Nothing renders here; kept so that a subscriber could be driven by a test.</summary>
+        internal static void Raise(Camera camera) => beginCameraRendering?.Invoke(new ScriptableRenderContext(), camera);
+    }
+
+    public class VolumeComponent : ScriptableObject
+    {
+        public bool active = true;
+    }
+
+    public class VolumeParameter<T>
+    {
+        public T value;
+        public bool overrideState;
+        public void Override(T v) { value = v; overrideState = true; }
+    }
+    public class FloatParameter : VolumeParameter<float> { }
+    public class ClampedFloatParameter : VolumeParameter<float> { }
+    public class BoolParameter : VolumeParameter<bool> { }
+
+    public class VolumeProfile : ScriptableObject
+    {
+        public List<VolumeComponent> components = new List<VolumeComponent>();
+        public bool TryGet<T>(out T component) where T : VolumeComponent
+        {
+            component = components.OfType<T>().FirstOrDefault();
+            return component != null;
+        }
+        public T Add<T>(bool overrides = false) where T : VolumeComponent, new()
+        {
+            var c = new T();
+            components.Add(c);
+            return c;
+        }
+    }
+
+    public class Volume : Behaviour
+    {
+        public VolumeProfile profile;
+        public VolumeProfile sharedProfile;
+        public float weight = 1f;
+        public bool isGlobal = true;
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public class UniversalAdditionalCameraData : Behaviour
+    {
+        public bool renderPostProcessing;
+        public bool renderShadows = true;
+    }
+
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera) =>
+            camera.GetComponent<UniversalAdditionalCameraData>() ?? camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+    }
+
+    public static class UniversalRenderPipeline
+    {
+        public static void RenderSingleCamera(ScriptableRenderContext context, Camera camera) { }
+    }
+
+    public class Bloom : VolumeComponent { public ClampedFloatParameter intensity = new ClampedFloatParameter(); }
+    public class Vignette : VolumeComponent { public ClampedFloatParameter intensity = new ClampedFloatParameter(); }
+    public class DepthOfField : VolumeComponent { public ClampedFloatParameter focusDistance = new ClampedFloatParameter(); }
+}
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+}
