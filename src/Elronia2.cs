@@ -268,7 +268,7 @@ public class Elronia2 : MonoBehaviour
 
   public float GetSongTimeClient()
   {
-    return m_song_time + (Stopwatch.GetTimestamp() - m_markers_packet_recv_ticks) / (float)Stopwatch.Frequency + (GetAutoSyncOffset() ? m_network_latency : GetSyncOffset() * 1e-3f) + GetTvOffset() * 1e-3f;
+    return m_song_time + (Stopwatch.GetTimestamp() - m_markers_packet_recv_ticks) / (float)Stopwatch.Frequency + (GetAutoSyncOffset() ? Mathf.Max(m_network_latency, 0.0f) : GetSyncOffset() * 1e-3f) + GetTvOffset() * 1e-3f;
   }
 
   public void ResetNetworkLatency()

@@ -75,7 +75,7 @@ public class ServerDiscovery : MonoBehaviour
 
             foreach (Socket socket in sockets)
             {
-                socket.Close();
+                if (socket != null) socket.Close();
             }
         }
     }
@@ -157,10 +157,15 @@ public class ServerDiscovery : MonoBehaviour
     }
 
     /// <summary>
-    /// Tries the interface list first, then the host's DNS addresses with class-based masks, and as
-    /// a last resort the limited broadcast address.
+    /// The setting ELRONIA_DISCOVERY_ADDRESS points discovery at that one address. Without it, tries
+    /// the interface list first, then the host's DNS addresses with class-based masks, and as a last
+    /// resort the limited broadcast address.
     /// </summary>
     IPAddress[] GetBroadcastAddresses() {
+        string address = Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS");
+        if (!string.IsNullOrEmpty(address)) {
+            return new IPAddress[] { IPAddress.Parse(address) };
+        }
         IPAddress[] ips = null;
         RunSafe(() => ips = GetBroadcastAddressesFromNetworkInterfaces(), false);
         if (ips == null || ips.Length < 1) {

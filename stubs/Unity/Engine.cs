@@ -33,6 +33,9 @@ namespace UnityEngine
         /// <summary>Gives each unset serialized reference below root a blank placeholder.</summary>
         public static void FillPlaceholders(GameObject root) => Placeholders.Fill(root);
 
+        /// <summary>A new child object, a UI object (with a RectTransform) under a UI object.</summary>
+        public static GameObject NewChild(GameObject parent, string name) => Placeholders.Child(parent, name);
+
         public static void RunFrame() => Engine.RunFrame();
 
         /// <summary>Runs frames (about 60 a second) until the condition holds or the time runs out.</summary>
@@ -493,19 +496,22 @@ namespace UnityEngine
             t.IsSerializable && !t.IsPrimitive && !t.IsEnum && t != typeof(string) && t.Namespace != "System" && !typeof(Delegate).IsAssignableFrom(t)
             && !(t.IsGenericType);
 
+        /// <summary>A blank child of owner; under a UI object it is a UI object too.</summary>
+        internal static GameObject Child(GameObject owner, string name)
+        {
+            var go = new GameObject(name);
+            if (owner.transform is RectTransform) go.AddComponent<RectTransform>();
+            go.transform.SetParent(owner.transform, false);
+            return go;
+        }
+
         static Object Blank(Type type, string name, GameObject owner, int depth)
         {
-            if (type == typeof(GameObject) || type == typeof(Object))
-            {
-                var go = new GameObject(name);
-                go.transform.SetParent(owner.transform, false);
-                return go;
-            }
+            if (type == typeof(GameObject) || type == typeof(Object)) return Child(owner, name);
             if (typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract || type.IsInterface || depth > 3) return null;
-                var go = new GameObject(name);
-                go.transform.SetParent(owner.transform, false);
+                var go = Child(owner, name);
                 var c = go.AddComponent(type);
                 foreach (var mb in go.GetComponents<MonoBehaviour>())
                     if (mb.GetType().Assembly != typeof(Object).Assembly) FillObject(mb, go, depth + 1);

@@ -368,7 +368,7 @@ namespace UnityEngine
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
-        public void SetParent(Transform p, bool world_position_stays)
+        public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
             var was = gameObject.activeInHierarchy;
@@ -376,7 +376,7 @@ namespace UnityEngine
             m_parent?.m_children.Remove(this);
             m_parent = p;
             p?.m_children.Add(this);
-            if (world_position_stays)
+            if (worldPositionStays)
             {
                 position = pos; rotation = rot;
                 var ps = p == null ? Vector3.one : p.lossyScale;

@@ -1,0 +1,75 @@
+// The start's scenes: each builder is the shortest code that creates the scene's real components
+// and sets what a blank placeholder can't give (the stand-in fills every other unset serialized
+// reference when the scene loads).
+using System;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+public static class Scenes
+{
+    public static void Register()
+    {
+        // Unity keeps the script execution order in the project settings.
+        PlayerLoop.SetExecutionOrder(typeof(Elronia2), -200);
+        PlayerLoop.SetExecutionOrder(typeof(Sockets), -100);
+        PlayerLoop.RegisterScene("main_menu", MainMenuScene);
+
+        // The start points the unit's discovery and the code's web hosts at this machine.
+        if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)
+            Environment.SetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS", "127.0.0.1");
+    }
+
+    /// <summary>The objects that every scene has: the camera, the event system and the canvas named "Canvas".</summary>
+    static GameObject Canvas()
+    {
+        var camera = new GameObject("Main Camera", typeof(Camera));
+        camera.tag = "MainCamera";
+        new GameObject("EventSystem", typeof(EventSystem));
+        return new GameObject("Canvas", typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
+    }
+
+    static T Add<T>(GameObject parent, string name) where T : Component => PlayerLoop.NewChild(parent, name).AddComponent<T>();
+
+    static void Label(Component control, string text) => Add<TextMeshProUGUI>(control.gameObject, "Text").text = text;
+
+    /// <summary>A popup prefab: an asset, instantiated by the PopupOpener that holds it.</summary>
+    static GameObject Popup<T>() where T : Component
+    {
+        using (PlayerLoop.BuildingAssets())
+        {
+            var popup = new GameObject(typeof(T).Name, typeof(RectTransform), typeof(Popup), typeof(T));
+            PlayerLoop.FillPlaceholders(popup);
+            if (popup.GetComponent<MessageBoxPopup>() is MessageBoxPopup box)
+            {
+                Label(box.m_ok_button, "Ok");
+                box.m_ok_button.onClick.AddPersistentListener(box, nameof(MessageBoxPopup.ClosePopup));
+                box.m_yes_no.SetActive(false);
+                Label(Add<Button>(box.m_yes_no, "Yes"), "Yes");
+                Label(Add<Button>(box.m_yes_no, "No"), "No");
+            }
+            return popup;
+        }
+    }
+
+    static void Opener<T>(GameObject go) where T : Component => go.AddComponent<PopupOpener>().m_prefab = Popup<T>();
+
+    static void MainMenuScene()
+    {
+        // Elronia2 (with Sockets and ServerDiscovery) keeps itself across scenes.
+        new GameObject("Elronia2", typeof(Elronia2));
+        var canvas = Canvas();
+        var menu = Add<MainMenu>(canvas, "MainMenu");
+        menu.m_canvas_scaler = canvas.GetComponent<CanvasScaler>();
+        PlayerLoop.FillPlaceholders(menu.gameObject);
+        Opener<UpdateCachePopup>(menu.m_update_cache_popup);
+        Opener<MessageBoxPopup>(menu.m_version_incompatibility_popup);
+        Opener<InstallA2zPopup>(menu.m_update_firmware_popup);
+        Opener<DownloadFilePopup>(menu.m_download_local_firmware_popup);
+        Opener<MessageBoxPopup>(menu.m_local_firmware_popup);
+        var quit = Add<Button>(menu.gameObject, "Quit");
+        Label(quit, "Quit");
+        quit.onClick.AddPersistentListener(menu, nameof(MainMenu.Quit));
+    }
+}

@@ -1,0 +1,80 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The start's jobs, run as a user runs them: the main menu, the unit stand-in, the player's commands.
+public class StartTests
+{
+    const string k_menu = "Canvas/MainMenu/";
+    static readonly string[] k_unit_buttons = { "m_play_button", "m_challenge_button", "m_make_button", "m_files_button", "m_config_button", "m_settings_button", "m_mute_button" };
+
+    [Fact]
+    public void MenuWaitsForTheUnitThenConnectsAndSyncs()
+    {
+        using var run = new GameRun();
+        Assert.True(run.Shows("Waiting for connection"));
+        foreach (var button in k_unit_buttons)
+            Assert.EndsWith("not-interactable", run.Line(k_menu + button));
+
+        var unit = run.StartUnit();
+        Assert.True(run.Shows("Connected to 127.0.0.1  (Ping: "));
+        Assert.Contains("\"App v7\\nFirmware v6\"", run.Line(k_menu + "m_versions_text"));
+        foreach (var button in k_unit_buttons)
+            Assert.EndsWith(" interactable", run.Line(k_menu + button));
+        Assert.Contains(unit.GetReceived(), m => m.type == 9);
+    }
+
+    [Fact]
+    public void MenuGoesBackToWaitingWhenTheUnitStopsAndReconnectsWhenItReturns()
+    {
+        using var run = new GameRun();
+        var unit = run.StartUnit();
+        Assert.True(run.Shows("Connected to 127.0.0.1"));
+
+        unit.Stop();
+        Assert.True(run.Shows("Waiting for connection"));
+        Assert.EndsWith("not-interactable", run.Line(k_menu + "m_play_button"));
+
+        unit.Start();
+        Assert.True(run.Shows("Connected to 127.0.0.1"));
+        Assert.EndsWith(" interactable", run.Line(k_menu + "m_play_button"));
+        Assert.Equal(2, unit.GetReceived().Count(m => m.type == 9));
+    }
+
+    [Theory]
+    [InlineData(5, 7, "ERROR: this version of the app requires firmware v6")]
+    [InlineData(6, 8, "ERROR: the version of the firmware you are running requires updating the app to v8")]
+    public void AnIncompatibleUnitIsReportedAndNotSynced(int firmware_version, int min_app_version, string message)
+    {
+        using var run = new GameRun();
+        var unit = run.StartUnit(firmware_version, min_app_version);
+        Assert.True(run.Shows(message));
+        Assert.EndsWith("not-interactable", run.Line(k_menu + "m_play_button"));
+        Assert.DoesNotContain(unit.GetReceived(), m => m.type == 9);
+    }
+
+    [Fact]
+    public void AHitTypedAtTheUnitReachesTheHitQueue()
+    {
+        using var run = new GameRun();
+        var unit = run.StartUnit();
+        Assert.True(run.Shows("Connected to 127.0.0.1"));
+
+        unit.Command("hit 1 1 5");
+        Assert.True(PlayerLoop.RunUntil(() => Elronia2.GetInstance().GetHitQueue().Any(h => h.idx == 1), 5));
+        var hit = Elronia2.GetInstance().GetHitQueue().First();
+        Assert.Equal(Elronia2.Limb.RIGHT_HAND, hit.limb);
+        Assert.Equal(5f, hit.speed);
+    }
+
+    [Theory]
+    [InlineData("key Escape")]
+    [InlineData("call MainMenu.Quit")]
+    public void QuitEndsTheProgram(string command)
+    {
+        using var run = new GameRun();
+        PlayerLoop.RunFor(0.2f);
+        Commands.Run(command);
+        Assert.True(PlayerLoop.RunUntil(() => PlayerLoop.QuitRequested, 2));
+    }
+}
