@@ -23,234 +23,111 @@ public class DrumUnit
   static readonly string[] s_subfolders = { "drumkits", "pieces", "songs", "recordings", "midi_maps", "spritekit_cache", "temp" };
   static readonly JsonSerializerOptions s_json_options = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
 
-  enum MessageType : byte
-  {
-    SERVER_RECEIVE_FILE_FROM_CLIENT = 0,
-    SERVER_RECEIVE_FILE_CHUNK_FROM_CLIENT = 1,
-    SERVER_CANCEL_RECEIVE_FROM_CLIENT = 2,
-    CLIENT_TRANSFER_FILE_ALREADY_EXISTS = 3,
-    SERVER_INSTALLATION_COMPLETE = 4,
-    SERVER_SEND_FILE_TO_CLIENT = 5,
-    CLIENT_RECEIVE_FILE_FROM_SERVER = 6,
-    CLIENT_RECEIVE_FILE_CHUNK_FROM_SERVER = 7,
-    SERVER_CANCEL_SEND_TO_CLIENT = 8,
-    SERVER_REQUEST_SYNC = 9,
-    CLIENT_BEGIN_DRUMKIT = 10,
-    CLIENT_ADD_HAND_DRUM = 11,
-    CLIENT_ADD_FOOT_DRUM = 12,
-    CLIENT_ADD_HAND_AND_FOOT_DRUM = 13,
-    CLIENT_END_DRUMKIT = 14,
-    CLIENT_BEGIN_CACHE_FILE_INFOS = 15,
-    CLIENT_ADD_CACHE_FILE_INFO = 16,
-    CLIENT_END_CACHE_FILE_INFOS = 17,
-    CLIENT_BEGIN_DRUMKIT_INFOS = 18,
-    CLIENT_ADD_DRUMKIT_INFO = 19,
-    CLIENT_END_DRUMKIT_INFOS = 20,
-    CLIENT_BEGIN_PIECE_INFOS = 21,
-    CLIENT_ADD_PIECE_INFO = 22,
-    CLIENT_END_PIECE_INFOS = 23,
-    CLIENT_BEGIN_SONG_INFOS = 24,
-    CLIENT_ADD_SONG_INFO = 25,
-    CLIENT_END_SONG_INFOS = 26,
-    CLIENT_SONG_STARTED = 27,
-    CLIENT_BEGIN_RECORDING_INFOS = 28,
-    CLIENT_ADD_RECORDING_INFO = 29,
-    CLIENT_END_RECORDING_INFOS = 30,
-    CLIENT_SAVE_WAV_PROGRESS = 31,
-    CLIENT_VOICE_LOADING_PROGRESS = 32,
-    CLIENT_BEGIN_MIDI_MAP_INFOS = 33,
-    CLIENT_ADD_MIDI_MAP_INFO = 34,
-    CLIENT_END_MIDI_MAP_INFOS = 35,
-    CLIENT_UPDATE_MIDI_MAP = 36,
-    CLIENT_SYNC_SETTINGS = 37,
-    CLIENT_WIFI_SSIDS = 38,
-    CLIENT_PAIRING_COMPLETED = 39,
-    CLIENT_GESTURE_TRIGGERED = 40,
-    CLIENT_DELETE_PIECE_RESULT = 41,
-    CLIENT_MEMORY_SIZES = 42,
-    CLIENT_STATS = 43,
-    SERVER_LOAD_DRUMKIT = 44,
-    SERVER_SONG_PLAY = 45,
-    SERVER_SONG_STOP = 46,
-    SERVER_LOAD_PLAYLIST = 47,
-    SERVER_RESEND_PLAYLIST = 48,
-    SERVER_CLEAR_PLAYLIST = 49,
-    SERVER_ADD_SONG = 50,
-    SERVER_DELETE_FILE = 51,
-    SERVER_DELETE_DRUMKIT = 52,
-    SERVER_DELETE_PIECE = 53,
-    SERVER_UPDATE_PLAYLISTS = 54,
-    SERVER_SAVE_PLAYLIST = 55,
-    SERVER_START_PLAYLIST = 56,
-    SERVER_STOP_PLAYLIST = 57,
-    SERVER_PAUSE_PLAYLIST = 58,
-    SERVER_RESUME_PLAYLIST = 59,
-    SERVER_SKIP_TO_SONG = 60,
-    SERVER_SKIP_TO_PREV_SONG = 61,
-    SERVER_SKIP_TO_NEXT_SONG = 62,
-    SERVER_SET_SONG_TIME_SCALE = 63,
-    SERVER_SET_SONG_LOOPING = 64,
-    SERVER_METRONOME_START = 65,
-    SERVER_METRONOME_START_NO_SAVE = 66,
-    SERVER_METRONOME_STOP = 67,
-    SERVER_RECORDING_START = 68,
-    SERVER_RECORDING_STOP = 69,
-    SERVER_PLAYBACK_START = 70,
-    SERVER_PLAYBACK_STOP = 71,
-    SERVER_LESSON_START = 72,
-    SERVER_LESSON_STOP = 73,
-    SERVER_LOAD_MIDI_MAP = 74,
-    SERVER_SAVE_MIDI_MAP = 75,
-    SERVER_UPDATE_MIDI_MAP = 76,
-    SERVER_PLAY_UI_SFX = 77,
-    SERVER_SAVE_WAV = 78,
-    SERVER_CANCEL_SAVE_WAV = 79,
-    SERVER_SET_VOLUME = 80,
-    SERVER_SET_DSP = 81,
-    SERVER_SET_LED = 82,
-    SERVER_SET_LEFTY = 83,
-    SERVER_SET_AUTO_SYNC_OFFSET = 84,
-    SERVER_SET_SYNC_OFFSET = 85,
-    SERVER_SET_A2R_PREFIX = 86,
-    SERVER_SET_NICKNAME = 87,
-    SERVER_SET_SNARE_HEIGHT = 88,
-    SERVER_SET_MIN_HAND_SPEED_PX = 89,
-    SERVER_SET_MIN_FOOT_SPEED_PX = 90,
-    SERVER_SET_HAND_SPEED_SCALE = 91,
-    SERVER_SET_DOMINANT_FOOT_SPEED_SCALE = 92,
-    SERVER_SET_OTHER_FOOT_SPEED_SCALE = 93,
-    SERVER_SET_OVERRIDE_RIMSHOT_THRESHOLD = 94,
-    SERVER_SET_RIMSHOT_SPEED_THRESHOLD = 95,
-    SERVER_SET_MAX_HIT_DISTANCE = 96,
-    SERVER_SET_CLUTCH_OPENNESS = 97,
-    SERVER_SET_MIN_TIME_BETWEEN_HITS = 98,
-    SERVER_SET_OVERHIT_SPEED_FRAC = 99,
-    SERVER_SET_SHOW_HOTSPOTS = 100,
-    SERVER_SET_MUTE = 101,
-    SERVER_KEEP_ALIVE = 102,
-    SERVER_WIFI_ADD_AND_JOIN = 103,
-    SERVER_WIFI_JOIN = 104,
-    SERVER_WIFI_FORGET = 105,
-    SERVER_WIFI_SET_FORCE_APCON = 106,
-    SERVER_START_PAIRING = 107,
-    SERVER_STOP_PAIRING = 108,
-    SERVER_START_RLE_STREAMING = 109,
-    SERVER_STOP_RLE_STREAMING = 110,
-    CLIENT_RECEIVE_RLE_CHUNK_FROM_SERVER = 111,
-    CLIENT_SCREENSPACE_MARKERS = 112,
-    SERVER_EDIT_KIT = 113,
-    SERVER_SET_CHECK_HAND_DISTANCE = 114,
-    SERVER_SET_FOOT_SPACING = 115,
-    CLIENT_BLUETOOTH_TRACK_CHANGED = 116,
-    SERVER_SET_GESTURES = 117,
-    SERVER_SET_CHOKING = 118,
-    SERVER_SET_MP4_60FPS = 119,
-    SERVER_SET_MP4_MBLUR_SAMPLES = 120,
-    SERVER_SET_THREE_FOOT_MARKERS = 121,
-    SERVER_SET_BLUETOOTH_AUTOCONNECT = 122,
-    CLIENT_TRANSFER_FILE_PROGRESS = 123,
-    SERVER_SET_COUNTRY_CODE = 124,
-    SERVER_SET_TV_OFFSET = 125,
-    SERVER_LOAD_SFX = 126,
-    SERVER_PLAY_SFX = 127,
-    SERVER_UNLOAD_SFX = 128,
-    CLIENT_ADD_MINIGAME_SCORE = 129,
-    SERVER_SAVE_MINIGAME_SCORE = 130,
-  }
+  // The message types it reads and sends (Elronia2.MessageType).
+  const byte SERVER_REQUEST_SYNC = 9;
+  const byte CLIENT_BEGIN_CACHE_FILE_INFOS = 15;
+  const byte CLIENT_BEGIN_DRUMKIT_INFOS = 18;
+  const byte CLIENT_BEGIN_PIECE_INFOS = 21;
+  const byte CLIENT_BEGIN_SONG_INFOS = 24;
+  const byte CLIENT_BEGIN_RECORDING_INFOS = 28;
+  const byte CLIENT_BEGIN_MIDI_MAP_INFOS = 33;
+  const byte CLIENT_SYNC_SETTINGS = 37;
+  const byte CLIENT_MEMORY_SIZES = 42;
+  const byte CLIENT_STATS = 43;
 
-  // Payload bytes after the type byte of each app->unit message: the Marshal.SizeOf of the struct
-  // Elronia2 sends with it, 0 for messages without one.
-  static readonly Dictionary<MessageType, int> s_payload_sizes = new Dictionary<MessageType, int>
+  // The app->unit messages: name and payload bytes after the type byte (the Marshal.SizeOf of the
+  // struct Elronia2 sends with it, 0 for messages without one).
+  static readonly Dictionary<byte, (string name, int size)> s_server_messages = new Dictionary<byte, (string name, int size)>
   {
-    { MessageType.SERVER_RECEIVE_FILE_FROM_CLIENT, 72 },         // ReceiveFileFromClientData
-    { MessageType.SERVER_RECEIVE_FILE_CHUNK_FROM_CLIENT, 4096 }, // ReceiveFileChunkData
-    { MessageType.SERVER_CANCEL_RECEIVE_FROM_CLIENT, 0 },
-    { MessageType.SERVER_INSTALLATION_COMPLETE, 6 },             // InstallationCompleteData
-    { MessageType.SERVER_SEND_FILE_TO_CLIENT, 64 },              // SendFileToClientData
-    { MessageType.SERVER_CANCEL_SEND_TO_CLIENT, 0 },
-    { MessageType.SERVER_REQUEST_SYNC, 0 },
-    { MessageType.SERVER_LOAD_DRUMKIT, 64 },                     // LoadDrumkitData
-    { MessageType.SERVER_SONG_PLAY, 68 },                        // SongPlayData
-    { MessageType.SERVER_SONG_STOP, 0 },
-    { MessageType.SERVER_LOAD_PLAYLIST, 4 },                     // LoadPlaylistData
-    { MessageType.SERVER_RESEND_PLAYLIST, 0 },
-    { MessageType.SERVER_CLEAR_PLAYLIST, 0 },
-    { MessageType.SERVER_ADD_SONG, 68 },                         // AddSongData
-    { MessageType.SERVER_DELETE_FILE, 64 },                      // DeleteFileData
-    { MessageType.SERVER_DELETE_DRUMKIT, 64 },                   // DeleteDrumkitData
-    { MessageType.SERVER_DELETE_PIECE, 68 },                     // DeletePieceData
-    { MessageType.SERVER_UPDATE_PLAYLISTS, 0 },
-    { MessageType.SERVER_SAVE_PLAYLIST, 4 },                     // SavePlaylistData
-    { MessageType.SERVER_START_PLAYLIST, 64 },                   // StartPlaylistData
-    { MessageType.SERVER_STOP_PLAYLIST, 0 },
-    { MessageType.SERVER_PAUSE_PLAYLIST, 0 },
-    { MessageType.SERVER_RESUME_PLAYLIST, 0 },
-    { MessageType.SERVER_SKIP_TO_SONG, 64 },                     // SkipToSongData
-    { MessageType.SERVER_SKIP_TO_PREV_SONG, 0 },
-    { MessageType.SERVER_SKIP_TO_NEXT_SONG, 0 },
-    { MessageType.SERVER_SET_SONG_TIME_SCALE, 4 },               // SetSongTimeScaleData
-    { MessageType.SERVER_SET_SONG_LOOPING, 12 },                 // SetSongLoopingData
-    { MessageType.SERVER_METRONOME_START, 52 },                  // MetronomeStartData
-    { MessageType.SERVER_METRONOME_START_NO_SAVE, 8 },           // MetronomeStartNoSaveData
-    { MessageType.SERVER_METRONOME_STOP, 0 },
-    { MessageType.SERVER_RECORDING_START, 64 },                  // RecordingStartData
-    { MessageType.SERVER_RECORDING_STOP, 0 },
-    { MessageType.SERVER_PLAYBACK_START, 64 },                   // PlaybackStartData
-    { MessageType.SERVER_PLAYBACK_STOP, 0 },
-    { MessageType.SERVER_LESSON_START, 88 },                     // LessonStartData
-    { MessageType.SERVER_LESSON_STOP, 0 },
-    { MessageType.SERVER_LOAD_MIDI_MAP, 64 },                    // LoadMidiMapData
-    { MessageType.SERVER_SAVE_MIDI_MAP, 64 },                    // SaveMidiMapData
-    { MessageType.SERVER_UPDATE_MIDI_MAP, 196 },                 // UpdateMidiMapData
-    { MessageType.SERVER_PLAY_UI_SFX, 2 },                       // PlayUiSfxData
-    { MessageType.SERVER_SAVE_WAV, 64 },                         // SaveWavData
-    { MessageType.SERVER_CANCEL_SAVE_WAV, 0 },
-    { MessageType.SERVER_SET_VOLUME, 2 },                        // SetVolumeData
-    { MessageType.SERVER_SET_DSP, 28 },                          // SetDspData
-    { MessageType.SERVER_SET_LED, 2 },                           // SetLedData
-    { MessageType.SERVER_SET_LEFTY, 2 },                         // SetLeftyData
-    { MessageType.SERVER_SET_AUTO_SYNC_OFFSET, 2 },              // SetAutoSyncOffsetData
-    { MessageType.SERVER_SET_SYNC_OFFSET, 4 },                   // SetSyncOffsetData
-    { MessageType.SERVER_SET_A2R_PREFIX, 64 },                   // SetA2rPrefixData
-    { MessageType.SERVER_SET_NICKNAME, 32 },                     // SetNicknameData
-    { MessageType.SERVER_SET_SNARE_HEIGHT, 4 },
-    { MessageType.SERVER_SET_MIN_HAND_SPEED_PX, 4 },
-    { MessageType.SERVER_SET_MIN_FOOT_SPEED_PX, 4 },
-    { MessageType.SERVER_SET_HAND_SPEED_SCALE, 4 },
-    { MessageType.SERVER_SET_DOMINANT_FOOT_SPEED_SCALE, 4 },
-    { MessageType.SERVER_SET_OTHER_FOOT_SPEED_SCALE, 4 },
-    { MessageType.SERVER_SET_OVERRIDE_RIMSHOT_THRESHOLD, 2 },
-    { MessageType.SERVER_SET_RIMSHOT_SPEED_THRESHOLD, 4 },
-    { MessageType.SERVER_SET_MAX_HIT_DISTANCE, 4 },
-    { MessageType.SERVER_SET_CLUTCH_OPENNESS, 4 },
-    { MessageType.SERVER_SET_MIN_TIME_BETWEEN_HITS, 4 },
-    { MessageType.SERVER_SET_OVERHIT_SPEED_FRAC, 4 },
-    { MessageType.SERVER_SET_SHOW_HOTSPOTS, 2 },
-    { MessageType.SERVER_SET_MUTE, 2 },
-    { MessageType.SERVER_KEEP_ALIVE, 0 },
-    { MessageType.SERVER_WIFI_ADD_AND_JOIN, 128 },               // WiFiAddAndJoinData
-    { MessageType.SERVER_WIFI_JOIN, 64 },                        // WiFiJoinData
-    { MessageType.SERVER_WIFI_FORGET, 64 },                      // WiFiForgetData
-    { MessageType.SERVER_WIFI_SET_FORCE_APCON, 2 },              // WiFiSetForceApconData
-    { MessageType.SERVER_START_PAIRING, 0 },
-    { MessageType.SERVER_STOP_PAIRING, 0 },
-    { MessageType.SERVER_START_RLE_STREAMING, 0 },
-    { MessageType.SERVER_STOP_RLE_STREAMING, 0 },
-    { MessageType.SERVER_EDIT_KIT, 136 },                        // EditKitData
-    { MessageType.SERVER_SET_CHECK_HAND_DISTANCE, 2 },
-    { MessageType.SERVER_SET_FOOT_SPACING, 4 },
-    { MessageType.SERVER_SET_GESTURES, 2 },
-    { MessageType.SERVER_SET_CHOKING, 2 },
-    { MessageType.SERVER_SET_MP4_60FPS, 2 },
-    { MessageType.SERVER_SET_MP4_MBLUR_SAMPLES, 2 },
-    { MessageType.SERVER_SET_THREE_FOOT_MARKERS, 2 },
-    { MessageType.SERVER_SET_BLUETOOTH_AUTOCONNECT, 2 },
-    { MessageType.SERVER_SET_COUNTRY_CODE, 4 },                  // SetCountryCodeData
-    { MessageType.SERVER_SET_TV_OFFSET, 4 },
-    { MessageType.SERVER_LOAD_SFX, 64 },                         // LoadSfxData
-    { MessageType.SERVER_PLAY_SFX, 68 },                         // PlaySfxData
-    { MessageType.SERVER_UNLOAD_SFX, 64 },                       // UnloadSfxData
-    { MessageType.SERVER_SAVE_MINIGAME_SCORE, 40 },              // SaveMinigameScoreData
+    { 0, ("RECEIVE_FILE_FROM_CLIENT", 72) },         // ReceiveFileFromClientData
+    { 1, ("RECEIVE_FILE_CHUNK_FROM_CLIENT", 4096) }, // ReceiveFileChunkData
+    { 2, ("CANCEL_RECEIVE_FROM_CLIENT", 0) },
+    { 4, ("INSTALLATION_COMPLETE", 6) },             // InstallationCompleteData
+    { 5, ("SEND_FILE_TO_CLIENT", 64) },              // SendFileToClientData
+    { 8, ("CANCEL_SEND_TO_CLIENT", 0) },
+    { 9, ("REQUEST_SYNC", 0) },
+    { 44, ("LOAD_DRUMKIT", 64) },                     // LoadDrumkitData
+    { 45, ("SONG_PLAY", 68) },                        // SongPlayData
+    { 46, ("SONG_STOP", 0) },
+    { 47, ("LOAD_PLAYLIST", 4) },                     // LoadPlaylistData
+    { 48, ("RESEND_PLAYLIST", 0) },
+    { 49, ("CLEAR_PLAYLIST", 0) },
+    { 50, ("ADD_SONG", 68) },                         // AddSongData
+    { 51, ("DELETE_FILE", 64) },                      // DeleteFileData
+    { 52, ("DELETE_DRUMKIT", 64) },                   // DeleteDrumkitData
+    { 53, ("DELETE_PIECE", 68) },                     // DeletePieceData
+    { 54, ("UPDATE_PLAYLISTS", 0) },
+    { 55, ("SAVE_PLAYLIST", 4) },                     // SavePlaylistData
+    { 56, ("START_PLAYLIST", 64) },                   // StartPlaylistData
+    { 57, ("STOP_PLAYLIST", 0) },
+    { 58, ("PAUSE_PLAYLIST", 0) },
+    { 59, ("RESUME_PLAYLIST", 0) },
+    { 60, ("SKIP_TO_SONG", 64) },                     // SkipToSongData
+    { 61, ("SKIP_TO_PREV_SONG", 0) },
+    { 62, ("SKIP_TO_NEXT_SONG", 0) },
+    { 63, ("SET_SONG_TIME_SCALE", 4) },               // SetSongTimeScaleData
+    { 64, ("SET_SONG_LOOPING", 12) },                 // SetSongLoopingData
+    { 65, ("METRONOME_START", 52) },                  // MetronomeStartData
+    { 66, ("METRONOME_START_NO_SAVE", 8) },           // MetronomeStartNoSaveData
+    { 67, ("METRONOME_STOP", 0) },
+    { 68, ("RECORDING_START", 64) },                  // RecordingStartData
+    { 69, ("RECORDING_STOP", 0) },
+    { 70, ("PLAYBACK_START", 64) },                   // PlaybackStartData
+    { 71, ("PLAYBACK_STOP", 0) },
+    { 72, ("LESSON_START", 88) },                     // LessonStartData
+    { 73, ("LESSON_STOP", 0) },
+    { 74, ("LOAD_MIDI_MAP", 64) },                    // LoadMidiMapData
+    { 75, ("SAVE_MIDI_MAP", 64) },                    // SaveMidiMapData
+    { 76, ("UPDATE_MIDI_MAP", 196) },                 // UpdateMidiMapData
+    { 77, ("PLAY_UI_SFX", 2) },                       // PlayUiSfxData
+    { 78, ("SAVE_WAV", 64) },                         // SaveWavData
+    { 79, ("CANCEL_SAVE_WAV", 0) },
+    { 80, ("SET_VOLUME", 2) },                        // SetVolumeData
+    { 81, ("SET_DSP", 28) },                          // SetDspData
+    { 82, ("SET_LED", 2) },                           // SetLedData
+    { 83, ("SET_LEFTY", 2) },                         // SetLeftyData
+    { 84, ("SET_AUTO_SYNC_OFFSET", 2) },              // SetAutoSyncOffsetData
+    { 85, ("SET_SYNC_OFFSET", 4) },                   // SetSyncOffsetData
+    { 86, ("SET_A2R_PREFIX", 64) },                   // SetA2rPrefixData
+    { 87, ("SET_NICKNAME", 32) },                     // SetNicknameData
+    { 88, ("SET_SNARE_HEIGHT", 4) },
+    { 89, ("SET_MIN_HAND_SPEED_PX", 4) },
+    { 90, ("SET_MIN_FOOT_SPEED_PX", 4) },
+    { 91, ("SET_HAND_SPEED_SCALE", 4) },
+    { 92, ("SET_DOMINANT_FOOT_SPEED_SCALE", 4) },
+    { 93, ("SET_OTHER_FOOT_SPEED_SCALE", 4) },
+    { 94, ("SET_OVERRIDE_RIMSHOT_THRESHOLD", 2) },
+    { 95, ("SET_RIMSHOT_SPEED_THRESHOLD", 4) },
+    { 96, ("SET_MAX_HIT_DISTANCE", 4) },
+    { 97, ("SET_CLUTCH_OPENNESS", 4) },
+    { 98, ("SET_MIN_TIME_BETWEEN_HITS", 4) },
+    { 99, ("SET_OVERHIT_SPEED_FRAC", 4) },
+    { 100, ("SET_SHOW_HOTSPOTS", 2) },
+    { 101, ("SET_MUTE", 2) },
+    { 102, ("KEEP_ALIVE", 0) },
+    { 103, ("WIFI_ADD_AND_JOIN", 128) },               // WiFiAddAndJoinData
+    { 104, ("WIFI_JOIN", 64) },                        // WiFiJoinData
+    { 105, ("WIFI_FORGET", 64) },                      // WiFiForgetData
+    { 106, ("WIFI_SET_FORCE_APCON", 2) },              // WiFiSetForceApconData
+    { 107, ("START_PAIRING", 0) },
+    { 108, ("STOP_PAIRING", 0) },
+    { 109, ("START_RLE_STREAMING", 0) },
+    { 110, ("STOP_RLE_STREAMING", 0) },
+    { 113, ("EDIT_KIT", 136) },                        // EditKitData
+    { 114, ("SET_CHECK_HAND_DISTANCE", 2) },
+    { 115, ("SET_FOOT_SPACING", 4) },
+    { 117, ("SET_GESTURES", 2) },
+    { 118, ("SET_CHOKING", 2) },
+    { 119, ("SET_MP4_60FPS", 2) },
+    { 120, ("SET_MP4_MBLUR_SAMPLES", 2) },
+    { 121, ("SET_THREE_FOOT_MARKERS", 2) },
+    { 122, ("SET_BLUETOOTH_AUTOCONNECT", 2) },
+    { 124, ("SET_COUNTRY_CODE", 4) },                  // SetCountryCodeData
+    { 125, ("SET_TV_OFFSET", 4) },
+    { 126, ("LOAD_SFX", 64) },                         // LoadSfxData
+    { 127, ("PLAY_SFX", 68) },                         // PlaySfxData
+    { 128, ("UNLOAD_SFX", 64) },                       // UnloadSfxData
+    { 130, ("SAVE_MINIGAME_SCORE", 40) },              // SaveMinigameScoreData
   };
 
   // What the unit keeps in settings.json: every field of SyncSettingsData plus the stats counters.
@@ -574,8 +451,8 @@ public class DrumUnit
           if (msg == null)
           {
             type = buf[i++];
-            int size;
-            msg = new byte[s_payload_sizes.TryGetValue((MessageType)type, out size) ? size : 0];
+            (string name, int size) message;
+            msg = new byte[s_server_messages.TryGetValue(type, out message) ? message.size : 0];
             msg_pos = 0;
           }
           int count = Math.Min(msg.Length - msg_pos, len - i);
@@ -605,10 +482,11 @@ public class DrumUnit
   void HandleMessage(Socket client, byte type, byte[] payload)
   {
     lock (m_lock) m_received.Add((type, payload));
-    var name = s_payload_sizes.ContainsKey((MessageType)type) ? ((MessageType)type).ToString().Substring("SERVER_".Length) : "UNKNOWN";
+    (string name, int size) message;
+    var name = s_server_messages.TryGetValue(type, out message) ? message.name : "UNKNOWN";
     Log("recv " + type + " " + name);
 
-    if (type == (byte)MessageType.SERVER_REQUEST_SYNC)
+    if (type == SERVER_REQUEST_SYNC)
       client.Send(BuildSync());
   }
 
@@ -619,72 +497,34 @@ public class DrumUnit
     var stream = new MemoryStream();
     var w = new BinaryWriter(stream);
 
-    w.Write((byte)MessageType.CLIENT_BEGIN_CACHE_FILE_INFOS);
-    foreach (var file in ListFiles("spritekit_cache", "*"))
+    WriteInfos(w, CLIENT_BEGIN_CACHE_FILE_INFOS, ListFiles("spritekit_cache", "*"), file => w.Write((int)file.Length));
+    WriteInfos(w, CLIENT_BEGIN_DRUMKIT_INFOS, ListFiles("drumkits", "*.a2k"), file =>
     {
-      w.Write((byte)MessageType.CLIENT_ADD_CACHE_FILE_INFO);
-      WriteFixedString(w, file.Name, 64);
-      w.Write((int)file.Length);
-    }
-    w.Write((byte)MessageType.CLIENT_END_CACHE_FILE_INFOS);
-
-    w.Write((byte)MessageType.CLIENT_BEGIN_DRUMKIT_INFOS);
-    foreach (var file in ListFiles("drumkits", "*.a2k"))
-    {
-      w.Write((byte)MessageType.CLIENT_ADD_DRUMKIT_INFO);
-      WriteFixedString(w, file.Name, 64);
       WriteFixedString(w, ReadFirstLine(file), 64);
       w.Write((int)file.Length);
       w.Write(new byte[4]); // is_preset, pad0-2
-    }
-    w.Write((byte)MessageType.CLIENT_END_DRUMKIT_INFOS);
-
-    w.Write((byte)MessageType.CLIENT_BEGIN_PIECE_INFOS);
-    foreach (var file in ListFiles("pieces", "*.a2p"))
+    });
+    WriteInfos(w, CLIENT_BEGIN_PIECE_INFOS, ListFiles("pieces", "*.a2p"), file =>
     {
-      w.Write((byte)MessageType.CLIENT_ADD_PIECE_INFO);
-      WriteFixedString(w, file.Name, 64);
       w.Write((int)file.Length);
       w.Write(new byte[4]); // is_preset, pad0-2
-    }
-    w.Write((byte)MessageType.CLIENT_END_PIECE_INFOS);
-
-    w.Write((byte)MessageType.CLIENT_BEGIN_SONG_INFOS);
-    foreach (var file in ListFiles("songs", "*"))
+    });
+    WriteInfos(w, CLIENT_BEGIN_SONG_INFOS, ListFiles("songs", "*"), file =>
     {
-      w.Write((byte)MessageType.CLIENT_ADD_SONG_INFO);
-      WriteFixedString(w, file.Name, 64);
       w.Write((int)file.Length);
       w.Write(0.0f);
       w.Write(new byte[] { 1, 0, 0, 0 }); // enabled, pad0-2
-    }
-    w.Write((byte)MessageType.CLIENT_END_SONG_INFOS);
-
-    w.Write((byte)MessageType.CLIENT_BEGIN_RECORDING_INFOS);
-    foreach (var file in ListFiles("recordings", "*.a2r"))
-    {
-      w.Write((byte)MessageType.CLIENT_ADD_RECORDING_INFO);
-      WriteFixedString(w, file.Name, 64);
-      w.Write((int)file.Length);
-    }
-    w.Write((byte)MessageType.CLIENT_END_RECORDING_INFOS);
-
-    w.Write((byte)MessageType.CLIENT_BEGIN_MIDI_MAP_INFOS);
-    foreach (var file in ListFiles("midi_maps", "*"))
-    {
-      w.Write((byte)MessageType.CLIENT_ADD_MIDI_MAP_INFO);
-      WriteFixedString(w, file.Name, 64);
-      w.Write(new byte[4]); // is_preset, pad0-2
-    }
-    w.Write((byte)MessageType.CLIENT_END_MIDI_MAP_INFOS);
+    });
+    WriteInfos(w, CLIENT_BEGIN_RECORDING_INFOS, ListFiles("recordings", "*.a2r"), file => w.Write((int)file.Length));
+    WriteInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS, ListFiles("midi_maps", "*"), file => w.Write(new byte[4])); // is_preset, pad0-2
 
     lock (m_lock)
     {
-      w.Write((byte)MessageType.CLIENT_STATS);
+      w.Write(CLIENT_STATS);
       WriteStats(w, m_settings);
     }
 
-    w.Write((byte)MessageType.CLIENT_MEMORY_SIZES);
+    w.Write(CLIENT_MEMORY_SIZES);
     w.Write(FolderSize("drumkits"));
     w.Write(FolderSize("pieces"));
     w.Write(FolderSize("recordings"));
@@ -693,12 +533,26 @@ public class DrumUnit
 
     lock (m_lock)
     {
-      w.Write((byte)MessageType.CLIENT_SYNC_SETTINGS);
+      w.Write(CLIENT_SYNC_SETTINGS);
       WriteSyncSettings(w, m_settings);
     }
 
     Log("sync sent");
     return stream.ToArray();
+  }
+
+  // BEGIN_x_INFOS, one ADD_x_INFO per file (its name, then what write_info adds), END_x_INFOS: the
+  // three types follow each other.
+  static void WriteInfos(BinaryWriter w, byte begin, FileInfo[] files, Action<FileInfo> write_info)
+  {
+    w.Write(begin);
+    foreach (var file in files)
+    {
+      w.Write((byte)(begin + 1));
+      WriteFixedString(w, file.Name, 64);
+      write_info(file);
+    }
+    w.Write((byte)(begin + 2));
   }
 
   FileInfo[] ListFiles(string subfolder, string pattern)
