@@ -60,11 +60,6 @@ namespace UnityEngine
 
         public static IEnumerable<GameObject> RootObjects() => Engine.SceneObjects().Where(g => g.transform.parent == null);
 
-        public static void SendApplicationFocus(bool focus)
-        {
-            foreach (var b in Engine.SortedBehaviours()) if (b.isActiveAndEnabled) Engine.Call(b, "OnApplicationFocus", focus);
-        }
-
         sealed class AssetScope : IDisposable
         {
             readonly bool m_was = Engine.s_building_assets;

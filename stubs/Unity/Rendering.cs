@@ -400,9 +400,6 @@ namespace UnityEngine.Rendering
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
-        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
-        /// <summary>Nothing renders here; kept so that a subscriber could be driven by a test.</summary>
-        internal static void Raise(Camera camera) => beginCameraRendering?.Invoke(new ScriptableRenderContext(), camera);
     }
 
     public class VolumeComponent : ScriptableObject

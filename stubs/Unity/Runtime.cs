@@ -54,11 +54,9 @@ namespace UnityEngine
     public static class Debug
     {
         static readonly object s_lock = new object();
-        public static event Action<string> logged;
         static void Write(string text)
         {
             lock (s_lock) Console.WriteLine(text);
-            logged?.Invoke(text);
         }
         public static void Log(object message) => Write(message?.ToString() ?? "Null");
         public static void Log(object message, Object context) => Log(message);
