@@ -122,11 +122,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        internal static void Send(GameObject go, string method, object value)
-        {
-            foreach (var b in go.GetComponents<Behaviour>()) Call(b, method, value);
-        }
-
         internal static void ComponentAdded(Component c)
         {
             if (!(c is Behaviour b)) return;
@@ -345,19 +340,10 @@ namespace UnityEngine
         public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
         public override bool keepWaiting => !m_predicate();
     }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float m_end;
-        public WaitForSecondsRealtime(float seconds) { m_end = Time.realtimeSinceStartup + seconds; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < m_end;
-    }
 
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
-        public virtual float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; completed?.Invoke(this); }
     }

@@ -51,7 +51,6 @@ namespace UnityEngine.Networking
     {
         internal byte[] m_data;
         public string contentType;
-        public byte[] data => m_data;
         public void Dispose() { }
     }
     public class UploadHandlerRaw : UploadHandler { public UploadHandlerRaw(byte[] data) { m_data = data; } }
@@ -59,9 +58,7 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal UnityWebRequest m_request;
-        public UnityWebRequest webRequest => m_request;
         public override bool isDone { get => m_request.isDone; internal set { } }
-        public override float progress => m_request.downloadProgress;
     }
 
     public class UnityWebRequest : IDisposable
@@ -191,22 +188,15 @@ namespace UnityEngine.Networking
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip, Url }
-    public class VideoClip : Object { public double length; }
+    public class VideoClip : Object { }
     public class VideoPlayer : Behaviour
     {
         public VideoClip clip;
-        public string url;
-        public VideoSource source;
-        public bool isLooping, playOnAwake = true;
+        public bool isLooping;
         public double time;
-        public RenderTexture targetTexture;
         public bool isPlaying { get; private set; }
-        public bool isPrepared => true;
         public void Play() => isPlaying = true;
-        public void Pause() => isPlaying = false;
         public void Stop() { isPlaying = false; time = 0; }
-        public void Prepare() { }
     }
 }
 

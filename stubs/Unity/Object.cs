@@ -28,7 +28,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object o) => o is Object u ? this == u : o == null && IsNull(this);
         public override int GetHashCode() => base.GetHashCode();
-        public int GetInstanceID() => base.GetHashCode();
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
@@ -56,7 +55,6 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool include_inactive) where T : Object => FindObjectsOfType<T>(include_inactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool include_inactive) where T : Object
         {
@@ -73,7 +71,6 @@ namespace UnityEngine
         internal bool m_active_self = true;
         internal bool m_dont_destroy;
         internal bool m_is_asset;
-        internal int m_scene_handle;
         Transform m_transform;
 
         public string tag = "Untagged";
@@ -93,15 +90,11 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_active_self;
         public bool activeInHierarchy => m_active_self && !m_destroyed && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public Scene scene => m_is_asset || IsAssetRoot() ? default : SceneManager.GetActiveScene();
         bool IsAssetRoot() => transform.root.gameObject.m_is_asset;
         internal bool IsLive => !m_destroyed && !transform.root.gameObject.m_is_asset;
-
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -148,7 +141,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.m_destroyed);
         public Component GetComponent(string type) => m_components.FirstOrDefault(c => c.GetType().Name == type && !c.m_destroyed);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(c => c is T && !c.m_destroyed).Cast<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
@@ -175,13 +167,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void SendMessage(string method, object value = null) => Engine.Send(this, method, value);
-        public void BroadcastMessage(string method, object value = null)
-        {
-            Engine.Send(this, method, value);
-            foreach (var ch in transform.m_children.ToArray()) ch.gameObject.BroadcastMessage(method, value);
-        }
-
         /// <summary>Finds an active object by name, or by a path of names separated by '/'.</summary>
         public static GameObject Find(string name)
         {
@@ -196,9 +181,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.SceneObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -227,7 +209,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => m_game_object.tag == t;
         public T GetComponent<T>() => m_game_object.GetComponent<T>();
         public Component GetComponent(Type type) => m_game_object.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_game_object.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_game_object.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => m_game_object.GetComponents(results);
         public T GetComponentInChildren<T>() => m_game_object.GetComponentInChildren<T>();
@@ -236,7 +217,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool include_inactive) => m_game_object.GetComponentsInChildren<T>(include_inactive);
         public T GetComponentInParent<T>() => m_game_object.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>(bool include_inactive = false) => m_game_object.GetComponentsInParent<T>(include_inactive);
-        public void SendMessage(string method, object value = null) => m_game_object.SendMessage(method, value);
     }
 
     public class Behaviour : Component
@@ -263,8 +243,6 @@ namespace UnityEngine
     {
         internal List<Coroutine> m_coroutines = new List<Coroutine>();
 
-        public bool useGUILayout = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine, null);
         public Coroutine StartCoroutine(string method_name) => StartCoroutine(method_name, null);
         public Coroutine StartCoroutine(string method_name, object value)
@@ -277,16 +255,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
         public void StopCoroutine(string method_name) { foreach (var c in m_coroutines.ToArray()) if (c.m_method_name == method_name) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in m_coroutines.ToArray()) c.Stop(); }
-
-        public void Invoke(string method_name, float time) => StartCoroutine(InvokeLater(method_name, time));
-        IEnumerator InvokeLater(string method_name, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Engine.FindMethod(GetType(), method_name).Invoke(this, null);
-        }
-        public void CancelInvoke() { foreach (var c in m_coroutines.ToArray()) if (c.m_root is IEnumerator e && e.GetType().Name.Contains("InvokeLater")) c.Stop(); }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -326,17 +294,11 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
-        public void Translate(Vector3 d) => Translate(d, Space.Self);
-        public void Translate(Vector3 d, Space space) => position += space == Space.Self ? TransformDirection(d) : d;
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
         public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
         public void Rotate(Vector3 euler, Space space)
         {
@@ -345,27 +307,12 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle, Space space = Space.Self)
-        {
-            if (space == Space.Self) localRotation = m_local_rotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void LookAt(Vector3 target, Vector3 world_up) => rotation = Quaternion.LookRotation(target - position, world_up);
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
         public int childCount => m_children.Count;
         public Transform GetChild(int i) => m_children[i];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -385,7 +332,6 @@ namespace UnityEngine
             var now = gameObject.activeInHierarchy;
             if (was != now) Engine.ActivationChanged(gameObject, now);
         }
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null); }
         public int GetSiblingIndex() => m_parent == null ? Engine.RootIndex(this) : m_parent.m_children.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
@@ -393,7 +339,6 @@ namespace UnityEngine
             m_parent.m_children.Remove(this);
             m_parent.m_children.Insert(Mathf.Clamp(i, 0, m_parent.m_children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         /// <summary>Finds a child by name, or a descendant by a path of names separated by '/'.</summary>
@@ -407,7 +352,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string path) => Find(path);
 
         public string GetPath() => m_parent == null ? name : m_parent.GetPath() + "/" + name;
     }
@@ -425,11 +369,5 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int min, int max) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
 }

@@ -13,17 +13,13 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, ARGBFloat = 11, Default = 7 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror }
-    public enum LightType { Spot, Directional, Point }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
 
     public class Camera : Behaviour
     {
         public enum GateFitMode { Vertical = 1, Horizontal = 2, Fill = 3, Overscan = 4, None = 0 }
 
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
-        public static Camera current => main;
-        public static Camera[] allCameras => Object.FindObjectsOfType<Camera>();
 
         public bool orthographic;
         public float orthographicSize = 5f;
@@ -33,15 +29,10 @@ namespace UnityEngine
         public bool usePhysicalProperties;
         public float focalLength = 50f;
         public Vector2 sensorSize = new Vector2(36f, 24f);
-        public Vector2 lensShift;
         public GateFitMode gateFit = GateFitMode.Horizontal;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = Color.black;
         public RenderTexture targetTexture;
-        public float depth;
-        public int cullingMask = -1;
-        public Rect rect = new Rect(0, 0, 1, 1);
-        public bool allowHDR, allowMSAA;
         Matrix4x4? m_projection;
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
@@ -57,7 +48,6 @@ namespace UnityEngine
                 : Matrix4x4.Perspective(VerticalFov, aspect, nearClipPlane, farClipPlane));
             set => m_projection = value;
         }
-        public void ResetProjectionMatrix() => m_projection = null;
 
         // The view looks down -z in camera space, as Unity's does.
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
@@ -86,8 +76,6 @@ namespace UnityEngine
             return Vector3.LerpUnclamped(a, b, (v.z - da) / (db - da));
         }
         public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z));
-        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
-        public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         public Ray ScreenPointToRay(Vector3 p)
         {
             var a = ScreenToWorldPoint(new Vector3(p.x, p.y, nearClipPlane));
@@ -101,32 +89,19 @@ namespace UnityEngine
                 f.SetValue(this, f.GetValue(other));
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
-        public void Render() { }
     }
 
     public struct Ray
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
     }
 
-    public class Light : Behaviour
-    {
-        public LightType type = LightType.Directional;
-        public Color color = Color.white;
-        public float intensity = 1f;
-        public float range = 10f;
-        public float spotAngle = 30f;
-    }
+    public class Light : Behaviour { }
 
     public static class RenderSettings
     {
         public static bool fog { get; set; }
-        public static Color fogColor { get; set; }
-        public static float fogDensity { get; set; }
-        public static Color ambientLight { get; set; }
-        public static Material skybox { get; set; }
     }
 
     public class Shader : Object
@@ -148,37 +123,21 @@ namespace UnityEngine
     {
         [SerializeField] Dictionary<string, object> m_values = new Dictionary<string, object>();
         public Shader shader;
-        public int renderQueue;
         public Material() { }
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source) { shader = source?.shader; if (source != null) m_values = new Dictionary<string, object>(source.m_values); }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => (Vector2)Get("_MainTex_ST_offset", Vector2.zero); set => m_values["_MainTex_ST_offset"] = value; }
-        public Vector2 mainTextureScale { get => (Vector2)Get("_MainTex_ST_scale", Vector2.one); set => m_values["_MainTex_ST_scale"] = value; }
 
         object Get(string name, object fallback) => m_values.TryGetValue(name, out var v) ? v : fallback;
-        public bool HasProperty(string name) => true;
         public void SetColor(string name, Color c) => m_values[name] = c;
-        public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
         public Color GetColor(string name) => (Color)Get(name, Color.white);
-        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
         public void SetFloat(string name, float f) => m_values[name] = f;
-        public void SetFloat(int id, float f) => SetFloat(Shader.NameOf(id), f);
-        public float GetFloat(string name) => (float)Get(name, 0f);
-        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
-        public void SetInt(string name, int i) => m_values[name] = (float)i;
         public void SetVector(string name, Vector4 v) => m_values[name] = v;
         public void SetVector(int id, Vector4 v) => SetVector(Shader.NameOf(id), v);
-        public Vector4 GetVector(string name) => (Vector4)Get(name, Vector4.zero);
-        public Vector4 GetVector(int id) => GetVector(Shader.NameOf(id));
         public void SetTexture(string name, Texture t) => m_values[name] = t;
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
         public Texture GetTexture(string name) => Get(name, null) as Texture;
-        public void SetMatrix(string name, Matrix4x4 m) => m_values[name] = m;
-        public void EnableKeyword(string keyword) => m_values["keyword " + keyword] = true;
-        public void DisableKeyword(string keyword) => m_values.Remove("keyword " + keyword);
     }
 
     public class Texture : Object
@@ -187,7 +146,6 @@ namespace UnityEngine
         public virtual int height { get; set; } = 2;
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-        public int anisoLevel = 1;
     }
 
     public class Texture2D : Texture
@@ -202,12 +160,8 @@ namespace UnityEngine
             m_pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) { m_pixels = (Color[])colors.Clone(); }
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void Apply() { }
-        public void Apply(bool update_mipmaps, bool make_no_longer_readable = false) { }
-        public bool Reinitialize(int w, int h) { width = w; height = h; m_pixels = new Color[w * h]; return true; }
         public void ReadPixels(Rect source, int dest_x, int dest_y) { }
         public byte[] GetRawTextureData() => new byte[width * height * 4];
 
@@ -240,8 +194,6 @@ namespace UnityEngine
             m_pixels = new Color[width * height];
             return true;
         }
-        public byte[] EncodeToPNG() => new byte[0];
-        public byte[] EncodeToJPG(int quality = 75) => new byte[0];
     }
 
     public class RenderTexture : Texture
@@ -254,8 +206,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
         public bool Create() => true;
-        public void Release() { }
-        public bool IsCreated() => true;
     }
 
     public class Sprite : Object
@@ -277,12 +227,6 @@ namespace UnityEngine
         public Color[] colors = new Color[0];
         public int[] triangles = new int[0];
         public Bounds bounds;
-        public int vertexCount => vertices.Length;
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetTriangles(int[] t, int submesh) => triangles = t;
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
-        public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; uv = new Vector2[0]; normals = new Vector3[0]; colors = new Color[0]; }
         public Vector4[] tangents = new Vector4[0];
         public void RecalculateNormals() { normals = new Vector3[vertices.Length]; }
@@ -295,7 +239,6 @@ namespace UnityEngine
             bounds = b;
         }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool mark_no_longer_readable) { }
     }
 
     public class MeshFilter : Component
@@ -343,24 +286,19 @@ namespace UnityEngine
         public Material material { get => materials.Length > 0 ? materials[0] : null; set { materials = new[] { value }; } }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
-    public class SpriteRenderer : Renderer { public Sprite sprite; public Color color = Color.white; public bool flipX, flipY; }
+    public class SpriteRenderer : Renderer { public Sprite sprite; public Color color = Color.white; }
     public class LineRenderer : Renderer
     {
         Vector3[] m_positions = new Vector3[0];
-        public float startWidth, endWidth, widthMultiplier = 1f;
+        public float startWidth, endWidth;
         public Color startColor = Color.white, endColor = Color.white;
-        public bool useWorldSpace = true;
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
         public void SetPosition(int i, Vector3 p) => m_positions[i] = p;
-        public Vector3 GetPosition(int i) => m_positions[i];
         public void SetPositions(Vector3[] p) { m_positions = (Vector3[])p.Clone(); }
     }
 
     public class Collider : Component
     {
-        public bool enabled = true;
-        public bool isTrigger;
         public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
     }
     public class BoxCollider : Collider
@@ -368,13 +306,11 @@ namespace UnityEngine
         public Vector3 center, size = Vector3.one;
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
     }
-    public class SphereCollider : Collider { public Vector3 center; public float radius = 0.5f; }
-    public class CapsuleCollider : Collider { public Vector3 center; public float radius = 0.5f, height = 2f; }
-    public class MeshCollider : Collider { public Mesh sharedMesh; public bool convex; }
+    public class SphereCollider : Collider { }
+    public class CapsuleCollider : Collider { }
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
         public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
@@ -383,13 +319,6 @@ namespace UnityEngine
     public static class GL
     {
         public static void Clear(bool clear_depth, bool clear_color, Color background_color) { }
-        public static void Flush() { }
-    }
-
-    public static class QualitySettings
-    {
-        public static int vSyncCount { get; set; }
-        public static int antiAliasing { get; set; }
     }
 }
 
@@ -402,43 +331,11 @@ namespace UnityEngine.Rendering
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
     }
 
-    public class VolumeComponent : ScriptableObject
-    {
-        public bool active = true;
-    }
-
-    public class VolumeParameter<T>
-    {
-        public T value;
-        public bool overrideState;
-        public void Override(T v) { value = v; overrideState = true; }
-    }
-    public class FloatParameter : VolumeParameter<float> { }
-    public class ClampedFloatParameter : VolumeParameter<float> { }
-    public class BoolParameter : VolumeParameter<bool> { }
-
-    public class VolumeProfile : ScriptableObject
-    {
-        public List<VolumeComponent> components = new List<VolumeComponent>();
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = components.OfType<T>().FirstOrDefault();
-            return component != null;
-        }
-        public T Add<T>(bool overrides = false) where T : VolumeComponent, new()
-        {
-            var c = new T();
-            components.Add(c);
-            return c;
-        }
-    }
+    public class VolumeProfile : ScriptableObject { }
 
     public class Volume : Behaviour
     {
         public VolumeProfile profile;
-        public VolumeProfile sharedProfile;
-        public float weight = 1f;
-        public bool isGlobal = true;
     }
 }
 
@@ -447,7 +344,6 @@ namespace UnityEngine.Rendering.Universal
     public class UniversalAdditionalCameraData : Behaviour
     {
         public bool renderPostProcessing;
-        public bool renderShadows = true;
     }
 
     public static class CameraExtensions
@@ -460,16 +356,9 @@ namespace UnityEngine.Rendering.Universal
     {
         public static void RenderSingleCamera(ScriptableRenderContext context, Camera camera) { }
     }
-
-    public class Bloom : VolumeComponent { public ClampedFloatParameter intensity = new ClampedFloatParameter(); }
-    public class Vignette : VolumeComponent { public ClampedFloatParameter intensity = new ClampedFloatParameter(); }
-    public class DepthOfField : VolumeComponent { public ClampedFloatParameter focusDistance = new ClampedFloatParameter(); }
 }
 
 namespace UnityEngine
 {
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 }

@@ -21,14 +21,11 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float timeSinceLevelLoad => time;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static int captureFramerate { get; set; }
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
 
         internal static void NextFrame()
         {
@@ -60,21 +57,10 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(message?.ToString() ?? "Null");
         public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Write("Warning: " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write("Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Write("Exception: " + e);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void Assert(bool condition, string message = null) { if (!condition) LogError("Assertion failed: " + message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depth_test = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
-        public static bool isDebugBuild => true;
     }
-
-    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1, Android = 11, IPhonePlayer = 8, LinuxEditor = 16 }
-    public enum SystemLanguage { English = 10 }
 
     public static class Application
     {
@@ -89,26 +75,8 @@ namespace UnityEngine
         public static string persistentDataPath => Folder("UNITY_PERSISTENT_DATA_PATH", "userdata");
         /// <summary>Setting UNITY_DATA_PATH; default ./gamedata.</summary>
         public static string dataPath => Folder("UNITY_DATA_PATH", "gamedata");
-        public static string temporaryCachePath => Folder("UNITY_TEMP_PATH", "usertemp");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static bool isEditor => false;
-        public static bool isMobilePlatform => false;
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static string version => "7";
-        public static string productName => "Elronia2";
-        public static string companyName => "Elronia";
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static void Quit() => Engine.s_quit = true;
-        public static void Quit(int exit_code) => Engine.s_quit = true;
-        public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
     }
-
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
 
     public static class SleepTimeout
     {
@@ -120,13 +88,7 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1280;
         public static int height { get; set; } = 720;
-        public static float dpi => 96f;
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static void SetResolution(int w, int h, bool full_screen) { width = w; height = h; fullScreen = full_screen; }
-        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
     }
 
     public enum KeyCode
@@ -226,7 +188,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { m_bytes = bytes; }
         public byte[] bytes => m_bytes;
         public string text => Encoding.UTF8.GetString(m_bytes);
-        public long dataSize => m_bytes.Length;
     }
 
     /// <summary>Loads from the Resources folder beside the game (src/Resources/ copied at build), by name without extension.</summary>
@@ -260,14 +221,7 @@ namespace UnityEngine
             asset.name = Path.GetFileNameWithoutExtension(file);
             return asset;
         }
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var dir = Path.Combine(Root, path);
-            if (!Directory.Exists(dir)) return new T[0];
-            return Directory.GetFiles(dir).Select(f => Load(Path.Combine(path, Path.GetFileNameWithoutExtension(f)), typeof(T)) as T).Where(a => a != null).ToArray();
-        }
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static void UnloadAsset(Object asset) { }
     }
 
     /// <summary>System.Text.Json over the public fields of [Serializable] classes.</summary>
@@ -295,8 +249,6 @@ namespace UnityEngine
         public static class XRSettings
         {
             public static bool enabled => false;
-            public static bool isDeviceActive => false;
-            public static string loadedDeviceName => "";
         }
     }
 
@@ -308,9 +260,6 @@ namespace UnityEngine
         {
             internal string m_name;
             public string name => m_name;
-            public bool IsValid() => m_name != null;
-            public bool isLoaded => m_name != null;
-            public int buildIndex => m_name == null ? -1 : 0;
             public int rootCount => m_name == null ? 0 : GetRootGameObjects().Length;
             public GameObject[] GetRootGameObjects() => m_name == null ? new GameObject[0] : PlayerLoop.RootObjects().ToArray();
         }

@@ -24,34 +24,6 @@ namespace UnityEngine
         public Vector2 offsetMin { get => anchoredPosition - Vector2.Scale(sizeDelta, pivot); set { var d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); } }
         public Vector2 offsetMax { get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); } }
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
-        public void SetSizeWithCurrentAnchors(Axis axis, float size) { if (axis == Axis.Horizontal) sizeDelta = new Vector2(size, sizeDelta.y); else sizeDelta = new Vector2(sizeDelta.x, size); }
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
-        }
-        public enum Axis { Horizontal, Vertical }
-    }
-
-    public static class RectTransformUtility
-    {
-        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screen_point, Camera cam, out Vector2 local_point)
-        {
-            local_point = rect.InverseTransformPoint(new Vector3(screen_point.x, screen_point.y, 0f));
-            return true;
-        }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screen_point, Camera cam = null)
-        {
-            ScreenPointToLocalPointInRectangle(rect, screen_point, cam, out var p);
-            return rect.rect.Contains(p);
-        }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -60,11 +32,7 @@ namespace UnityEngine
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder;
         public Camera worldCamera;
-        public float planeDistance = 100f;
-        public bool overrideSorting;
         public float scaleFactor = 1f;
-        public Canvas rootCanvas => GetComponentsInParent<Canvas>().LastOrDefault() ?? this;
-        public static void ForceUpdateCanvases() { }
     }
 
     public class CanvasGroup : Behaviour
@@ -72,18 +40,12 @@ namespace UnityEngine
         public float alpha = 1f;
         public bool interactable = true;
         public bool blocksRaycasts = true;
-        public bool ignoreParentGroups;
     }
 
     public class CanvasRenderer : Component
     {
         [SerializeField] float m_alpha = 1f;
-        public Color color = Color.white;
         public void SetAlpha(float alpha) => m_alpha = alpha;
-        public float GetAlpha() => m_alpha;
-        public void SetColor(Color c) => color = c;
-        public Color GetColor() => color;
-        public bool cull;
     }
 }
 
@@ -91,7 +53,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     /// <summary>
     /// Listeners added at run time, and persistent ones that the scene wires (a target object and
@@ -135,7 +96,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
         public void RemoveAllListeners() => m_calls.Clear();
         public void Invoke()
         {
@@ -149,7 +109,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
         public void RemoveAllListeners() => m_calls.Clear();
         public void Invoke(T0 arg0)
         {
@@ -161,43 +120,24 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour
-    {
-        public bool IsActive() => isActiveAndEnabled;
-    }
+    public class UIBehaviour : MonoBehaviour { }
 
     public class BaseEventData { }
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
-        public PointerEventData(EventSystem event_system) { }
-        public Vector2 position;
         public Vector2 delta;
-        public Vector2 pressPosition;
-        public InputButton button;
-        public GameObject pointerPress;
-        public GameObject pointerEnter;
-        public bool dragging;
-        public int clickCount = 1;
     }
 
     public interface IEventSystemHandler { }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData e); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData e); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData e); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData e); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData e); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData e); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData e); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData e); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData e); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData e); }
 
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current => Object.FindObjectOfType<EventSystem>();
         public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject go) => currentSelectedGameObject = go;
         public bool IsPointerOverGameObject() => false;
     }
 }
@@ -225,50 +165,24 @@ namespace UnityEngine.UI
         public virtual Material material { get => m_Material ??= new Material(); set => m_Material = value; }
         public RectTransform rectTransform => (RectTransform)transform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
-        public Canvas canvas => GetComponentInParent<Canvas>();
-        public void SetAllDirty() { }
-        public void SetVerticesDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignore_time_scale) => canvasRenderer.SetAlpha(alpha);
     }
-    public class MaskableGraphic : Graphic { public bool maskable = true; }
+    public class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite;
-        public Sprite overrideSprite;
         public Type type;
-        public FillMethod fillMethod;
         public float fillAmount = 1f;
-        public bool preserveAspect;
-        public void SetNativeSize() { if (sprite != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture;
         public Rect uvRect = new Rect(0, 0, 1, 1);
-        public Texture mainTexture => texture;
-        public void SetNativeSize() { if (texture != null) rectTransform.sizeDelta = new Vector2(texture.width, texture.height); }
     }
 
-    public class Mask : UIBehaviour { public bool showMaskGraphic = true; }
-    public class RectMask2D : UIBehaviour { }
     public class GraphicRaycaster : UIBehaviour { }
-    public class ContentSizeFitter : UIBehaviour { }
-    public class LayoutElement : UIBehaviour { public float minWidth, minHeight, preferredWidth, preferredHeight, flexibleWidth, flexibleHeight; public bool ignoreLayout; }
-    public class LayoutGroup : UIBehaviour { public RectOffset padding = new RectOffset(); }
-    public class HorizontalOrVerticalLayoutGroup : LayoutGroup { public float spacing; public bool childControlWidth, childControlHeight, childForceExpandWidth, childForceExpandHeight; }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class GridLayoutGroup : LayoutGroup { public Vector2 cellSize, spacing; }
-    public class RectOffset { public int left, right, top, bottom; }
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform rect) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
-    }
 
     public class CanvasScaler : UIBehaviour
     {
@@ -278,18 +192,15 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution = new Vector2(800, 600);
         public ScreenMatchMode screenMatchMode;
         public float matchWidthOrHeight;
-        public float scaleFactor = 1f;
     }
 
     public class Selectable : UIBehaviour
     {
         [SerializeField] bool m_Interactable = true;
         public ColorBlock colors = ColorBlock.defaultColorBlock;
-        public Graphic targetGraphic;
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         /// <summary>As in Unity: a control is usable only if it and every CanvasGroup above it allow it.</summary>
         public bool IsInteractable() => m_Interactable && GetComponentsInParent<CanvasGroup>().All(g => g.interactable) && isActiveAndEnabled;
-        public void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -304,12 +215,10 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
-        public enum ToggleTransition { None, Fade }
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
         [SerializeField] bool m_IsOn;
         public ToggleEvent onValueChanged = new ToggleEvent();
         public ToggleGroup group;
-        public Graphic graphic;
         public bool isOn
         {
             get => m_IsOn;
@@ -326,29 +235,19 @@ namespace UnityEngine.UI
 
     public class ToggleGroup : UIBehaviour
     {
-        public bool allowSwitchOff;
         internal void NotifyToggleOn(Toggle on)
         {
             foreach (var t in FindObjectsOfType<Toggle>(true).Where(t => t.group == this && t != on)) t.isOn = false;
-        }
-        public bool AnyTogglesOn() => FindObjectsOfType<Toggle>(true).Any(t => t.group == this && t.isOn);
-        public void SetAllTogglesOff(bool send_callback = true)
-        {
-            foreach (var t in FindObjectsOfType<Toggle>(true).Where(t => t.group == this))
-                if (send_callback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
         }
     }
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
         [SerializeField] float m_Value;
         public float minValue;
         public float maxValue = 1f;
         public bool wholeNumbers;
-        public Direction direction;
-        public RectTransform fillRect, handleRect;
         public SliderEvent onValueChanged = new SliderEvent();
         float Clamp(float v) { v = Mathf.Clamp(v, minValue, maxValue); return wholeNumbers ? Mathf.Round(v) : v; }
         public float value
@@ -362,47 +261,16 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(v);
             }
         }
-        public float normalizedValue { get => Mathf.InverseLerp(minValue, maxValue, m_Value); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
         public void SetValueWithoutNotify(float v) => m_Value = Clamp(v);
-    }
-
-    public class Scrollbar : Selectable
-    {
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
-        public float value;
-        public float size = 1f;
-        public ScrollEvent onValueChanged = new ScrollEvent();
     }
 
     public class ScrollRect : UIBehaviour
     {
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
         public RectTransform content;
-        public RectTransform viewport;
-        public bool horizontal = true, vertical = true;
-        public Scrollbar horizontalScrollbar, verticalScrollbar;
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
-        public Vector2 velocity;
         Vector2 m_normalized = new Vector2(0, 1);
         public Vector2 normalizedPosition { get => m_normalized; set { m_normalized = value; onValueChanged.Invoke(value); } }
-        public float horizontalNormalizedPosition { get => m_normalized.x; set => normalizedPosition = new Vector2(value, m_normalized.y); }
-        public float verticalNormalizedPosition { get => m_normalized.y; set => normalizedPosition = new Vector2(m_normalized.x, value); }
-        public void StopMovement() => velocity = Vector2.zero;
-    }
-
-    public class Text : MaskableGraphic
-    {
-        public string text = "";
-        public int fontSize = 14;
-    }
-
-    public class InputField : Selectable
-    {
-        [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        public string text = "";
-        public SubmitEvent onEndEdit = new SubmitEvent();
-        public OnChangeEvent onValueChanged = new OnChangeEvent();
     }
 }
 
@@ -425,19 +293,8 @@ namespace TMPro
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public TMP_FontAsset font;
         public bool enableWordWrapping = true;
-        public bool richText = true;
-        public bool enableAutoSizing;
-        public float fontSizeMin, fontSizeMax;
         public TextOverflowModes overflowMode;
-        public int maxVisibleCharacters = 99999;
-        public float characterSpacing, lineSpacing;
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public void SetText(string text) => this.text = text;
-        public void SetText(string format, float arg0) => text = format.Replace("{0}", arg0.ToString());
-        public float preferredWidth => m_text.Length * fontSize * 0.5f;
-        public float preferredHeight => fontSize * (1 + m_text.Count(c => c == '\n'));
-        public void ForceMeshUpdate() { }
-        public int textInfo_characterCount => m_text.Length;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -445,22 +302,13 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         [Serializable] public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
-        [Serializable] public class SelectionEvent : UnityEngine.Events.UnityEvent<string> { }
         [SerializeField] string m_Text = "";
         public int characterLimit;
-        public ContentType contentType;
         public TMP_Text textComponent;
-        public Graphic placeholder;
-        public bool readOnly;
         public SubmitEvent onEndEdit = new SubmitEvent();
-        public SubmitEvent onSubmit = new SubmitEvent();
         public OnChangeEvent onValueChanged = new OnChangeEvent();
-        public SelectionEvent onSelect = new SelectionEvent();
-        public SelectionEvent onDeselect = new SelectionEvent();
-        public bool isFocused { get; private set; }
         public string text
         {
             get => m_Text;
@@ -475,8 +323,6 @@ namespace TMPro
             }
         }
         public void SetTextWithoutNotify(string value) { m_Text = value ?? ""; if (textComponent != null) textComponent.text = m_Text; }
-        public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
         /// <summary>What a user's typing ends with: the new text, then the end of the edit.</summary>
         public void Type(string value)
         {
@@ -488,14 +334,8 @@ namespace TMPro
     public class TMP_Dropdown : Selectable
     {
         [Serializable] public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
-        public class OptionData { public string text; public OptionData() { } public OptionData(string text) { this.text = text; } }
-        public List<OptionData> options = new List<OptionData>();
         [SerializeField] int m_Value;
         public DropdownEvent onValueChanged = new DropdownEvent();
         public int value { get => m_Value; set { if (m_Value == value) return; m_Value = value; onValueChanged.Invoke(value); } }
-        public void SetValueWithoutNotify(int v) => m_Value = v;
-        public void AddOptions(List<string> o) => options.AddRange(o.Select(s => new OptionData(s)));
-        public void ClearOptions() => options.Clear();
-        public void RefreshShownValue() { }
     }
 }
