@@ -130,6 +130,13 @@ public class DrumUnit
     { 130, ("SAVE_MINIGAME_SCORE", 40) },              // SaveMinigameScoreData
   };
 
+  // What each SET_* message changes in the settings, read from its payload.
+  static readonly Dictionary<byte, Action<BinaryReader, Settings>> s_setters = new Dictionary<byte, Action<BinaryReader, Settings>>
+  {
+    { 87, (r, s) => s.nickname = ReadFixedString(r, 32) },     // SET_NICKNAME
+    { 124, (r, s) => s.country_code = ReadFixedString(r, 4) }, // SET_COUNTRY_CODE
+  };
+
   // What the unit keeps in settings.json: every field of SyncSettingsData plus the stats counters.
   public class Settings
   {
@@ -192,7 +199,7 @@ public class DrumUnit
     public byte mp4_mblur_samples = 1;
     public byte three_foot_markers = 0;
     public byte bluetooth_autoconnect = 0;
-    public string country_code = "";
+    public string country_code = "-";
     public string player_id = Random.Shared.Next(0x10000000).ToString("x7");
 
     public uint num_sessions = 0;
@@ -486,8 +493,17 @@ public class DrumUnit
     var name = s_server_messages.TryGetValue(type, out message) ? message.name : "UNKNOWN";
     Log("recv " + type + " " + name);
 
+    Action<BinaryReader, Settings> setter;
     if (type == SERVER_REQUEST_SYNC)
       client.Send(BuildSync());
+    else if (s_setters.TryGetValue(type, out setter))
+    {
+      lock (m_lock)
+      {
+        setter(new BinaryReader(new MemoryStream(payload)), m_settings);
+        SaveSettings();
+      }
+    }
   }
 
   // Everything the app needs to be synced, with CLIENT_SYNC_SETTINGS last since it marks the app
@@ -578,6 +594,13 @@ public class DrumUnit
     int len = Math.Min(bytes.Length, size - 1);
     w.Write(bytes, 0, len);
     w.Write(new byte[size - len]);
+  }
+
+  static string ReadFixedString(BinaryReader r, int size)
+  {
+    var bytes = r.ReadBytes(size);
+    int len = Array.IndexOf(bytes, (byte)0);
+    return Encoding.UTF8.GetString(bytes, 0, len < 0 ? size : len);
   }
 
   // StatsData (52 bytes); the current session has just started, so its fields are 0.
