@@ -13,7 +13,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 
-public class DrumUnit
+public partial class DrumUnit
 {
   const int DISCOVERY_PORT = 35847;
   const int TCP_PORT = 5314;
