@@ -65,7 +65,15 @@ public static class Commands
                 yield return child;
     }
 
-    static string PathOf(GameObject go) => go.transform.GetPath();
+    /// <summary>The path of names from a root; a name that siblings share gets its index among them, e.g. Country[3].</summary>
+    static string PathOf(GameObject go)
+    {
+        var parent = go.transform.parent;
+        var siblings = parent == null ? PlayerLoop.RootObjects() : Enumerable.Range(0, parent.childCount).Select(i => parent.GetChild(i).gameObject);
+        var same = siblings.Where(s => s.name == go.name).ToList();
+        var name = same.Count > 1 ? go.name + "[" + same.IndexOf(go) + "]" : go.name;
+        return parent == null ? name : PathOf(parent.gameObject) + "/" + name;
+    }
 
     /// <summary>An object by its path of names from a root, active or not.</summary>
     public static GameObject Find(string path)

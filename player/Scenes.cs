@@ -14,6 +14,8 @@ public static partial class Scenes
         // Unity keeps the script execution order in the project settings.
         PlayerLoop.SetExecutionOrder(typeof(Elronia2), -200);
         PlayerLoop.SetExecutionOrder(typeof(Sockets), -100);
+        // Tabs show their first tab before the panels on them look up their controls.
+        PlayerLoop.SetExecutionOrder(typeof(TabsManager), -50);
         PlayerLoop.RegisterScene("main_menu", MainMenuScene);
 
         // The start points the unit's discovery and the code's web hosts at this machine.
@@ -35,12 +37,13 @@ public static partial class Scenes
     static void Label(Component control, string text) => Add<TextMeshProUGUI>(control.gameObject, "Text").text = text;
 
     /// <summary>A popup prefab: an asset, instantiated by the PopupOpener that holds it.</summary>
-    static GameObject Popup<T>() where T : Component
+    static GameObject Popup<T>(Action<GameObject> setup = null) where T : Component
     {
         using (PlayerLoop.BuildingAssets())
         {
             var popup = new GameObject(typeof(T).Name, typeof(RectTransform), typeof(Popup), typeof(T));
             PlayerLoop.FillPlaceholders(popup);
+            setup?.Invoke(popup);
             if (popup.GetComponent<MessageBoxPopup>() is MessageBoxPopup box)
             {
                 Label(box.m_ok_button, "Ok");
@@ -53,7 +56,14 @@ public static partial class Scenes
         }
     }
 
-    static void Opener<T>(GameObject go) where T : Component => go.AddComponent<PopupOpener>().m_prefab = Popup<T>();
+    static void Opener<T>(GameObject go, Action<GameObject> setup = null) where T : Component => go.AddComponent<PopupOpener>().m_prefab = Popup<T>(setup);
+
+    /// <summary>A button of the menu that opens a panel prefab through its PopupOpener.</summary>
+    static void PanelButton<T>(Button button, Action<GameObject> setup) where T : Component
+    {
+        Opener<T>(button.gameObject, setup);
+        button.onClick.AddPersistentListener(button.GetComponent<PopupOpener>(), nameof(PopupOpener.OpenPopup));
+    }
 
     static void MainMenuScene()
     {
@@ -68,6 +78,7 @@ public static partial class Scenes
         Opener<InstallA2zPopup>(menu.m_update_firmware_popup);
         Opener<DownloadFilePopup>(menu.m_download_local_firmware_popup);
         Opener<MessageBoxPopup>(menu.m_local_firmware_popup);
+        PanelButton<ConfigPanel>(menu.m_config_button, ConfigPanelPrefab);
         var quit = Add<Button>(menu.gameObject, "Quit");
         Label(quit, "Quit");
         quit.onClick.AddPersistentListener(menu, nameof(MainMenu.Quit));

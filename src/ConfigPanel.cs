@@ -4,7 +4,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using TMPro;
-using FastScroller;
 
 public class ConfigPanel : MonoBehaviour
 {

@@ -91,7 +91,7 @@ public class Elronia2 : MonoBehaviour
   private bool                  m_pairing_mode;
   private Gesture               m_active_gesture;
   private int                   m_num_kit_pieces;
-  private LeaderboardClient     m_leaderboard = new LeaderboardClient("https://leaderboard.example:8080");
+  private LeaderboardClient     m_leaderboard = new LeaderboardClient(Constants.LEADERBOARD_SERVER_URL);
   private Dictionary<string, Score> m_scores = new Dictionary<string, Score>();
 
   private static readonly int[] m_track_from_type = new int[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 22, 12, 13, 14, 15, 16, 17, 18, 19, 19, 20, 21, 2, 2, 0, 22 };

@@ -11,11 +11,13 @@ public sealed class GameRun : IDisposable
 {
     readonly string m_folder = Path.Combine(Path.GetTempPath(), "game-run-" + Guid.NewGuid().ToString("N"));
     public DrumUnit Unit;
+    public WebServer Web;
 
     public GameRun()
     {
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(m_folder, "user"));
         Environment.SetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS", "127.0.0.1");
+        Environment.SetEnvironmentVariable("UNITY_HOSTS", "leaderboard.example:8080=127.0.0.1:8090,elronia.example=127.0.0.1:8090");
         PlayerLoop.Reset();
         PlayerPrefs.Reload();
         Scenes.Register();
@@ -29,6 +31,13 @@ public sealed class GameRun : IDisposable
         return Unit;
     }
 
+    public WebServer StartWeb()
+    {
+        Web = new WebServer(Path.Combine(m_folder, "web"));
+        Web.Start();
+        return Web;
+    }
+
     public string Screen => Commands.ShowScreen();
 
     public string Line(string path) => Screen.Split('\n').FirstOrDefault(l => l.StartsWith(path + "  ")) ?? "";
@@ -40,6 +49,7 @@ public sealed class GameRun : IDisposable
     {
         // The unit goes away first, so the menu is back to waiting as at a fresh start.
         Unit?.Stop();
+        Web?.Stop();
         Shows("Waiting for connection", 5);
         PlayerLoop.Reset();
         Directory.Delete(m_folder, true);

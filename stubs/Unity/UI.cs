@@ -86,7 +86,7 @@ namespace UnityEngine.Events
         internal UnityEventBase CloneWith(Func<Object, Object> remap)
         {
             var copy = (UnityEventBase)Activator.CreateInstance(GetType());
-            copy.m_persistent = m_persistent.Select(p => (remap(p.target), p.method, p.args)).ToList();
+            copy.m_persistent = m_persistent.Select(p => (remap(p.target), p.method, p.args?.Select(a => a is Object o ? remap(o) : a).ToArray())).ToList();
             return copy;
         }
     }
