@@ -136,7 +136,7 @@ public class ConfigPanel_Sync : MonoBehaviour
 		{
 			// The tempo is the same one the cursor uses, so the clicks line up with the beats
 			// drawn.
-			Elronia2.GetInstance().StartMetronomeNoSave(TEMPO);
+			Elronia2.GetInstance().StartMetronomeNoSave(TEMPO, false, false);
 			ResetHitMarkers();
 		}
 		else

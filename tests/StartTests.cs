@@ -17,7 +17,7 @@ public class StartTests
             Assert.EndsWith("not-interactable", run.Line(k_menu + button));
 
         var unit = run.StartUnit();
-        Assert.True(run.Shows("Connected to 127.0.0.1  (Ping: "));
+        Assert.True(run.Shows("Connected to HomeNetwork  (Ping: "));
         Assert.Contains("\"App v7\\nFirmware v6\"", run.Line(k_menu + "m_versions_text"));
         foreach (var button in k_unit_buttons)
             Assert.EndsWith(" interactable", run.Line(k_menu + button));
@@ -29,14 +29,14 @@ public class StartTests
     {
         using var run = new GameRun();
         var unit = run.StartUnit();
-        Assert.True(run.Shows("Connected to 127.0.0.1"));
+        Assert.True(run.Shows("Connected to "));
 
         unit.Stop();
         Assert.True(run.Shows("Waiting for connection"));
         Assert.EndsWith("not-interactable", run.Line(k_menu + "m_play_button"));
 
         unit.Start();
-        Assert.True(run.Shows("Connected to 127.0.0.1"));
+        Assert.True(run.Shows("Connected to "));
         Assert.EndsWith(" interactable", run.Line(k_menu + "m_play_button"));
         Assert.Equal(2, unit.GetReceived().Count(m => m.type == 9));
     }
@@ -58,7 +58,7 @@ public class StartTests
     {
         using var run = new GameRun();
         var unit = run.StartUnit();
-        Assert.True(run.Shows("Connected to 127.0.0.1"));
+        Assert.True(run.Shows("Connected to "));
 
         unit.Command("hit 1 1 5");
         Assert.True(PlayerLoop.RunUntil(() => Elronia2.GetInstance().GetHitQueue().Any(h => h.idx == 1), 5));

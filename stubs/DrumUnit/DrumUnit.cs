@@ -135,6 +135,18 @@ public partial class DrumUnit
   {
     { 87, (r, s) => s.nickname = ReadFixedString(r, 32) },     // SET_NICKNAME
     { 124, (r, s) => s.country_code = ReadFixedString(r, 4) }, // SET_COUNTRY_CODE
+    { 82, (r, s) => { if (r.ReadByte() == 2) s.lasers = r.ReadByte(); } }, // SET_LED: LASER_LED only
+    { 83, (r, s) => s.lefty = r.ReadByte() },                  // SET_LEFTY
+    { 84, (r, s) => s.auto_sync_offset = r.ReadByte() },       // SET_AUTO_SYNC_OFFSET
+    { 85, (r, s) => s.sync_offset = r.ReadInt32() },           // SET_SYNC_OFFSET
+    { 86, (r, s) => s.a2r_prefix = ReadFixedString(r, 64) },   // SET_A2R_PREFIX
+    { 106, (r, s) => s.force_apcon = r.ReadByte() },           // WIFI_SET_FORCE_APCON
+    { 117, (r, s) => s.gestures = r.ReadByte() },              // SET_GESTURES
+    { 118, (r, s) => s.choking = r.ReadByte() },               // SET_CHOKING
+    { 119, (r, s) => s.mp4_60fps = r.ReadByte() },             // SET_MP4_60FPS
+    { 120, (r, s) => s.mp4_mblur_samples = r.ReadByte() },     // SET_MP4_MBLUR_SAMPLES
+    { 122, (r, s) => s.bluetooth_autoconnect = r.ReadByte() }, // SET_BLUETOOTH_AUTOCONNECT
+    { 125, (r, s) => s.tv_offset = r.ReadInt32() },            // SET_TV_OFFSET
   };
 
   // What the unit keeps in settings.json: every field of SyncSettingsData plus the stats counters.
@@ -201,6 +213,8 @@ public partial class DrumUnit
     public byte bluetooth_autoconnect = 0;
     public string country_code = "-";
     public string player_id = Random.Shared.Next(0x10000000).ToString("x7");
+    public string wifi_active = "HomeNetwork";
+    public string[] wifi_saved = { "HomeNetwork", "", "" };
 
     public uint num_sessions = 0;
     public float total_time = 0.0f;
@@ -218,6 +232,7 @@ public partial class DrumUnit
   int m_min_app_version_vr;
 
   readonly object m_lock = new object();
+  readonly object m_send_lock = new object();
   List<(byte type, byte[] payload)> m_received = new List<(byte type, byte[] payload)>();
   Settings m_settings;
   Stopwatch m_clock = new Stopwatch();
@@ -315,7 +330,9 @@ public partial class DrumUnit
     int idx;
     byte limb;
     float speed;
-    if (parts[0] == "hit" && parts.Length == 4 && int.TryParse(parts[1], out idx) && byte.TryParse(parts[2], out limb)
+    if (parts[0] == "pair")
+      EndPairing("paired");
+    else if (parts[0] == "hit" && parts.Length == 4 && int.TryParse(parts[1], out idx) && byte.TryParse(parts[2], out limb)
         && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
       Hit(idx, limb, speed);
     else
@@ -338,6 +355,13 @@ public partial class DrumUnit
     writer.Write((ushort)0);
     m_udp_socket.SendTo(stream.ToArray(), m_app_udp_ep);
     Log("hit " + idx + " " + limb + " " + speed.ToString(CultureInfo.InvariantCulture) + " sent");
+  }
+
+  // Messages go out whole, whichever thread sends them.
+  void Send(Socket client, byte[] data)
+  {
+    lock (m_send_lock)
+      client.Send(data);
   }
 
   static Thread StartThread(ThreadStart loop)
@@ -495,7 +519,9 @@ public partial class DrumUnit
 
     Action<BinaryReader, Settings> setter;
     if (type == SERVER_REQUEST_SYNC)
-      client.Send(BuildSync());
+      Send(client, BuildSync());
+    else if (HandleConfigMessage(client, name, payload))
+      return;
     else if (s_setters.TryGetValue(type, out setter))
     {
       lock (m_lock)
@@ -549,6 +575,8 @@ public partial class DrumUnit
 
     lock (m_lock)
     {
+      w.Write(CLIENT_WIFI_SSIDS);
+      WriteSsids(w, m_settings);
       w.Write(CLIENT_SYNC_SETTINGS);
       WriteSyncSettings(w, m_settings);
     }

@@ -612,7 +612,7 @@ namespace UnityEngine
                 case Events.UnityEventBase ev: return ev.CloneWith(o => map.TryGetValue(o, out var r) ? r : o);
             }
             var type = value.GetType();
-            if (type.IsClass && type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type) && type.Namespace != "System")
+            if ((type.IsClass || !type.IsPrimitive && !type.IsEnum) && type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type) && type.Namespace != "System")
             {
                 var copy = Activator.CreateInstance(type, true);
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))

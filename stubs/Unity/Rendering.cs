@@ -217,7 +217,11 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixels_per_unit = 100f) =>
             new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixels_per_unit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixels_per_unit, uint extrude, SpriteMeshType mesh_type) =>
+            Create(texture, rect, pivot, pixels_per_unit);
     }
+
+    public enum SpriteMeshType { FullRect, Tight }
 
     public class Mesh : Object
     {
