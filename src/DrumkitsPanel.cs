@@ -5,7 +5,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using TMPro;
-using FastScroller;
 
 public class DrumkitsPanel : MonoBehaviour
 {
