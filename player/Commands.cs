@@ -67,10 +67,16 @@ public static class Commands
 
     static string PathOf(GameObject go) => go.transform.GetPath();
 
-    /// <summary>An object by its path of names from a root, active or not.</summary>
+    /// <summary>An object by its path of names from a root, active or not; PATH#N is the Nth (from 1) of the objects at PATH.</summary>
     public static GameObject Find(string path)
     {
-        var go = PlayerLoop.RootObjects().SelectMany(Walk).FirstOrDefault(g => PathOf(g) == path);
+        var hash = path.LastIndexOf('#');
+        int nth;
+        if (hash > 0 && int.TryParse(path.Substring(hash + 1), out nth))
+            path = path.Substring(0, hash);
+        else
+            nth = 1;
+        var go = PlayerLoop.RootObjects().SelectMany(Walk).Where(g => PathOf(g) == path).Skip(nth - 1).FirstOrDefault();
         if (go == null)
             throw new ArgumentException("no object " + path);
         return go;
@@ -112,9 +118,22 @@ public static class Commands
     {
         var t = go.transform;
         var text = new string(' ', 2 * depth) + go.name + (go.activeSelf ? "" : " (inactive)") + " pos " + t.position + " rot " + t.eulerAngles
-            + " [" + string.Join(", ", go.GetComponents<Component>().Skip(1).Select(c => c.GetType().Name)) + "]\n";
+            + " [" + string.Join(", ", go.GetComponents<Component>().Skip(1).Select(c => c.GetType().Name)) + "]" + Details(go) + "\n";
         for (int i = 0; i < t.childCount; i++)
             text += ShowTree(t.GetChild(i).gameObject, depth + 1);
+        return text;
+    }
+
+    /// <summary>What else the 3D view shows of an object: its mesh's height span, an image's frame (uv rect).</summary>
+    static string Details(GameObject go)
+    {
+        var text = "";
+        if (go.GetComponent<MeshFilter>()?.sharedMesh is Mesh mesh && mesh.vertices.Length > 0)
+            text += " mesh y " + mesh.vertices.Min(v => v.y).ToString("0.####", CultureInfo.InvariantCulture) + ".." + mesh.vertices.Max(v => v.y).ToString("0.####", CultureInfo.InvariantCulture);
+        if (go.GetComponent<RawImage>() is RawImage image)
+            text += " uv " + image.uvRect + " size " + ((RectTransform)go.transform).sizeDelta;
+        if (go.GetComponent<Image>()?.sprite is Sprite sprite)
+            text += " sprite " + sprite.rect.width + "x" + sprite.rect.height;
         return text;
     }
 

@@ -62,6 +62,7 @@ public static partial class Scenes
         var canvas = Canvas();
         var menu = Add<MainMenu>(canvas, "MainMenu");
         menu.m_canvas_scaler = canvas.GetComponent<CanvasScaler>();
+        MenuKits(menu);
         PlayerLoop.FillPlaceholders(menu.gameObject);
         Opener<UpdateCachePopup>(menu.m_update_cache_popup);
         Opener<MessageBoxPopup>(menu.m_version_incompatibility_popup);

@@ -333,9 +333,9 @@ public class Drumkit : BaseDrumkit
 
 		GameObject go = GameObject.Instantiate( prefab, foot_pos, foot_rot );
 		go.transform.SetParent( this.gameObject.transform, false );
-		// The "_SLAVE_" infix is what RemoveDrum and HitDrumLocal test for with
+		// A slave is named KICK_SLAVE_id, which RemoveDrum and HitDrumLocal test for with
 		// StartsWith("KICK_SLAVE"), so renaming breaks slave handling.
-		go.name = type.ToString() + (prefab == m_kick_slave_prefab ? "_SLAVE_" : "_" ) + id.ToString();
+		go.name = (prefab == m_kick_slave_prefab ? "KICK_SLAVE_" : type.ToString() + "_" ) + id.ToString();
 
 		// add to map
 		m_id_to_go[id] = go;

@@ -19,6 +19,10 @@ public class SpriteKit : BaseDrumkit
     private float m_hihat_disp_x;
     private float m_hihat_disp_y;
 
+    // background offsets (pixels) of the loaded kit, applied to every sprite
+    private int m_bg_offset_x;
+    private int m_bg_offset_y;
+
     private enum PartType
     {
         UNIFORM_SPRING,      // floor toms
@@ -626,8 +630,8 @@ public class SpriteKit : BaseDrumkit
 
         // create game objects for the background and the sprite groups' images
 
-        int bg_offset_x = (Elronia2.GetInstance().GetLefty()) ? lefty_offset_x : righty_offset_x;
-        int bg_offset_y = (Elronia2.GetInstance().GetLefty()) ? lefty_offset_y : righty_offset_y;
+        int bg_offset_x = m_bg_offset_x = (Elronia2.GetInstance().GetLefty()) ? lefty_offset_x : righty_offset_x;
+        int bg_offset_y = m_bg_offset_y = (Elronia2.GetInstance().GetLefty()) ? lefty_offset_y : righty_offset_y;
 
         GameObject bg = CreateImage("Background", m_bg_tex, -bg_offset_x, bg_offset_y, 1920, 1080, new Rect(0, 0, 1, 1));
         bg.transform.SetSiblingIndex(0); // background draws behind sprites
@@ -768,8 +772,8 @@ public class SpriteKit : BaseDrumkit
         Sprite s = g.sprites[si];
         // Openness shifts the sprite by the hihat displacement, in pixels. It is added in x and
         // subtracted in y because y is flipped.
-        float dx = s.rx + m_hihat_disp_x * openness;
-        float dy = 1080 - s.ry - s.rh - m_hihat_disp_y * openness;
+        float dx = s.rx - m_bg_offset_x + m_hihat_disp_x * openness;
+        float dy = 1080 - s.ry - m_bg_offset_y - s.rh - m_hihat_disp_y * openness;
 
         // Lefty mirrors x about 1920. The negative x scale flips the image around its left-edge
         // pivot, so it extends back leftwards from dx.
@@ -784,6 +788,7 @@ public class SpriteKit : BaseDrumkit
 
     public override void BeginDrumkit(string a2s_name)
     {
+        AddSticks();
         LoadDrumkit(a2s_name);
     }
 

@@ -269,6 +269,7 @@ public partial class DrumUnit
   {
     foreach (var subfolder in s_subfolders)
       Directory.CreateDirectory(Path.Combine(m_folder, subfolder));
+    SeedKits();
     LoadSettings();
 
     m_clock.Restart();
@@ -318,7 +319,7 @@ public partial class DrumUnit
     if (parts[0] == "hit" && parts.Length == 4 && int.TryParse(parts[1], out idx) && byte.TryParse(parts[2], out limb)
         && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
       Hit(idx, limb, speed);
-    else
+    else if (!KitCommand(parts))
       Log("unknown command");
     return true;
   }
@@ -492,6 +493,7 @@ public partial class DrumUnit
     (string name, int size) message;
     var name = s_server_messages.TryGetValue(type, out message) ? message.name : "UNKNOWN";
     Log("recv " + type + " " + name);
+    KitMessage(client, type, payload);
 
     Action<BinaryReader, Settings> setter;
     if (type == SERVER_REQUEST_SYNC)
@@ -518,7 +520,7 @@ public partial class DrumUnit
     {
       WriteFixedString(w, ReadFirstLine(file), 64);
       w.Write((int)file.Length);
-      w.Write(new byte[4]); // is_preset, pad0-2
+      w.Write(new byte[] { IsPresetKit(file.Name), 0, 0, 0 }); // is_preset, pad0-2
     });
     WriteInfos(w, CLIENT_BEGIN_PIECE_INFOS, ListFiles("pieces", "*.a2p"), file =>
     {

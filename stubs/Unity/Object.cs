@@ -185,7 +185,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), vertices = PrimitiveVertices(type) };
             go.AddComponent<MeshRenderer>();
             switch (type)
             {
@@ -194,6 +194,17 @@ namespace UnityEngine
                 default: go.AddComponent<BoxCollider>(); break;
             }
             return go;
+        }
+
+        /// <summary>A blank mesh's vertices: the primitive's corners (or axis ends), and the middle of a plane or quad.</summary>
+        static Vector3[] PrimitiveVertices(PrimitiveType type)
+        {
+            var h = type == PrimitiveType.Plane ? 5f : 0.5f;
+            var tall = type == PrimitiveType.Cylinder || type == PrimitiveType.Capsule ? 1f : 0.5f;
+            if (type == PrimitiveType.Plane || type == PrimitiveType.Quad)
+                return new[] { Vector3.zero, new Vector3(-h, 0, -h), new Vector3(h, 0, -h), new Vector3(-h, 0, h), new Vector3(h, 0, h) };
+            return new[] { new Vector3(-0.5f, -tall, -0.5f), new Vector3(0.5f, -tall, -0.5f), new Vector3(-0.5f, -tall, 0.5f), new Vector3(0.5f, -tall, 0.5f),
+                new Vector3(-0.5f, tall, -0.5f), new Vector3(0.5f, tall, -0.5f), new Vector3(-0.5f, tall, 0.5f), new Vector3(0.5f, tall, 0.5f) };
         }
     }
 
