@@ -30,6 +30,9 @@ public static partial class Scenes
         spritekit.m_snare = Part(spritekit.gameObject, "Snare", PrimitiveType.Cylinder);
         spritekit.m_snare_head_material = new Material();
         drumkit.m_stick_trail_material = spritekit.m_stick_trail_material = new Material();
+        // no kit shows until one loads: BeginDrumkit activates the one that shows it
+        drumkit.gameObject.SetActive(false);
+        spritekit.gameObject.SetActive(false);
 
         using (PlayerLoop.BuildingAssets())
         {

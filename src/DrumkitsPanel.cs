@@ -47,6 +47,7 @@ public class DrumkitsPanel : MonoBehaviour
 			child.gameObject.SetActive(false);
 			Destroy(child.gameObject);
 		}
+		m_last_selected = null;
 
 		GameObject last_added = null;
 

@@ -24,10 +24,12 @@ public sealed class GameRun : IDisposable
 
     public DrumUnit StartUnit(int firmware_version = 6, int min_app_version = 7)
     {
-        Unit = new DrumUnit(Path.Combine(m_folder, "unit"), firmware_version, min_app_version);
+        Unit = new DrumUnit(UnitFolder, firmware_version, min_app_version);
         Unit.Start();
         return Unit;
     }
+
+    public string UnitFolder => Path.Combine(m_folder, "unit");
 
     public string Screen => Commands.ShowScreen();
 
