@@ -120,9 +120,22 @@ public static class Commands
     {
         var t = go.transform;
         var text = new string(' ', 2 * depth) + go.name + (go.activeSelf ? "" : " (inactive)") + " pos " + t.position + " rot " + t.eulerAngles
-            + " [" + string.Join(", ", go.GetComponents<Component>().Skip(1).Select(c => c.GetType().Name)) + "]\n";
+            + " [" + string.Join(", ", go.GetComponents<Component>().Skip(1).Select(c => c.GetType().Name)) + "]" + Details(go) + "\n";
         for (int i = 0; i < t.childCount; i++)
             text += ShowTree(t.GetChild(i).gameObject, depth + 1);
+        return text;
+    }
+
+    /// <summary>What else the 3D view shows of an object: its mesh's height span, an image's frame (uv rect).</summary>
+    static string Details(GameObject go)
+    {
+        var text = "";
+        if (go.GetComponent<MeshFilter>()?.sharedMesh is Mesh mesh && mesh.vertices.Length > 0)
+            text += " mesh y " + mesh.vertices.Min(v => v.y).ToString("0.####", CultureInfo.InvariantCulture) + ".." + mesh.vertices.Max(v => v.y).ToString("0.####", CultureInfo.InvariantCulture);
+        if (go.GetComponent<RawImage>() is RawImage image)
+            text += " uv " + image.uvRect + " size " + ((RectTransform)go.transform).sizeDelta;
+        if (go.GetComponent<Image>()?.sprite is Sprite sprite)
+            text += " sprite " + sprite.rect.width + "x" + sprite.rect.height;
         return text;
     }
 

@@ -5,7 +5,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using TMPro;
-using FastScroller;
 
 public class DrumkitsPanel : MonoBehaviour
 {
@@ -48,6 +47,7 @@ public class DrumkitsPanel : MonoBehaviour
 			child.gameObject.SetActive(false);
 			Destroy(child.gameObject);
 		}
+		m_last_selected = null;
 
 		GameObject last_added = null;
 

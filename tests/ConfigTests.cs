@@ -16,21 +16,13 @@ public class ConfigTests
     static GameRun OpenConfigPanel(bool web)
     {
         var run = new GameRun();
-        try
-        {
-            if (web)
-                run.StartWeb();
-            run.StartUnit();
-            Assert.True(run.Shows("Connected to "));
-            Assert.Equal("", Commands.Run("click Canvas/MainMenu/m_config_button"));
-            Assert.True(run.Shows(k_general + "m_nickname"));
-            return run;
-        }
-        catch
-        {
-            run.Dispose();
-            throw;
-        }
+        if (web)
+            run.StartWeb();
+        run.StartUnit();
+        Assert.True(run.Shows("Connected to "));
+        Assert.Equal("", Commands.Run("click Canvas/MainMenu/m_config_button"));
+        Assert.True(run.Shows(k_general + "m_nickname"));
+        return run;
     }
 
     static string Run(string command)
@@ -77,6 +69,7 @@ public class ConfigTests
         Assert.Contains("\"Select country...\"", run.Line(k_general + "m_country_button"));
 
         Commands.Run("set " + k_general + "m_nickname Drummer42");
+        Assert.True(PlayerLoop.RunUntil(() => PlayerInfo().Contains("Drummer42"), 5));
         PickCountry(run, "Germany");
         Assert.Contains("\"        Germany\"", run.Line(k_general + "m_country_button"));
         Assert.True(PlayerLoop.RunUntil(() => PlayerInfo() == "{\"nickname\":\"Drummer42\",\"countryCode\":\"DE\"}", 5));

@@ -13,8 +13,13 @@ public sealed class GameRun : IDisposable
     public DrumUnit Unit;
     public WebServer Web;
 
+    static GameRun s_current;
+
     public GameRun()
     {
+        // A run that a failed test left open goes first, so its ports are free again.
+        s_current?.Dispose();
+        s_current = this;
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(m_folder, "user"));
         Environment.SetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS", "127.0.0.1");
         Environment.SetEnvironmentVariable("UNITY_HOSTS", "leaderboard.example:8080=127.0.0.1:8090,elronia.example=127.0.0.1:8090");
@@ -26,7 +31,7 @@ public sealed class GameRun : IDisposable
 
     public DrumUnit StartUnit(int firmware_version = 6, int min_app_version = 7)
     {
-        Unit = new DrumUnit(Path.Combine(m_folder, "unit"), firmware_version, min_app_version);
+        Unit = new DrumUnit(UnitFolder, firmware_version, min_app_version);
         Unit.Start();
         return Unit;
     }
@@ -37,6 +42,8 @@ public sealed class GameRun : IDisposable
         Web.Start();
         return Web;
     }
+
+    public string UnitFolder => Path.Combine(m_folder, "unit");
 
     public string Screen => Commands.ShowScreen();
 
@@ -52,6 +59,9 @@ public sealed class GameRun : IDisposable
         Web?.Stop();
         Shows("Waiting for connection", 5);
         PlayerLoop.Reset();
-        Directory.Delete(m_folder, true);
+        if (s_current == this)
+            s_current = null;
+        if (Directory.Exists(m_folder))
+            Directory.Delete(m_folder, true);
     }
 }
