@@ -67,10 +67,13 @@ public static class Commands
 
     static string PathOf(GameObject go) => go.transform.GetPath();
 
-    /// <summary>An object by its path of names from a root, active or not.</summary>
+    /// <summary>An object by its path of names from a root, active or not; PATH#N is the N-th of several with that path.</summary>
     public static GameObject Find(string path)
     {
-        var go = PlayerLoop.RootObjects().SelectMany(Walk).FirstOrDefault(g => PathOf(g) == path);
+        var hash = path.LastIndexOf('#');
+        var nth = hash > 0 && int.TryParse(path.Substring(hash + 1), out var n) ? n : 0;
+        var exact = nth > 0 ? path.Substring(0, hash) : path;
+        var go = PlayerLoop.RootObjects().SelectMany(Walk).Where(g => PathOf(g) == exact).ElementAtOrDefault(nth);
         if (go == null)
             throw new ArgumentException("no object " + path);
         return go;
@@ -82,8 +85,13 @@ public static class Commands
     public static string ShowScreen()
     {
         var out_text = new StringBuilder();
-        foreach (var go in PlayerLoop.RootObjects().SelectMany(Walk).Where(g => g.activeInHierarchy))
+        var seen = new Dictionary<string, int>();
+        foreach (var go in PlayerLoop.RootObjects().SelectMany(Walk))
         {
+            var path = PathOf(go);
+            seen[path] = seen.TryGetValue(path, out var count) ? count + 1 : 0;
+            if (!go.activeInHierarchy)
+                continue;
             string line = null;
             var selectable = go.GetComponent<Selectable>();
             if (go.GetComponent<Button>() is Button button)
@@ -102,7 +110,7 @@ public static class Commands
                 continue;
             if (selectable != null)
                 line += selectable.IsInteractable() ? " interactable" : " not-interactable";
-            out_text.Append(PathOf(go)).Append("  ").Append(line).Append('\n');
+            out_text.Append(path).Append(seen[path] > 0 ? "#" + seen[path] : "").Append("  ").Append(line).Append('\n');
         }
         return out_text.ToString();
     }
@@ -135,7 +143,12 @@ public static class Commands
         if (go.GetComponent<Toggle>() is Toggle toggle)
             toggle.isOn = value == "on" || value == "true" || value == "1";
         else if (go.GetComponent<Slider>() is Slider slider)
+        {
             slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+            // The drag ends: the slider's end-of-drag listeners hear the release.
+            foreach (var handler in go.GetComponents<Behaviour>().Where(b => b.enabled).OfType<UnityEngine.EventSystems.IPointerUpHandler>())
+                handler.OnPointerUp(new UnityEngine.EventSystems.PointerEventData());
+        }
         else if (go.GetComponent<TMP_InputField>() is TMP_InputField input)
             input.Type(value);
         else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)

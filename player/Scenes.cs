@@ -46,8 +46,12 @@ public static partial class Scenes
                 Label(box.m_ok_button, "Ok");
                 box.m_ok_button.onClick.AddPersistentListener(box, nameof(MessageBoxPopup.ClosePopup));
                 box.m_yes_no.SetActive(false);
-                Label(Add<Button>(box.m_yes_no, "Yes"), "Yes");
-                Label(Add<Button>(box.m_yes_no, "No"), "No");
+                foreach (var answer in new[] { "Yes", "No" })
+                {
+                    var button = Add<Button>(box.m_yes_no, answer);
+                    Label(button, answer);
+                    button.onClick.AddPersistentListener(box, nameof(MessageBoxPopup.ClosePopup));
+                }
             }
             return popup;
         }
@@ -68,6 +72,7 @@ public static partial class Scenes
         Opener<InstallA2zPopup>(menu.m_update_firmware_popup);
         Opener<DownloadFilePopup>(menu.m_download_local_firmware_popup);
         Opener<MessageBoxPopup>(menu.m_local_firmware_popup);
+        SettingsButton(menu);
         var quit = Add<Button>(menu.gameObject, "Quit");
         Label(quit, "Quit");
         quit.onClick.AddPersistentListener(menu, nameof(MainMenu.Quit));

@@ -135,9 +135,49 @@ public partial class DrumUnit
   {
     { 87, (r, s) => s.nickname = ReadFixedString(r, 32) },     // SET_NICKNAME
     { 124, (r, s) => s.country_code = ReadFixedString(r, 4) }, // SET_COUNTRY_CODE
+    { 80, (r, s) =>                                            // SET_VOLUME: type, volume
+      {
+        int type = r.ReadByte(), vol = r.ReadByte();
+        switch (type)
+        {
+          case 0: s.master_volume = vol; break;
+          case 1: s.drums_volume = vol; break;
+          case 2: s.song_volume = vol; break;
+          case 3: s.metronome_volume = vol; break;
+          case 4: s.bluetooth_volume = vol; break;
+          case 5: s.ui_volume = vol; break;
+        }
+      } },
+    { 81, (r, s) =>                                            // SET_DSP
+      {
+        s.reverb = r.ReadSingle();
+        s.room_size = r.ReadSingle();
+        s.reverberance = r.ReadSingle();
+        s.dsp_effect = r.ReadInt32();
+        s.time_scale_mean = r.ReadSingle();
+        s.time_scale_variance = r.ReadSingle();
+        s.multi_trigger_effect = r.ReadInt32();
+      } },
+    { 88, (r, s) => s.snare_height = r.ReadSingle() },                 // SET_SNARE_HEIGHT
+    { 89, (r, s) => s.min_hand_speed_px = r.ReadSingle() },            // SET_MIN_HAND_SPEED_PX
+    { 90, (r, s) => s.min_foot_speed_px = r.ReadSingle() },            // SET_MIN_FOOT_SPEED_PX
+    { 91, (r, s) => s.hand_speed_scale = r.ReadSingle() },             // SET_HAND_SPEED_SCALE
+    { 92, (r, s) => s.dominant_foot_speed_scale = r.ReadSingle() },    // SET_DOMINANT_FOOT_SPEED_SCALE
+    { 93, (r, s) => s.other_foot_speed_scale = r.ReadSingle() },       // SET_OTHER_FOOT_SPEED_SCALE
+    { 94, (r, s) => s.override_rimshot_threshold = r.ReadByte() },     // SET_OVERRIDE_RIMSHOT_THRESHOLD
+    { 95, (r, s) => s.rimshot_speed_threshold = r.ReadSingle() },      // SET_RIMSHOT_SPEED_THRESHOLD
+    { 96, (r, s) => s.max_hit_distance = r.ReadSingle() },             // SET_MAX_HIT_DISTANCE
+    { 97, (r, s) => s.clutch_openness = r.ReadSingle() },              // SET_CLUTCH_OPENNESS
+    { 98, (r, s) => s.min_time_between_hits = r.ReadSingle() },        // SET_MIN_TIME_BETWEEN_HITS
+    { 99, (r, s) => s.overhit_speed_frac = r.ReadSingle() },           // SET_OVERHIT_SPEED_FRAC
+    { 100, (r, s) => s.show_hotspots = r.ReadByte() },                 // SET_SHOW_HOTSPOTS
+    { 114, (r, s) => s.check_hand_distance = r.ReadByte() },           // SET_CHECK_HAND_DISTANCE
+    { 115, (r, s) => s.foot_spacing = r.ReadSingle() },                // SET_FOOT_SPACING
+    { 121, (r, s) => s.three_foot_markers = r.ReadByte() },            // SET_THREE_FOOT_MARKERS
   };
 
-  // What the unit keeps in settings.json: every field of SyncSettingsData plus the stats counters.
+  // What the unit keeps in settings.json: every field of SyncSettingsData plus the stats counters
+  // and the hand-distance check.
   public class Settings
   {
     public string drumkit_name = "Default.a2k";
@@ -201,6 +241,7 @@ public partial class DrumUnit
     public byte bluetooth_autoconnect = 0;
     public string country_code = "-";
     public string player_id = Random.Shared.Next(0x10000000).ToString("x7");
+    public byte check_hand_distance = 1; // not in SyncSettingsData: the app turns it off only for a while
 
     public uint num_sessions = 0;
     public float total_time = 0.0f;
@@ -269,6 +310,7 @@ public partial class DrumUnit
   {
     foreach (var subfolder in s_subfolders)
       Directory.CreateDirectory(Path.Combine(m_folder, subfolder));
+    WritePresetMidiMap();
     LoadSettings();
 
     m_clock.Restart();
@@ -318,6 +360,8 @@ public partial class DrumUnit
     if (parts[0] == "hit" && parts.Length == 4 && int.TryParse(parts[1], out idx) && byte.TryParse(parts[2], out limb)
         && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
       Hit(idx, limb, speed);
+    else if (parts[0] == "markers" && parts.Length == 7)
+      SendStickMarkers(parts.Skip(1).Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray());
     else
       Log("unknown command");
     return true;
@@ -493,6 +537,7 @@ public partial class DrumUnit
     var name = s_server_messages.TryGetValue(type, out message) ? message.name : "UNKNOWN";
     Log("recv " + type + " " + name);
 
+    HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;
     if (type == SERVER_REQUEST_SYNC)
       client.Send(BuildSync());
@@ -532,7 +577,7 @@ public partial class DrumUnit
       w.Write(new byte[] { 1, 0, 0, 0 }); // enabled, pad0-2
     });
     WriteInfos(w, CLIENT_BEGIN_RECORDING_INFOS, ListFiles("recordings", "*.a2r"), file => w.Write((int)file.Length));
-    WriteInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS, ListFiles("midi_maps", "*"), file => w.Write(new byte[4])); // is_preset, pad0-2
+    WriteInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS, ListFiles("midi_maps", "*"), file => w.Write(new byte[] { file.Name == PRESET_MIDI_MAP ? (byte)1 : (byte)0, 0, 0, 0 })); // is_preset, pad0-2
 
     lock (m_lock)
     {
@@ -547,6 +592,7 @@ public partial class DrumUnit
     w.Write(FolderSize("songs"));
     w.Write(new DriveInfo(Path.GetFullPath(m_folder)).AvailableFreeSpace);
 
+    WriteActiveMidiMap(w);
     lock (m_lock)
     {
       w.Write(CLIENT_SYNC_SETTINGS);
