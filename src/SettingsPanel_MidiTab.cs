@@ -198,6 +198,7 @@ public class SettingsPanel_MidiTab : MonoBehaviour {
                 }
                 transform.gameObject.SetActive(false); // To prevent layout flickering for one frame
                 Destroy(transform.gameObject);
+                m_last_selected = null; // Hidden now, so there is nothing left to unhighlight
                 // Keeps the insertion index in step with the shrunken map block.
                 m_preset_list_sibling_idx--;
                 break;
