@@ -11,6 +11,7 @@ public sealed class GameRun : IDisposable
 {
     readonly string m_folder = Path.Combine(Path.GetTempPath(), "game-run-" + Guid.NewGuid().ToString("N"));
     public DrumUnit Unit;
+    public string UnitFolder => Path.Combine(m_folder, "unit");
 
     public GameRun()
     {
@@ -24,7 +25,7 @@ public sealed class GameRun : IDisposable
 
     public DrumUnit StartUnit(int firmware_version = 6, int min_app_version = 7)
     {
-        Unit = new DrumUnit(Path.Combine(m_folder, "unit"), firmware_version, min_app_version);
+        Unit = new DrumUnit(UnitFolder, firmware_version, min_app_version);
         Unit.Start();
         return Unit;
     }
