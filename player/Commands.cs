@@ -156,7 +156,12 @@ public static class Commands
         if (go.GetComponent<Toggle>() is Toggle toggle)
             toggle.isOn = value == "on" || value == "true" || value == "1";
         else if (go.GetComponent<Slider>() is Slider slider)
+        {
             slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+            // The drag ends: the slider's end-of-drag listeners hear the release.
+            foreach (var handler in go.GetComponents<Behaviour>().Where(b => b.enabled).OfType<UnityEngine.EventSystems.IPointerUpHandler>())
+                handler.OnPointerUp(new UnityEngine.EventSystems.PointerEventData());
+        }
         else if (go.GetComponent<TMP_InputField>() is TMP_InputField input)
             input.Type(value);
         else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)

@@ -147,9 +147,49 @@ public partial class DrumUnit
     { 120, (r, s) => s.mp4_mblur_samples = r.ReadByte() },     // SET_MP4_MBLUR_SAMPLES
     { 122, (r, s) => s.bluetooth_autoconnect = r.ReadByte() }, // SET_BLUETOOTH_AUTOCONNECT
     { 125, (r, s) => s.tv_offset = r.ReadInt32() },            // SET_TV_OFFSET
+    { 80, (r, s) =>                                            // SET_VOLUME: type, volume
+      {
+        int type = r.ReadByte(), vol = r.ReadByte();
+        switch (type)
+        {
+          case 0: s.master_volume = vol; break;
+          case 1: s.drums_volume = vol; break;
+          case 2: s.song_volume = vol; break;
+          case 3: s.metronome_volume = vol; break;
+          case 4: s.bluetooth_volume = vol; break;
+          case 5: s.ui_volume = vol; break;
+        }
+      } },
+    { 81, (r, s) =>                                            // SET_DSP
+      {
+        s.reverb = r.ReadSingle();
+        s.room_size = r.ReadSingle();
+        s.reverberance = r.ReadSingle();
+        s.dsp_effect = r.ReadInt32();
+        s.time_scale_mean = r.ReadSingle();
+        s.time_scale_variance = r.ReadSingle();
+        s.multi_trigger_effect = r.ReadInt32();
+      } },
+    { 88, (r, s) => s.snare_height = r.ReadSingle() },                 // SET_SNARE_HEIGHT
+    { 89, (r, s) => s.min_hand_speed_px = r.ReadSingle() },            // SET_MIN_HAND_SPEED_PX
+    { 90, (r, s) => s.min_foot_speed_px = r.ReadSingle() },            // SET_MIN_FOOT_SPEED_PX
+    { 91, (r, s) => s.hand_speed_scale = r.ReadSingle() },             // SET_HAND_SPEED_SCALE
+    { 92, (r, s) => s.dominant_foot_speed_scale = r.ReadSingle() },    // SET_DOMINANT_FOOT_SPEED_SCALE
+    { 93, (r, s) => s.other_foot_speed_scale = r.ReadSingle() },       // SET_OTHER_FOOT_SPEED_SCALE
+    { 94, (r, s) => s.override_rimshot_threshold = r.ReadByte() },     // SET_OVERRIDE_RIMSHOT_THRESHOLD
+    { 95, (r, s) => s.rimshot_speed_threshold = r.ReadSingle() },      // SET_RIMSHOT_SPEED_THRESHOLD
+    { 96, (r, s) => s.max_hit_distance = r.ReadSingle() },             // SET_MAX_HIT_DISTANCE
+    { 97, (r, s) => s.clutch_openness = r.ReadSingle() },              // SET_CLUTCH_OPENNESS
+    { 98, (r, s) => s.min_time_between_hits = r.ReadSingle() },        // SET_MIN_TIME_BETWEEN_HITS
+    { 99, (r, s) => s.overhit_speed_frac = r.ReadSingle() },           // SET_OVERHIT_SPEED_FRAC
+    { 100, (r, s) => s.show_hotspots = r.ReadByte() },                 // SET_SHOW_HOTSPOTS
+    { 114, (r, s) => s.check_hand_distance = r.ReadByte() },           // SET_CHECK_HAND_DISTANCE
+    { 115, (r, s) => s.foot_spacing = r.ReadSingle() },                // SET_FOOT_SPACING
+    { 121, (r, s) => s.three_foot_markers = r.ReadByte() },            // SET_THREE_FOOT_MARKERS
   };
 
-  // What the unit keeps in settings.json: every field of SyncSettingsData plus the stats counters.
+  // What the unit keeps in settings.json: every field of SyncSettingsData plus the stats counters
+  // and the hand-distance check.
   public class Settings
   {
     public string drumkit_name = "Default.a2k";
@@ -215,6 +255,7 @@ public partial class DrumUnit
     public string player_id = Random.Shared.Next(0x10000000).ToString("x7");
     public string wifi_active = "HomeNetwork";
     public string[] wifi_saved = { "HomeNetwork", "", "" };
+    public byte check_hand_distance = 1; // not in SyncSettingsData: the app turns it off only for a while
 
     public uint num_sessions = 0;
     public float total_time = 0.0f;
@@ -285,6 +326,7 @@ public partial class DrumUnit
     foreach (var subfolder in s_subfolders)
       Directory.CreateDirectory(Path.Combine(m_folder, subfolder));
     SeedKits();
+    WritePresetMidiMap();
     LoadSettings();
 
     m_clock.Restart();
@@ -519,6 +561,7 @@ public partial class DrumUnit
     Log("recv " + type + " " + name);
     KitMessage(client, type, payload);
 
+    HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;
     if (type == SERVER_REQUEST_SYNC)
       Send(client, BuildSync());
@@ -560,7 +603,7 @@ public partial class DrumUnit
       w.Write(new byte[] { 1, 0, 0, 0 }); // enabled, pad0-2
     });
     WriteInfos(w, CLIENT_BEGIN_RECORDING_INFOS, ListFiles("recordings", "*.a2r"), file => w.Write((int)file.Length));
-    WriteInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS, ListFiles("midi_maps", "*"), file => w.Write(new byte[4])); // is_preset, pad0-2
+    WriteInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS, ListFiles("midi_maps", "*"), file => w.Write(new byte[] { file.Name == PRESET_MIDI_MAP ? (byte)1 : (byte)0, 0, 0, 0 })); // is_preset, pad0-2
 
     lock (m_lock)
     {
@@ -575,6 +618,7 @@ public partial class DrumUnit
     w.Write(FolderSize("songs"));
     w.Write(new DriveInfo(Path.GetFullPath(m_folder)).AvailableFreeSpace);
 
+    WriteActiveMidiMap(w);
     lock (m_lock)
     {
       w.Write(CLIENT_WIFI_SSIDS);
