@@ -35,7 +35,7 @@ public static class Commands
                 case "key": Input.QueueKey(Enum.Parse<KeyCode>(rest[0], true), true); Input.QueueKey(Enum.Parse<KeyCode>(rest[0], true), false); return "";
                 case "mouse": return Mouse(rest);
                 case "scene": SceneManager.LoadScene(rest[0]); return "";
-                case "dialog": return "no file dialog is open\n";
+                case "dialog": return SFB.StandaloneFileBrowser.Answer(rest) ? "" : "no file dialog is open\n";
                 case "wait": wait_seconds = float.Parse(rest[0], CultureInfo.InvariantCulture); return "";
                 case "quit": PlayerLoop.Quit(); return "";
             }

@@ -235,6 +235,7 @@ public class InstallA2zPopup : MonoBehaviour
     private void StartNextTransfer()
     {
         byte cmd_type = m_reader.ReadByte();
+        m_is_local_only_transfer = false;
         bool read_only = (m_reader.ReadByte() != 0);
 
         int remote_len = m_reader.ReadInt32();
@@ -246,7 +247,7 @@ public class InstallA2zPopup : MonoBehaviour
         {
             int remote_dir_len = m_reader.ReadInt32();
             byte[] remote_dir_bytes = m_reader.ReadBytes(remote_dir_len);
-            remote_dir = Encoding.ASCII.GetString(remote_path);
+            remote_dir = Encoding.ASCII.GetString(remote_dir_bytes);
         }
 
         int content_len = m_reader.ReadInt32();
