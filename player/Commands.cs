@@ -65,7 +65,13 @@ public static class Commands
                 yield return child;
     }
 
-    static string PathOf(GameObject go) => go.transform.GetPath();
+    /// <summary>Its path of names; a name that earlier siblings have too gets its place among them (Item(Clone)#2).</summary>
+    static string PathOf(GameObject go)
+    {
+        var t = go.transform;
+        int same = t.parent == null ? 0 : Enumerable.Range(0, t.GetSiblingIndex()).Count(i => t.parent.GetChild(i).name == go.name);
+        return (t.parent == null ? "" : PathOf(t.parent.gameObject) + "/") + go.name + (same > 0 ? "#" + (same + 1) : "");
+    }
 
     /// <summary>An object by its path of names from a root, active or not.</summary>
     public static GameObject Find(string path)
@@ -87,7 +93,7 @@ public static class Commands
             string line = null;
             var selectable = go.GetComponent<Selectable>();
             if (go.GetComponent<Button>() is Button button)
-                line = "Button " + Quote(button.GetComponentInChildren<TMP_Text>()?.text ?? "");
+                line = "Button " + string.Join(" ", button.GetComponentsInChildren<TMP_Text>().Select(t => Quote(t.text)).DefaultIfEmpty(Quote("")));
             else if (go.GetComponent<Toggle>() is Toggle toggle)
                 line = "Toggle " + (toggle.isOn ? "on" : "off");
             else if (go.GetComponent<Slider>() is Slider slider)

@@ -48,6 +48,8 @@ public static partial class Scenes
                 box.m_yes_no.SetActive(false);
                 Label(Add<Button>(box.m_yes_no, "Yes"), "Yes");
                 Label(Add<Button>(box.m_yes_no, "No"), "No");
+                foreach (var button in box.m_yes_no.GetComponentsInChildren<Button>(true))
+                    button.onClick.AddPersistentListener(box, nameof(MessageBoxPopup.ClosePopup));
             }
             return popup;
         }
@@ -68,6 +70,7 @@ public static partial class Scenes
         Opener<InstallA2zPopup>(menu.m_update_firmware_popup);
         Opener<DownloadFilePopup>(menu.m_download_local_firmware_popup);
         Opener<MessageBoxPopup>(menu.m_local_firmware_popup);
+        FilesButton(menu);
         var quit = Add<Button>(menu.gameObject, "Quit");
         Label(quit, "Quit");
         quit.onClick.AddPersistentListener(menu, nameof(MainMenu.Quit));

@@ -32,6 +32,8 @@ public class FilesPanel_DrumkitsTab : MonoBehaviour
 			t.gameObject.SetActive(false);
 			Destroy(t.gameObject);
 		}
+		// The old items are inactive now, so the selection (one of them) is dropped.
+		m_last_selected = null;
 
 		GameObject first = null;
 		List<Elronia2.DrumkitInfo> drumkit_infos = Elronia2.GetInstance().GetDrumkitInfos();
@@ -142,8 +144,8 @@ public class FilesPanel_DrumkitsTab : MonoBehaviour
 			successor = child;
 		}
 
+		m_last_selected = null; // the deleted item, inactive now
 		if (successor == null) {
-			m_last_selected = null;
 			UiHelpers.SetButtonInteractable(m_delete_button, false);
 		}
 		else {

@@ -25,6 +25,7 @@ public class FilesPanel_PiecesTab : MonoBehaviour
             t.gameObject.SetActive(false);
             Destroy(t.gameObject);
         }
+        m_last_selected = null; // one of the old items, inactive now
         
         GameObject obj = null;
         List<Elronia2.PieceInfo> infos = Elronia2.GetInstance().GetPieceInfos();
@@ -149,9 +150,9 @@ public class FilesPanel_PiecesTab : MonoBehaviour
             }
             t_new_choice = t;
         }
+        m_last_selected = null; // the deleted item, inactive now
         if(t_new_choice == null)
         {
-            m_last_selected = null;
             UiHelpers.SetButtonInteractable(m_delete_button, false);
         }
         else

@@ -494,7 +494,8 @@ public partial class DrumUnit
     Log("recv " + type + " " + name);
 
     Action<BinaryReader, Settings> setter;
-    if (type == SERVER_REQUEST_SYNC)
+    if (HandleFileMessage(client, type, payload)) { }
+    else if (type == SERVER_REQUEST_SYNC)
       client.Send(BuildSync());
     else if (s_setters.TryGetValue(type, out setter))
     {
@@ -514,25 +515,11 @@ public partial class DrumUnit
     var w = new BinaryWriter(stream);
 
     WriteInfos(w, CLIENT_BEGIN_CACHE_FILE_INFOS, ListFiles("spritekit_cache", "*"), file => w.Write((int)file.Length));
-    WriteInfos(w, CLIENT_BEGIN_DRUMKIT_INFOS, ListFiles("drumkits", "*.a2k"), file =>
-    {
-      WriteFixedString(w, ReadFirstLine(file), 64);
-      w.Write((int)file.Length);
-      w.Write(new byte[4]); // is_preset, pad0-2
-    });
-    WriteInfos(w, CLIENT_BEGIN_PIECE_INFOS, ListFiles("pieces", "*.a2p"), file =>
-    {
-      w.Write((int)file.Length);
-      w.Write(new byte[4]); // is_preset, pad0-2
-    });
-    WriteInfos(w, CLIENT_BEGIN_SONG_INFOS, ListFiles("songs", "*"), file =>
-    {
-      w.Write((int)file.Length);
-      w.Write(0.0f);
-      w.Write(new byte[] { 1, 0, 0, 0 }); // enabled, pad0-2
-    });
+    WriteKindInfos(w, CLIENT_BEGIN_DRUMKIT_INFOS);
+    WriteKindInfos(w, CLIENT_BEGIN_PIECE_INFOS);
+    WriteKindInfos(w, CLIENT_BEGIN_SONG_INFOS);
     WriteInfos(w, CLIENT_BEGIN_RECORDING_INFOS, ListFiles("recordings", "*.a2r"), file => w.Write((int)file.Length));
-    WriteInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS, ListFiles("midi_maps", "*"), file => w.Write(new byte[4])); // is_preset, pad0-2
+    WriteKindInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS);
 
     lock (m_lock)
     {
@@ -540,12 +527,7 @@ public partial class DrumUnit
       WriteStats(w, m_settings);
     }
 
-    w.Write(CLIENT_MEMORY_SIZES);
-    w.Write(FolderSize("drumkits"));
-    w.Write(FolderSize("pieces"));
-    w.Write(FolderSize("recordings"));
-    w.Write(FolderSize("songs"));
-    w.Write(new DriveInfo(Path.GetFullPath(m_folder)).AvailableFreeSpace);
+    WriteMemorySizes(w, true, true, true, true);
 
     lock (m_lock)
     {
