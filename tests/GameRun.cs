@@ -11,6 +11,8 @@ public sealed class GameRun : IDisposable
 {
     readonly string m_folder = Path.Combine(Path.GetTempPath(), "game-run-" + Guid.NewGuid().ToString("N"));
     public DrumUnit Unit;
+    /// <summary>This run's folder: the unit's files in unit/, the app's in user/.</summary>
+    public string Folder => m_folder;
 
     public GameRun()
     {
