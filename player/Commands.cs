@@ -35,7 +35,7 @@ public static class Commands
                 case "key": Input.QueueKey(Enum.Parse<KeyCode>(rest[0], true), true); Input.QueueKey(Enum.Parse<KeyCode>(rest[0], true), false); return "";
                 case "mouse": return Mouse(rest);
                 case "scene": SceneManager.LoadScene(rest[0]); return "";
-                case "dialog": return "no file dialog is open\n";
+                case "dialog": return SFB.StandaloneFileBrowser.Answer(rest) ? "" : "no file dialog is open\n";
                 case "wait": wait_seconds = float.Parse(rest[0], CultureInfo.InvariantCulture); return "";
                 case "quit": PlayerLoop.Quit(); return "";
             }
@@ -95,7 +95,7 @@ public static class Commands
             string line = null;
             var selectable = go.GetComponent<Selectable>();
             if (go.GetComponent<Button>() is Button button)
-                line = "Button " + Quote(button.GetComponentInChildren<TMP_Text>()?.text ?? "");
+                line = "Button " + string.Join(" ", button.GetComponentsInChildren<TMP_Text>().Select(t => Quote(t.text)).DefaultIfEmpty(Quote("")));
             else if (go.GetComponent<Toggle>() is Toggle toggle)
                 line = "Toggle " + (toggle.isOn ? "on" : "off");
             else if (go.GetComponent<Slider>() is Slider slider)

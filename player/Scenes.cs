@@ -85,6 +85,7 @@ public static partial class Scenes
         Opener<MessageBoxPopup>(menu.m_local_firmware_popup);
         PanelButton<ConfigPanel>(menu.m_config_button, ConfigPanelPrefab);
         SettingsButton(menu);
+        FilesButton(menu);
         var quit = Add<Button>(menu.gameObject, "Quit");
         Label(quit, "Quit");
         quit.onClick.AddPersistentListener(menu, nameof(MainMenu.Quit));

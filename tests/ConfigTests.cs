@@ -67,6 +67,8 @@ public class ConfigTests
     {
         using var run = OpenConfigPanel(web: true);
         Assert.Contains("\"Select country...\"", run.Line(k_general + "m_country_button"));
+        // The info that the sync and the opened panel send goes first (the app doesn't wait for it).
+        PlayerLoop.RunFor(1.5f);
 
         Commands.Run("set " + k_general + "m_nickname Drummer42");
         Assert.True(PlayerLoop.RunUntil(() => PlayerInfo().Contains("Drummer42"), 5));
@@ -189,13 +191,15 @@ public class ConfigTests
     public void PairingThatNoDeviceAnswersTimesOut()
     {
         using var run = OpenConfigPanel(web: false);
-        run.Unit.m_pairing_seconds = 2;
+        run.Unit.m_pairing_seconds = 3;
         Run("click " + k_general + "m_pairing_button");
         try
         {
-            // A second of the game's time a frame: the unit's two seconds are over a minute here.
+            // A second of the game's time a frame: a minute passes here before the unit's three seconds.
             Time.captureFramerate = 1;
-            Assert.True(run.Shows("Pairing in progress (0s)"));
+            for (int i = 0; i < 61; i++)
+                PlayerLoop.RunFrame();
+            Assert.Contains("Pairing in progress (0s)", run.Screen);
             Assert.True(run.Shows("Pairing timed out."));
         }
         finally

@@ -14,6 +14,8 @@ public sealed class GameRun : IDisposable
     public WebServer Web;
 
     static GameRun s_current;
+    /// <summary>This run's folder: the unit's files in unit/, the app's in user/.</summary>
+    public string Folder => m_folder;
 
     public GameRun()
     {

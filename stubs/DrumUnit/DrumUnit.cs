@@ -563,7 +563,8 @@ public partial class DrumUnit
 
     HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;
-    if (type == SERVER_REQUEST_SYNC)
+    if (HandleFileMessage(client, type, payload)) { }
+    else if (type == SERVER_REQUEST_SYNC)
       Send(client, BuildSync());
     else if (HandleConfigMessage(client, name, payload))
       return;
@@ -585,25 +586,11 @@ public partial class DrumUnit
     var w = new BinaryWriter(stream);
 
     WriteInfos(w, CLIENT_BEGIN_CACHE_FILE_INFOS, ListFiles("spritekit_cache", "*"), file => w.Write((int)file.Length));
-    WriteInfos(w, CLIENT_BEGIN_DRUMKIT_INFOS, ListFiles("drumkits", "*.a2k"), file =>
-    {
-      WriteFixedString(w, ReadFirstLine(file), 64);
-      w.Write((int)file.Length);
-      w.Write(new byte[] { IsPresetKit(file.Name), 0, 0, 0 }); // is_preset, pad0-2
-    });
-    WriteInfos(w, CLIENT_BEGIN_PIECE_INFOS, ListFiles("pieces", "*.a2p"), file =>
-    {
-      w.Write((int)file.Length);
-      w.Write(new byte[4]); // is_preset, pad0-2
-    });
-    WriteInfos(w, CLIENT_BEGIN_SONG_INFOS, ListFiles("songs", "*"), file =>
-    {
-      w.Write((int)file.Length);
-      w.Write(0.0f);
-      w.Write(new byte[] { 1, 0, 0, 0 }); // enabled, pad0-2
-    });
+    WriteKindInfos(w, CLIENT_BEGIN_DRUMKIT_INFOS);
+    WriteKindInfos(w, CLIENT_BEGIN_PIECE_INFOS);
+    WriteKindInfos(w, CLIENT_BEGIN_SONG_INFOS);
     WriteInfos(w, CLIENT_BEGIN_RECORDING_INFOS, ListFiles("recordings", "*.a2r"), file => w.Write((int)file.Length));
-    WriteInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS, ListFiles("midi_maps", "*"), file => w.Write(new byte[] { file.Name == PRESET_MIDI_MAP ? (byte)1 : (byte)0, 0, 0, 0 })); // is_preset, pad0-2
+    WriteKindInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS);
 
     lock (m_lock)
     {
@@ -611,12 +598,7 @@ public partial class DrumUnit
       WriteStats(w, m_settings);
     }
 
-    w.Write(CLIENT_MEMORY_SIZES);
-    w.Write(FolderSize("drumkits"));
-    w.Write(FolderSize("pieces"));
-    w.Write(FolderSize("recordings"));
-    w.Write(FolderSize("songs"));
-    w.Write(new DriveInfo(Path.GetFullPath(m_folder)).AvailableFreeSpace);
+    WriteMemorySizes(w, true, true, true, true);
 
     WriteActiveMidiMap(w);
     lock (m_lock)

@@ -69,7 +69,7 @@ public partial class DrumUnit
       m_settings.drumkit_name = name;
       SaveSettings();
     }
-    client.Send(BuildKit(name));
+    Send(client, BuildKit(name));
   }
 
   // The kit file's .a2s name and pieces, or null where it is not a kit file the unit can read.

@@ -1,14 +1,13 @@
 // Stand-in for the drum unit's MIDI maps: .a2m files in its midi_maps/ folder, each the bytes of
 // the app's UpdateMidiMapData (196 bytes). The active map is the one the app edits
 // (UPDATE_MIDI_MAP) and gets at each sync; LOAD_MIDI_MAP makes a file the active map and sends it
-// back, SAVE_MIDI_MAP writes the active map under a name, DELETE_FILE of midi_maps/NAME removes a
-// user map. The folder starts with the preset map, which can't be deleted.
+// back, SAVE_MIDI_MAP writes the active map under a name (DELETE_FILE, in Files.cs, removes a user
+// map). The folder starts with the preset map, which can't be deleted.
 using System.IO;
 using System.Net.Sockets;
 
 public partial class DrumUnit
 {
-  const byte SERVER_DELETE_FILE = 51;
   const byte SERVER_LOAD_MIDI_MAP = 74;
   const byte SERVER_SAVE_MIDI_MAP = 75;
   const byte SERVER_UPDATE_MIDI_MAP = 76;
@@ -83,7 +82,7 @@ public partial class DrumUnit
       m_midi_map = payload;
       return;
     }
-    if (type != SERVER_LOAD_MIDI_MAP && type != SERVER_SAVE_MIDI_MAP && type != SERVER_DELETE_FILE)
+    if (type != SERVER_LOAD_MIDI_MAP && type != SERVER_SAVE_MIDI_MAP)
       return;
 
     var name = ReadFixedString(new BinaryReader(new MemoryStream(payload)), 64);
@@ -99,14 +98,12 @@ public partial class DrumUnit
       SetMidiMapName(name);
       var stream = new MemoryStream();
       WriteActiveMidiMap(new BinaryWriter(stream));
-      client.Send(stream.ToArray());
+      Send(client, stream.ToArray());
     }
-    else if (type == SERVER_SAVE_MIDI_MAP)
+    else
     {
       File.WriteAllBytes(MidiMapPath(name), ActiveMidiMap());
       SetMidiMapName(name);
     }
-    else if (name.StartsWith("midi_maps/") && Path.GetFileName(name) != PRESET_MIDI_MAP)
-      File.Delete(MidiMapPath(name));
   }
 }
