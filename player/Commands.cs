@@ -126,7 +126,7 @@ public static class Commands
         return text;
     }
 
-    /// <summary>What else the 3D view shows of an object: its mesh's height span, an image's frame (uv rect).</summary>
+    /// <summary>What else the 3D view shows of an object: its mesh's height span, an image's frame (uv rect), a sprite's name and size.</summary>
     static string Details(GameObject go)
     {
         var text = "";
@@ -135,7 +135,7 @@ public static class Commands
         if (go.GetComponent<RawImage>() is RawImage image)
             text += " uv " + image.uvRect + " size " + ((RectTransform)go.transform).sizeDelta;
         if (go.GetComponent<Image>()?.sprite is Sprite sprite)
-            text += " sprite " + sprite.rect.width + "x" + sprite.rect.height;
+            text += " sprite " + (sprite.name.Length > 0 ? sprite.name + " " : "") + sprite.rect.width + "x" + sprite.rect.height;
         return text;
     }
 

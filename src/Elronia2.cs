@@ -1846,6 +1846,7 @@ public class Elronia2 : MonoBehaviour
       score = new Score();
 
     score.highscore = highscore;
+    score.webserver_updated = webserver_updated;
 
     if (!webserver_updated)
     {
@@ -3242,6 +3243,7 @@ public class Elronia2 : MonoBehaviour
     RIGHT_HAND = 1,
     LEFT_FOOT = 2,
     RIGHT_FOOT = 3,
+    AUTO = 4,
   }
 
   public enum EditKitCommand : byte

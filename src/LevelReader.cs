@@ -374,7 +374,7 @@ public class LevelReader : MonoBehaviour
         // Only handle restart polling when the game is NOT active.
         if (!IsLeaderboardShowing() && (m_inMenuState || m_gameEnded) && m_canRestart && m_canStickRestart)
         {
-            List<Hit> eventQueue = Elronia2.GetInstance().GetHitQueue();
+            Queue<Hit> eventQueue = Elronia2.GetInstance().GetHitQueue();
 
             foreach (Hit h in eventQueue)
             {
@@ -731,7 +731,7 @@ public class LevelReader : MonoBehaviour
         if (!m_gameActive || m_isLocked) return;
 
         // Read strikes from the hit queue
-        List<Hit> eventQueue = Elronia2.GetInstance().GetHitQueue();
+        Queue<Hit> eventQueue = Elronia2.GetInstance().GetHitQueue();
 
         foreach (Hit singleHit in eventQueue)
         {
@@ -1236,7 +1236,7 @@ public class LevelReader : MonoBehaviour
 
     IEnumerator StartSequenceRoutine()
     {
-        Elronia2.GetInstance().StartMetronomeNoSave(80f, shouldLoop: false, disableOnCompletion: true);
+        Elronia2.GetInstance().StartMetronomeNoSave(80f, human_click: false, minigame_countdown: true);
         // Waiting for song time below 0.1 s means a time left over from an earlier run cannot let
         // several phases fire on their first frames.
         yield return new WaitUntil(() => Elronia2.GetInstance().GetSongTimeClient() < 0.1f); 

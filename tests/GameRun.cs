@@ -26,6 +26,8 @@ public sealed class GameRun : IDisposable
         Environment.SetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS", "127.0.0.1");
         Environment.SetEnvironmentVariable("UNITY_HOSTS", "leaderboard.example:8080=127.0.0.1:8090,elronia.example=127.0.0.1:8090");
         PlayerLoop.Reset();
+        // a fresh start has no scene fade running (a test may have ended during one)
+        typeof(SceneFader).GetField("s_is_fade_running", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
         PlayerPrefs.Reload();
         Scenes.Register();
         PlayerLoop.LoadScene("main_menu");

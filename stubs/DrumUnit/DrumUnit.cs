@@ -391,7 +391,7 @@ public partial class DrumUnit
     writer.Write(new byte[] { (byte)'A', (byte)'E', (byte)'R', 0 });
     writer.Write((uint)Interlocked.Increment(ref m_hit_packet_idx));
     writer.Write(idx);
-    writer.Write((float)m_clock.Elapsed.TotalSeconds);
+    writer.Write(SongTime());
     writer.Write(speed);
     writer.Write(limb);
     writer.Write((byte)0);
@@ -560,6 +560,7 @@ public partial class DrumUnit
     var name = s_server_messages.TryGetValue(type, out message) ? message.name : "UNKNOWN";
     Log("recv " + type + " " + name);
     KitMessage(client, type, payload);
+    ChallengeMessage(type, payload);
 
     HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;
@@ -578,8 +579,8 @@ public partial class DrumUnit
     }
   }
 
-  // Everything the app needs to be synced, with CLIENT_SYNC_SETTINGS last since it marks the app
-  // as SYNCED.
+  // Everything the app needs to be synced, with CLIENT_SYNC_SETTINGS after the infos since it marks
+  // the app as SYNCED, then the minigame scores (submitting one needs the player id it carries).
   byte[] BuildSync()
   {
     var stream = new MemoryStream();
@@ -608,6 +609,7 @@ public partial class DrumUnit
       w.Write(CLIENT_SYNC_SETTINGS);
       WriteSyncSettings(w, m_settings);
     }
+    WriteMinigameScores(w);
 
     Log("sync sent");
     return stream.ToArray();

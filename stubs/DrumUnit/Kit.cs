@@ -145,8 +145,9 @@ public partial class DrumUnit
     return true;
   }
 
-  public void Markers(float[] m)
+  public void Markers(float[] m, float song_time = 0.0f)
   {
+    m_last_markers = m;
     var stream = new MemoryStream();
     var w = new BinaryWriter(stream);
     w.Write(new byte[] { (byte)'A', (byte)'E', (byte)'R', 1 });
@@ -159,7 +160,7 @@ public partial class DrumUnit
     w.Write(m[20]);
     w.Write(m[21]);
     w.Write(m[22]);
-    w.Write(0.0f); // song time
+    w.Write(song_time);
     m_udp_socket.SendTo(stream.ToArray(), m_app_udp_ep);
   }
 }

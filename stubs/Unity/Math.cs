@@ -51,6 +51,7 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0, 0);
         public static Vector2 one => new Vector2(1, 1);
         public float sqrMagnitude => x * x + y * y;
+        public float magnitude => Mathf.Sqrt(x * x + y * y);
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
@@ -400,6 +401,11 @@ namespace UnityEngine
         public static Color grey => new Color(0.5f, 0.5f, 0.5f);
         public static Color gray => grey;
         public static Color clear => new Color(0, 0, 0, 0);
+        public static Color HSVToRGB(float h, float s, float v)
+        {
+            float k(float n) { var m = (n + h * 6f) % 6f; return v - v * s * Mathf.Max(0f, Mathf.Min(Mathf.Min(m, 4f - m), 1f)); }
+            return new Color(k(5f), k(3f), k(1f));
+        }
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -415,6 +421,11 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color c) => ((Color32)c).r.ToString("X2") + ((Color32)c).g.ToString("X2") + ((Color32)c).b.ToString("X2");
     }
 
     public struct Color32

@@ -290,11 +290,13 @@ namespace UnityEngine
         public Material material { get => materials.Length > 0 ? materials[0] : null; set { materials = new[] { value }; } }
     }
     public class MeshRenderer : Renderer { }
-    public class SpriteRenderer : Renderer { public Sprite sprite; public Color color = Color.white; }
+    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public class SpriteRenderer : Renderer { public Sprite sprite; public Color color = Color.white; public SpriteDrawMode drawMode; public Vector2 size = Vector2.one; }
     public class LineRenderer : Renderer
     {
         Vector3[] m_positions = new Vector3[0];
         public float startWidth, endWidth;
+        public int numCapVertices, numCornerVertices;
         public Color startColor = Color.white, endColor = Color.white;
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
         public void SetPosition(int i, Vector3 p) => m_positions[i] = p;
@@ -311,6 +313,16 @@ namespace UnityEngine
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
     }
     public class SphereCollider : Collider { }
+    public class BoxCollider2D : Collider { public Vector2 size = Vector2.one; }
+    public enum RigidbodyType2D { Dynamic, Kinematic, Static }
+    public class Rigidbody2D : Component
+    {
+        public RigidbodyType2D bodyType;
+        public Vector2 linearVelocity;
+        public float angularVelocity, gravityScale = 1f;
+        public void AddTorque(float torque) => angularVelocity += torque;
+    }
+    public static class Physics2D { public static float defaultContactOffset = 0.01f; }
     public class CapsuleCollider : Collider { }
 
     public static class Graphics

@@ -295,10 +295,11 @@ namespace TMPro
         public bool enableWordWrapping = true;
         public TextOverflowModes overflowMode;
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
+        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
+    public class TextMeshPro : TMP_Text { public int sortingOrder; }
 
     public class TMP_InputField : Selectable
     {
