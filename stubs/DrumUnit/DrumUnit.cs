@@ -378,7 +378,7 @@ public partial class DrumUnit
     else if (parts[0] == "hit" && parts.Length == 4 && int.TryParse(parts[1], out idx) && byte.TryParse(parts[2], out limb)
         && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
       Hit(idx, limb, speed);
-    else if (!KitCommand(parts))
+    else if (!KitCommand(parts) && !PlayCommand(parts))
       Log("unknown command");
     return true;
   }
@@ -397,6 +397,7 @@ public partial class DrumUnit
     writer.Write((byte)0);
     writer.Write((ushort)0);
     m_udp_socket.SendTo(stream.ToArray(), m_app_udp_ep);
+    Played(stream.ToArray());
     Log("hit " + idx + " " + limb + " " + speed.ToString(CultureInfo.InvariantCulture) + " sent");
   }
 
@@ -507,6 +508,7 @@ public partial class DrumUnit
       m_settings.num_sessions++;
       SaveSettings();
     }
+    var session = Stopwatch.StartNew();
 
     var buf = new byte[8192];
     byte type = 0;
@@ -550,6 +552,7 @@ public partial class DrumUnit
         m_client = null;
     }
     client.Close();
+    EndSession(session);
     Log("app disconnected");
   }
 
@@ -564,6 +567,7 @@ public partial class DrumUnit
     HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;
     if (HandleFileMessage(client, type, payload)) { }
+    else if (HandlePlayMessage(client, type, payload)) { }
     else if (type == SERVER_REQUEST_SYNC)
       Send(client, BuildSync());
     else if (HandleConfigMessage(client, name, payload))

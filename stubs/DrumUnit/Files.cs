@@ -135,7 +135,6 @@ public partial class DrumUnit
         Log("recording " + m_recording_playing + " stopped");
         m_recording_playing = null;
         return true;
-      case "LOAD_PLAYLIST":
       case "UPDATE_PLAYLISTS":
       {
         // Playlist 0 holds every song in songs/.

@@ -159,7 +159,9 @@ public partial class DrumUnit
     w.Write(m[20]);
     w.Write(m[21]);
     w.Write(m[22]);
-    w.Write(0.0f); // song time
+    w.Write(SongTime()); // song time
     m_udp_socket.SendTo(stream.ToArray(), m_app_udp_ep);
+    m_markers = m;
+    Played(stream.ToArray());
   }
 }

@@ -200,6 +200,12 @@ namespace UnityEngine.Video
     }
 }
 
+// Imported by the levels' scripts, none of whose types they call: the mixer asset stands for it.
+namespace UnityEngine.Audio
+{
+    public class AudioMixer : Object { }
+}
+
 namespace UnityTemplateProjects
 {
     using UnityEngine;

@@ -299,6 +299,27 @@ namespace UnityEngine
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
         public void SetPosition(int i, Vector3 p) => m_positions[i] = p;
         public void SetPositions(Vector3[] p) { m_positions = (Vector3[])p.Clone(); }
+        public Gradient colorGradient;
+    }
+
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys { get; private set; }
+        public GradientAlphaKey[] alphaKeys { get; private set; }
+        public void SetKeys(GradientColorKey[] color_keys, GradientAlphaKey[] alpha_keys) { colorKeys = color_keys; alphaKeys = alpha_keys; }
+    }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha, time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
     public class Collider : Component
