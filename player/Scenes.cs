@@ -18,6 +18,7 @@ public static partial class Scenes
         PlayerLoop.SetExecutionOrder(typeof(TabsManager), -50);
         PlayerLoop.RegisterScene("main_menu", MainMenuScene);
         RegisterChallenges();
+        PlayerLoop.RegisterScene("level00", Level00Scene);
 
         // The start points the unit's discovery and the code's web hosts at this machine.
         if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)
@@ -88,6 +89,7 @@ public static partial class Scenes
         SettingsButton(menu);
         FilesButton(menu);
         ChallengeButton(menu);
+        PlayButtons(menu);
         var quit = Add<Button>(menu.gameObject, "Quit");
         Label(quit, "Quit");
         quit.onClick.AddPersistentListener(menu, nameof(MainMenu.Quit));

@@ -1,7 +1,7 @@
 // The drum unit stand-in's part for the minigames: the games' sound effects (LOAD_SFX, PLAY_SFX,
-// UNLOAD_SFX: accepted and logged, no sound), the minigame countdown (METRONOME_START_NO_SAVE with
-// minigame_countdown set: marker packets carrying the song time of its four beats, then song time
-// 0 as the metronome stops itself; METRONOME_STOP ends it early), the song time of a lesson
+// UNLOAD_SFX: accepted and logged, no sound), the minigame countdown (started from Play.cs's
+// METRONOME_START_NO_SAVE with minigame_countdown set: marker packets carrying the song time of its
+// four beats, then song time 0 as the metronome stops itself; METRONOME_STOP ends it early), the song time of a lesson
 // (LESSON_START: marker packets with the song time from 0 until LESSON_STOP; Tower plays on one),
 // hits stamped with the song time while one runs, and the high scores
 // (SAVE_MINIGAME_SCORE stores the score with its uploaded flag in minigame_scores.json; sync sends
@@ -15,8 +15,6 @@ using System.Threading;
 
 public partial class DrumUnit
 {
-  const byte SERVER_METRONOME_START_NO_SAVE = 66;
-  const byte SERVER_METRONOME_STOP = 67;
   const byte SERVER_LESSON_START = 72;
   const byte SERVER_LESSON_STOP = 73;
   const byte SERVER_LOAD_SFX = 126;
@@ -31,7 +29,6 @@ public partial class DrumUnit
     public bool webserver_updated;
   }
 
-  float[] m_last_markers = new float[23];
   int m_countdown_run;
   readonly Stopwatch m_song_clock = new Stopwatch();
 
@@ -46,23 +43,12 @@ public partial class DrumUnit
         Log("sfx " + ReadFixedString(r, 64) + (type == SERVER_LOAD_SFX ? " loaded" : type == SERVER_PLAY_SFX ? " played" : " unloaded"));
         break;
 
-      case SERVER_METRONOME_START_NO_SAVE:
-        {
-          float tempo = r.ReadSingle();
-          r.ReadByte(); // human_click
-          if (r.ReadByte() != 0 && tempo > 0)
-            StartSongTime(4 * 60.0f / tempo);
-        }
-        break;
-
       case SERVER_LESSON_START:
         StartSongTime(float.MaxValue);
         break;
 
-      case SERVER_METRONOME_STOP:
       case SERVER_LESSON_STOP:
-        Interlocked.Increment(ref m_countdown_run);
-        m_song_clock.Reset();
+        StopSongTime();
         break;
 
       case SERVER_SAVE_MINIGAME_SCORE:
@@ -93,13 +79,13 @@ public partial class DrumUnit
       {
         while (run == m_countdown_run && m_song_clock.Elapsed.TotalSeconds < seconds)
         {
-          Markers(m_last_markers, SongTime());
+          Markers(m_markers);
           Thread.Sleep(16);
         }
         if (run == m_countdown_run)
         {
           m_song_clock.Reset();
-          Markers(m_last_markers, 0.0f);
+          Markers(m_markers);
         }
       }
       catch (SocketException) { }
@@ -107,10 +93,16 @@ public partial class DrumUnit
     });
   }
 
-  // A hit's timestamp: the song time while one runs, else the unit's clock.
-  float SongTime()
+  void StopSongTime()
   {
-    return (float)(m_song_clock.IsRunning ? m_song_clock : m_clock).Elapsed.TotalSeconds;
+    Interlocked.Increment(ref m_countdown_run);
+    m_song_clock.Reset();
+  }
+
+  // A hit's timestamp: the song time while one runs, else the unit's clock.
+  float HitTime()
+  {
+    return m_playing != null || m_song_clock.IsRunning ? SongTime() : (float)m_clock.Elapsed.TotalSeconds;
   }
 
   string MinigameScoresPath()

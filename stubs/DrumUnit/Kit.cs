@@ -145,9 +145,8 @@ public partial class DrumUnit
     return true;
   }
 
-  public void Markers(float[] m, float song_time = 0.0f)
+  public void Markers(float[] m)
   {
-    m_last_markers = m;
     var stream = new MemoryStream();
     var w = new BinaryWriter(stream);
     w.Write(new byte[] { (byte)'A', (byte)'E', (byte)'R', 1 });
@@ -160,7 +159,9 @@ public partial class DrumUnit
     w.Write(m[20]);
     w.Write(m[21]);
     w.Write(m[22]);
-    w.Write(song_time);
+    w.Write(SongTime()); // song time
     m_udp_socket.SendTo(stream.ToArray(), m_app_udp_ep);
+    m_markers = m;
+    Played(stream.ToArray());
   }
 }
