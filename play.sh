@@ -9,6 +9,9 @@ dotnet build player/Player.csproj -nologo -v q -clp:ErrorsOnly
 dotnet build stubs/DrumUnit/DrumUnit.csproj -nologo -v q -clp:ErrorsOnly
 dotnet build stubs/WebServer/WebServer.csproj -nologo -v q -clp:ErrorsOnly
 mkdir -p .run
+# The lessons that ship with the game go into the app's lessons/ folder (Elronia2.GetPath).
+mkdir -p "${UNITY_PERSISTENT_DATA_PATH:-userdata}/lessons"
+cp -u src/lessons/*.dat "${UNITY_PERSISTENT_DATA_PATH:-userdata}/lessons/"
 rm -f .run/unit.in
 mkfifo .run/unit.in
 export ELRONIA_DISCOVERY_ADDRESS=127.0.0.1

@@ -954,6 +954,17 @@ public class Notation : MonoBehaviour
         public int num_mishits;
     }
 
+    // The slots of GetHitCounts: the grades of the notes' high nibbles, then the note count.
+    public enum HitType
+    {
+        MISHIT = 0,
+        MISSED,
+        EARLY,
+        LATE,
+        PERFECT,
+        NUM_TYPES,
+    };
+
     [Serializable]
     public struct Glyph
     {

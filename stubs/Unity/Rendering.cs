@@ -1,7 +1,8 @@
 // Stand-in for Unity's rendering, physics shapes and media types (Camera, Light, Renderer,
 // Material, Shader, Texture, Sprite, Mesh, Collider, Graphics, GL, URP's Volume and camera data,
-// Video and Audio): data holders that keep what is set and give it back, and draw nothing. Camera
-// point conversions use real projection math.
+// Video and Audio, UnityEngine.Audio): data holders that keep what is set and give it back, and
+// draw nothing (a ScreenCapture screenshot is a blank PNG). Camera point conversions use real
+// projection math.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -196,6 +197,52 @@ namespace UnityEngine
         }
     }
 
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D tex, byte[] data, bool mark_non_readable) => tex.LoadImage(data, mark_non_readable);
+    }
+
+    /// <summary>A screenshot is a blank (black) PNG of the screen's size: nothing is drawn here.</summary>
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename)
+        {
+            var raw = new System.IO.MemoryStream();
+            for (int y = 0; y < Screen.height; y++)
+                raw.Write(new byte[1 + Screen.width * 3]);
+            var z = new System.IO.MemoryStream();
+            using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Optimal, true))
+                raw.WriteTo(zs);
+            var png = new System.IO.MemoryStream();
+            png.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 });
+            var ihdr = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr, Screen.width);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), Screen.height);
+            ihdr[8] = 8; ihdr[9] = 2; // 8-bit RGB
+            Chunk(png, "IHDR", ihdr);
+            Chunk(png, "IDAT", z.ToArray());
+            Chunk(png, "IEND", new byte[0]);
+            System.IO.File.WriteAllBytes(filename, png.ToArray());
+        }
+
+        static void Chunk(System.IO.Stream png, string type, byte[] data)
+        {
+            var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            var len = new byte[4];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(len, data.Length);
+            png.Write(len);
+            png.Write(body);
+            uint crc = 0xffffffff;
+            foreach (var b in body)
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xedb88320 & (uint)-(int)(crc & 1));
+            }
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(len, ~crc);
+            png.Write(len);
+        }
+    }
+
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
@@ -365,4 +412,9 @@ namespace UnityEngine.Rendering.Universal
 namespace UnityEngine
 {
     public class ScriptableObject : Object { }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixer : Object { }
 }

@@ -2,6 +2,7 @@
 // RectTransform, Canvas, CanvasGroup, CanvasRenderer) and TextMesh Pro (TMPro): controls keep their
 // values and fire their events as Unity does (onClick, onValueChanged, onEndEdit; the
 // SetXWithoutNotify calls don't fire). Nothing is drawn; the player's `show` reads them.
+// Unity.VectorGraphics' SVGImage is a graphic that keeps its sprite.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -271,6 +272,14 @@ namespace UnityEngine.UI
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
         Vector2 m_normalized = new Vector2(0, 1);
         public Vector2 normalizedPosition { get => m_normalized; set { m_normalized = value; onValueChanged.Invoke(value); } }
+    }
+}
+
+namespace Unity.VectorGraphics
+{
+    public class SVGImage : UnityEngine.UI.MaskableGraphic
+    {
+        public UnityEngine.Sprite sprite;
     }
 }
 
