@@ -693,8 +693,8 @@ public class Notation : MonoBehaviour
                         if (curr_bar_idx2 == curr_bar_idx)
                         {
                             // context_song_start becomes the beat index of the first note of the
-                            // current bar, so the beatstamp lookups below begin at that bar.
-                            context_song_start = k - m_bars[curr_bar_idx2].notes.Length + 1;
+                            // previous bar (context_bar_start), where the loop below begins.
+                            context_song_start = k - m_bars[curr_bar_idx2 - 1].notes.Length + 1;
                             break;
                         }
                     }

@@ -378,7 +378,7 @@ public partial class DrumUnit
     else if (parts[0] == "hit" && parts.Length == 4 && int.TryParse(parts[1], out idx) && byte.TryParse(parts[2], out limb)
         && float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
       Hit(idx, limb, speed);
-    else if (!KitCommand(parts))
+    else if (!KitCommand(parts) && !LessonCommand(parts))
       Log("unknown command");
     return true;
   }

@@ -3,8 +3,10 @@
 // packets (the last typed markers) carrying the song time, from minus one bar's count-in, at the
 // lesson's time scale; hits carry it as their timestamp. With no lesson the song time is
 // k_no_song_time, which the unit also sends at each sync so the app knows no lesson plays.
+// Typed: `gesture TYPE` (both sticks above the left shoulder 1, long 2; the right shoulder 3, long 4).
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Threading;
 
 public partial class DrumUnit
@@ -12,6 +14,7 @@ public partial class DrumUnit
   const byte SERVER_LESSON_START = 72;
   const byte SERVER_LESSON_STOP = 73;
   const float k_no_song_time = -1000000.0f;
+  const byte CLIENT_GESTURE_TRIGGERED = 40;
 
   readonly Stopwatch m_lesson_clock = new Stopwatch();
   volatile bool m_lesson_playing;
@@ -62,6 +65,18 @@ public partial class DrumUnit
   }
 
   // Each lesson's stream ends with it, or with the app's connection (which stops the lesson).
+  bool LessonCommand(string[] parts)
+  {
+    byte gesture;
+    if (parts[0] != "gesture" || parts.Length != 2 || !byte.TryParse(parts[1], out gesture))
+      return false;
+    Socket client;
+    lock (m_lock) client = m_client;
+    if (client != null)
+      Send(client, new byte[] { CLIENT_GESTURE_TRIGGERED, gesture, 0 });
+    return true;
+  }
+
   void StreamLessonMarkers(int id)
   {
     while (m_lesson_playing && id == m_lesson_id && IsClientConnected)
@@ -76,7 +91,7 @@ public partial class DrumUnit
   void SendMarkers()
   {
     try { Markers(m_last_markers); }
-    catch (System.Net.Sockets.SocketException) { }
+    catch (SocketException) { }
     catch (System.ObjectDisposedException) { }
   }
 }
