@@ -19,6 +19,7 @@ public static partial class Scenes
         PlayerLoop.RegisterScene("main_menu", MainMenuScene);
         RegisterChallenges();
         PlayerLoop.RegisterScene("level00", Level00Scene);
+        RegisterLessonScene();
 
         // The start points the unit's discovery and the code's web hosts at this machine.
         if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)

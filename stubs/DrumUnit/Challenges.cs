@@ -1,8 +1,7 @@
 // The drum unit stand-in's part for the minigames: the games' sound effects (LOAD_SFX, PLAY_SFX,
 // UNLOAD_SFX: accepted and logged, no sound), the minigame countdown (started from Play.cs's
 // METRONOME_START_NO_SAVE with minigame_countdown set: marker packets carrying the song time of its
-// four beats, then song time 0 as the metronome stops itself; METRONOME_STOP ends it early), the song time of a lesson
-// (LESSON_START: marker packets with the song time from 0 until LESSON_STOP; Tower plays on one),
+// four beats, then song time 0 as the metronome stops itself; METRONOME_STOP ends it early) (a lesson's, which Tower plays on, is Lesson.cs's),
 // hits stamped with the song time while one runs, and the high scores
 // (SAVE_MINIGAME_SCORE stores the score with its uploaded flag in minigame_scores.json; sync sends
 // each back as ADD_MINIGAME_SCORE).
@@ -15,8 +14,6 @@ using System.Threading;
 
 public partial class DrumUnit
 {
-  const byte SERVER_LESSON_START = 72;
-  const byte SERVER_LESSON_STOP = 73;
   const byte SERVER_LOAD_SFX = 126;
   const byte SERVER_PLAY_SFX = 127;
   const byte SERVER_UNLOAD_SFX = 128;
@@ -43,13 +40,6 @@ public partial class DrumUnit
         Log("sfx " + ReadFixedString(r, 64) + (type == SERVER_LOAD_SFX ? " loaded" : type == SERVER_PLAY_SFX ? " played" : " unloaded"));
         break;
 
-      case SERVER_LESSON_START:
-        StartSongTime(float.MaxValue);
-        break;
-
-      case SERVER_LESSON_STOP:
-        StopSongTime();
-        break;
 
       case SERVER_SAVE_MINIGAME_SCORE:
         {
@@ -102,7 +92,7 @@ public partial class DrumUnit
   // A hit's timestamp: the song time while one runs, else the unit's clock.
   float HitTime()
   {
-    return m_playing != null || m_song_clock.IsRunning ? SongTime() : (float)m_clock.Elapsed.TotalSeconds;
+    return m_playing != null || m_lesson_playing || m_song_clock.IsRunning ? SongTime() : (float)m_clock.Elapsed.TotalSeconds;
   }
 
   string MinigameScoresPath()

@@ -564,6 +564,7 @@ public partial class DrumUnit
     Log("recv " + type + " " + name);
     KitMessage(client, type, payload);
     ChallengeMessage(type, payload);
+    LessonMessage(type, payload);
 
     HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;
