@@ -333,9 +333,9 @@ public class Level03 : MonoBehaviour
         if (m_curr_idx != 128)
         {
             // testing with keyboard
-            if (Input.GetKeyDown(KeyCode.Z)) ProcessHit(new Elronia2.Hit { speed = 1.0f, limb = Elronia2.Limb.LEFT_HAND });
-            else if (Input.GetKeyDown(KeyCode.X)) ProcessHit(new Elronia2.Hit { speed = 1.0f, limb = Elronia2.Limb.RIGHT_HAND });
-            else if (Input.GetKeyDown(KeyCode.C)) ProcessHit(new Elronia2.Hit { speed = 1.0f, limb = Elronia2.Limb.RIGHT_FOOT });
+            if (Input.GetKeyDown(KeyCode.Z)) ProcessHit(new Elronia2.Hit { speed = 2.0f, limb = Elronia2.Limb.LEFT_HAND });
+            else if (Input.GetKeyDown(KeyCode.X)) ProcessHit(new Elronia2.Hit { speed = 2.0f, limb = Elronia2.Limb.RIGHT_HAND });
+            else if (Input.GetKeyDown(KeyCode.C)) ProcessHit(new Elronia2.Hit { speed = 2.0f, limb = Elronia2.Limb.RIGHT_FOOT });
 
             foreach (Elronia2.Hit hit in Elronia2.GetInstance().GetHitQueue())
                 ProcessHit(hit);

@@ -108,7 +108,7 @@ public class WamPipe : MonoBehaviour {
             if (hit) {
                 // Starts the descent at the height the mole already has. From MOVING_UP at t =
                 // 0.6, it starts 0.4 of the way down.
-                m_state_time = (m_state == State.UP) ? 0.0f : (1.0f - t) * TRANSITION_DURATION;
+                m_state_time = (m_state == State.UP) ? 0.0f : (1.0f - t) * 3.0f * TRANSITION_DURATION;
                 SetState(State.MOVING_DOWN);
                 // A hit mole sinks three times as slowly: 0.45 s instead of 0.15 s.
                 m_state_duration *= 3.0f;
@@ -120,7 +120,7 @@ public class WamPipe : MonoBehaviour {
         }
 
         Vector3 l = m_left_pupil.transform.localPosition;
-        Vector3 r = m_left_pupil.transform.localPosition;
+        Vector3 r = m_right_pupil.transform.localPosition;
         if (m_animate_eyes) {
             // Pupils circle at 20 radians per second with a radius of 0.15.
             float alpha = Time.time * 20;

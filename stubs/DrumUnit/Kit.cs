@@ -89,7 +89,7 @@ public partial class DrumUnit
 
   byte[] BuildKit(string name)
   {
-    var kit = ReadKit(name) ?? ("", s_standard_kit.Select(l => l.Split(' ')).ToArray());
+    var kit = HiddenKit(name) ?? ReadKit(name) ?? ("", s_standard_kit.Select(l => l.Split(' ')).ToArray());
     var pieces = kit.pieces;
     var stream = new MemoryStream();
     var w = new BinaryWriter(stream);
@@ -139,7 +139,7 @@ public partial class DrumUnit
     if (parts[0] == "choke" && numbers.Length == 1)
       Hit(-(int)numbers[0], 1, 0.0f);
     else if (parts[0] == "markers" && numbers.Length == 23)
-      Markers(numbers);
+      Markers(m_last_markers = numbers);
     else
       return false;
     return true;
@@ -159,7 +159,7 @@ public partial class DrumUnit
     w.Write(m[20]);
     w.Write(m[21]);
     w.Write(m[22]);
-    w.Write(0.0f); // song time
+    w.Write(SongTime()); // song time
     m_udp_socket.SendTo(stream.ToArray(), m_app_udp_ep);
   }
 }

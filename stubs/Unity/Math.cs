@@ -41,6 +41,27 @@ namespace UnityEngine
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
         public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return from + (to - from) * t; }
+        public static float DeltaAngle(float current, float target) { var d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
+        public static float MoveTowardsAngle(float current, float target, float max_delta)
+        {
+            var d = DeltaAngle(current, target);
+            return Abs(d) <= max_delta ? current + d : current + Math.Sign(d) * max_delta;
+        }
+        /// <summary>Smooth gradient noise in 0..1 (0.5 at whole coordinates), the same for the same point.</summary>
+        public static float PerlinNoise(float x, float y)
+        {
+            int x0 = FloorToInt(x), y0 = FloorToInt(y);
+            float fx = x - x0, fy = y - y0, u = fx * fx * fx * (fx * (fx * 6f - 15f) + 10f), v = fy * fy * fy * (fy * (fy * 6f - 15f) + 10f);
+            float Grad(int ix, int iy, float dx, float dy)
+            {
+                uint h = (uint)(ix * 374761393 + iy * 668265263);
+                h = (h ^ (h >> 13)) * 1274126177u;
+                float a = (h & 0xffff) / 65536f * 2f * (float)Math.PI;
+                return Cos(a) * dx + Sin(a) * dy;
+            }
+            float n = Lerp(Lerp(Grad(x0, y0, fx, fy), Grad(x0 + 1, y0, fx - 1, fy), u), Lerp(Grad(x0, y0 + 1, fx, fy - 1), Grad(x0 + 1, y0 + 1, fx - 1, fy - 1), u), v);
+            return Clamp01(0.5f + n * 0.7071f);
+        }
         public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     }
 
@@ -396,6 +417,7 @@ namespace UnityEngine
         public static Color red => new Color(1, 0, 0);
         public static Color green => new Color(0, 1, 0);
         public static Color blue => new Color(0, 0, 1);
+        public static Color magenta => new Color(1, 0, 1);
         public static Color yellow => new Color(1, 0.92f, 0.016f);
         public static Color grey => new Color(0.5f, 0.5f, 0.5f);
         public static Color gray => grey;

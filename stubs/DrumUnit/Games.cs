@@ -1,0 +1,66 @@
+// Stand-in for the drum unit (its minigame side): the hidden kits that the drum-game levels load by
+// name (not listed with the player's kits), and the metronome's song clock. While the metronome
+// runs (METRONOME_START / METRONOME_START_NO_SAVE until METRONOME_STOP), the unit streams marker
+// packets (the last typed markers) that carry the time since the metronome started as the song
+// time, as the unit's tracking stream does.
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+
+public partial class DrumUnit
+{
+  const byte SERVER_METRONOME_START = 65;
+  const byte SERVER_METRONOME_START_NO_SAVE = 66;
+  const byte SERVER_METRONOME_STOP = 67;
+
+  // The hidden kits, in the text form of drumkits/ (Kit.cs): a practice kit for the speed and
+  // sticking games (kick, snare, hi-hats with their pedal), five lane drums for the zombies, five
+  // pipe drums for whack-a-mole, and eight xylophone keys.
+  static readonly string[][] s_hidden_kits =
+  {
+    new[] { "hidden_wfd.a2k", "KICK1 0.1 0 0.35 0 0 0", "SNARE1 -0.1 0.65 0.3 10 0 0", "HIHATS -0.45 0.9 0.35 0 0 0 -0.3 0 0.25 0 0 0" },
+    new[] { "hidden_zbs.a2k" }.Concat(Enumerable.Range(0, 5).Select(i => "CUSTOM_HAND " + (-0.4 + i * 0.2).ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture) + " 0.7 0.4 10 0 0")).ToArray(),
+    new[] { "hidden_wam.a2k" }.Concat(Enumerable.Range(0, 5).Select(i => "CUSTOM_HAND " + (-0.4 + i * 0.2).ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture) + " 0.6 0.35 0 0 0")).ToArray(),
+    new[] { "hidden_xylo.a2k" }.Concat(Enumerable.Range(0, 8).Select(i => "CUSTOM_HAND " + (-0.35 + i * 0.1).ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture) + " 0.7 0.3 0 0 0")).ToArray(),
+  };
+
+  float[] m_last_markers = new float[23];
+  Stopwatch m_song_clock;
+
+  (string a2s_name, string[][] pieces)? HiddenKit(string name)
+  {
+    var kit = s_hidden_kits.FirstOrDefault(k => k[0] == name);
+    return kit == null ? ((string, string[][])?)null : ("", kit.Skip(1).Select(l => l.Split(' ')).ToArray());
+  }
+
+  float SongTime()
+  {
+    var clock = m_song_clock;
+    return clock == null ? 0.0f : (float)clock.Elapsed.TotalSeconds;
+  }
+
+  void GameMessage(byte type)
+  {
+    if (type == SERVER_METRONOME_START || type == SERVER_METRONOME_START_NO_SAVE)
+    {
+      var clock = Stopwatch.StartNew();
+      m_song_clock = clock;
+      StartThread(() =>
+      {
+        // about 60 packets a second, until the metronome stops, restarts or the app goes
+        try
+        {
+          while (m_song_clock == clock && IsClientConnected)
+          {
+            Markers(m_last_markers);
+            Thread.Sleep(16);
+          }
+        }
+        catch (System.Net.Sockets.SocketException) { }
+        catch (System.ObjectDisposedException) { }
+      });
+    }
+    else if (type == SERVER_METRONOME_STOP)
+      m_song_clock = null;
+  }
+}
