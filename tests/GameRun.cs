@@ -43,6 +43,9 @@ public sealed class GameRun : IDisposable
         return Web;
     }
 
+    /// <summary>No scene fade is running (its overlay is off).</summary>
+    public static bool FadeEnded => !PlayerLoop.RootObjects().Any(g => g.name == "SceneFaderCanvas" && g.activeSelf);
+
     public string UnitFolder => Path.Combine(m_folder, "unit");
 
     public string Screen => Commands.ShowScreen();
@@ -57,7 +60,8 @@ public sealed class GameRun : IDisposable
         // The unit goes away first, so the menu is back to waiting as at a fresh start.
         Unit?.Stop();
         Web?.Stop();
-        Shows("Waiting for connection", 5);
+        // (a level fades back to it; the fade ends before the next run starts)
+        PlayerLoop.RunUntil(() => Screen.Contains("Waiting for connection") && FadeEnded, 5);
         PlayerLoop.Reset();
         if (s_current == this)
             s_current = null;
