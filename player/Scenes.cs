@@ -20,6 +20,7 @@ public static partial class Scenes
         RegisterChallenges();
         PlayerLoop.RegisterScene("level00", Level00Scene);
         RegisterLessonScene();
+        RegisterLevels();
 
         // The start points the unit's discovery and the code's web hosts at this machine.
         if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)

@@ -1,8 +1,8 @@
 // The drum unit stand-in's part for the minigames: the games' sound effects (LOAD_SFX, PLAY_SFX,
-// UNLOAD_SFX: accepted and logged, no sound), the minigame countdown (started from Play.cs's
-// METRONOME_START_NO_SAVE with minigame_countdown set: marker packets carrying the song time of its
-// four beats, then song time 0 as the metronome stops itself; METRONOME_STOP ends it early) (a lesson's, which Tower plays on, is Lesson.cs's),
-// hits stamped with the song time while one runs, and the high scores
+// UNLOAD_SFX: accepted and logged, no sound), the metronome's song time (started from Play.cs's
+// METRONOME_START and METRONOME_START_NO_SAVE: marker packets carrying the time since the metronome
+// started, for a minigame countdown its four beats only; METRONOME_STOP ends it; a lesson's, which
+// Tower plays on, is Lesson.cs's), hits stamped with the song time while one runs, and the high scores
 // (SAVE_MINIGAME_SCORE stores the score with its uploaded flag in minigame_scores.json; sync sends
 // each back as ADD_MINIGAME_SCORE).
 using System.Collections.Generic;

@@ -89,7 +89,7 @@ public partial class DrumUnit
 
   byte[] BuildKit(string name)
   {
-    var kit = ReadKit(name) ?? ("", s_standard_kit.Select(l => l.Split(' ')).ToArray());
+    var kit = HiddenKit(name) ?? ReadKit(name) ?? ("", s_standard_kit.Select(l => l.Split(' ')).ToArray());
     var pieces = kit.pieces;
     var stream = new MemoryStream();
     var w = new BinaryWriter(stream);
