@@ -20,7 +20,7 @@ public partial class DrumUnit
   const int UDP_PORT = 5315;
   const int APP_UDP_PORT = 5316;
 
-  static readonly string[] s_subfolders = { "drumkits", "pieces", "songs", "recordings", "midi_maps", "spritekit_cache", "temp" };
+  static readonly string[] s_subfolders = { "drumkits", "pieces", "songs", "recordings", "midi_maps", "spritekits", "temp" };
   static readonly JsonSerializerOptions s_json_options = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
 
   // The message types it reads and sends (Elronia2.MessageType).
@@ -560,6 +560,7 @@ public partial class DrumUnit
     var name = s_server_messages.TryGetValue(type, out message) ? message.name : "UNKNOWN";
     Log("recv " + type + " " + name);
     KitMessage(client, type, payload);
+    SendFileMessage(client, type, payload);
 
     HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;
@@ -585,7 +586,7 @@ public partial class DrumUnit
     var stream = new MemoryStream();
     var w = new BinaryWriter(stream);
 
-    WriteInfos(w, CLIENT_BEGIN_CACHE_FILE_INFOS, ListFiles("spritekit_cache", "*"), file => w.Write((int)file.Length));
+    WriteInfos(w, CLIENT_BEGIN_CACHE_FILE_INFOS, ListFiles("spritekits", "*"), file => w.Write((int)file.Length));
     WriteKindInfos(w, CLIENT_BEGIN_DRUMKIT_INFOS);
     WriteKindInfos(w, CLIENT_BEGIN_PIECE_INFOS);
     WriteKindInfos(w, CLIENT_BEGIN_SONG_INFOS);

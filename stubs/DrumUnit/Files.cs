@@ -82,6 +82,7 @@ public partial class DrumUnit
         WriteMemorySizes(w, touched[0] != 0, touched[1] != 0, false, touched[2] != 0);
         Send(client, stream.ToArray());
         Log("installation complete");
+        if (payload[4] != 0) InstallFirmware(client); // update_firmware
         return true;
       }
       case "DELETE_FILE":

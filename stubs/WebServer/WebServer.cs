@@ -1,7 +1,8 @@
 // Stand-in for the two web hosts the game calls: the leaderboard server (leaderboard.example:8080)
 // and the firmware downloads (elronia.example). One HTTP server on 127.0.0.1: the leaderboard API
 // that src/LeaderboardClient.cs calls, keeping players and each player's best score per minigame
-// in leaderboard.json in its folder, and the files of its folder's firmware/ under /firmware/.
+// in leaderboard.json in its folder, and the files of its folder's firmware/ under /firmware/ (or,
+// where that has none of the name, the shipped ones of stubs/WebServer/firmware/).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -116,10 +117,13 @@ public class WebServer
     var query = request.QueryString;
     if (request.HttpMethod == "GET" && path.StartsWith("/firmware/"))
     {
-      var root = Path.GetFullPath(Path.Combine(m_folder, "firmware"));
-      var file = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path.Substring("/firmware/".Length))));
-      if (file.StartsWith(root + Path.DirectorySeparatorChar) && File.Exists(file))
-        return File.ReadAllBytes(file);
+      // The folder's own files first, then the shipped ones beside the server (stubs/WebServer/firmware/).
+      foreach (var root in new[] { Path.GetFullPath(Path.Combine(m_folder, "firmware")), Path.Combine(AppContext.BaseDirectory, "firmware") })
+      {
+        var file = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path.Substring("/firmware/".Length))));
+        if (file.StartsWith(root + Path.DirectorySeparatorChar) && File.Exists(file))
+          return File.ReadAllBytes(file);
+      }
       status = 404;
       return new byte[0];
     }
