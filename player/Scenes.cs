@@ -83,7 +83,7 @@ public static partial class Scenes
         Opener<InstallA2zPopup>(menu.m_update_firmware_popup);
         Opener<DownloadFilePopup>(menu.m_download_local_firmware_popup);
         Opener<MessageBoxPopup>(menu.m_local_firmware_popup);
-        Wired(menu.m_update_firmware_button, "Update firmware", menu, nameof(MainMenu.UpdateFirmwarePressed));
+        Wired(menu.m_update_firmware_button, "Update firmware", menu, nameof(MainMenu.UpdateFirmwarePressed)).gameObject.SetActive(false);
         PanelButton<ConfigPanel>(menu.m_config_button, ConfigPanelPrefab);
         SettingsButton(menu);
         FilesButton(menu);

@@ -25,17 +25,17 @@ public class FilesTests
         return run;
     }
 
-    static string Write(string path, byte[] content)
+    internal static string Write(string path, byte[] content)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllBytes(path, content);
         return path;
     }
 
-    static byte[] Text(string text) => Encoding.ASCII.GetBytes(text);
+    internal static byte[] Text(string text) => Encoding.ASCII.GetBytes(text);
 
     /// <summary>An .a2z package: header, then each command ('s' to the unit, 'b' to the unit and a local path, 'c' local only).</summary>
-    static byte[] A2z(int firmware, int app, params (char cmd, string path, string dir, byte[] content)[] commands)
+    internal static byte[] A2z(int firmware, int app, params (char cmd, string path, string dir, byte[] content)[] commands)
     {
         var stream = new MemoryStream();
         var w = new BinaryWriter(stream);

@@ -78,8 +78,8 @@ public class WebServer
     if (m_listener == null)
       return;
     m_listener.Close();
-    m_listener = null;
     m_thread.Join();
+    m_listener = null;
   }
 
   void Loop()
