@@ -98,6 +98,7 @@ public class WebServer
         int status = 200;
         var body = Handle(context.Request, ref status);
         response.StatusCode = status;
+        response.ContentLength64 = body.Length; // so a download's progress can be told
         response.OutputStream.Write(body);
       }
       catch (Exception e) when (e is JsonException || e is KeyNotFoundException || e is FormatException || e is InvalidOperationException)
