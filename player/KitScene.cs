@@ -1,6 +1,7 @@
 // The start's kit objects: the 3D Drumkit and the 2D SpriteKit that a scene shows its kit with, and
 // the Drumkits panel's prefab. The piece, stick and foot prefabs carry the components and named
-// children that the code looks up; their meshes are blank primitives (vertices only).
+// children that the code looks up; their meshes are blank primitives (vertices only). Only the
+// pieces carry colliders (a box about their size), the pedals a "Footboard" one.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -40,7 +41,7 @@ public static partial class Scenes
             drumkit.m_right_stick_prefab = spritekit.m_right_stick_prefab = Stick("RightStick");
             drumkit.m_foot_prefab = Asset("Foot", PrimitiveType.Capsule);
 
-            var kick = Head(Asset("Kick", PrimitiveType.Cylinder));
+            var kick = Collider(Head(Asset("Kick", PrimitiveType.Cylinder)), new Vector3(0.5f, 0.5f, 0.4f), 0.28f);
             PedalPart(kick, new Vector3(0, 0, -0.3f));
             drumkit.m_kick_prefab = kick;
             drumkit.m_kick_slave_prefab = Asset("KickSlave");
@@ -48,7 +49,7 @@ public static partial class Scenes
             drumkit.m_custom_foot_prefab = Asset("CustomFoot");
             PedalPart(drumkit.m_custom_foot_prefab, Vector3.zero);
 
-            var snare = Head(Asset("Snare", PrimitiveType.Cylinder));
+            var snare = Collider(Head(Asset("Snare", PrimitiveType.Cylinder)), new Vector3(0.36f, 0.15f, 0.36f));
             var snare_stand = Part(snare, "Stand").AddComponent<SnareStand>();
             snare_stand.m_holder = Part(snare, "Holder", null, new Vector3(0, -0.1f, 0));
             StandParts(snare_stand);
@@ -60,7 +61,7 @@ public static partial class Scenes
             drumkit.m_floor_tom_14in_prefab = FloorTom("FloorTom14");
             drumkit.m_floor_tom_16in_prefab = FloorTom("FloorTom16");
 
-            var hihats_go = Asset("Hihats");
+            var hihats_go = Collider(Asset("Hihats"), new Vector3(0.36f, 0.1f, 0.36f));
             var hihats = hihats_go.AddComponent<Hihats>();
             hihats.m_hh_top = Part(hihats_go, "Top", PrimitiveType.Cylinder, new Vector3(0, 0.03f, 0));
             hihats.m_hh_top.AddComponent<Cymbal>();
@@ -80,9 +81,9 @@ public static partial class Scenes
             drumkit.m_ride_20in_prefab = Cymbal("Ride20", 0.254f);
             drumkit.m_china_16in_prefab = Cymbal("China16", 0.203f);
             drumkit.m_stack_prefab = Cymbal("Stack", 0.178f);
-            drumkit.m_cowbell_prefab = Asset("Cowbell", PrimitiveType.Cube);
-            drumkit.m_custom_hand_prefab = Asset("CustomHand", PrimitiveType.Cube);
-            drumkit.m_custom_hand_and_foot_prefab = Asset("CustomHandAndFoot", PrimitiveType.Cube);
+            drumkit.m_cowbell_prefab = Collider(Asset("Cowbell", PrimitiveType.Cube), new Vector3(0.15f, 0.1f, 0.15f));
+            drumkit.m_custom_hand_prefab = Collider(Asset("CustomHand", PrimitiveType.Cube), new Vector3(0.15f, 0.1f, 0.15f));
+            drumkit.m_custom_hand_and_foot_prefab = Collider(Asset("CustomHandAndFoot", PrimitiveType.Cube), new Vector3(0.15f, 0.1f, 0.15f));
             PedalPart(Part(drumkit.m_custom_hand_and_foot_prefab, "Foot"), Vector3.zero);
         }
     }
@@ -92,7 +93,18 @@ public static partial class Scenes
     {
         var go = shape is PrimitiveType p ? GameObject.CreatePrimitive(p) : new GameObject();
         go.name = name;
+        if (go.GetComponent<UnityEngine.Collider>() is UnityEngine.Collider collider)
+            Object.DestroyImmediate(collider);
         return go;
+    }
+
+    /// <summary>The piece's collider: a box of the size given, its middle the height given above the piece.</summary>
+    static GameObject Collider(GameObject piece, Vector3 size, float height = 0)
+    {
+        var box = piece.AddComponent<BoxCollider>();
+        box.size = size;
+        box.center = new Vector3(0, height, 0);
+        return piece;
     }
 
     static GameObject Part(GameObject parent, string name, PrimitiveType? shape = null, Vector3 pos = default)
@@ -126,11 +138,13 @@ public static partial class Scenes
     static void PedalPart(GameObject parent, Vector3 pos)
     {
         var go = Part(parent, "Pedal", PrimitiveType.Cube, pos);
+        Collider(Part(go, "Footboard"), new Vector3(0.1f, 0.05f, 0.3f));
         var pedal = go.AddComponent<Pedal>();
         pedal.m_beater = Part(go, "Beater", PrimitiveType.Cylinder, new Vector3(0, 0.3f, 0.2f));
         pedal.m_ik_anchor = Part(go, "IkAnchor", null, new Vector3(0, 0.05f, -0.1f));
         var pressed = Asset("PedalPressed");
         pressed.transform.localPosition = pos;
+        Part(pressed, "Footboard");
         Part(pressed, "Beater", null, new Vector3(0, 0.25f, 0.3f)).transform.localRotation = Quaternion.Euler(40, 0, 0);
         Part(pressed, "IkAnchor", null, new Vector3(0, 0.0f, -0.1f)).transform.localRotation = Quaternion.Euler(20, 0, 0);
         go.AddComponent<PedalAnim>().m_other_root = pressed.transform;
@@ -147,14 +161,14 @@ public static partial class Scenes
     static GameObject RackTom(string name)
     {
         var tom = Asset(name);
-        Head(Part(Part(tom, "Swing").AddComponent<RackTom>().gameObject, "Body", PrimitiveType.Cylinder));
+        Collider(Head(Part(Part(tom, "Swing").AddComponent<RackTom>().gameObject, "Body", PrimitiveType.Cylinder)), new Vector3(0.3f, 0.25f, 0.3f));
         return tom;
     }
 
     /// <summary>A floor tom on legs whose upper part stretches (StandDeform) to reach the tom.</summary>
     static GameObject FloorTom(string name)
     {
-        var tom = Head(Asset(name, PrimitiveType.Cylinder));
+        var tom = Collider(Head(Asset(name, PrimitiveType.Cylinder)), new Vector3(0.4f, 0.4f, 0.4f));
         var leg = Asset("FloorTomLeg", PrimitiveType.Cylinder);
         Part(leg, "LegFoot", null, new Vector3(0, -0.4f, 0));
         Part(leg, "LegTop", null, new Vector3(0, 0.1f, 0));
@@ -164,7 +178,7 @@ public static partial class Scenes
 
     static GameObject Cymbal(string name, float radius)
     {
-        var go = Asset(name, PrimitiveType.Cylinder);
+        var go = Collider(Asset(name, PrimitiveType.Cylinder), new Vector3(2 * radius, 0.03f, 2 * radius));
         go.AddComponent<Cymbal>().m_radius = radius;
         var stand = go.AddComponent<CymbalStand>();
         stand.m_holder_prefab = Asset("Holder");

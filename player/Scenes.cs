@@ -17,6 +17,7 @@ public static partial class Scenes
         // Tabs show their first tab before the panels on them look up their controls.
         PlayerLoop.SetExecutionOrder(typeof(TabsManager), -50);
         PlayerLoop.RegisterScene("main_menu", MainMenuScene);
+        PlayerLoop.RegisterScene("make", MakeScene);
 
         // The start points the unit's discovery and the code's web hosts at this machine.
         if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)
@@ -86,6 +87,7 @@ public static partial class Scenes
         PanelButton<ConfigPanel>(menu.m_config_button, ConfigPanelPrefab);
         SettingsButton(menu);
         FilesButton(menu);
+        MakeButton(menu);
         var quit = Add<Button>(menu.gameObject, "Quit");
         Label(quit, "Quit");
         quit.onClick.AddPersistentListener(menu, nameof(MainMenu.Quit));

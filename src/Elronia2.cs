@@ -2082,7 +2082,7 @@ public class Elronia2 : MonoBehaviour
     var buf = Sockets.StructToBytes(data);
     m_sockets.QueueMessage((byte)MessageType.SERVER_EDIT_KIT, buf);
     m_settings.drumkit_name = (cmd == EditKitCommand.COMMAND_SAVE_A2K ? file_name : "<unsaved>");
-    return m_num_kit_pieces - 1;
+    return cmd == EditKitCommand.COMMAND_SAVE_A2K ? 0 : m_num_kit_pieces - 1;
   }
 
   public void InstallationComplete(InstallationCompleteCallback callback, bool drumkits_touched, bool pieces_touched, bool songs_touched, bool midi_maps_touched, bool update_firmware)

@@ -109,7 +109,7 @@ public class FilesTests
         Assert.Equal("SNARE", File.ReadAllText(Path.Combine(run.Folder, "user/cache/snare.a2p")));
         Assert.Equal("hello", File.ReadAllText(Path.Combine(run.Folder, "user/local/readme.txt")));
         Assert.True(run.Shows("Button \"Rock\""));
-        Assert.Contains("Button \"snare\" \"5.0 B\"", run.Line(k_panel + "PiecesTab/m_scroll_rect/Content/Item(Clone)"));
+        Assert.Contains(run.Screen.Split('\n'), l => l.StartsWith(k_panel + "PiecesTab/m_scroll_rect/Content/Item(Clone)") && l.Contains("Button \"snare\" \"5.0 B\""));
     }
 
     [Fact]

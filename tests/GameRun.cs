@@ -60,6 +60,8 @@ public sealed class GameRun : IDisposable
         Unit?.Stop();
         Web?.Stop();
         Shows("Waiting for connection", 5);
+        // A scene fade runs to its end: its state outlives the scene.
+        PlayerLoop.RunUntil(() => GameObject.Find("SceneFaderCanvas") == null, 5);
         PlayerLoop.Reset();
         if (s_current == this)
             s_current = null;

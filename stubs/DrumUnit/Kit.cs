@@ -3,8 +3,13 @@
 // A kit it can read is a text file in drumkits/: its first line is the kit's .a2s name (empty for
 // a mesh kit), then one piece a line, "TYPE x y z rx ry rz" (a hand drum, or a foot drum for the
 // kicks and CUSTOM_FOOT) or "TYPE hx hy hz hrx hry hrz fx fy fz frx fry frz" (a hand and foot
-// drum); ids count from 0 in line order. Any other kit file gives the standard kit.
+// drum), optionally followed by "| hsx hsy hsz hvol hpan hts fvol fpan fts | SOUND.a2p" (the
+// hotspot, the hand and foot volume, pan and time scale, the sound; without it the hotspot is the
+// hand position, volumes 1, pans 0, time scales 1, the sound type.a2p); ids count from 0 in line
+// order. Any other kit file gives the standard kit. Its pieces/ folder starts with an empty .a2p
+// sound for each piece type.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -46,8 +51,26 @@ public partial class DrumUnit
 
   int m_markers_packet_idx;
 
+  // A piece of the kit it loaded last: its id, type, pose (6 numbers: a hand or foot drum; 12: a
+  // hand and foot drum), hotspot and hand and foot volume, pan and time scale (9 numbers), sound.
+  class KitPiece
+  {
+    public int id;
+    public string type;
+    public float[] pose;
+    public float[] sound;
+    public string a2p;
+  }
+
+  List<KitPiece> m_kit = new List<KitPiece>();
+  string m_kit_a2s_name = "";
+  int m_kit_next_id;
+
   void SeedKits()
   {
+    if (ListFiles("pieces", "*.a2p").Length == 0)
+      foreach (var type in s_drum_types)
+        File.WriteAllBytes(Path.Combine(m_folder, "pieces", type.ToLowerInvariant() + ".a2p"), new byte[0]);
     if (ListFiles("drumkits", "*.a2k").Length > 0)
       return;
     foreach (var kit in s_preset_kits)
@@ -73,24 +96,54 @@ public partial class DrumUnit
   }
 
   // The kit file's .a2s name and pieces, or null where it is not a kit file the unit can read.
-  (string a2s_name, string[][] pieces)? ReadKit(string name)
+  (string a2s_name, KitPiece[] pieces)? ReadKit(string name)
   {
     var path = Path.Combine(m_folder, "drumkits", Path.GetFileName(name));
     if (!File.Exists(path))
       return null;
     var lines = File.ReadAllLines(path);
-    var pieces = lines.Skip(1).Where(l => l.Trim().Length > 0).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToArray();
-    float number;
-    bool readable = lines.Length > 0 && lines[0].All(c => c >= ' ' && c < 127) && pieces.Length > 0 && pieces.All(p =>
-      Array.IndexOf(s_drum_types, p[0]) >= 0 && (p.Length == 7 || p.Length == 13)
-      && p.Skip(1).All(x => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out number)));
-    return readable ? (lines[0].Trim(), pieces) : ((string, string[][])?)null;
+    var pieces = lines.Skip(1).Where(l => l.Trim().Length > 0).Select(ReadPiece).ToArray();
+    bool readable = lines.Length > 0 && lines[0].All(c => c >= ' ' && c < 127) && pieces.Length > 0 && pieces.All(p => p != null);
+    return readable ? (lines[0].Trim(), pieces) : ((string, KitPiece[])?)null;
+  }
+
+  // A piece line (see the top), null where it is none.
+  static KitPiece ReadPiece(string line, int id)
+  {
+    var parts = line.Split('|');
+    var p = parts[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    var pose = ReadNumbers(p.Skip(1));
+    if (p.Length == 0 || Array.IndexOf(s_drum_types, p[0]) < 0 || pose == null || (pose.Length != 6 && pose.Length != 12) || (parts.Length != 1 && parts.Length != 3))
+      return null;
+    var sound = parts.Length == 3 ? ReadNumbers(parts[1].Split(' ', StringSplitOptions.RemoveEmptyEntries)) : pose.Take(3).Concat(new[] { 1.0f, 0.0f, 1.0f, 1.0f, 0.0f, 1.0f }).ToArray();
+    var a2p = parts.Length == 3 ? parts[2].Trim() : p[0].ToLowerInvariant() + ".a2p";
+    if (sound == null || sound.Length != 9 || a2p.Length == 0)
+      return null;
+    return new KitPiece { id = id, type = p[0], pose = pose, sound = sound, a2p = a2p };
+  }
+
+  static float[] ReadNumbers(IEnumerable<string> words)
+  {
+    var numbers = words.Select(x => { float f; return float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f : float.NaN; }).ToArray();
+    return numbers.Any(float.IsNaN) ? null : numbers;
+  }
+
+  static string WritePiece(KitPiece p)
+  {
+    Func<float[], string> join = numbers => string.Join(" ", numbers.Select(f => f.ToString(CultureInfo.InvariantCulture)));
+    return p.type + " " + join(p.pose) + " | " + join(p.sound) + " | " + p.a2p;
   }
 
   byte[] BuildKit(string name)
   {
-    var kit = ReadKit(name) ?? ("", s_standard_kit.Select(l => l.Split(' ')).ToArray());
+    var kit = ReadKit(name) ?? ("", s_standard_kit.Select(ReadPiece).ToArray());
     var pieces = kit.pieces;
+    lock (m_lock)
+    {
+      m_kit = pieces.ToList();
+      m_kit_a2s_name = kit.a2s_name;
+      m_kit_next_id = pieces.Length;
+    }
     var stream = new MemoryStream();
     var w = new BinaryWriter(stream);
 
@@ -100,27 +153,21 @@ public partial class DrumUnit
     WriteFixedString(w, kit.a2s_name, 64);
     foreach (var f in new[] { 35.0f, 0.0f, 1.6f, -1.4f, 25.0f, 0.0f, 0.0f, 0.0f, 0.0f, 0.0f, 0.0f, 0.0f, 0.0f })
       w.Write(f);
-    w.Write(Array.FindIndex(pieces, p => p[0] == "HIHATS"));
+    w.Write(Array.FindIndex(pieces, p => p.type == "HIHATS"));
 
-    for (int id = 0; id < pieces.Length; id++)
+    foreach (var p in pieces)
     {
-      var p = pieces[id];
-      var pose = p.Skip(1).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
-      bool hand_and_foot = pose.Length == 12;
-      bool foot = !hand_and_foot && s_foot_types.Contains(p[0]);
+      bool hand_and_foot = p.pose.Length == 12;
+      bool foot = !hand_and_foot && s_foot_types.Contains(p.type);
       w.Write(hand_and_foot ? CLIENT_ADD_HAND_AND_FOOT_DRUM : foot ? CLIENT_ADD_FOOT_DRUM : CLIENT_ADD_HAND_DRUM);
-      WriteFixedString(w, p[0].ToLowerInvariant() + ".a2p", 64);
-      w.Write(id);
-      w.Write(Array.IndexOf(s_drum_types, p[0]));
-      foreach (var f in pose)
+      WriteFixedString(w, p.a2p, 64);
+      w.Write(p.id);
+      w.Write(Array.IndexOf(s_drum_types, p.type));
+      foreach (var f in p.pose)
         w.Write(f);
-      // the hotspot at the hand position, hand volume, pan and time scale; foot volume, pan and time scale
-      if (!foot)
-        foreach (var f in pose.Take(3).Concat(new[] { 1.0f, 0.0f, 1.0f }))
-          w.Write(f);
-      if (foot || hand_and_foot)
-        foreach (var f in new[] { 1.0f, 0.0f, 1.0f })
-          w.Write(f);
+      // the hotspot, hand volume, pan and time scale; foot volume, pan and time scale
+      foreach (var f in p.sound.Skip(foot ? 6 : 0).Take(hand_and_foot ? 9 : foot ? 3 : 6))
+        w.Write(f);
     }
 
     w.Write(CLIENT_END_DRUMKIT);

@@ -1,7 +1,7 @@
 // Stand-in for Unity's rendering, physics shapes and media types (Camera, Light, Renderer,
 // Material, Shader, Texture, Sprite, Mesh, Collider, Graphics, GL, URP's Volume and camera data,
 // Video and Audio): data holders that keep what is set and give it back, and draw nothing. Camera
-// point conversions use real projection math.
+// point conversions use real projection math; Physics.Raycast meets the colliders' bounds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +21,9 @@ namespace UnityEngine
 
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
 
-        public bool orthographic;
+        bool m_orthographic;
+        /// <summary>Switching between perspective and orthographic drops a projection matrix set before.</summary>
+        public bool orthographic { get => m_orthographic; set { m_orthographic = value; m_projection = null; } }
         public float orthographicSize = 5f;
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
@@ -299,6 +301,15 @@ namespace UnityEngine
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
         public void SetPosition(int i, Vector3 p) => m_positions[i] = p;
         public void SetPositions(Vector3[] p) { m_positions = (Vector3[])p.Clone(); }
+        public Gradient colorGradient = new Gradient();
+    }
+    public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color color, float time) { this.color = color; this.time = time; } }
+    public struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys = new GradientColorKey[0];
+        public GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
+        public void SetKeys(GradientColorKey[] color_keys, GradientAlphaKey[] alpha_keys) { colorKeys = color_keys; alphaKeys = alpha_keys; }
     }
 
     public class Collider : Component
@@ -312,6 +323,32 @@ namespace UnityEngine
     }
     public class SphereCollider : Collider { }
     public class CapsuleCollider : Collider { }
+
+    public struct RaycastHit { public Collider collider; public Vector3 point; public float distance; }
+    public static class Physics
+    {
+        /// <summary>The active collider whose (axis-aligned) bounds the ray meets first.</summary>
+        public static bool Raycast(Ray ray, out RaycastHit hit)
+        {
+            hit = new RaycastHit { distance = float.PositiveInfinity };
+            foreach (var collider in Object.FindObjectsOfType<Collider>())
+            {
+                Bounds b = collider.bounds;
+                float near = 0f, far = float.PositiveInfinity;
+                var axes = new[] { (ray.origin.x, ray.direction.x, b.min.x, b.max.x), (ray.origin.y, ray.direction.y, b.min.y, b.max.y), (ray.origin.z, ray.direction.z, b.min.z, b.max.z) };
+                foreach (var (o, d, lo, hi) in axes)
+                {
+                    if (Mathf.Abs(d) < 1e-9f) { if (o < lo || o > hi) far = -1f; continue; }
+                    float t0 = (lo - o) / d, t1 = (hi - o) / d;
+                    near = Mathf.Max(near, Mathf.Min(t0, t1));
+                    far = Mathf.Min(far, Mathf.Max(t0, t1));
+                }
+                if (near <= far && near < hit.distance)
+                    hit = new RaycastHit { collider = collider, distance = near, point = ray.origin + ray.direction * near };
+            }
+            return hit.collider != null;
+        }
+    }
 
     public static class Graphics
     {
