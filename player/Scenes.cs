@@ -21,6 +21,7 @@ public static partial class Scenes
         PlayerLoop.RegisterScene("level00", Level00Scene);
         RegisterLessonScene();
         RegisterLevels();
+        PlayerLoop.RegisterScene("make", MakeScene);
 
         // The start points the unit's discovery and the code's web hosts at this machine.
         if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)
@@ -93,6 +94,7 @@ public static partial class Scenes
         FilesButton(menu);
         ChallengeButton(menu);
         PlayButtons(menu);
+        MakeButton(menu);
         var quit = Add<Button>(menu.gameObject, "Quit");
         Label(quit, "Quit");
         quit.onClick.AddPersistentListener(menu, nameof(MainMenu.Quit));

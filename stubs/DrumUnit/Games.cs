@@ -15,9 +15,9 @@ public partial class DrumUnit
     new[] { "hidden_xylo.a2k" }.Concat(Enumerable.Range(0, 8).Select(i => "CUSTOM_HAND " + (-0.35 + i * 0.1).ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture) + " 0.7 0.3 0 0 0")).ToArray(),
   };
 
-  (string a2s_name, string[][] pieces)? HiddenKit(string name)
+  (string a2s_name, KitPiece[] pieces)? HiddenKit(string name)
   {
     var kit = s_hidden_kits.FirstOrDefault(k => k[0] == name);
-    return kit == null ? ((string, string[][])?)null : ("", kit.Skip(1).Select(l => l.Split(' ')).ToArray());
+    return kit == null ? ((string, KitPiece[])?)null : ("", kit.Skip(1).Select(ReadPiece).ToArray());
   }
 }

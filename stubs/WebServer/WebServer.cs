@@ -93,22 +93,24 @@ public class WebServer
       catch (InvalidOperationException) { return; }
 
       var response = context.Response;
+      int status = 200;
+      byte[] body;
+      try { body = Handle(context.Request, ref status); }
+      catch (Exception e) when (e is JsonException || e is KeyNotFoundException || e is FormatException || e is InvalidOperationException)
+      {
+        status = 400;
+        body = new byte[0];
+      }
+      Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " " + status);
+      // The app may have gone (a timeout, the end of a run) before the answer is written.
       try
       {
-        int status = 200;
-        var body = Handle(context.Request, ref status);
         response.StatusCode = status;
         response.ContentLength64 = body.Length; // so a download's progress can be told
         response.OutputStream.Write(body);
+        response.Close();
       }
-      catch (Exception e) when (e is JsonException || e is KeyNotFoundException || e is FormatException || e is InvalidOperationException)
-      {
-        response.StatusCode = 400;
-      }
-      catch (HttpListenerException) { }
-      Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " " + response.StatusCode);
-      try { response.Close(); }
-      catch (HttpListenerException) { }
+      catch (Exception e) when (e is HttpListenerException || e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { }
     }
   }
 
