@@ -17,6 +17,7 @@ public static partial class Scenes
         // Tabs show their first tab before the panels on them look up their controls.
         PlayerLoop.SetExecutionOrder(typeof(TabsManager), -50);
         PlayerLoop.RegisterScene("main_menu", MainMenuScene);
+        RegisterSongGames();
 
         // The start points the unit's discovery and the code's web hosts at this machine.
         if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)

@@ -215,7 +215,7 @@ public class Level12 : MonoBehaviour
         Song song = new Song();
 
         TextAsset textAsset = Resources.Load<TextAsset>(filename);
-        string[] lines = textAsset.text.Split(new[] { System.Environment.NewLine }, System.StringSplitOptions.RemoveEmptyEntries);
+        string[] lines = textAsset.text.Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries);
         songloader.Parse(lines, ref song);
 
         Debug.Log("Resolution: " + song.data.info.resolution);
@@ -248,24 +248,28 @@ public class Level12 : MonoBehaviour
 
         // Get sorted (wall clock time, beat) tuples from sync track
         List<TimePair> timepairs = new List<TimePair>();
-        // Builds one pair per whole beat from tick 0 up to the last note, so the list index equals
-        // the beat number; the barline loop below relies on this.
-        while (cur_tick <= last_note)
+        // Builds one pair per whole beat from tick 0 up to the first whole beat at or after the last
+        // note, so the list index equals the beat number; the barline loop below relies on this.
+        while (cur_tick < last_note + res)
         {
-            if (syncId != -1 && cur_tick == song.data.syncTrack[syncId].timestamp)
+            TimePair tp;
+            tp.beat = (float)cur_tick / (float)res;
+            tp.time = wallClockTime;
+            timepairs.Add(tp);
+
+            // A tempo change before the next beat takes effect at its own tick, on a whole beat or not.
+            uint tick = cur_tick;
+            while (syncId != -1 && song.data.syncTrack[syncId].timestamp < cur_tick + res)
             {
+                wallClockTime += spb * (song.data.syncTrack[syncId].timestamp - tick) / res;
+                tick = song.data.syncTrack[syncId].timestamp;
                 // Tempo values are taken as thousandths of beats per minute; 120000 gives 60 / 120
                 // = 0.5 seconds per beat.
                 spb = 60.0f / (song.data.syncTrack[syncId].value / 1000.0f);
                 syncId = song.GetNextIdx(syncId, "B");
             }
 
-            TimePair tp;
-            tp.beat = (float)cur_tick / (float)res;
-            tp.time = wallClockTime;
-            timepairs.Add(tp);
-
-            wallClockTime += spb;
+            wallClockTime += spb * (cur_tick + res - tick) / res;
             cur_tick += res;
         }
 

@@ -326,6 +326,7 @@ public partial class DrumUnit
     foreach (var subfolder in s_subfolders)
       Directory.CreateDirectory(Path.Combine(m_folder, subfolder));
     SeedKits();
+    SeedSongs();
     WritePresetMidiMap();
     LoadSettings();
 
@@ -391,7 +392,7 @@ public partial class DrumUnit
     writer.Write(new byte[] { (byte)'A', (byte)'E', (byte)'R', 0 });
     writer.Write((uint)Interlocked.Increment(ref m_hit_packet_idx));
     writer.Write(idx);
-    writer.Write((float)m_clock.Elapsed.TotalSeconds);
+    writer.Write(HitTime());
     writer.Write(speed);
     writer.Write(limb);
     writer.Write((byte)0);
@@ -560,6 +561,7 @@ public partial class DrumUnit
     var name = s_server_messages.TryGetValue(type, out message) ? message.name : "UNKNOWN";
     Log("recv " + type + " " + name);
     KitMessage(client, type, payload);
+    SongTimeMessage(type, payload);
 
     HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;

@@ -147,6 +147,7 @@ public partial class DrumUnit
 
   public void Markers(float[] m)
   {
+    m_markers = m;
     var stream = new MemoryStream();
     var w = new BinaryWriter(stream);
     w.Write(new byte[] { (byte)'A', (byte)'E', (byte)'R', 1 });
@@ -159,7 +160,7 @@ public partial class DrumUnit
     w.Write(m[20]);
     w.Write(m[21]);
     w.Write(m[22]);
-    w.Write(0.0f); // song time
+    w.Write(SongTime()); // song time
     m_udp_socket.SendTo(stream.ToArray(), m_app_udp_ep);
   }
 }

@@ -1,0 +1,93 @@
+// Stand-in for the drum unit, its song clock: SONG_PLAY (answered with SONG_STARTED in Files.cs)
+// starts the song's time at the time scale the app asks for; while the song plays the unit sends a
+// marker packet about 60 times a second (Kit.cs's Markers, with the last markers typed) carrying the
+// song's time, and when the song ends or SONG_STOP stops it, one with a negative time, as the games
+// read it. A sync sends one such packet too (no song: negative), as the unit's marker stream tells
+// the app before any song. Hits are stamped with the song's time while a song plays. The preset
+// songs (songs/ empty) are the ones the games play, each with its duration.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+
+public partial class DrumUnit
+{
+  const byte SERVER_SONG_PLAY = 45;
+  const byte SERVER_SONG_STOP = 46;
+
+  static readonly (string name, float duration)[] s_preset_songs = { ("basics.ogg", 6.5f), ("basics.mp3", 7.5f) };
+
+  // The last markers sent: no foot on a pedal (255) until typed.
+  float[] m_markers = { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 255, 255, 0, 0, 255, 255, 0, 0, 0 };
+  readonly Stopwatch m_song_clock = new Stopwatch();
+  float m_song_length;
+  float m_song_time_scale = 1.0f;
+  int m_song_idx;
+
+  void SeedSongs()
+  {
+    if (ListFiles("songs", "*").Length > 0)
+      return;
+    Directory.CreateDirectory(Path.Combine(m_folder, "song_durations"));
+    foreach (var song in s_preset_songs)
+    {
+      File.WriteAllBytes(Path.Combine(m_folder, "songs", song.name), new byte[0]);
+      File.WriteAllText(Path.Combine(m_folder, "song_durations", song.name + ".txt"), song.duration.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    }
+  }
+
+  void SongTimeMessage(byte type, byte[] payload)
+  {
+    if (type == SERVER_SONG_PLAY)
+    {
+      var r = new BinaryReader(new MemoryStream(payload));
+      var name = ReadFixedString(r, 64);
+      lock (m_lock)
+      {
+        m_song_length = SongDuration(name);
+        m_song_time_scale = r.ReadSingle();
+        m_song_clock.Restart();
+      }
+      int idx = Interlocked.Increment(ref m_song_idx);
+      StartThread(() => SendSongTime(idx));
+    }
+    else if (type == SERVER_SONG_STOP)
+      lock (m_lock) m_song_clock.Reset();
+    else if (type == SERVER_REQUEST_SYNC)
+      Markers(m_markers);
+  }
+
+  /// <summary>The playing song's time in seconds, -1 when no song plays.</summary>
+  public float SongTime()
+  {
+    lock (m_lock)
+    {
+      float time = (float)m_song_clock.Elapsed.TotalSeconds * m_song_time_scale;
+      return m_song_clock.IsRunning && time < m_song_length ? time : -1.0f;
+    }
+  }
+
+  float HitTime()
+  {
+    float time = SongTime();
+    return time >= 0 ? time : (float)m_clock.Elapsed.TotalSeconds;
+  }
+
+  // Until the song ends or another starts; then the song's end (a negative time).
+  void SendSongTime(int idx)
+  {
+    try
+    {
+      while (idx == m_song_idx && SongTime() >= 0)
+      {
+        Markers(m_markers);
+        Thread.Sleep(16);
+      }
+      if (idx == m_song_idx)
+        Markers(m_markers);
+    }
+    catch (SocketException) { }
+    catch (ObjectDisposedException) { }
+  }
+}
