@@ -77,6 +77,8 @@ public class SongGamesTests
         Assert.Contains("Perfect: 1", run.Line("Canvas/m_score_debug_text"));
         Assert.True(run.Shows("m_lyrics_text  Text \"<color=#ff6600>Hello </color>drummer\"", 1));
         Assert.True(((RectTransform)Commands.Find("Canvas/m_song_progress_bar").transform).sizeDelta.x > 0);
+        Assert.True(Commands.Find("Level12").GetComponent<UnityEngine.Video.VideoPlayer>().isPlaying);
+        Assert.StartsWith("basics.mp3\0", System.Text.Encoding.ASCII.GetString(run.Unit.GetReceived().Single(m => m.type == 45).payload));
 
         Assert.True(run.Shows("m_home_button  Button \"Home\"", 8));
         Assert.DoesNotContain("m_back_button", run.Screen);
@@ -109,6 +111,7 @@ public class SongGamesTests
         Assert.True(run.Shows("m_home_button  Button \"Home\"", 2));
         Assert.True(PlayerLoop.RunUntil(() => run.Unit.SongTime() < 0, 2));
         Assert.Equal(0, Commands.Find("Level12").transform.childCount);
+        Assert.False(Commands.Find("Level12").GetComponent<UnityEngine.Video.VideoPlayer>().isPlaying);
     }
 
     [Fact]
