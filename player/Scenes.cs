@@ -22,6 +22,7 @@ public static partial class Scenes
         RegisterLessonScene();
         RegisterLevels();
         PlayerLoop.RegisterScene("make", MakeScene);
+        RegisterSongGames();
 
         // The start points the unit's discovery and the code's web hosts at this machine.
         if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)

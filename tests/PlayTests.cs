@@ -17,13 +17,14 @@ public class PlayTests
     static GameRun InLevel00(params string[] songs)
     {
         var run = new GameRun();
-        run.StartUnit();
         Directory.CreateDirectory(Path.Combine(run.UnitFolder, "song_durations"));
+        Directory.CreateDirectory(Path.Combine(run.UnitFolder, "songs"));
         foreach (var song in songs)
         {
             File.WriteAllText(Path.Combine(run.UnitFolder, "songs", song), "RIFF");
             File.WriteAllText(Path.Combine(run.UnitFolder, "song_durations", song + ".txt"), "2");
         }
+        run.StartUnit();
         Assert.True(run.Shows("Connected to "));
         Play(run);
         return run;

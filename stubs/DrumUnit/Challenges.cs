@@ -92,7 +92,8 @@ public partial class DrumUnit
   // A hit's timestamp: the song time while one runs, else the unit's clock.
   float HitTime()
   {
-    return m_playing != null || m_lesson_playing || m_song_clock.IsRunning ? SongTime() : (float)m_clock.Elapsed.TotalSeconds;
+    float time = SongTime();
+    return time != k_no_song_time ? time : (float)m_clock.Elapsed.TotalSeconds;
   }
 
   string MinigameScoresPath()

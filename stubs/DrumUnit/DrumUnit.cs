@@ -326,6 +326,7 @@ public partial class DrumUnit
     foreach (var subfolder in s_subfolders)
       Directory.CreateDirectory(Path.Combine(m_folder, subfolder));
     SeedKits();
+    SeedSongs();
     WritePresetMidiMap();
     LoadSettings();
 
@@ -567,6 +568,7 @@ public partial class DrumUnit
     LessonMessage(type, payload);
     SendFileMessage(client, type, payload);
     EditKitMessage(type, payload);
+    SongTimeMessage(type, payload);
 
     HandleMidiMap(client, type, payload);
     Action<BinaryReader, Settings> setter;
