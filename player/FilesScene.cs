@@ -1,6 +1,6 @@
 // The Files panel prefab, which the main menu's Files button opens through its PopupOpener: the
 // General, Drumkits, Pieces, Songs and Recordings tabs (all shown at once), their list item prefab,
-// the install popups and the save WAV / MP4 popups, with the buttons wired to the public handlers.
+// the install popups and the save WAV / MP4 popups (each with its Cancel), with the buttons wired to the public handlers.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -76,8 +76,10 @@ public static partial class Scenes
             Wired(songs.m_delete_button, "Delete", songs, nameof(FilesPanel_SongsTab.Delete));
             ListView(recordings.m_scroll_rect);
             Wired(recordings.m_play_button, "Play", recordings, nameof(FilesPanel_RecordingsTab.Play));
-            Wired(recordings.m_save_wav_button, "Save WAV", recordings, nameof(FilesPanel_RecordingsTab.SaveWav)).gameObject.AddComponent<PopupOpener>().m_prefab = Popup<SaveWavPopup>();
-            Wired(recordings.m_save_mp4_button, "Save MP4", recordings, nameof(FilesPanel_RecordingsTab.SaveMp4)).gameObject.AddComponent<PopupOpener>().m_prefab = Popup<SaveMp4Popup>();
+            Wired(recordings.m_save_wav_button, "Save WAV", recordings, nameof(FilesPanel_RecordingsTab.SaveWav)).gameObject.AddComponent<PopupOpener>().m_prefab =
+                Popup<SaveWavPopup>(p => Wired(Add<Button>(p, "Cancel"), "Cancel", p.GetComponent<SaveWavPopup>(), nameof(SaveWavPopup.Cancel)));
+            Wired(recordings.m_save_mp4_button, "Save MP4", recordings, nameof(FilesPanel_RecordingsTab.SaveMp4)).gameObject.AddComponent<PopupOpener>().m_prefab =
+                Popup<SaveMp4Popup>(p => Wired(Add<Button>(p, "Cancel"), "Cancel", p.GetComponent<SaveMp4Popup>(), nameof(SaveMp4Popup.Cancel)));
             Wired(recordings.m_delete_button, "Delete", recordings, nameof(FilesPanel_RecordingsTab.Delete));
 
             // Close stops what the Songs and Recordings tabs play.

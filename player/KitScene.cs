@@ -27,7 +27,7 @@ public static partial class Scenes
         drumkit = new GameObject("Drumkit").AddComponent<Drumkit>();
         drumkit.m_throne = Part(drumkit.gameObject, "Throne", null, new Vector3(0, 0.5f, -0.3f)).transform;
         spritekit = new GameObject("SpriteKit").AddComponent<SpriteKit>();
-        spritekit.m_canvas = new GameObject("SpriteKitCanvas", typeof(Canvas)).GetComponent<Canvas>();
+        spritekit.m_canvas = new GameObject("SpriteKit Canvas", typeof(Canvas)).GetComponent<Canvas>();
         spritekit.m_snare = Part(spritekit.gameObject, "Snare", PrimitiveType.Cylinder);
         spritekit.m_snare_head_material = new Material();
         drumkit.m_stick_trail_material = spritekit.m_stick_trail_material = new Material();

@@ -2,6 +2,8 @@
 // and sets what a blank placeholder can't give (the stand-in fills every other unset serialized
 // reference when the scene loads).
 using System;
+using System.IO;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -26,6 +28,14 @@ public static partial class Scenes
         // The start points the unit's discovery and the code's web hosts at this machine.
         if (Environment.GetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS") == null)
             Environment.SetEnvironmentVariable("ELRONIA_DISCOVERY_ADDRESS", "127.0.0.1");
+        // MovieRecorder runs the game's Application.dataPath + "MacOS/ffmpeg": the start links the machine's ffmpeg there.
+        var ffmpeg = Path.Combine(Application.dataPath, "MacOS", "ffmpeg");
+        var machine_ffmpeg = Environment.GetEnvironmentVariable("PATH")?.Split(':').Select(d => Path.Combine(d, "ffmpeg")).FirstOrDefault(File.Exists);
+        if (machine_ffmpeg != null && new FileInfo(ffmpeg).LinkTarget == null && !File.Exists(ffmpeg))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ffmpeg));
+            File.CreateSymbolicLink(ffmpeg, machine_ffmpeg);
+        }
     }
 
     /// <summary>The objects that every scene has: the camera, the event system and the canvas named "Canvas".</summary>

@@ -166,10 +166,6 @@ public class MovieRecorder : MonoBehaviour {
         yield return new WaitForEndOfFrame();   // wait for last Update to finish before disabling updates
         yield return new WaitForEndOfFrame();
 
-        m_is_dumping = true;
-        // Fixes game time per rendered frame, so replay follows the capture rate whatever the real
-        // render speed.
-        Time.captureFramerate = m_capture_fps;
         m_cancel = false;
 
 
@@ -177,6 +173,7 @@ public class MovieRecorder : MonoBehaviour {
         Shader sh = Shader.Find("Hidden/AccumulateFrame");
         if(sh == null) {
             Debug.LogError("AccumulateFrame shader not found!");
+            GetComponent<Sockets>().SetUdpMessageHandler(udp_message_handler);
             yield break;
         }
 
@@ -216,11 +213,18 @@ public class MovieRecorder : MonoBehaviour {
             }
         };
 
-        bool ok = ffmpeg_proc.Start();
+        bool ok;
+        try { ok = ffmpeg_proc.Start(); } catch(System.ComponentModel.Win32Exception) { ok = false; }
         if(!ok) {
             Debug.LogError("Failed to start FFmpeg");
+            GetComponent<Sockets>().SetUdpMessageHandler(udp_message_handler);
             yield break;
         }
+
+        m_is_dumping = true;
+        // Fixes game time per rendered frame, so replay follows the capture rate whatever the real
+        // render speed.
+        Time.captureFramerate = m_capture_fps;
 
         // Print FFmpeg's console output.
         ffmpeg_proc.ErrorDataReceived += (s, e) => {

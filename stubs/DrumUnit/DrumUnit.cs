@@ -566,6 +566,7 @@ public partial class DrumUnit
     ChallengeMessage(type, payload);
     LessonMessage(type, payload);
     SendFileMessage(client, type, payload);
+    ExportMessage(client, type, payload);
     EditKitMessage(type, payload);
 
     HandleMidiMap(client, type, payload);
