@@ -567,6 +567,7 @@ public partial class DrumUnit
     ChallengeMessage(type, payload);
     LessonMessage(type, payload);
     SendFileMessage(client, type, payload);
+    ExportMessage(client, type, payload);
     EditKitMessage(type, payload);
     SongTimeMessage(type, payload);
 
