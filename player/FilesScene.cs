@@ -7,13 +7,6 @@ using UnityEngine.UI;
 
 public static partial class Scenes
 {
-    static void FilesButton(MainMenu menu)
-    {
-        var opener = menu.m_files_button.gameObject.AddComponent<PopupOpener>();
-        opener.m_prefab = FilesPanel();
-        menu.m_files_button.onClick.AddPersistentListener(opener, nameof(PopupOpener.OpenPopup));
-    }
-
     /// <summary>A list item: a button with the name and the size.</summary>
     static GameObject ListItem()
     {

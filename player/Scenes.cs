@@ -79,10 +79,12 @@ public static partial class Scenes
     static void Opener<T>(GameObject go, Action<GameObject> setup = null) where T : Component => go.AddComponent<PopupOpener>().m_prefab = Popup<T>(setup);
 
     /// <summary>A button of the menu that opens a panel prefab through its PopupOpener.</summary>
-    static void PanelButton<T>(Button button, Action<GameObject> setup) where T : Component
+    static void PanelButton(Button button, string text, GameObject prefab)
     {
-        Opener<T>(button.gameObject, setup);
-        button.onClick.AddPersistentListener(button.GetComponent<PopupOpener>(), nameof(PopupOpener.OpenPopup));
+        Label(button, text);
+        var opener = button.gameObject.AddComponent<PopupOpener>();
+        opener.m_prefab = prefab;
+        button.onClick.AddPersistentListener(opener, nameof(PopupOpener.OpenPopup));
     }
 
     static void MainMenuScene()
@@ -100,9 +102,10 @@ public static partial class Scenes
         Opener<DownloadFilePopup>(menu.m_download_local_firmware_popup);
         Opener<MessageBoxPopup>(menu.m_local_firmware_popup);
         Wired(menu.m_update_firmware_button, "Update firmware", menu, nameof(MainMenu.UpdateFirmwarePressed)).gameObject.SetActive(false);
-        PanelButton<ConfigPanel>(menu.m_config_button, ConfigPanelPrefab);
-        SettingsButton(menu);
-        FilesButton(menu);
+        PanelButton(menu.m_config_button, "Config", Popup<ConfigPanel>(ConfigPanelPrefab));
+        PanelButton(menu.m_settings_button, "Settings", SettingsPanelPrefab());
+        PanelButton(menu.m_files_button, "Files", FilesPanel());
+        Label(menu.m_learn_button, "Learn");
         ChallengeButton(menu);
         PlayButtons(menu);
         MakeButton(menu);

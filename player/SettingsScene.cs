@@ -9,13 +9,6 @@ using UnityEngine.UI;
 
 public static partial class Scenes
 {
-    static void SettingsButton(MainMenu menu)
-    {
-        var opener = menu.m_settings_button.gameObject.AddComponent<PopupOpener>();
-        opener.m_prefab = SettingsPanelPrefab();
-        menu.m_settings_button.onClick.AddPersistentListener(opener, nameof(PopupOpener.OpenPopup));
-    }
-
     static GameObject SettingsPanelPrefab()
     {
         using (PlayerLoop.BuildingAssets())
