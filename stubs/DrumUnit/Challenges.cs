@@ -63,24 +63,7 @@ public partial class DrumUnit
   {
     int run = Interlocked.Increment(ref m_countdown_run);
     m_song_clock.Restart();
-    StartThread(() =>
-    {
-      try
-      {
-        while (run == m_countdown_run && m_song_clock.Elapsed.TotalSeconds < seconds)
-        {
-          Markers(m_markers);
-          Thread.Sleep(16);
-        }
-        if (run == m_countdown_run)
-        {
-          m_song_clock.Reset();
-          Markers(m_markers);
-        }
-      }
-      catch (SocketException) { }
-      catch (System.ObjectDisposedException) { }
-    });
+    StreamMarkers(() => run == m_countdown_run, () => m_song_clock.Elapsed.TotalSeconds < seconds, () => m_song_clock.Reset());
   }
 
   void StopSongTime()

@@ -192,6 +192,30 @@ public partial class DrumUnit
     return true;
   }
 
+  // Marker packets with the last markers, about 60 a second, while the stream is still the current
+  // one and `playing` holds; then one more that ends it (after `end`). Quiet when the app goes.
+  void StreamMarkers(Func<bool> current, Func<bool> playing, Action end)
+  {
+    StartThread(() =>
+    {
+      try
+      {
+        while (current() && playing())
+        {
+          Markers(m_markers);
+          Thread.Sleep(16);
+        }
+        if (current())
+        {
+          end?.Invoke();
+          Markers(m_markers);
+        }
+      }
+      catch (SocketException) { }
+      catch (ObjectDisposedException) { }
+    });
+  }
+
   public void Markers(float[] m)
   {
     var stream = new MemoryStream();

@@ -49,7 +49,7 @@ public partial class DrumUnit
         m_single_song_clock.Restart();
       }
       int idx = Interlocked.Increment(ref m_song_idx);
-      StartThread(() => SendSongTime(idx));
+      StreamMarkers(() => idx == m_song_idx, () => SongTime() >= 0, null);
     }
     else if (type == SERVER_SONG_STOP)
       lock (m_lock) m_single_song_clock.Reset();
@@ -62,22 +62,5 @@ public partial class DrumUnit
   {
     time = (float)m_single_song_clock.Elapsed.TotalSeconds * m_song_time_scale;
     return m_single_song_clock.IsRunning && time < m_song_length;
-  }
-
-  // Until the song ends or another starts; then the song's end (a negative time).
-  void SendSongTime(int idx)
-  {
-    try
-    {
-      while (idx == m_song_idx && SongTime() >= 0)
-      {
-        Markers(m_markers);
-        Thread.Sleep(16);
-      }
-      if (idx == m_song_idx)
-        Markers(m_markers);
-    }
-    catch (SocketException) { }
-    catch (ObjectDisposedException) { }
   }
 }
