@@ -163,6 +163,19 @@ public class PlayTests
     }
 
     [Fact]
+    public void AfterTheMusicPanelWasOpenAReconnectSyncsAndTheMenuComesBack()
+    {
+        using var run = InLevel00("a.wav");
+        OpenMusic(run);
+        Assert.True(run.Shows(k_music + "m_scroll_rect/Content/Song(Clone)  Button \"a.wav\""));
+        Commands.Run("click " + k_music + "Close");
+        run.Unit.Stop();
+        Assert.True(run.Shows("Waiting for connection"));
+        run.StartUnit();
+        Play(run);
+    }
+
+    [Fact]
     public void TheSongControlsPauseSkipSlowDownAndLoopThePlayingSongAndTheBarFollowsIt()
     {
         using var run = InLevel00("a.wav", "b.wav");

@@ -599,7 +599,6 @@ public partial class DrumUnit
     WriteInfos(w, CLIENT_BEGIN_CACHE_FILE_INFOS, ListFiles("spritekits", "*"), file => w.Write((int)file.Length));
     WriteKindInfos(w, CLIENT_BEGIN_DRUMKIT_INFOS);
     WriteKindInfos(w, CLIENT_BEGIN_PIECE_INFOS);
-    WriteKindInfos(w, CLIENT_BEGIN_SONG_INFOS);
     WriteInfos(w, CLIENT_BEGIN_RECORDING_INFOS, ListFiles("recordings", "*.a2r"), file => w.Write((int)file.Length));
     WriteKindInfos(w, CLIENT_BEGIN_MIDI_MAP_INFOS);
 

@@ -74,9 +74,11 @@ public partial class DrumUnit
         var touched = r.ReadBytes(4); // drumkits, pieces, songs, MIDI maps
         var stream = new MemoryStream();
         var w = new BinaryWriter(stream);
+        // Song infos go only to the app's LOAD_PLAYLIST and RESEND_PLAYLIST: it hands them to the
+        // callback of the last one it sent.
         byte[] kinds = { CLIENT_BEGIN_DRUMKIT_INFOS, CLIENT_BEGIN_PIECE_INFOS, CLIENT_BEGIN_SONG_INFOS, CLIENT_BEGIN_MIDI_MAP_INFOS };
         for (int i = 0; i < kinds.Length; i++)
-          if (touched[i] != 0)
+          if (touched[i] != 0 && kinds[i] != CLIENT_BEGIN_SONG_INFOS)
             WriteKindInfos(w, kinds[i]);
         // The infos come first: the app refreshes its lists when the memory sizes arrive.
         WriteMemorySizes(w, touched[0] != 0, touched[1] != 0, false, touched[2] != 0);
@@ -137,13 +139,8 @@ public partial class DrumUnit
         m_recording_playing = null;
         return true;
       case "UPDATE_PLAYLISTS":
-      {
-        // Playlist 0 holds every song in songs/.
-        var stream = new MemoryStream();
-        WriteKindInfos(new BinaryWriter(stream), CLIENT_BEGIN_SONG_INFOS);
-        Send(client, stream.ToArray());
+        // Playlist 0 holds every song in songs/, as each LOAD_PLAYLIST reads it: nothing to answer.
         return true;
-      }
     }
     return false;
   }
@@ -183,14 +180,6 @@ public partial class DrumUnit
         {
           w.Write((int)file.Length);
           w.Write(new byte[4]); // is_preset, pad0-2
-        });
-        break;
-      case CLIENT_BEGIN_SONG_INFOS:
-        WriteInfos(w, begin, ListFiles("songs", "*"), file =>
-        {
-          w.Write((int)file.Length);
-          w.Write(SongDuration(file.Name));
-          w.Write(new byte[] { 1, 0, 0, 0 }); // enabled, pad0-2
         });
         break;
       case CLIENT_BEGIN_MIDI_MAP_INFOS:
