@@ -24,6 +24,8 @@ public class AddPiecePopup : MonoBehaviour
     {
         foreach (DrumType type in System.Enum.GetValues(typeof(DrumType)))
         {
+            if (type == DrumType.Num)   // the count of kinds, not a kind
+                continue;
             GameObject go = Instantiate(m_prefab);
             go.transform.SetParent(m_scroll_rect.content.transform, false);
             go.GetComponentInChildren<TMP_Text>().text = type.ToString();
