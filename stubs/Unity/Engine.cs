@@ -553,7 +553,7 @@ namespace UnityEngine
                 Component dc;
                 if (c is Transform st)
                 {
-                    if (st is RectTransform) dst.AddComponent<RectTransform>();
+                    if (st is RectTransform sr) { var dr = dst.AddComponent<RectTransform>(); dr.anchorMin = sr.anchorMin; dr.anchorMax = sr.anchorMax; dr.pivot = sr.pivot; dr.sizeDelta = sr.sizeDelta; }
                     dc = dst.transform;
                     dc.transform.m_local_position = st.m_local_position;
                     dc.transform.m_local_rotation = st.m_local_rotation;
