@@ -28,7 +28,7 @@ public static class Commands
         {
             switch (words[0])
             {
-                case "show": return rest.Length == 0 ? ShowScreen() : ShowTree(Find(rest[0]), 0);
+                case "show": return rest.Length == 0 ? ShowScreen() : ShowTree(Find(string.Join(" ", rest)), 0);
                 case "click": return Click(string.Join(" ", rest));
                 case "set": return Set(string.Join(" ", rest.Take(rest.Length - 1)), rest.Last());
                 case "call": return Call(rest[0], rest.Skip(1).ToArray());
@@ -126,16 +126,18 @@ public static class Commands
         return text;
     }
 
-    /// <summary>What else the 3D view shows of an object: its mesh's height span, an image's frame (uv rect), a sprite's name and size.</summary>
+    /// <summary>What else the 3D view shows of an object: its mesh's height span, an image's frame (uv rect) and size, a sprite's name and size, a disabled image.</summary>
     static string Details(GameObject go)
     {
         var text = "";
         if (go.GetComponent<MeshFilter>()?.sharedMesh is Mesh mesh && mesh.vertices.Length > 0)
             text += " mesh y " + mesh.vertices.Min(v => v.y).ToString("0.####", CultureInfo.InvariantCulture) + ".." + mesh.vertices.Max(v => v.y).ToString("0.####", CultureInfo.InvariantCulture);
         if (go.GetComponent<RawImage>() is RawImage image)
-            text += " uv " + image.uvRect + " size " + ((RectTransform)go.transform).sizeDelta;
+            text += " uv " + image.uvRect + " size " + ((RectTransform)go.transform).sizeDelta + (image.enabled ? "" : " (disabled)");
         if (go.GetComponent<Image>()?.sprite is Sprite sprite)
             text += " sprite " + (sprite.name.Length > 0 ? sprite.name + " " : "") + sprite.rect.width + "x" + sprite.rect.height;
+        if (go.GetComponent<Image>() is Image picture)
+            text += " size " + ((RectTransform)go.transform).sizeDelta + (picture.enabled ? "" : " (disabled)");
         return text;
     }
 
