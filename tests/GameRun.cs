@@ -28,6 +28,8 @@ public sealed class GameRun : IDisposable
         PlayerLoop.Reset();
         // a fresh start has no scene fade running (a test may have ended during one)
         typeof(SceneFader).GetField("s_is_fade_running", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+        // nor a level that is ready to go (a level loaded without a fade waits for its kit's voices)
+        SceneFader.s_ready_to_go = false;
         PlayerPrefs.Reload();
         Scenes.Register();
         PlayerLoop.LoadScene("main_menu");

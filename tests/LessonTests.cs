@@ -15,7 +15,7 @@ public class LessonTests
     const int KICK = 0, SNARE = 1; // the ids of the unit's standard kit (Default.a2k), tracks 0 and 2
     const string k_next = "Canvas/Next Button";
 
-    /// <summary>The lesson scene on the shipped lesson 1 (or the files given), connected to the unit.</summary>
+    /// <summary>The lesson scene on lesson 1 of the shipped lessons (or of the files given), connected to the unit, once Level01 is ready.</summary>
     static GameRun OpenLesson(params (string name, byte[] bytes)[] files)
     {
         var run = new GameRun();
@@ -23,12 +23,15 @@ public class LessonTests
         Assert.True(run.Shows("Connected to "));
         var folder = Elronia2.GetInstance().GetPath("lessons");
         Directory.CreateDirectory(folder);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "lessons", "lesson01.dat"), Path.Combine(folder, "lesson01.dat"));
+        foreach (var shipped in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "lessons"), "*.dat"))
+            File.Copy(shipped, Path.Combine(folder, Path.GetFileName(shipped)));
         foreach (var file in files)
             File.WriteAllBytes(Path.Combine(folder, file.name), file.bytes);
         Level01.m_lesson_num = 1;
         Commands.Run("scene level01");
         Assert.True(run.Shows("Canvas/Page Num Text  Text \"1 / "));
+        // Level01 takes keys once the unit has reported the kit's voices loaded; it then shows its FPS
+        Assert.True(run.Shows("Level01/m_text  Text \"FPS: "));
         return run;
     }
 
@@ -93,7 +96,7 @@ public class LessonTests
     [Fact]
     public void ALessonsPagesTurnByKeysButtonsAndGesturesAndCVAndSetLessonChooseTheInstalledLesson()
     {
-        using var run = OpenLesson(("lesson02.dat", LessonFile("Lesson 2", new[] { 4 })));
+        using var run = OpenLesson();
         Assert.Contains("Canvas/Title  Text \"Lesson 1: Kick and Snare\"", run.Screen);
         Assert.EndsWith("not-interactable", run.Line("Canvas/Prev Button"));
         Turn(run, "key X", "2 / 2");
@@ -105,13 +108,18 @@ public class LessonTests
         run.Unit.Command("gesture 1");
         Assert.True(run.Shows("Text \"1 / 2\"", 3));
 
-        Commands.Run("key V");
-        Assert.True(run.Shows("Canvas/Title  Text \"Lesson 2\"", 3));
+        // V and C step through the shipped lessons, each on its title page
+        for (int n = 2; n <= 11; n++)
+        {
+            Commands.Run("key V");
+            Assert.True(run.Shows("Canvas/Title  Text \"Lesson " + n + ": ", 3), "lesson " + n);
+            Assert.Contains("Canvas/Page Num Text  Text \"1 / 2\"", run.Screen);
+        }
         Commands.Run("key C");
-        Assert.True(run.Shows("Canvas/Title  Text \"Lesson 1: Kick and Snare\"", 3));
+        Assert.True(run.Shows("Canvas/Title  Text \"Lesson 10: Bars of Two and Three\"", 3));
         Commands.Run("call SetLesson.SetLessonNumber 2");
         Commands.Run("scene level01");
-        Assert.True(run.Shows("Canvas/Title  Text \"Lesson 2\"", 3));
+        Assert.True(run.Shows("Canvas/Title  Text \"Lesson 2: Snare on Every Beat\"", 3));
     }
 
     [Fact]

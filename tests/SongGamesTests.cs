@@ -15,7 +15,7 @@ public class SongGamesTests
         Assert.True(run.Shows("Connected to "));
         Commands.Run("scene " + scene);
         Assert.True(run.Shows("Button \"basics"));
-        PlayerLoop.RunFor(0.2f); // the scene has started
+        Assert.True(PlayerLoop.RunUntil(() => SceneFader.s_ready_to_go, 5)); // the scene has started, its kit's voices loaded
         return run;
     }
 
