@@ -133,10 +133,10 @@ public static class Commands
         if (go.GetComponent<MeshFilter>()?.sharedMesh is Mesh mesh && mesh.vertices.Length > 0)
             text += " mesh y " + mesh.vertices.Min(v => v.y).ToString("0.####", CultureInfo.InvariantCulture) + ".." + mesh.vertices.Max(v => v.y).ToString("0.####", CultureInfo.InvariantCulture);
         if (go.GetComponent<RawImage>() is RawImage image)
-            text += " uv " + image.uvRect + " size " + ((RectTransform)go.transform).sizeDelta + (image.enabled ? "" : " (disabled)");
+            text += " uv " + image.uvRect;
         if (go.GetComponent<Image>()?.sprite is Sprite sprite)
             text += " sprite " + (sprite.name.Length > 0 ? sprite.name + " " : "") + sprite.rect.width + "x" + sprite.rect.height;
-        if (go.GetComponent<Image>() is Image picture)
+        if ((go.GetComponent<RawImage>() ?? (Graphic)go.GetComponent<Image>()) is Graphic picture)
             text += " size " + ((RectTransform)go.transform).sizeDelta + (picture.enabled ? "" : " (disabled)");
         return text;
     }
