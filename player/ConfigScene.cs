@@ -52,6 +52,11 @@ public static partial class Scenes
         var lighting = tabs.m_tabs[3].content.AddComponent<ConfigPanel_Lighting>();
         PlayerLoop.FillPlaceholders(lighting.gameObject);
         lighting.m_frame.rectTransform.sizeDelta = new Vector2(460, 360);
+        // ConfigPanel_Lighting reads the frame's position as its lower-left corner and places a disk by its upper-left one.
+        lighting.m_frame.rectTransform.pivot = Vector2.zero;
+        lighting.m_frame.rectTransform.anchoredPosition = new Vector2(-230, -180);
+        foreach (var disk in new[] { lighting.m_disk_lh, lighting.m_disk_rh, lighting.m_disk_lf, lighting.m_disk_mf, lighting.m_disk_rf })
+            disk.rectTransform.pivot = new Vector2(0, 1);
     }
 
     /// <summary>Three rows of saved networks, each with Join and Forget; its "Please wait" box closes with the connection.</summary>

@@ -288,6 +288,14 @@ public class ConfigTests
         Assert.True(lighting.m_disk_lh.enabled && lighting.m_disk_rf.enabled);
         var position = lighting.m_disk_lh.rectTransform.anchoredPosition;
         Assert.True(PlayerLoop.RunUntil(() => lighting.m_disk_lh.rectTransform.anchoredPosition != position, 2));
+        var frame = lighting.m_frame.rectTransform;
+        var low = frame.anchoredPosition + new Vector2(frame.rect.x, frame.rect.y);
+        var high = low + frame.sizeDelta;
+        foreach (var disk in new[] { lighting.m_disk_lh, lighting.m_disk_rh, lighting.m_disk_lf, lighting.m_disk_mf, lighting.m_disk_rf }.Select(d => d.rectTransform))
+        {
+            var centre = disk.anchoredPosition + Vector2.Scale(new Vector2(0.5f, 0.5f) - disk.pivot, disk.sizeDelta);
+            Assert.True(centre.x > low.x && centre.x < high.x && centre.y > low.y && centre.y < high.y, $"{disk.name} at {centre}");
+        }
 
         Run("click Canvas/ConfigPanel(Clone)/Close");
         Assert.True(PlayerLoop.RunUntil(() => run.Unit.GetReceived().Any(m => m.type == 110), 2));
