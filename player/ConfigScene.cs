@@ -54,7 +54,7 @@ public static partial class Scenes
         lighting.m_frame.rectTransform.sizeDelta = new Vector2(460, 360);
         // ConfigPanel_Lighting reads the frame's position as its lower-left corner and places a disk by its upper-left one.
         lighting.m_frame.rectTransform.pivot = Vector2.zero;
-        lighting.m_frame.rectTransform.anchoredPosition = new Vector2(-230, -180);
+        lighting.m_frame.rectTransform.anchoredPosition = -0.5f * lighting.m_frame.rectTransform.sizeDelta;
         foreach (var disk in new[] { lighting.m_disk_lh, lighting.m_disk_rh, lighting.m_disk_lf, lighting.m_disk_mf, lighting.m_disk_rf })
             disk.rectTransform.pivot = new Vector2(0, 1);
     }
