@@ -196,6 +196,11 @@ public class FilesTests
     {
         using var run = OpenPanel(("drumkits/Rock.a2k", Text("Rock.a2s\nsnare.a2p\n")), ("pieces/cowbell.a2p", Text("C")), ("pieces/snare.a2p", Text("S")));
         var snare = Path.Combine(run.Folder, "unit/pieces/snare.a2p");
+        // an installed piece refreshes the list, which selects its first piece again
+        Install(run, Write(Path.Combine(run.Folder, "bell.a2z"), A2z(1, 1, ('s', "pieces/bell.a2p", null, Text("B")))));
+        Assert.True(run.Shows("Button \"bell\""));
+        Commands.Run("click " + k_panel + "PiecesTab/m_delete_button");
+        Assert.True(PlayerLoop.RunUntil(() => !run.Screen.Contains("Button \"bell\""), 5));
         Commands.Run("click " + k_panel + "PiecesTab/m_delete_button");
         Assert.True(PlayerLoop.RunUntil(() => !run.Screen.Contains("Button \"cowbell\""), 5));
         Assert.False(File.Exists(Path.Combine(run.Folder, "unit/pieces/cowbell.a2p")));
