@@ -42,6 +42,13 @@ public class DrumkitsPanel : MonoBehaviour
 		for( int i = 0; i < m_scroll_rect.content.transform.childCount; i++ )
         {
 			Transform child = m_scroll_rect.content.transform.GetChild(i);
+			// A custom thumbnail's texture and sprite were made for this row, so they go with it.
+			Sprite thumbnail = child.GetComponent<Image>().sprite;
+			if( thumbnail != m_prefab.GetComponent<Image>().sprite )
+			{
+				Destroy(thumbnail.texture);
+				Destroy(thumbnail);
+			}
 			// Destroy only takes effect at end of frame, so children are hidden at once to keep
 			// the old rows from showing alongside the new ones.
 			child.gameObject.SetActive(false);

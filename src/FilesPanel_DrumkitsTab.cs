@@ -129,7 +129,7 @@ public class FilesPanel_DrumkitsTab : MonoBehaviour
 			}
 		}
 
-		// Successor is the next item, or the previous one if the deleted item was last; null means
+		// Successor is the previous item, or the next one if the deleted item was first; null means
 		// the list is now empty.
 		Transform successor = null;
 		for (int i = 0; i < m_scroll_rect.content.transform.childCount; ++i) {

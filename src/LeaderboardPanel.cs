@@ -109,6 +109,7 @@ public class LeaderboardPanel : MonoBehaviour
             item.rank.text = "-";
             item.name.text = "-";
             item.score.text = "-";
+            item.country.text = "-";
             item.flag.enabled = false;
             item.country.enabled = true;
         }
@@ -117,6 +118,7 @@ public class LeaderboardPanel : MonoBehaviour
             item.rank.text = entry.rank.ToString();
             item.name.text = entry.nickname;
             item.score.text = entry.score.ToString("N0");
+            item.country.text = entry.countryCode;
             var sprite = m_flags.GetFlag(entry.countryCode);
             item.flag.sprite = sprite;
             item.flag.enabled = sprite != null;

@@ -76,6 +76,10 @@ public class Popup : MonoBehaviour
         }
         if (!open) {
             if (m_background) {
+                // The backdrop's texture and sprite were made in Open, so they go with it.
+                Sprite background_sprite = m_background.GetComponent<Image>().sprite;
+                Destroy(background_sprite.texture);
+                Destroy(background_sprite);
                 Destroy(m_background);
             }
             if (m_destroy_on_close) {

@@ -1,16 +1,24 @@
 using UnityEngine;
 
 /// <summary>
-/// Closes the popup when the connection drops; it keeps calling Close every frame until the popup
-/// is gone.
+/// Closes the popup when the connection drops; Close is called once, and again only after the
+/// popup has been hidden and opened again.
 /// </summary>
 public class PopupCloseOnDisconnect : MonoBehaviour
 {
+    private bool m_closing = false;
+
     // Update is called once per frame
     void Update()
     {
-        if (! Elronia2.GetInstance().IsConnected()) {
+        if (! m_closing && ! Elronia2.GetInstance().IsConnected()) {
+            m_closing = true;
             GetComponent<Popup>().Close();
         }
+    }
+
+    void OnDisable()
+    {
+        m_closing = false;
     }
 }

@@ -75,7 +75,7 @@ public class SceneFader : MonoBehaviour {
     s_is_fade_running = true;
     RawImage image = s_image_go.GetComponent<RawImage>();
     RawImage spinner = s_spinner_go.GetComponent<RawImage>();
-    StartCoroutine(DoSpin());
+    Coroutine spin = StartCoroutine(DoSpin());
     image.color = color;
     float t = 0.0f;
     float half_transition_time = 0.5f;
@@ -121,7 +121,7 @@ public class SceneFader : MonoBehaviour {
     }
     image.canvasRenderer.SetAlpha(0.0f);
     spinner.canvasRenderer.SetAlpha(0.0f);
-    StopCoroutine(DoSpin());
+    StopCoroutine(spin);
     yield return new WaitForEndOfFrame();
     // The canvas is deactivated after the image is fully transparent so the last frame shows no
     // flash.

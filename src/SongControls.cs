@@ -167,6 +167,8 @@ public class SongControls : MonoBehaviour {
     public void SetStartTime() {
         Elronia2.GetInstance().SetSongLooping(m_loop_toggle.isOn, m_start_time_slider.value, m_end_time_slider.value, true);
         m_start_frac = m_start_time_slider.value;
+        // The end slider may have been pushed past the new start.
+        m_end_frac = m_end_time_slider.value;
     }
 
     // On: End Time Slider (End Drag event is same)
