@@ -258,7 +258,7 @@ public class Level02 : MonoBehaviour
             if (m_hit_time >= 0.0f &&
                 (i == m_pattern_pos-1 || i == m_patterns[m_pattern_idx].Length-1 && m_pattern_pos == 0))
             {
-                pattern += "<alpha=#" + (255-alpha).ToString("X2") + "><size=" + (100-animate) + "%>";
+                pattern += "<alpha=#" + (255-alpha).ToString("X2") + "><size=" + (150-50*animate) + "%>";
             }
             else if (m_hit_time >= 0.0f && i == m_pattern_pos)
             {
@@ -445,7 +445,7 @@ public class Level02 : MonoBehaviour
 
         // Escape means return to main menu. We also return to the main menu if the game disconnects out of the blue.
         if (!Elronia2.GetInstance().IsConnected() || Input.GetKeyDown(KeyCode.Escape))
-            GetComponent<SceneFader>().FadeToScene();
+            HomePressed();
 
         // DEBUG: FPS
         float ff = 0.1f;

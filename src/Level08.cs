@@ -240,6 +240,9 @@ public class Level08 : MonoBehaviour
             m_quit_button.gameObject.SetActive(true);
             m_prestart_text.gameObject.SetActive(true);
             m_score_text.gameObject.SetActive(false);
+			// Blocks not yet sliced or passed go with the song, so none waits for the next one.
+			for (int i = 0; i < transform.childCount; ++i)
+				Destroy(transform.GetChild(i).gameObject);
 			return;
 		}
 

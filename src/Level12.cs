@@ -518,7 +518,7 @@ public class Level12 : MonoBehaviour
         }
 
         if (!Elronia2.GetInstance().IsConnected() || Input.GetKeyDown(KeyCode.Escape))
-            GetComponent<SceneFader>().FadeToScene();
+            HomePressed();
 
         float dt = 0.1f;
         // Exponential smoothing: each frame moves the average 10% toward the latest frame time.

@@ -712,7 +712,9 @@ public class LevelTower : MonoBehaviour
 			float easeOut = 1f - (1f - t) * (1f - t);
 			
 			sr.color = new Color(startCol.r, startCol.g, startCol.b, easeOut);
-			sr.size = new Vector2(targetSize.x * easeOut, targetSize.y);
+			// A block chopped or dropped meanwhile has its collider and keeps the width it was given.
+			if (block.GetComponent<BoxCollider2D>() == null)
+				sr.size = new Vector2(targetSize.x * easeOut, targetSize.y);
 			
 			yield return null;
 		}
@@ -720,7 +722,8 @@ public class LevelTower : MonoBehaviour
 		if (block != null)
 		{
 			sr.color = new Color(startCol.r, startCol.g, startCol.b, 1f);
-			sr.size = targetSize;
+			if (block.GetComponent<BoxCollider2D>() == null)
+				sr.size = targetSize;
 		}
 	}
 

@@ -930,7 +930,7 @@ public class LevelWfa : MonoBehaviour
             if ( hit.speed >= triggerSpeed )
             {
                 Elronia2.Limb expected = m_pattern[ m_patternIndex ];
-                if ( ( Elronia2.GetInstance().GetLefty() ? SwapLimb( hit.limb ) : hit.limb ) == expected )
+                if ( hit.limb == expected )
                 {
                     ProcessPatternHit( expected );
                     // The index wraps, so the pattern repeats for the whole round.
@@ -1516,6 +1516,7 @@ public class LevelWfa : MonoBehaviour
             if ( lr != null )
                 Destroy(lr.gameObject);
         }
+        Destroy(lineMaterial);
     }
 
     IEnumerator SpawnConfettiBurstRoutine( SpriteRenderer bannerRenderer )

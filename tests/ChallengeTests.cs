@@ -142,6 +142,24 @@ public class ChallengeTests
     }
 
     [Fact]
+    public void WfaMirrorsThePatternForALeftHandedPlayerWhoPlaysItAsShown()
+    {
+        using var run = Connected();
+        Elronia2.GetInstance().SetLefty(true);
+        var wfa = Launch<LevelWfa>(run, "WFASingles");
+        wfa.gameDuration = 3;
+        Start(run, "LevelWfa/m_hudCanvasGroup");
+
+        // the singles start with the left hand: left, then right
+        foreach (var (limb, score) in new[] { (0, "0001"), (1, "0002") })
+        {
+            run.Unit.Command("hit 1 " + limb + " 1.5");
+            Assert.True(run.Shows("counterText  Text \"" + score + "\"", 2));
+            PlayerLoop.RunFor(0.1f);
+        }
+    }
+
+    [Fact]
     public void SwimScoresAnExactCombinationAndMarksAWrongOne()
     {
         using var run = Connected();
@@ -176,18 +194,25 @@ public class ChallengeTests
         run.Unit.Command("hit 0 1 2.5");
         Assert.True(PlayerLoop.RunUntil(() => Elronia2.GetInstance().GetSongTimeClient() > 0.2f && Elronia2.GetInstance().GetSongTimeClient() < 100, 8));
 
-        // the block swings a beat (0.8 s) from side to side over the one below: hit near the middle, then at its far side
+        // the block swings a beat (0.8 s) from side to side over the one below, centred at each whole
+        // beat: hit near the middle, then at its far side
         void HitAt(float phase)
         {
             Assert.True(PlayerLoop.RunUntil(() => Mathf.Abs(Mathf.Repeat(Elronia2.GetInstance().GetSongTimeClient(), 0.8f) - phase) < 0.03f, 3));
             run.Unit.Command("hit 0 1 2.5");
         }
-        HitAt(0.1f);
+        HitAt(0.7f);
         Assert.True(run.Shows("counterText  Text \"1\"", 2));
         // the overhang falls off as debris
         Assert.InRange(GameObject.Find("Debris Container").GetComponentsInChildren<SpriteRenderer>().Sum(d => d.size.x), 0.5f, 2.0f);
+        // the next block, chopped 0.2 s later while it still fades in (0.4 s), keeps the width of its collider
+        HitAt(0.1f);
+        Assert.True(run.Shows("counterText  Text \"2\"", 2));
+        var block = GameObject.Find("Block 2").GetComponent<SpriteRenderer>();
+        Assert.True(PlayerLoop.RunUntil(() => block.color.a == 1, 2));
+        Assert.Equal(block.GetComponent<BoxCollider2D>().size.x, block.size.x, 3);
         HitAt(0.4f);
-        Assert.True(run.Shows("gameOverScoreText  Text \"1\"", 3));
+        Assert.True(run.Shows("gameOverScoreText  Text \"2\"", 3));
     }
 
     [Fact]

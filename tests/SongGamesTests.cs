@@ -34,6 +34,8 @@ public class SongGamesTests
     public void TheBlockSlicerScoresBlocksCutByTheirOwnHandsStickAndEndsWithTheScore()
     {
         using var run = Connected("level08");
+        // the song ends at 5.5 s, before the last block (at 5 s) has passed
+        System.IO.File.WriteAllText(System.IO.Path.Combine(run.UnitFolder, "song_durations", "basics.ogg.txt"), "5.5");
         Commands.Run("click Canvas/m_start_song_1_button");
         // the left stick where the first block (left hand, lane 1, layer 1) comes at 2 s
         run.Unit.Command(Markers(-0.15f, 0.415f, 1, 2));
@@ -47,6 +49,7 @@ public class SongGamesTests
         Assert.True(run.Shows("m_score_text  Text \"20\""));
         run.Unit.Command(Markers(0.45f, 0.665f, 1, 2));
         Assert.True(run.Shows("Game over - you scored 20 points!"));
+        // the block still coming goes with the song, so the next song has only its own
         Assert.Equal(0, Commands.Find("Level08").transform.childCount);
     }
 
