@@ -195,7 +195,7 @@ public class ChallengeTests
         Assert.True(PlayerLoop.RunUntil(() => Elronia2.GetInstance().GetSongTimeClient() > 0.2f && Elronia2.GetInstance().GetSongTimeClient() < 100, 8));
 
         // the block swings a beat (0.8 s) from side to side over the one below, centred at each whole
-        // beat: hit near the middle, then at its far side
+        // beat: hit near the middle twice, then at its far side
         void HitAt(float phase)
         {
             Assert.True(PlayerLoop.RunUntil(() => Mathf.Abs(Mathf.Repeat(Elronia2.GetInstance().GetSongTimeClient(), 0.8f) - phase) < 0.03f, 3));
