@@ -135,7 +135,10 @@ public class Sockets : MonoBehaviour
 
 	private void			ConnectCallback(IAsyncResult ar)
 	{
-        ((Socket)ar.AsyncState).EndConnect(ar);
+		// A refused connect, or one whose socket WaitForConnection closed, ends here; the socket
+		// stays unconnected and the connect is tried again.
+		try { ((Socket)ar.AsyncState).EndConnect(ar); }
+		catch (Exception e) { Debug.Log("ConnectCallback exception: " + e.Message); }
 	}
 
 	private void 			Connect()
@@ -252,12 +255,11 @@ public class Sockets : MonoBehaviour
 
 	public bool 			SendPacket(byte[] buf) 
 	{ 
-		if (m_server_ip == null) return false;
+		// No packet is sent before the UDP socket exists, as before the connection is ready.
+		if (m_server_ip == null || m_udp_socket == null) return false;
 		try
 		{
 			var ep = new IPEndPoint(IPAddress.Parse(m_server_ip), UDP_SERVER_PORT);
-			// Fails when the UDP socket is null, as after a failed ConnectUdp, because only
-			// SocketException is caught.
 			if (m_udp_socket.SendTo(buf, ep) != buf.Length) return false;
 		}
 		catch (SocketException e) 

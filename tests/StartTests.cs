@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
@@ -51,6 +53,29 @@ public class StartTests
         Assert.True(run.Shows(message));
         Assert.EndsWith("not-interactable", run.Line(k_menu + "m_play_button"));
         Assert.DoesNotContain(unit.GetReceived(), m => m.type == 9);
+    }
+
+    [Fact]
+    public void AConnectionTheUnitRefusesIsTriedAgainUntilItAccepts()
+    {
+        using var run = new GameRun();
+        // discovery is answered as by a unit whose TCP port is not open yet, so the connect is refused
+        using (var discovery = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+        {
+            discovery.Bind(new IPEndPoint(IPAddress.Loopback, 35847));
+            Assert.True(PlayerLoop.RunUntil(() => discovery.Available > 0, 5));
+            EndPoint app = new IPEndPoint(IPAddress.Any, 0);
+            discovery.ReceiveFrom(new byte[256], ref app);
+            discovery.SendTo(new byte[] { (byte)'A', 5, 6, 7 }, app);
+        }
+        var sockets = UnityEngine.Object.FindObjectOfType<Sockets>();
+        Assert.True(PlayerLoop.RunUntil(() => sockets.GetServerIp() != null, 5));
+        // with the address known but no link yet, a packet is not sent
+        Assert.False(sockets.SendPacket(new byte[8]));
+        Assert.True(run.Shows("Waiting for connection"));
+
+        run.StartUnit();
+        Assert.True(run.Shows("Connected to "));
     }
 
     [Fact]
