@@ -18,7 +18,8 @@ public class MessageBoxCheckIfPaired : MonoBehaviour
         MessageBoxPopup popup = GetComponent<MessageBoxPopup>();
         float time_since_start = Time.unscaledTime - m_start_pairing_time;
         // Once pairing has stopped, the elapsed time decides the wording. Stopping before 60 s is
-        // reported as success, and stopping at or after 60 s as a timeout.
+        // reported as success, and stopping at or after 60 s as a timeout. The wording then stays, so
+        // Update stops here.
         if (!Elronia2.GetInstance().IsPairing())
         {
             // Removes the OK/Yes handler so the final OK press runs no pairing callback.
@@ -26,6 +27,7 @@ public class MessageBoxCheckIfPaired : MonoBehaviour
             popup.SetText(time_since_start < 60f ?
                 "Pairing successful!" : "Pairing timed out.");
             popup.SetOkButtonText("Ok");
+            enabled = false;
         }
         else
         {

@@ -185,6 +185,18 @@ public class ConfigTests
         run.Unit.Command("pair");
         Assert.True(run.Shows("Pairing successful!"));
         Assert.Contains("Button \"Ok\"", run.Line("Canvas/MessageBoxPopup(Clone)/m_ok_button"));
+        try
+        {
+            // A second of the game's time a frame: the popup stays open past the minute from its start.
+            Time.captureFramerate = 1;
+            for (int i = 0; i < 61; i++)
+                PlayerLoop.RunFrame();
+            Assert.Contains("Pairing successful!", run.Screen);
+        }
+        finally
+        {
+            Time.captureFramerate = 0;
+        }
     }
 
     [Fact]
