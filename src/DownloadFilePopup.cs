@@ -51,6 +51,7 @@ public class DownloadFilePopup : MonoBehaviour
 		catch( System.Exception e )
 		{
 			Debug.Log(e, this);
+			callback?.Invoke(false);
 			GetComponent<Popup>().Close();
 			yield break;
 		}

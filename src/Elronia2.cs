@@ -2251,6 +2251,7 @@ public class Elronia2 : MonoBehaviour
       m_forget_wifi_callback = null;
       m_process_rle_callback = null;
       m_update_screenspace_markers_callback = null;
+      m_transferring_file_to_server = false;
 
       Screen.sleepTimeout = SleepTimeout.SystemSetting;
 

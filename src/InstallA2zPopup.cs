@@ -185,7 +185,14 @@ public class InstallA2zPopup : MonoBehaviour
 
     private void StartInstallation()
     {
-        m_reader = new BinaryReader(File.Open(m_local_path, FileMode.Open));
+        try
+        {
+            m_reader = new BinaryReader(File.Open(m_local_path, FileMode.Open, FileAccess.Read));
+        }
+        catch(System.Exception e)
+        {
+            Debug.Log(e, this);
+        }
         bool bad_file = (m_reader == null);
         bool invalid_file = false;
         int requested_firmware_version = -1;
@@ -219,7 +226,7 @@ public class InstallA2zPopup : MonoBehaviour
                 m_status_text.text = "Error: app v" + requested_app_version.ToString() + "+ is required";
             }
             m_stage = Stage.DONE;
-            m_reader.Close();
+            if(m_reader != null) m_reader.Close();
             m_reader = null;
             GetComponent<Popup>().Close();
             return;

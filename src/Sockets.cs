@@ -314,7 +314,8 @@ public class Sockets : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		if (m_tcp_socket.Connected) Disconnect();		
+		if (m_tcp_socket.Connected) Disconnect();
+		else m_tcp_socket.Close();
 	}
 
 	private void Update()
