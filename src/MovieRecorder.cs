@@ -344,8 +344,8 @@ public class MovieRecorder : MonoBehaviour {
             tex.ReadPixels(new Rect(0, 0, CAPTURE_WIDTH, CAPTURE_HEIGHT), 0, 0);
             tex.Apply();
             RenderTexture.active = null;
-            // Frames are counted only when written, so if FFmpeg has exited without a pipe error
-            // this loop keeps rendering until cancelled.
+            // Frames are counted only when written; once FFmpeg has exited, with or without a pipe
+            // error, the loop ends.
             if(!ffmpeg_proc.HasExited) {
                 try {
                     ffmpeg_in.Write(tex.GetRawTextureData());
@@ -354,6 +354,9 @@ public class MovieRecorder : MonoBehaviour {
                     break;
                 }
                 m_frames_written++;
+            } else {
+                Debug.LogError("FFmpeg exited unexpectedly");
+                break;
             }
 
             // reset accumulator

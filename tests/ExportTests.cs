@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -44,6 +45,18 @@ public class ExportTests
 
     static bool HitQueued(int idx) => PlayerLoop.RunUntil(() => Elronia2.GetInstance().GetHitQueue().Any(h => h.idx == idx), 3);
 
+    /// <summary>An ffmpeg this process started has not exited yet (/proc/PID/stat: "PID (NAME) STATE PPID ...").</summary>
+    static bool FfmpegRuns() => Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(char.IsDigit)).Select(d => Path.Combine(d, "stat")).Any(stat =>
+        {
+            try
+            {
+                var text = File.ReadAllText(stat);
+                var rest = text.Substring(text.LastIndexOf(')') + 2).Split(' ');
+                return text.Contains(" (ffmpeg) ") && rest[1] == Environment.ProcessId.ToString() && rest[0] != "Z";
+            }
+            catch (IOException) { return false; }
+        });
+
     [Fact]
     public void SaveWavRendersTheRecordingOnTheUnitAndDownloadsItCancelStopsIt()
     {
@@ -76,7 +89,7 @@ public class ExportTests
     }
 
     [Fact]
-    public void MovieRecorderReadsTheUnitsRecordingAndWithoutFfmpegLeavesLiveHitsOn()
+    public void MovieRecorderReadsTheUnitsRecordingAndWithoutFfmpegOrWhenItEndsEarlyLeavesLiveHitsOn()
     {
         using var run = Recorded(out var a2r);
         var recorder = Elronia2.GetInstance().gameObject.AddComponent<MovieRecorder>();
@@ -95,6 +108,15 @@ public class ExportTests
         Assert.Equal(0, Time.captureFramerate);
         run.Unit.Command("hit 2 0 4");
         Assert.True(HitQueued(2));
+
+        // ffmpeg reads the first frame, can't open the output and ends before the next: the dump ends too
+        Elronia2.GetInstance().SaveFrames(a2r, Path.Combine(run.Folder, "no-folder", "take.mp4"));
+        Assert.True(PlayerLoop.RunUntil(() => (int)Field("m_frames_written") == 1, 5));
+        Assert.True(SpinWait.SpinUntil(() => !FfmpegRuns(), 5000));
+        Assert.True(PlayerLoop.RunUntil(() => !MovieRecorder.IsDumping(), 5));
+        Assert.Equal(0, Time.captureFramerate);
+        run.Unit.Command("hit 3 1 4");
+        Assert.True(HitQueued(3));
     }
 
     [Fact]
