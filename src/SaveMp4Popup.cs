@@ -109,7 +109,7 @@ public class SaveMp4Popup : MonoBehaviour
             }
             else if (!Elronia2.GetInstance().IsConnected())
             {
-                Elronia2.GetInstance().CancelSaveFrames();
+                Cancel();
             }
         }
     }

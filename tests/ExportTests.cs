@@ -144,5 +144,16 @@ public class ExportTests
         Assert.False(File.Exists(Path.Combine(run.UnitFolder, "temp", "dump.wav")));
         run.Unit.Command("hit 2 0 4");
         Assert.True(HitQueued(2));
+
+        // no ffmpeg, so no frame renders; the connection dropping then cancels the export: the popup
+        // closes and the temp files go
+        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.Combine(run.Folder, "no-ffmpeg"));
+        Commands.Run("click " + k_tab + "m_save_mp4_button");
+        Commands.Run("dialog " + mp4);
+        Assert.True(run.Shows("Canvas/SaveMp4Popup(Clone)/m_label_text  Text \"5/5 Rendering frames... ", 20));
+        run.Unit.Stop();
+        Assert.True(PlayerLoop.RunUntil(() => !run.Screen.Contains("SaveMp4Popup") && !File.Exists(Elronia2.GetInstance().GetPath("temp.wav")), 10));
+        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", null);
+        Assert.False(File.Exists(Elronia2.GetInstance().GetPath("temp.a2r")));
     }
 }
