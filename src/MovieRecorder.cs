@@ -217,6 +217,8 @@ public class MovieRecorder : MonoBehaviour {
         try { ok = ffmpeg_proc.Start(); } catch(System.ComponentModel.Win32Exception) { ok = false; }
         if(!ok) {
             Debug.LogError("Failed to start FFmpeg");
+            foreach(UnityEngine.Object obj in new UnityEngine.Object[] { rt, rt_accum1, rt_accum2, rt_flipped, tex, accum_mat })
+                Destroy(obj);
             GetComponent<Sockets>().SetUdpMessageHandler(udp_message_handler);
             yield break;
         }
