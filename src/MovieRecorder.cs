@@ -384,6 +384,7 @@ public class MovieRecorder : MonoBehaviour {
         Destroy(rt_accum1);
         Destroy(rt_accum2);
         Destroy(rt_flipped);
+        Destroy(tex);
         Destroy(accum_mat);
         Time.captureFramerate = 0;
 
