@@ -217,6 +217,8 @@ public class MovieRecorder : MonoBehaviour {
         try { ok = ffmpeg_proc.Start(); } catch(System.ComponentModel.Win32Exception) { ok = false; }
         if(!ok) {
             Debug.LogError("Failed to start FFmpeg");
+            foreach(UnityEngine.Object obj in new UnityEngine.Object[] { rt, rt_accum1, rt_accum2, rt_flipped, tex, accum_mat })
+                Destroy(obj);
             GetComponent<Sockets>().SetUdpMessageHandler(udp_message_handler);
             yield break;
         }
@@ -344,8 +346,8 @@ public class MovieRecorder : MonoBehaviour {
             tex.ReadPixels(new Rect(0, 0, CAPTURE_WIDTH, CAPTURE_HEIGHT), 0, 0);
             tex.Apply();
             RenderTexture.active = null;
-            // Frames are counted only when written, so if FFmpeg has exited without a pipe error
-            // this loop keeps rendering until cancelled.
+            // Frames are counted only when written; once FFmpeg has exited, with or without a pipe
+            // error, the loop ends.
             if(!ffmpeg_proc.HasExited) {
                 try {
                     ffmpeg_in.Write(tex.GetRawTextureData());
@@ -354,6 +356,9 @@ public class MovieRecorder : MonoBehaviour {
                     break;
                 }
                 m_frames_written++;
+            } else {
+                Debug.LogError("FFmpeg exited unexpectedly");
+                break;
             }
 
             // reset accumulator
@@ -379,6 +384,7 @@ public class MovieRecorder : MonoBehaviour {
         Destroy(rt_accum1);
         Destroy(rt_accum2);
         Destroy(rt_flipped);
+        Destroy(tex);
         Destroy(accum_mat);
         Time.captureFramerate = 0;
 
