@@ -59,6 +59,7 @@ public class Drumkit : BaseDrumkit
 	Vector3 m_right_foot_pos;
 
 	GameObject m_character;
+	bool m_show_limbs = true;
 
 	GameObject m_kick_master;
 
@@ -147,7 +148,7 @@ public class Drumkit : BaseDrumkit
 			return;
 		}
 
-		foot.SetActive( true );
+		foot.SetActive( m_show_limbs );
 
 		Pedal pedal0 = go0.GetComponentInChildren<Pedal>();
 		Pedal pedal1 = go1.GetComponentInChildren<Pedal>();
@@ -198,8 +199,8 @@ public class Drumkit : BaseDrumkit
 		else
 		{
 			// update position
-			m_character.transform.position = pos;
-			m_character.transform.rotation = rot;
+			m_character.transform.localPosition = pos;
+			m_character.transform.localRotation = rot;
 		}
 
 		ShowCharacter( show );
@@ -216,6 +217,7 @@ public class Drumkit : BaseDrumkit
 
 	public void ShowLimbs( bool show )
 	{
+		m_show_limbs = show;
 		if( m_left_hand != null )
 		{
 			m_left_hand.SetActive( show );
@@ -540,7 +542,7 @@ public class Drumkit : BaseDrumkit
 		if( drum.name.StartsWith( "RIDE_BELL" ) )
 		{
 			// lookup corresponding ride drum
-			if( !m_id_to_go.TryGetValue( m_bell_to_ride[id], out drum ) )
+			if( !m_bell_to_ride.TryGetValue( id, out int ride_id ) || !m_id_to_go.TryGetValue( ride_id, out drum ) )
 				return;
 		}
 

@@ -306,10 +306,10 @@ public class Level00 : MonoBehaviour
         float hi = -1000.0f;
         foreach (var col in m_drumkit.GetComponentsInChildren<Collider>())
         {
-            // Extends a full bounds width on each side of the centre, so the span measured is
-            // wider than the collider.
-            float left_x = cam.WorldToViewportPoint(col.bounds.center - Vector3.right * col.bounds.size.x).x;
-            float rite_x = cam.WorldToViewportPoint(col.bounds.center + Vector3.right * col.bounds.size.x).x;
+            // Extends half the bounds width on each side of the centre, so the span measured is
+            // the collider's.
+            float left_x = cam.WorldToViewportPoint(col.bounds.center - Vector3.right * col.bounds.extents.x).x;
+            float rite_x = cam.WorldToViewportPoint(col.bounds.center + Vector3.right * col.bounds.extents.x).x;
             lo = Mathf.Min(lo, left_x);
             hi = Mathf.Max(hi, rite_x);
         }
