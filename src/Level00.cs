@@ -69,7 +69,7 @@ public class Level00 : MonoBehaviour
         /* PARSE FILE */
 
         // either the fixed mesh or the a2s sprite
-        var reader = SpriteKit.OpenA2s(a2s_name);
+        using var reader = SpriteKit.OpenA2s(a2s_name);
 
         if (reader != null)
         {
@@ -233,9 +233,9 @@ public class Level00 : MonoBehaviour
         string status_text = "\"" + name + "\"" + " [" + duration_string + "]";
         if (status_text.Length > 50)
         {
-            // Keeps the line under 50 characters: 5 are reserved for the quotes, the " [" and "]"
-            // and the ellipsis; with "3:45" the name keeps 41.
-            int chars_to_keep = Mathf.Max(0, 50 - duration_string.Length - 5);
+            // Keeps the line to 50 characters: 6 are reserved for the quotes, the " [" and "]"
+            // and the ellipsis; with "3:45" the name keeps 40.
+            int chars_to_keep = Mathf.Max(0, 50 - duration_string.Length - 6);
             name = name.Substring(0, chars_to_keep) + "…";
             status_text = "\"" + name + "\"" + " [" + duration_string + "]";
         }

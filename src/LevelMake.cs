@@ -125,7 +125,7 @@ public class LevelMake : MonoBehaviour
 
     void BeginDrumkit( string a2s_name )
     {
-        BinaryReader br = SpriteKit.OpenA2s( a2s_name );
+        using BinaryReader br = SpriteKit.OpenA2s( a2s_name );
         if ( br != null )
         {
             byte[] magic = br.ReadBytes( 4 );
@@ -495,7 +495,9 @@ public class LevelMake : MonoBehaviour
     {
         if ( !m_is_dragging )
             return;
-        MarkUnsavedChanges();
+        // A click that leaves the piece's pose as it was changes nothing
+        if ( m_hand_pos != m_orig_hand_pos || m_hand_rot != m_orig_hand_rot || m_foot_pos != m_orig_foot_pos || m_foot_rot != m_orig_foot_rot )
+            MarkUnsavedChanges();
 
         // Move the piece back if any part of it ended up out of view
         bool beyond_rectangle = false;
@@ -971,9 +973,14 @@ public class LevelMake : MonoBehaviour
             SceneFader.s_ready_to_go = true;
         }
 
-        if (!Elronia2.GetInstance().IsConnected() || Input.GetKeyDown(KeyCode.Escape))
+        if (!Elronia2.GetInstance().IsConnected())
         {
             GetComponent<SceneFader>().FadeToScene();
+        }
+        else if (Input.GetKeyDown(KeyCode.Escape))
+        {
+            // Escape leaves as Home does: unsaved changes are asked about first
+            HomePressed();
         }
 
         int energy_star_percent = Elronia2.GetInstance().GetVoiceLoadingProgress();

@@ -328,6 +328,11 @@ public class SpriteKit : BaseDrumkit
             Destroy(s_blurry_bg_tex);
             s_blurry_bg_tex = null;
         }
+        // the kit's background and sprite atlas were made at load, so they go with the kit
+        if (m_bg_tex != null)
+            Destroy(m_bg_tex);
+        if (m_sprites_tex != null)
+            Destroy(m_sprites_tex);
     }
 
     private void UpdateStick(GameObject stick, Vector3 stick_pos, Vector3 stick_dir, Vector3 hand_dir)
@@ -468,7 +473,7 @@ public class SpriteKit : BaseDrumkit
         // before new ones are created.
         UnloadDrumkit();
 
-        System.IO.BinaryReader br = OpenA2s(a2s_name);
+        using System.IO.BinaryReader br = OpenA2s(a2s_name);
         if (br == null)
             return false;
 
@@ -696,6 +701,8 @@ public class SpriteKit : BaseDrumkit
             m_sprites_tex = null;
         }
 
+        // the choke decays index the groups that go here
+        StopAllCoroutines();
         m_groups = null;
         m_id_to_group_idx = null;
 

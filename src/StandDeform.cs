@@ -9,15 +9,18 @@ public class StandDeform : MonoBehaviour {
     private Mesh m_mesh;
     private Vector3[] m_orig_verts;
     private Vector3[] m_new_verts;
+    private bool m_displaced;
 
     /// <summary>
     /// Shifts every vertex above m_local_y by m_displace_y, so the upper part of the mesh stretches
-    /// or shrinks. A zero displacement leaves the mesh as it is.
+    /// or shrinks. A zero displacement restores a displaced mesh and leaves an undisplaced one as it
+    /// is.
     /// </summary>
     public void DisplaceMesh() {
-        if (m_displace_y == 0.0f) {
+        if (m_displace_y == 0.0f && !m_displaced) {
             return;
         }
+        m_displaced = m_displace_y != 0.0f;
         // Dividing by the object's Y scale keeps the displacement in parent units.
         float displace_y = m_displace_y / transform.localScale.y;
         for (int i = 0; i < m_orig_verts.Length; i++) {
