@@ -496,7 +496,7 @@ public class LevelMake : MonoBehaviour
         if ( !m_is_dragging )
             return;
         // A click that leaves the piece's pose as it was changes nothing
-        if ( m_hand_pos != m_orig_hand_pos || m_hand_rot != m_orig_hand_rot || m_foot_pos != m_orig_foot_pos || m_foot_rot != m_orig_foot_rot )
+        if ( m_hand_pos != m_orig_hand_pos || m_foot_pos != m_orig_foot_pos || Quaternion.Euler( m_hand_rot ) != Quaternion.Euler( m_orig_hand_rot ) || Quaternion.Euler( m_foot_rot ) != Quaternion.Euler( m_orig_foot_rot ) )
             MarkUnsavedChanges();
 
         // Move the piece back if any part of it ended up out of view
