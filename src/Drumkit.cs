@@ -729,8 +729,8 @@ public class Drumkit : BaseDrumkit
 	// these functions should never fail on valid data
 	public int GetRideId( int bell_id )
 	{
-		// Throws if bell_id has no ride.
-		return m_bell_to_ride[bell_id];
+		// -1 if bell_id has no ride, as GetBellId for a ride without a bell.
+		return m_bell_to_ride.TryGetValue( bell_id, out int ride_id ) ? ride_id : -1;
 	}
 
 	public int GetBellId( int ride_id )
@@ -900,11 +900,11 @@ public class Drumkit : BaseDrumkit
 			if( !m_id_to_go.TryGetValue( id, out go ) )
 				return;
 
-			// need to map to corresponding ride
-			if( go.name.StartsWith( "RIDE_BELL" ) )
+			// need to map to corresponding ride; a bell without one stays itself (nothing to
+			// highlight)
+			if( go.name.StartsWith( "RIDE_BELL" ) && m_bell_to_ride.TryGetValue( id, out int ride_id ) )
 			{
-				// This indexer throws if the bell has no ride.
-				id = m_bell_to_ride[id];
+				id = ride_id;
 				if( !m_id_to_go.TryGetValue( id, out go ) )
 					return;
 			}

@@ -398,8 +398,9 @@ public class LevelMake : MonoBehaviour
         string name = m_drumkit.GetName( m_move_id, true );
         m_move_bell_id = -1;
         // A ride and its bell are always moved together: m_move_id is set to the ride and
-        // m_move_bell_id to the bell, whichever of them was selected.
-        if ( name.StartsWith( "RIDE_BELL" ) )
+        // m_move_bell_id to the bell, whichever of them was selected. A bell without a ride moves
+        // alone.
+        if ( name.StartsWith( "RIDE_BELL" ) && m_drumkit.GetRideId( m_move_id ) != -1 )
         {
             m_move_bell_id = m_move_id;
             m_move_id = m_drumkit.GetRideId( m_move_bell_id );
