@@ -290,10 +290,10 @@ public class LevelMake : MonoBehaviour
         float max_x = -1000.0f;
         foreach (Collider collider in m_drumkit.GetComponentsInChildren<Collider>())
         {
-            // Each collider is widened by its full width on both sides (center ± size.x, not ±
-            // half of it), which errs toward a wider span.
-            float pos_x = cam.WorldToViewportPoint(collider.bounds.center - Vector3.right * collider.bounds.size.x).x;
-            float pos_r = cam.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.size.x).x;
+            // Each collider reaches half its width on both sides (center ± extents.x), so the span
+            // is the colliders'.
+            float pos_x = cam.WorldToViewportPoint(collider.bounds.center - Vector3.right * collider.bounds.extents.x).x;
+            float pos_r = cam.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.extents.x).x;
             min_x = Mathf.Min(min_x, pos_x);
             max_x = Mathf.Max(max_x, pos_r);
         }

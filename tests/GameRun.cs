@@ -49,6 +49,14 @@ public sealed class GameRun : IDisposable
         return Web;
     }
 
+    /// <summary>The viewport x of the middle of the kit's outer collider edges, as the main camera shows them.</summary>
+    public static float KitMiddle(GameObject kit)
+    {
+        var edges = kit.GetComponentsInChildren<Collider>().SelectMany(c => new[] { -1, 1 }.Select(side => c.bounds.center + Vector3.right * side * c.bounds.extents.x))
+            .Select(p => Camera.main.WorldToViewportPoint(p).x).ToArray();
+        return (edges.Min() + edges.Max()) / 2;
+    }
+
     /// <summary>No scene fade is running (its overlay is off).</summary>
     public static bool FadeEnded => !PlayerLoop.RootObjects().Any(g => g.name == "SceneFaderCanvas" && g.activeSelf);
 

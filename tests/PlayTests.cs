@@ -54,9 +54,7 @@ public class PlayTests
         run.Unit.Command("hit 0 3 9");
         Assert.True(PlayerLoop.RunUntil(() => kit.transform.Find("KICK1_0/Head").GetComponent<MeshFilter>().sharedMesh.vertices.Min(v => v.y) < -0.001f, 3));
         // the camera puts the middle of the kit's outer edges at x 1005 of 1920 (its outermost pieces differ in width)
-        var edges = kit.GetComponentsInChildren<Collider>().SelectMany(c => new[] { -1, 1 }.Select(side => c.bounds.center + Vector3.right * side * c.bounds.extents.x))
-            .Select(p => Camera.main.WorldToViewportPoint(p).x).ToArray();
-        Assert.Equal(1005 / 1920.0f, (edges.Min() + edges.Max()) / 2, 3);
+        Assert.Equal(1005 / 1920.0f, GameRun.KitMiddle(kit), 3);
 
         // a sprite kit by its name: the spinner shows the voices loading, then the kit
         Elronia2.GetInstance().LoadDrumkit("Sprite.a2k");
