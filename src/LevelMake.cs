@@ -125,7 +125,7 @@ public class LevelMake : MonoBehaviour
 
     void BeginDrumkit( string a2s_name )
     {
-        BinaryReader br = SpriteKit.OpenA2s( a2s_name );
+        using BinaryReader br = SpriteKit.OpenA2s( a2s_name );
         if ( br != null )
         {
             byte[] magic = br.ReadBytes( 4 );
@@ -290,10 +290,10 @@ public class LevelMake : MonoBehaviour
         float max_x = -1000.0f;
         foreach (Collider collider in m_drumkit.GetComponentsInChildren<Collider>())
         {
-            // Each collider is widened by its full width on both sides (center ± size.x, not ±
-            // half of it), which errs toward a wider span.
-            float pos_x = cam.WorldToViewportPoint(collider.bounds.center - Vector3.right * collider.bounds.size.x).x;
-            float pos_r = cam.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.size.x).x;
+            // Each collider reaches half its width on both sides (center ± extents.x), so the span
+            // is the colliders'.
+            float pos_x = cam.WorldToViewportPoint(collider.bounds.center - Vector3.right * collider.bounds.extents.x).x;
+            float pos_r = cam.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.extents.x).x;
             min_x = Mathf.Min(min_x, pos_x);
             max_x = Mathf.Max(max_x, pos_r);
         }
@@ -398,8 +398,9 @@ public class LevelMake : MonoBehaviour
         string name = m_drumkit.GetName( m_move_id, true );
         m_move_bell_id = -1;
         // A ride and its bell are always moved together: m_move_id is set to the ride and
-        // m_move_bell_id to the bell, whichever of them was selected.
-        if ( name.StartsWith( "RIDE_BELL" ) )
+        // m_move_bell_id to the bell, whichever of them was selected. A bell without a ride moves
+        // alone.
+        if ( name.StartsWith( "RIDE_BELL" ) && m_drumkit.GetRideId( m_move_id ) != -1 )
         {
             m_move_bell_id = m_move_id;
             m_move_id = m_drumkit.GetRideId( m_move_bell_id );
@@ -495,7 +496,9 @@ public class LevelMake : MonoBehaviour
     {
         if ( !m_is_dragging )
             return;
-        MarkUnsavedChanges();
+        // A click that leaves the piece's pose as it was changes nothing
+        if ( m_hand_pos != m_orig_hand_pos || m_foot_pos != m_orig_foot_pos || Quaternion.Euler( m_hand_rot ) != Quaternion.Euler( m_orig_hand_rot ) || Quaternion.Euler( m_foot_rot ) != Quaternion.Euler( m_orig_foot_rot ) )
+            MarkUnsavedChanges();
 
         // Move the piece back if any part of it ended up out of view
         bool beyond_rectangle = false;
@@ -971,9 +974,14 @@ public class LevelMake : MonoBehaviour
             SceneFader.s_ready_to_go = true;
         }
 
-        if (!Elronia2.GetInstance().IsConnected() || Input.GetKeyDown(KeyCode.Escape))
+        if (!Elronia2.GetInstance().IsConnected())
         {
             GetComponent<SceneFader>().FadeToScene();
+        }
+        else if (Input.GetKeyDown(KeyCode.Escape))
+        {
+            // Escape leaves as Home does: unsaved changes are asked about first
+            HomePressed();
         }
 
         int energy_star_percent = Elronia2.GetInstance().GetVoiceLoadingProgress();
