@@ -189,7 +189,6 @@ public class LessonTests
         // the feet stay hidden behind the character while the unit's markers move them
         run.Unit.Command("markers 0.2 0.8 0.3 0 0 0 0 -0.3 0.8 0.3 0 0 0 0 2 2 0 0.5 0 0 0 0.5 0");
         Assert.True(PlayerLoop.RunUntil(() => Commands.Find("Drumkit/Left_stick").transform.localPosition == new Vector3(0.2f, 0.8f, 0.3f), 3));
-        PlayerLoop.RunFor(0.1f);
         Assert.False(Commands.Find("Drumkit/Left_foot").activeSelf || Commands.Find("Drumkit/Right_foot").activeSelf);
 
         File.Delete("screenshot.png");
