@@ -172,8 +172,8 @@ public class Level02 : MonoBehaviour
         {
             // Each collider's left and right reach is measured in viewport space, 0 to 1 across
             // the screen.
-            float cx_l = cam.WorldToViewportPoint(c.bounds.center - Vector3.right * c.bounds.size.x).x;
-            float cx_r = cam.WorldToViewportPoint(c.bounds.center + Vector3.right * c.bounds.size.x).x;
+            float cx_l = cam.WorldToViewportPoint(c.bounds.center - Vector3.right * c.bounds.extents.x).x;
+            float cx_r = cam.WorldToViewportPoint(c.bounds.center + Vector3.right * c.bounds.extents.x).x;
             l = Mathf.Min(l, cx_l);
             r = Mathf.Max(r, cx_r);
         }

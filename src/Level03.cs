@@ -153,10 +153,9 @@ public class Level03 : MonoBehaviour
         Collider[] colliders = m_drumkit.GetComponentsInChildren<Collider>();
         foreach (Collider collider in colliders)
         {
-            // Each collider is extended by its full width on both sides, so the span is generous
-            // rather than tight.
-            float minx = camera.WorldToViewportPoint(collider.bounds.center - Vector3.right*collider.bounds.size.x).x;
-            float maxx = camera.WorldToViewportPoint(collider.bounds.center + Vector3.right*collider.bounds.size.x).x;
+            // Each collider reaches half its width on both sides, so the span is the colliders'.
+            float minx = camera.WorldToViewportPoint(collider.bounds.center - Vector3.right*collider.bounds.extents.x).x;
+            float maxx = camera.WorldToViewportPoint(collider.bounds.center + Vector3.right*collider.bounds.extents.x).x;
             l = Mathf.Min(l, minx);
             r = Mathf.Max(r, maxx);
         }

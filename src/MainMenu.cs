@@ -188,8 +188,8 @@ public class MainMenu : MonoBehaviour {
         float centroid_max_xvp = -1000.0f;
 
         foreach (Collider collider in m_drumkit.GetComponentsInChildren<Collider>()) {
-            float left_xvp = camera.WorldToViewportPoint(collider.bounds.center + -Vector3.right * collider.bounds.size.x).x;
-            float right_xvp = camera.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.size.x).x;
+            float left_xvp = camera.WorldToViewportPoint(collider.bounds.center + -Vector3.right * collider.bounds.extents.x).x;
+            float right_xvp = camera.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.extents.x).x;
 
             centroid_min_xvp = Mathf.Min(centroid_min_xvp, left_xvp);
             centroid_max_xvp = Mathf.Max(centroid_max_xvp, right_xvp);

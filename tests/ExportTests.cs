@@ -128,6 +128,8 @@ public class ExportTests
         var mp4 = Path.Combine(run.Folder, "take.mp4");
         Save("m_save_mp4_button", mp4);
         Assert.True(run.Shows("Canvas/SaveMp4Popup(Clone)/m_label_text  Text \"5/5 Rendering frames... ", 20));
+        // the frames put the middle of the kit's outer edges at the middle of the capture (its outermost pieces, the hi-hats and the ride, differ in width)
+        Assert.Equal(0.5f, GameRun.KitMiddle(Commands.Find("Drumkit")), 3);
         // the recording's hits replay through the kit while the frames render
         Assert.True(PlayerLoop.RunUntil(() => MovieRecorder.IsDumping() && Elronia2.GetInstance().GetHitQueue().Any(h => h.idx == 1), 5));
         Assert.True(PlayerLoop.RunUntil(() => !run.Screen.Contains("SaveMp4Popup"), 30));
