@@ -773,6 +773,8 @@ public partial class DrumUnit
 
   void SaveSettings()
   {
-    File.WriteAllText(SettingsPath(), JsonSerializer.Serialize(m_settings, s_json_options));
+    // written whole beside it, then moved over it: a unit stopped while writing keeps its last settings
+    File.WriteAllText(SettingsPath() + ".new", JsonSerializer.Serialize(m_settings, s_json_options));
+    File.Move(SettingsPath() + ".new", SettingsPath(), true);
   }
 }
