@@ -320,7 +320,7 @@ public class Level03 : MonoBehaviour
 
         if (!Elronia2.GetInstance().IsConnected() || Input.GetKeyDown(KeyCode.Escape))
         {
-            GetComponent<SceneFader>().FadeToScene();
+            HomePressed();
         }
 
         // sensitivity 1 = no smoothness, as value -> 0 fps gets more smooth though

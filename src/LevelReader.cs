@@ -496,8 +496,8 @@ public class LevelReader : MonoBehaviour
     // -------------------------------------------------------------------------
     Limb MapLimbForHandedness(Limb limb)
     {
-        // Lefty players get every limb mirrored. The same mapping is applied to generated targets
-        // and to incoming pad hits, so both are compared in the same frame of reference.
+        // Lefty players get every generated target mirrored. Pad hits come as the limbs that
+        // struck, so they are compared with the mirrored targets as they are.
         if (!m_lefty)
         {
             return limb;
@@ -742,7 +742,7 @@ public class LevelReader : MonoBehaviour
             // Only natural active strikes
             if (singleHit.speed >= 1.5f)
             {
-                CheckHit(MapLimbForHandedness(singleHit.limb));
+                CheckHit(singleHit.limb);
             }
         }
 
@@ -750,8 +750,8 @@ public class LevelReader : MonoBehaviour
         if (m_isLocked || !enableKeyboardControls) return;
 
         // Only one key counts per frame. If several keys are pressed on the same frame, the later
-        // check wins (X over Z over S over A). Keys are not mapped for handedness, unlike pad
-        // hits.
+        // check wins (X over Z over S over A). Keys are not mapped for handedness, as pad hits
+        // are not.
         Limb? keyboardHit = null;
         if (Input.GetKeyDown(KeyCode.A)) keyboardHit = Limb.LEFT_HAND;
         if (Input.GetKeyDown(KeyCode.S)) keyboardHit = Limb.RIGHT_HAND;

@@ -90,7 +90,7 @@ public class ChallengeTests
     }
 
     [Fact]
-    public void ReaderScoresTheFrontBlocksLimbAndEndsWithTheBest()
+    public void ReaderScoresTheFrontBlocksLimbAndEndsWithTheBestAndALeftHandedPlayerPlaysTheMirroredBlocksAsShown()
     {
         using var run = Connected();
         var reader = Launch<LevelReader>(run, "ReaderHandsonly");
@@ -115,6 +115,18 @@ public class ChallengeTests
         Assert.Contains("gameOverPanel/gameOverHighScoreText  Text \"2\"", run.Screen);
         Assert.Contains("gameOverNewHighScoreTitle/Text  Text \"New high score!\"", run.Screen);
         Assert.True(PlayerLoop.RunUntil(() => ReceivedText(run, 127).Contains("game_over_nhs.wav"), 2));
+
+        // a left-handed player's blocks are mirrored when made: a stick hit restarts once the
+        // game-over panel has settled, and each block played with the hand it shows scores
+        Elronia2.GetInstance().SetLefty(true);
+        PlayerLoop.RunFor(1.6f);
+        Start(run, "LevelReader/hudPanel");
+        for (var expected_lefty = 1; expected_lefty <= 2; expected_lefty++)
+        {
+            run.Unit.Command("hit 1 " + (Front() == "R" ? 1 : 0) + " 1.5");
+            Assert.True(PlayerLoop.RunUntil(() => Text(run, "Canvas/LevelReader/hudPanel/scoreText") == expected_lefty.ToString("000"), 2));
+            PlayerLoop.RunFor(0.1f);
+        }
     }
 
     [Fact]
