@@ -119,7 +119,8 @@ public class ChallengeTests
         // a left-handed player's blocks are mirrored when made: a stick hit restarts once the
         // game-over panel has settled, and each block played with the hand it shows scores
         Elronia2.GetInstance().SetLefty(true);
-        PlayerLoop.RunFor(1.6f);
+        var can_stick_restart = typeof(LevelReader).GetField("m_canStickRestart", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        Assert.True(PlayerLoop.RunUntil(() => (bool)can_stick_restart.GetValue(reader), 5));
         Start(run, "LevelReader/hudPanel");
         for (var expected_lefty = 1; expected_lefty <= 2; expected_lefty++)
         {
