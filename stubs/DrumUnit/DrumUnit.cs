@@ -344,7 +344,8 @@ public partial class DrumUnit
 
     m_discovery_thread = StartThread(DiscoveryLoop);
     m_udp_thread = StartThread(UdpLoop);
-    m_accept_thread = StartThread(AcceptLoop);
+    var listener = m_listener;
+    m_accept_thread = StartThread(() => AcceptLoop(listener));
     Log("drum unit started in " + Path.GetFullPath(m_folder) + " (firmware " + m_firmware_version + ")");
   }
 
@@ -463,12 +464,13 @@ public partial class DrumUnit
     catch (ObjectDisposedException) { }
   }
 
-  void AcceptLoop()
+  // Takes the listener it was started with: Stop drops m_listener while a connection may still be being taken.
+  void AcceptLoop(TcpListener listener)
   {
     while (true)
     {
       Socket client;
-      try { client = m_listener.AcceptSocket(); }
+      try { client = listener.AcceptSocket(); }
       catch (SocketException) { return; }
       catch (ObjectDisposedException) { return; }
       catch (InvalidOperationException) { return; }
