@@ -542,7 +542,7 @@ public class Drumkit : BaseDrumkit
 		if( drum.name.StartsWith( "RIDE_BELL" ) )
 		{
 			// lookup corresponding ride drum
-			if( !m_bell_to_ride.TryGetValue( id, out int ride_id ) || !m_id_to_go.TryGetValue( ride_id, out drum ) )
+			if( !m_id_to_go.TryGetValue( GetRideId( id ), out drum ) )
 				return;
 		}
 
