@@ -518,12 +518,12 @@ public class SpriteKit : BaseDrumkit
             if (has_individual_bg_offsets)
             {
                 // use lefty background offsets
-                int bg_righty_len = br.ReadInt32();
-                bg_data = br.ReadBytes(bg_righty_len);
+                int bg_lefty_len = br.ReadInt32();
+                bg_data = br.ReadBytes(bg_lefty_len);
 
                 // skip righty offsets
-                int bg_lefty_len = br.ReadInt32();
-                br.BaseStream.Seek(bg_lefty_len, System.IO.SeekOrigin.Current); // skip!
+                int bg_righty_len = br.ReadInt32();
+                br.BaseStream.Seek(bg_righty_len, System.IO.SeekOrigin.Current); // skip!
             }
             else
             {
