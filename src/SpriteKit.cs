@@ -245,8 +245,8 @@ public class SpriteKit : BaseDrumkit
                 case PartType.HIHAT_TOP:
                 {
                     float frac = (g.pos - -g.max_disp) / (g.max_disp - -g.max_disp);
-                    int suo = GetSpriteIndexNonUniform(in g, frac);
-                    UpdateSprite(ref g, suo, m_openness);
+                    int si = GetSpriteIndexNonUniform(in g, frac);
+                    UpdateSprite(ref g, si, m_openness);
                     break;
                 }
                 case PartType.HIHAT_BOTTOM:
