@@ -577,9 +577,9 @@ public class SpriteKit : BaseDrumkit
         float lcr = br.ReadSingle();
         float lcg = br.ReadSingle();
         float lcb = br.ReadSingle();
-        float lth = br.ReadSingle();
-        float ltm = br.ReadSingle();
-        float ltp = br.ReadSingle();
+        float ltr = br.ReadSingle();
+        float ltg = br.ReadSingle();
+        float ltb = br.ReadSingle();
 
         // snare
         bool has_snare = (br.ReadInt32() != 0);
@@ -662,7 +662,7 @@ public class SpriteKit : BaseDrumkit
         }
 
         Color stick_color = new Color(lcr, lcg, lcb);
-        Color tip_color = new Color(lth, ltm, ltp);
+        Color tip_color = new Color(ltr, ltg, ltb);
 
         // These lines use m_left_stick and m_right_stick, so AddSticks must have run before a kit
         // loads. sharedMaterial changes the colour for every user of the material.
