@@ -560,17 +560,17 @@ public class Drumkit : BaseDrumkit
 			return;
 
 		// apply impulse to cymbals as well
-		Transform this_tf = null;
+		Transform hihats_tf = null;
 		Hihats hihats = drum.GetComponentInChildren<Hihats>();
 		if( hihats != null )
 		{
-			this_tf = drum.transform;
+			hihats_tf = drum.transform;
 			drum = hihats.m_hh_top;
 		}
 
 		Cymbal[] cymbals = drum.GetComponentsInChildren<Cymbal>();
 		foreach( Cymbal c in cymbals )
-			c.ApplyImpulse( hit_pos, vol, this.gameObject.transform, this_tf );
+			c.ApplyImpulse( hit_pos, vol, this.gameObject.transform, hihats_tf );
 	}
 
 	public void HitHandDrum( int id, float vol, Vector3 hit_pos )
