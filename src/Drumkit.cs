@@ -308,7 +308,7 @@ public class Drumkit : BaseDrumkit
 		// A second kick becomes a slave whose pedal drives the first kick's beater. A third kick
 		// finds two existing KICK objects, so it falls back to the custom foot prefab and is not
 		// linked.
-		if (type == 0 || type == DrumType.KICK2 ) // KICK SLAVE is not serialized
+		if (type == DrumType.KICK1 || type == DrumType.KICK2 ) // KICK SLAVE is not serialized
         {
 			foreach( var item in m_id_to_go )
 			{
