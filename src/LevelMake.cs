@@ -133,40 +133,40 @@ public class LevelMake : MonoBehaviour
             // unchanged while the stream is still closed below.
             if ( magic[0] == 'A' && magic[1] == '2' && magic[2] == 'S' && magic[3] == '0' )
             {
-                bool has_spritekit_data = br.ReadByte() != 0;
-                bool has_backgrounds = br.ReadByte() != 0;
-                bool has_extras = br.ReadByte() != 0;
-                if ( has_spritekit_data )
+                bool has_background_frost_image = br.ReadByte() != 0;
+                bool has_menu_blur_image = br.ReadByte() != 0;
+                bool has_individual_bg_offsets = br.ReadByte() != 0;
+                if ( has_background_frost_image )
                 {
                     // Each optional section is stored as an int32 byte count followed by that many
-                    // bytes, so the skip order must match the file order: sprite data,
-                    // backgrounds, extras.
-                    int spritekit_data_size = br.ReadInt32();
-                    br.BaseStream.Seek( spritekit_data_size, SeekOrigin.Current );
+                    // bytes, so the skip order must match the file order: frost image,
+                    // menu blur image, lefty background.
+                    int frost_image_size = br.ReadInt32();
+                    br.BaseStream.Seek( frost_image_size, SeekOrigin.Current );
                 }
-                if ( has_backgrounds )
+                if ( has_menu_blur_image )
                 {
-                    int backgrounds_size = br.ReadInt32();
-                    br.BaseStream.Seek( backgrounds_size, SeekOrigin.Current );
+                    int menu_blur_image_size = br.ReadInt32();
+                    br.BaseStream.Seek( menu_blur_image_size, SeekOrigin.Current );
                 }
-                if ( has_extras )
+                if ( has_individual_bg_offsets )
                 {
-                    int extras_size = br.ReadInt32();
-                    br.BaseStream.Seek( extras_size, SeekOrigin.Current );
+                    int lefty_bg_size = br.ReadInt32();
+                    br.BaseStream.Seek( lefty_bg_size, SeekOrigin.Current );
                 }
-                int num_a2pc = br.ReadInt32();
-                br.BaseStream.Seek( num_a2pc, SeekOrigin.Current );
-                int num_skeins = br.ReadInt32();
-                // Skips the skein block plus 8 further bytes, then reads four floats: a
+                int bg_size = br.ReadInt32();
+                br.BaseStream.Seek( bg_size, SeekOrigin.Current );
+                int sprites_size = br.ReadInt32();
+                // Skips the sprites block plus 8 further bytes, then reads four floats: a
                 // right-handed and a left-handed camera offset pair, each as two values.
-                br.BaseStream.Seek( num_skeins + 8, SeekOrigin.Current );
-                float a1p_l = br.ReadSingle();
-                float a1p_r = br.ReadSingle();
-                float a2p_l = br.ReadSingle();
-                float a2p_r = br.ReadSingle();
+                br.BaseStream.Seek( sprites_size + 8, SeekOrigin.Current );
+                float righty_offset_x = br.ReadSingle();
+                float righty_offset_y = br.ReadSingle();
+                float lefty_offset_x = br.ReadSingle();
+                float lefty_offset_y = br.ReadSingle();
                 // The second offset pair is used when the player is left-handed, the first
                 // otherwise.
-                m_spritekit_offset = Elronia2.GetInstance().GetLefty()?new Vector2(a2p_l, a2p_r):new Vector2(a1p_l, a1p_r);
+                m_spritekit_offset = Elronia2.GetInstance().GetLefty()?new Vector2(lefty_offset_x, lefty_offset_y):new Vector2(righty_offset_x, righty_offset_y);
             }
             br.Close();
         }
