@@ -292,20 +292,20 @@ public class LevelMake : MonoBehaviour
         {
             // Each collider reaches half its width on both sides (center ± extents.x), so the span
             // is the colliders'.
-            float pos_x = cam.WorldToViewportPoint(collider.bounds.center - Vector3.right * collider.bounds.extents.x).x;
-            float pos_r = cam.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.extents.x).x;
-            min_x = Mathf.Min(min_x, pos_x);
-            max_x = Mathf.Max(max_x, pos_r);
+            float left_x = cam.WorldToViewportPoint(collider.bounds.center - Vector3.right * collider.bounds.extents.x).x;
+            float right_x = cam.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.extents.x).x;
+            min_x = Mathf.Min(min_x, left_x);
+            max_x = Mathf.Max(max_x, right_x);
         }
 
-        float viewportOffsetX = (min_x + max_x)/2.0f;
+        float viewport_centre_x = (min_x + max_x)/2.0f;
 
         // Set new camera offset
-        const float leftHandedX = 1005.0f;
+        const float target_centre_x = 1005.0f;
         // Moves the kit centre to a fixed x on a 1920-wide reference, e.g. a kit centred at
         // viewport 0.5 gives 1005 - 960 = 45.
-        float offsetX = leftHandedX - 1920.0f * viewportOffsetX;
-        Elronia2.GetInstance().ApplyCameraOffset( new Vector2(offsetX, 0.0f) );
+        float offset_x = target_centre_x - 1920.0f * viewport_centre_x;
+        Elronia2.GetInstance().ApplyCameraOffset( new Vector2(offset_x, 0.0f) );
     }
 
     IEnumerator WaitAndSetCameraOffset()
