@@ -984,12 +984,12 @@ public class LevelMake : MonoBehaviour
             HomePressed();
         }
 
-        int energy_star_percent = Elronia2.GetInstance().GetVoiceLoadingProgress();
-        if (energy_star_percent != 100)
+        int voice_progress = Elronia2.GetInstance().GetVoiceLoadingProgress();
+        if (voice_progress != 100)
         {
             m_spinner.SetActive(true);
             m_spinner_text.SetActive(true);
-            m_spinner_text.GetComponent<TMP_Text>().text = energy_star_percent + "%";
+            m_spinner_text.GetComponent<TMP_Text>().text = voice_progress + "%";
             m_spinner.transform.Rotate(0f, 0f, 250f * Time.deltaTime);
         }
         else
