@@ -700,7 +700,7 @@ public class LevelMake : MonoBehaviour
         // Indexed by the enum's numeric value, so the order of m_type_to_default_a2p must match
         // DrumType exactly.
         string a2p_name = m_type_to_default_a2p[(short)type];
-        bool is_footboard = (short)type == (short)DrumType.KICK1 || type == DrumType.KICK2 || type == DrumType.HIHATS || type == DrumType.CUSTOM_FOOT || type == DrumType.CUSTOM_HAND_AND_FOOT;
+        bool is_footboard = type == DrumType.KICK1 || type == DrumType.KICK2 || type == DrumType.HIHATS || type == DrumType.CUSTOM_FOOT || type == DrumType.CUSTOM_HAND_AND_FOOT;
         float tilt_angle = 0.0f;
         // A piece at the origin sits between the feet, so this facing is taken from the direction
         // of the throne toward the origin.
