@@ -366,7 +366,7 @@ public class Level00 : MonoBehaviour
             m_spinner.SetActive(true);
             m_spinner_text.SetActive(true);
             m_spinner_text.GetComponent<TMP_Text>().text = voice_progress.ToString() + "%";
-            m_spinner.transform.Rotate(0.0f, 0.0f, 250.0f * Time.deltaTime);
+            m_spinner.transform.Rotate(0.0f, 0.0f, Constants.SPINNER_ROTATION_SPEED * Time.deltaTime);
         }
         else
         {

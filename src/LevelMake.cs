@@ -990,7 +990,7 @@ public class LevelMake : MonoBehaviour
             m_spinner.SetActive(true);
             m_spinner_text.SetActive(true);
             m_spinner_text.GetComponent<TMP_Text>().text = voice_progress + "%";
-            m_spinner.transform.Rotate(0f, 0f, 250f * Time.deltaTime);
+            m_spinner.transform.Rotate(0f, 0f, Constants.SPINNER_ROTATION_SPEED * Time.deltaTime);
         }
         else
         {
