@@ -61,7 +61,7 @@ public class Level00 : MonoBehaviour
     private float m_fps_dt;
 
     /// <summary>
-    /// Reads the kit header only to find the camera corner, then switches the scene between the
+    /// Reads the kit header only to find the camera offset, then switches the scene between the
     /// sprite kit and the mesh kit; the name's extension decides which.
     /// </summary>
     private void BeginDrumkit(string a2s_name)
@@ -80,50 +80,50 @@ public class Level00 : MonoBehaviour
             {
                 // Each flag byte says whether an optional section follows; the sections must be
                 // skipped in this order to land on the bounding box.
-                bool has_base = reader.ReadByte() != 0;
-                bool has_hi_hat = reader.ReadByte() != 0;
-                bool has_ride = reader.ReadByte() != 0;
+                bool has_background_frost_image = reader.ReadByte() != 0;
+                bool has_menu_blur_image = reader.ReadByte() != 0;
+                bool has_individual_bg_offsets = reader.ReadByte() != 0;
 
-                // base_a2s 
-                if (has_base)
+                // frost image 
+                if (has_background_frost_image)
                 {
-                    Int32 base_a2s_size = reader.ReadInt32();
-                    reader.BaseStream.Seek(base_a2s_size, SeekOrigin.Current);
+                    Int32 frost_image_size = reader.ReadInt32();
+                    reader.BaseStream.Seek(frost_image_size, SeekOrigin.Current);
                 }
 
-                // hi_hat_a2s
-                if (has_hi_hat)
+                // menu blur image
+                if (has_menu_blur_image)
                 {
-                    Int32 hi_hat_a2s_size = reader.ReadInt32();
-                    reader.BaseStream.Seek(hi_hat_a2s_size, SeekOrigin.Current);
+                    Int32 menu_blur_image_size = reader.ReadInt32();
+                    reader.BaseStream.Seek(menu_blur_image_size, SeekOrigin.Current);
                 }
 
-                // ride_a2s
-                if (has_ride)
+                // lefty background
+                if (has_individual_bg_offsets)
                 {
-                    Int32 ride_a2s_size = reader.ReadInt32();
-                    reader.BaseStream.Seek(ride_a2s_size, SeekOrigin.Current);
+                    Int32 lefty_bg_size = reader.ReadInt32();
+                    reader.BaseStream.Seek(lefty_bg_size, SeekOrigin.Current);
                 }
 
-                // snare_a2s
-                Int32 snare_a2s_size = reader.ReadInt32();
-                reader.BaseStream.Seek(snare_a2s_size, SeekOrigin.Current);
+                // background
+                Int32 bg_size = reader.ReadInt32();
+                reader.BaseStream.Seek(bg_size, SeekOrigin.Current);
 
-                // locator_a2s
-                Int32 locator_a2s_size = reader.ReadInt32();
-                // The extra 8 bytes after the locator section are skipped unread before the
-                // bounding box floats.
-                reader.BaseStream.Seek(locator_a2s_size + 8, SeekOrigin.Current);
+                // sprites
+                Int32 sprites_size = reader.ReadInt32();
+                // The extra 8 bytes after the sprites section are skipped unread before the
+                // camera offset floats.
+                reader.BaseStream.Seek(sprites_size + 8, SeekOrigin.Current);
 
-                // bounding box
-                float corner1_x = reader.ReadSingle();
-                float corner1_y = reader.ReadSingle();
-                float corner2_x = reader.ReadSingle();
-                float corner2_y = reader.ReadSingle();
-                // Left-handed layout anchors the camera to the second corner, otherwise to the
+                // camera offsets
+                float righty_offset_x = reader.ReadSingle();
+                float righty_offset_y = reader.ReadSingle();
+                float lefty_offset_x = reader.ReadSingle();
+                float lefty_offset_y = reader.ReadSingle();
+                // Left-handed layout anchors the camera to the second offset, otherwise to the
                 // first.
-                Vector2 corner = Elronia2.GetInstance().GetLefty() ? new Vector2(corner2_x, corner2_y) : new Vector2(corner1_x, corner1_y);
-                Elronia2.GetInstance().ApplyCameraOffset(corner);
+                Vector2 offset = Elronia2.GetInstance().GetLefty() ? new Vector2(lefty_offset_x, lefty_offset_y) : new Vector2(righty_offset_x, righty_offset_y);
+                Elronia2.GetInstance().ApplyCameraOffset(offset);
             }
             reader.Close();
         }
