@@ -263,9 +263,9 @@ public class Level00 : MonoBehaviour
     {
         bool is_mesh_kit = !m_use_spritekit;
         Vector3 offset = is_mesh_kit ? m_drumkit.transform.position : m_spritekit.transform.position;
-        Vector3 sph1 = stick_pos + offset;
-        Vector3 sph2 = Elronia2.GetInstance().GetClosestHotspot(stick_pos) + offset;
-        float dist = Vector3.Distance(sph1, sph2);
+        Vector3 stick_pos_w = stick_pos + offset;
+        Vector3 hotspot_pos = Elronia2.GetInstance().GetClosestHotspot(stick_pos) + offset;
+        float dist = Vector3.Distance(stick_pos_w, hotspot_pos);
         // Hidden when the stick is 50 units or more away from the hotspot.
         bool viz_active = dist < 50.0f; // safeguard to avoid a measurement of 0 (that can happen in Unity Editor when there is no positional data sent by controllers) to mess up the visualization
         viz.sphere.SetActive(viz_active);
@@ -273,13 +273,13 @@ public class Level00 : MonoBehaviour
         viz.bg.gameObject.transform.parent.gameObject.SetActive(viz_active);
         if (!viz_active) return;
 
-        viz.sphere.transform.position = sph2;
-        viz.line_renderer.SetPosition(0, sph1);
-        viz.line_renderer.SetPosition(1, sph2);
+        viz.sphere.transform.position = hotspot_pos;
+        viz.line_renderer.SetPosition(0, stick_pos_w);
+        viz.line_renderer.SetPosition(1, hotspot_pos);
         // Distance in world units shown as centimetres, so a unit is taken as one metre; 0.237
         // shows as 24cm.
         viz.label.text = Mathf.RoundToInt(dist * 100).ToString() + "<size=60%>cm";
-        viz.label.gameObject.transform.parent.transform.position = (sph1 + sph2) * 0.5f;
+        viz.label.gameObject.transform.parent.transform.position = (stick_pos_w + hotspot_pos) * 0.5f;
 
         bool beyond_hit_distance = dist > Elronia2.GetInstance().GetMaxHitDistance();
         Color viz_color = beyond_hit_distance ? Color.gray : Color.yellow;
