@@ -309,15 +309,15 @@ public class Level00 : MonoBehaviour
             // Extends half the bounds width on each side of the centre, so the span measured is
             // the collider's.
             float left_x = cam.WorldToViewportPoint(col.bounds.center - Vector3.right * col.bounds.extents.x).x;
-            float rite_x = cam.WorldToViewportPoint(col.bounds.center + Vector3.right * col.bounds.extents.x).x;
+            float right_x = cam.WorldToViewportPoint(col.bounds.center + Vector3.right * col.bounds.extents.x).x;
             lo = Mathf.Min(lo, left_x);
-            hi = Mathf.Max(hi, rite_x);
+            hi = Mathf.Max(hi, right_x);
         }
-        float cntr_x = (lo + hi) * 0.5f;
+        float centre_x = (lo + hi) * 0.5f;
         // Maps the viewport centre onto a 1920-wide reference so that the kit centre lands at x
         // 1005.
-        float cx = 1005.0f - 1920.0f * cntr_x;
-        Elronia2.GetInstance().ApplyCameraOffset(new Vector2(cx, 0.0f));
+        float offset_x = 1005.0f - 1920.0f * centre_x;
+        Elronia2.GetInstance().ApplyCameraOffset(new Vector2(offset_x, 0.0f));
     }
 
     void Awake()
