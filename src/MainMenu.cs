@@ -166,7 +166,7 @@ public class MainMenu : MonoBehaviour {
     }
 
     public void UpdateFirmwarePressed_Local () {
-        string download_url = "https://elronia.example/firmware/firmware_v" + 6.ToString() + ".a2z";
+        string download_url = "https://elronia.example/firmware/firmware_v" + Constants.MIN_REQUIRED_FIRMWARE_VERSION.ToString() + ".a2z";
         string file_name = Path.GetFileName(download_url);
         string download_path = Elronia2.GetInstance().GetPath(file_name);
 
@@ -254,8 +254,8 @@ public class MainMenu : MonoBehaviour {
         int firmware_version = Elronia2.GetInstance().GetFirmwareVersion();
         int min_required_app_version = Elronia2.GetInstance().GetMinRequiredAppVersion(); ;
 
-        int required_firmware_version = 6;      // change this number, NOT firmware_version/min_required_app_version
-        int required_app_version = 7;
+        int required_firmware_version = Constants.MIN_REQUIRED_FIRMWARE_VERSION;      // change this number, NOT firmware_version/min_required_app_version
+        int required_app_version = Constants.APP_VERSION;
 
         int read_required_firmware_version = -1;
         int read_app_version = -1;
@@ -338,7 +338,7 @@ public class MainMenu : MonoBehaviour {
 
         if (sync_state == Elronia2.SyncState.FIRMWARE_INCOMPATIBLE) {
             int firmware_version = Elronia2.GetInstance().GetFirmwareVersion();
-            int required_firmware_version = 6;
+            int required_firmware_version = Constants.MIN_REQUIRED_FIRMWARE_VERSION;
 
             m_check_for_updates_text.text = "ERROR: this version of the app requires firmware v" + required_firmware_version;
 
@@ -503,9 +503,9 @@ public class MainMenu : MonoBehaviour {
             m_mute_button.interactable = sync_state_ok;
             
 #if UNITY_ANDROID
-            m_versions_text.text = "App v" + (int)7;
+            m_versions_text.text = "App v" + Constants.APP_VERSION;
 #else
-            m_versions_text.text = "App v" + (int)7;
+            m_versions_text.text = "App v" + Constants.APP_VERSION;
 #endif
 
             if (connected) {
