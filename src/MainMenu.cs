@@ -59,31 +59,31 @@ public class MainMenu : MonoBehaviour {
                 byte[] tag_array = file_reader.ReadBytes(4);
 
                 if (tag_array[0] == 'A' && tag_array[1] == '2' && tag_array[2] == 'S' && tag_array[3] == '0') {
-                    bool has_left_image = file_reader.ReadByte() != 0;
-                    bool has_background_image = file_reader.ReadByte() != 0;
-                    bool has_right_image = file_reader.ReadByte() != 0;
+                    bool has_background_frost_image = file_reader.ReadByte() != 0;
+                    bool has_menu_blur_image = file_reader.ReadByte() != 0;
+                    bool has_individual_bg_offsets = file_reader.ReadByte() != 0;
 
                     // skip the rest of the images
-                    if (has_left_image) {
-                        int left_image_len = file_reader.ReadInt32();
-                        file_reader.BaseStream.Seek(left_image_len, SeekOrigin.Current);
+                    if (has_background_frost_image) {
+                        int frost_image_len = file_reader.ReadInt32();
+                        file_reader.BaseStream.Seek(frost_image_len, SeekOrigin.Current);
                     }
-                    if (has_background_image) {
-                        int background_image_len = file_reader.ReadInt32();
-                        file_reader.BaseStream.Seek(background_image_len, SeekOrigin.Current);
+                    if (has_menu_blur_image) {
+                        int menu_blur_image_len = file_reader.ReadInt32();
+                        file_reader.BaseStream.Seek(menu_blur_image_len, SeekOrigin.Current);
                     }
-                    if (has_right_image) {
-                        int right_image_len = file_reader.ReadInt32();
-                        file_reader.BaseStream.Seek(right_image_len, SeekOrigin.Current);
+                    if (has_individual_bg_offsets) {
+                        int lefty_bg_len = file_reader.ReadInt32();
+                        file_reader.BaseStream.Seek(lefty_bg_len, SeekOrigin.Current);
                     }
 
-                    // skip the rest of the elements (mesh)
-                    int mesh_len = file_reader.ReadInt32();
-                    file_reader.BaseStream.Seek(mesh_len, SeekOrigin.Current);
+                    // skip the rest of the elements (background)
+                    int bg_len = file_reader.ReadInt32();
+                    file_reader.BaseStream.Seek(bg_len, SeekOrigin.Current);
 
                     // skip to the start top-left and start bottom-right
-                    int elements_len = file_reader.ReadInt32();
-                    file_reader.BaseStream.Seek(elements_len + 4 + 4, SeekOrigin.Current);
+                    int sprites_len = file_reader.ReadInt32();
+                    file_reader.BaseStream.Seek(sprites_len + 4 + 4, SeekOrigin.Current);
 
                     // read and apply camera offset
                     {
