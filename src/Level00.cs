@@ -61,7 +61,7 @@ public class Level00 : MonoBehaviour
     private float m_fps_dt;
 
     /// <summary>
-    /// Reads the kit header only to find the camera corner, then switches the scene between the
+    /// Reads the kit header only to find the camera offset, then switches the scene between the
     /// sprite kit and the mesh kit; the name's extension decides which.
     /// </summary>
     private void BeginDrumkit(string a2s_name)
@@ -80,50 +80,50 @@ public class Level00 : MonoBehaviour
             {
                 // Each flag byte says whether an optional section follows; the sections must be
                 // skipped in this order to land on the bounding box.
-                bool has_base = reader.ReadByte() != 0;
-                bool has_hi_hat = reader.ReadByte() != 0;
-                bool has_ride = reader.ReadByte() != 0;
+                bool has_background_frost_image = reader.ReadByte() != 0;
+                bool has_menu_blur_image = reader.ReadByte() != 0;
+                bool has_individual_bg_offsets = reader.ReadByte() != 0;
 
-                // base_a2s 
-                if (has_base)
+                // frost image 
+                if (has_background_frost_image)
                 {
-                    Int32 base_a2s_size = reader.ReadInt32();
-                    reader.BaseStream.Seek(base_a2s_size, SeekOrigin.Current);
+                    Int32 frost_image_size = reader.ReadInt32();
+                    reader.BaseStream.Seek(frost_image_size, SeekOrigin.Current);
                 }
 
-                // hi_hat_a2s
-                if (has_hi_hat)
+                // menu blur image
+                if (has_menu_blur_image)
                 {
-                    Int32 hi_hat_a2s_size = reader.ReadInt32();
-                    reader.BaseStream.Seek(hi_hat_a2s_size, SeekOrigin.Current);
+                    Int32 menu_blur_image_size = reader.ReadInt32();
+                    reader.BaseStream.Seek(menu_blur_image_size, SeekOrigin.Current);
                 }
 
-                // ride_a2s
-                if (has_ride)
+                // lefty background
+                if (has_individual_bg_offsets)
                 {
-                    Int32 ride_a2s_size = reader.ReadInt32();
-                    reader.BaseStream.Seek(ride_a2s_size, SeekOrigin.Current);
+                    Int32 lefty_bg_size = reader.ReadInt32();
+                    reader.BaseStream.Seek(lefty_bg_size, SeekOrigin.Current);
                 }
 
-                // snare_a2s
-                Int32 snare_a2s_size = reader.ReadInt32();
-                reader.BaseStream.Seek(snare_a2s_size, SeekOrigin.Current);
+                // background
+                Int32 bg_size = reader.ReadInt32();
+                reader.BaseStream.Seek(bg_size, SeekOrigin.Current);
 
-                // locator_a2s
-                Int32 locator_a2s_size = reader.ReadInt32();
-                // The extra 8 bytes after the locator section are skipped unread before the
-                // bounding box floats.
-                reader.BaseStream.Seek(locator_a2s_size + 8, SeekOrigin.Current);
+                // sprites
+                Int32 sprites_size = reader.ReadInt32();
+                // The extra 8 bytes after the sprites section are skipped unread before the
+                // camera offset floats.
+                reader.BaseStream.Seek(sprites_size + 8, SeekOrigin.Current);
 
-                // bounding box
-                float corner1_x = reader.ReadSingle();
-                float corner1_y = reader.ReadSingle();
-                float corner2_x = reader.ReadSingle();
-                float corner2_y = reader.ReadSingle();
-                // Left-handed layout anchors the camera to the second corner, otherwise to the
+                // camera offsets
+                float righty_offset_x = reader.ReadSingle();
+                float righty_offset_y = reader.ReadSingle();
+                float lefty_offset_x = reader.ReadSingle();
+                float lefty_offset_y = reader.ReadSingle();
+                // Left-handed layout anchors the camera to the second offset, otherwise to the
                 // first.
-                Vector2 corner = Elronia2.GetInstance().GetLefty() ? new Vector2(corner2_x, corner2_y) : new Vector2(corner1_x, corner1_y);
-                Elronia2.GetInstance().ApplyCameraOffset(corner);
+                Vector2 offset = Elronia2.GetInstance().GetLefty() ? new Vector2(lefty_offset_x, lefty_offset_y) : new Vector2(righty_offset_x, righty_offset_y);
+                Elronia2.GetInstance().ApplyCameraOffset(offset);
             }
             reader.Close();
         }
@@ -263,9 +263,9 @@ public class Level00 : MonoBehaviour
     {
         bool is_mesh_kit = !m_use_spritekit;
         Vector3 offset = is_mesh_kit ? m_drumkit.transform.position : m_spritekit.transform.position;
-        Vector3 sph1 = stick_pos + offset;
-        Vector3 sph2 = Elronia2.GetInstance().GetClosestHotspot(stick_pos) + offset;
-        float dist = Vector3.Distance(sph1, sph2);
+        Vector3 stick_pos_w = stick_pos + offset;
+        Vector3 hotspot_pos = Elronia2.GetInstance().GetClosestHotspot(stick_pos) + offset;
+        float dist = Vector3.Distance(stick_pos_w, hotspot_pos);
         // Hidden when the stick is 50 units or more away from the hotspot.
         bool viz_active = dist < 50.0f; // safeguard to avoid a measurement of 0 (that can happen in Unity Editor when there is no positional data sent by controllers) to mess up the visualization
         viz.sphere.SetActive(viz_active);
@@ -273,13 +273,13 @@ public class Level00 : MonoBehaviour
         viz.bg.gameObject.transform.parent.gameObject.SetActive(viz_active);
         if (!viz_active) return;
 
-        viz.sphere.transform.position = sph2;
-        viz.line_renderer.SetPosition(0, sph1);
-        viz.line_renderer.SetPosition(1, sph2);
+        viz.sphere.transform.position = hotspot_pos;
+        viz.line_renderer.SetPosition(0, stick_pos_w);
+        viz.line_renderer.SetPosition(1, hotspot_pos);
         // Distance in world units shown as centimetres, so a unit is taken as one metre; 0.237
         // shows as 24cm.
         viz.label.text = Mathf.RoundToInt(dist * 100).ToString() + "<size=60%>cm";
-        viz.label.gameObject.transform.parent.transform.position = (sph1 + sph2) * 0.5f;
+        viz.label.gameObject.transform.parent.transform.position = (stick_pos_w + hotspot_pos) * 0.5f;
 
         bool beyond_hit_distance = dist > Elronia2.GetInstance().GetMaxHitDistance();
         Color viz_color = beyond_hit_distance ? Color.gray : Color.yellow;
@@ -309,15 +309,15 @@ public class Level00 : MonoBehaviour
             // Extends half the bounds width on each side of the centre, so the span measured is
             // the collider's.
             float left_x = cam.WorldToViewportPoint(col.bounds.center - Vector3.right * col.bounds.extents.x).x;
-            float rite_x = cam.WorldToViewportPoint(col.bounds.center + Vector3.right * col.bounds.extents.x).x;
+            float right_x = cam.WorldToViewportPoint(col.bounds.center + Vector3.right * col.bounds.extents.x).x;
             lo = Mathf.Min(lo, left_x);
-            hi = Mathf.Max(hi, rite_x);
+            hi = Mathf.Max(hi, right_x);
         }
-        float cntr_x = (lo + hi) * 0.5f;
+        float centre_x = (lo + hi) * 0.5f;
         // Maps the viewport centre onto a 1920-wide reference so that the kit centre lands at x
         // 1005.
-        float cx = 1005.0f - 1920.0f * cntr_x;
-        Elronia2.GetInstance().ApplyCameraOffset(new Vector2(cx, 0.0f));
+        float offset_x = 1005.0f - 1920.0f * centre_x;
+        Elronia2.GetInstance().ApplyCameraOffset(new Vector2(offset_x, 0.0f));
     }
 
     void Awake()
@@ -366,7 +366,7 @@ public class Level00 : MonoBehaviour
             m_spinner.SetActive(true);
             m_spinner_text.SetActive(true);
             m_spinner_text.GetComponent<TMP_Text>().text = voice_progress.ToString() + "%";
-            m_spinner.transform.Rotate(0.0f, 0.0f, 250.0f * Time.deltaTime);
+            m_spinner.transform.Rotate(0.0f, 0.0f, Constants.SPINNER_ROTATION_SPEED * Time.deltaTime);
         }
         else
         {

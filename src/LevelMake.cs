@@ -133,40 +133,40 @@ public class LevelMake : MonoBehaviour
             // unchanged while the stream is still closed below.
             if ( magic[0] == 'A' && magic[1] == '2' && magic[2] == 'S' && magic[3] == '0' )
             {
-                bool has_spritekit_data = br.ReadByte() != 0;
-                bool has_backgrounds = br.ReadByte() != 0;
-                bool has_extras = br.ReadByte() != 0;
-                if ( has_spritekit_data )
+                bool has_background_frost_image = br.ReadByte() != 0;
+                bool has_menu_blur_image = br.ReadByte() != 0;
+                bool has_individual_bg_offsets = br.ReadByte() != 0;
+                if ( has_background_frost_image )
                 {
                     // Each optional section is stored as an int32 byte count followed by that many
-                    // bytes, so the skip order must match the file order: sprite data,
-                    // backgrounds, extras.
-                    int spritekit_data_size = br.ReadInt32();
-                    br.BaseStream.Seek( spritekit_data_size, SeekOrigin.Current );
+                    // bytes, so the skip order must match the file order: frost image,
+                    // menu blur image, lefty background.
+                    int frost_image_size = br.ReadInt32();
+                    br.BaseStream.Seek( frost_image_size, SeekOrigin.Current );
                 }
-                if ( has_backgrounds )
+                if ( has_menu_blur_image )
                 {
-                    int backgrounds_size = br.ReadInt32();
-                    br.BaseStream.Seek( backgrounds_size, SeekOrigin.Current );
+                    int menu_blur_image_size = br.ReadInt32();
+                    br.BaseStream.Seek( menu_blur_image_size, SeekOrigin.Current );
                 }
-                if ( has_extras )
+                if ( has_individual_bg_offsets )
                 {
-                    int extras_size = br.ReadInt32();
-                    br.BaseStream.Seek( extras_size, SeekOrigin.Current );
+                    int lefty_bg_size = br.ReadInt32();
+                    br.BaseStream.Seek( lefty_bg_size, SeekOrigin.Current );
                 }
-                int num_a2pc = br.ReadInt32();
-                br.BaseStream.Seek( num_a2pc, SeekOrigin.Current );
-                int num_skeins = br.ReadInt32();
-                // Skips the skein block plus 8 further bytes, then reads four floats: a
+                int bg_size = br.ReadInt32();
+                br.BaseStream.Seek( bg_size, SeekOrigin.Current );
+                int sprites_size = br.ReadInt32();
+                // Skips the sprites block plus 8 further bytes, then reads four floats: a
                 // right-handed and a left-handed camera offset pair, each as two values.
-                br.BaseStream.Seek( num_skeins + 8, SeekOrigin.Current );
-                float a1p_l = br.ReadSingle();
-                float a1p_r = br.ReadSingle();
-                float a2p_l = br.ReadSingle();
-                float a2p_r = br.ReadSingle();
+                br.BaseStream.Seek( sprites_size + 8, SeekOrigin.Current );
+                float righty_offset_x = br.ReadSingle();
+                float righty_offset_y = br.ReadSingle();
+                float lefty_offset_x = br.ReadSingle();
+                float lefty_offset_y = br.ReadSingle();
                 // The second offset pair is used when the player is left-handed, the first
                 // otherwise.
-                m_spritekit_offset = Elronia2.GetInstance().GetLefty()?new Vector2(a2p_l, a2p_r):new Vector2(a1p_l, a1p_r);
+                m_spritekit_offset = Elronia2.GetInstance().GetLefty()?new Vector2(lefty_offset_x, lefty_offset_y):new Vector2(righty_offset_x, righty_offset_y);
             }
             br.Close();
         }
@@ -292,20 +292,20 @@ public class LevelMake : MonoBehaviour
         {
             // Each collider reaches half its width on both sides (center ± extents.x), so the span
             // is the colliders'.
-            float pos_x = cam.WorldToViewportPoint(collider.bounds.center - Vector3.right * collider.bounds.extents.x).x;
-            float pos_r = cam.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.extents.x).x;
-            min_x = Mathf.Min(min_x, pos_x);
-            max_x = Mathf.Max(max_x, pos_r);
+            float left_x = cam.WorldToViewportPoint(collider.bounds.center - Vector3.right * collider.bounds.extents.x).x;
+            float right_x = cam.WorldToViewportPoint(collider.bounds.center + Vector3.right * collider.bounds.extents.x).x;
+            min_x = Mathf.Min(min_x, left_x);
+            max_x = Mathf.Max(max_x, right_x);
         }
 
-        float viewportOffsetX = (min_x + max_x)/2.0f;
+        float viewport_centre_x = (min_x + max_x)/2.0f;
 
         // Set new camera offset
-        const float leftHandedX = 1005.0f;
+        const float target_centre_x = 1005.0f;
         // Moves the kit centre to a fixed x on a 1920-wide reference, e.g. a kit centred at
         // viewport 0.5 gives 1005 - 960 = 45.
-        float offsetX = leftHandedX - 1920.0f * viewportOffsetX;
-        Elronia2.GetInstance().ApplyCameraOffset( new Vector2(offsetX, 0.0f) );
+        float offset_x = target_centre_x - 1920.0f * viewport_centre_x;
+        Elronia2.GetInstance().ApplyCameraOffset( new Vector2(offset_x, 0.0f) );
     }
 
     IEnumerator WaitAndSetCameraOffset()
@@ -700,7 +700,7 @@ public class LevelMake : MonoBehaviour
         // Indexed by the enum's numeric value, so the order of m_type_to_default_a2p must match
         // DrumType exactly.
         string a2p_name = m_type_to_default_a2p[(short)type];
-        bool is_footboard = (short)type == (short)DrumType.KICK1 || type == DrumType.KICK2 || type == DrumType.HIHATS || type == DrumType.CUSTOM_FOOT || type == DrumType.CUSTOM_HAND_AND_FOOT;
+        bool is_footboard = type == DrumType.KICK1 || type == DrumType.KICK2 || type == DrumType.HIHATS || type == DrumType.CUSTOM_FOOT || type == DrumType.CUSTOM_HAND_AND_FOOT;
         float tilt_angle = 0.0f;
         // A piece at the origin sits between the feet, so this facing is taken from the direction
         // of the throne toward the origin.
@@ -984,13 +984,13 @@ public class LevelMake : MonoBehaviour
             HomePressed();
         }
 
-        int energy_star_percent = Elronia2.GetInstance().GetVoiceLoadingProgress();
-        if (energy_star_percent != 100)
+        int voice_progress = Elronia2.GetInstance().GetVoiceLoadingProgress();
+        if (voice_progress != 100)
         {
             m_spinner.SetActive(true);
             m_spinner_text.SetActive(true);
-            m_spinner_text.GetComponent<TMP_Text>().text = energy_star_percent + "%";
-            m_spinner.transform.Rotate(0f, 0f, 250f * Time.deltaTime);
+            m_spinner_text.GetComponent<TMP_Text>().text = voice_progress + "%";
+            m_spinner.transform.Rotate(0f, 0f, Constants.SPINNER_ROTATION_SPEED * Time.deltaTime);
         }
         else
         {

@@ -59,31 +59,31 @@ public class MainMenu : MonoBehaviour {
                 byte[] tag_array = file_reader.ReadBytes(4);
 
                 if (tag_array[0] == 'A' && tag_array[1] == '2' && tag_array[2] == 'S' && tag_array[3] == '0') {
-                    bool has_left_image = file_reader.ReadByte() != 0;
-                    bool has_background_image = file_reader.ReadByte() != 0;
-                    bool has_right_image = file_reader.ReadByte() != 0;
+                    bool has_background_frost_image = file_reader.ReadByte() != 0;
+                    bool has_menu_blur_image = file_reader.ReadByte() != 0;
+                    bool has_individual_bg_offsets = file_reader.ReadByte() != 0;
 
                     // skip the rest of the images
-                    if (has_left_image) {
-                        int left_image_len = file_reader.ReadInt32();
-                        file_reader.BaseStream.Seek(left_image_len, SeekOrigin.Current);
+                    if (has_background_frost_image) {
+                        int frost_image_len = file_reader.ReadInt32();
+                        file_reader.BaseStream.Seek(frost_image_len, SeekOrigin.Current);
                     }
-                    if (has_background_image) {
-                        int background_image_len = file_reader.ReadInt32();
-                        file_reader.BaseStream.Seek(background_image_len, SeekOrigin.Current);
+                    if (has_menu_blur_image) {
+                        int menu_blur_image_len = file_reader.ReadInt32();
+                        file_reader.BaseStream.Seek(menu_blur_image_len, SeekOrigin.Current);
                     }
-                    if (has_right_image) {
-                        int right_image_len = file_reader.ReadInt32();
-                        file_reader.BaseStream.Seek(right_image_len, SeekOrigin.Current);
+                    if (has_individual_bg_offsets) {
+                        int lefty_bg_len = file_reader.ReadInt32();
+                        file_reader.BaseStream.Seek(lefty_bg_len, SeekOrigin.Current);
                     }
 
-                    // skip the rest of the elements (mesh)
-                    int mesh_len = file_reader.ReadInt32();
-                    file_reader.BaseStream.Seek(mesh_len, SeekOrigin.Current);
+                    // skip the rest of the elements (background)
+                    int bg_len = file_reader.ReadInt32();
+                    file_reader.BaseStream.Seek(bg_len, SeekOrigin.Current);
 
                     // skip to the start top-left and start bottom-right
-                    int elements_len = file_reader.ReadInt32();
-                    file_reader.BaseStream.Seek(elements_len + 4 + 4, SeekOrigin.Current);
+                    int sprites_len = file_reader.ReadInt32();
+                    file_reader.BaseStream.Seek(sprites_len + 4 + 4, SeekOrigin.Current);
 
                     // read and apply camera offset
                     {
@@ -166,7 +166,7 @@ public class MainMenu : MonoBehaviour {
     }
 
     public void UpdateFirmwarePressed_Local () {
-        string download_url = "https://elronia.example/firmware/firmware_v" + 6.ToString() + ".a2z";
+        string download_url = "https://elronia.example/firmware/firmware_v" + Constants.MIN_REQUIRED_FIRMWARE_VERSION.ToString() + ".a2z";
         string file_name = Path.GetFileName(download_url);
         string download_path = Elronia2.GetInstance().GetPath(file_name);
 
@@ -254,8 +254,8 @@ public class MainMenu : MonoBehaviour {
         int firmware_version = Elronia2.GetInstance().GetFirmwareVersion();
         int min_required_app_version = Elronia2.GetInstance().GetMinRequiredAppVersion(); ;
 
-        int required_firmware_version = 6;      // change this number, NOT firmware_version/min_required_app_version
-        int required_app_version = 7;
+        int required_firmware_version = Constants.MIN_REQUIRED_FIRMWARE_VERSION;      // change this number, NOT firmware_version/min_required_app_version
+        int required_app_version = Constants.APP_VERSION;
 
         int read_required_firmware_version = -1;
         int read_app_version = -1;
@@ -338,7 +338,7 @@ public class MainMenu : MonoBehaviour {
 
         if (sync_state == Elronia2.SyncState.FIRMWARE_INCOMPATIBLE) {
             int firmware_version = Elronia2.GetInstance().GetFirmwareVersion();
-            int required_firmware_version = 6;
+            int required_firmware_version = Constants.MIN_REQUIRED_FIRMWARE_VERSION;
 
             m_check_for_updates_text.text = "ERROR: this version of the app requires firmware v" + required_firmware_version;
 
@@ -503,9 +503,9 @@ public class MainMenu : MonoBehaviour {
             m_mute_button.interactable = sync_state_ok;
             
 #if UNITY_ANDROID
-            m_versions_text.text = "App v" + (int)7;
+            m_versions_text.text = "App v" + Constants.APP_VERSION;
 #else
-            m_versions_text.text = "App v" + (int)7;
+            m_versions_text.text = "App v" + Constants.APP_VERSION;
 #endif
 
             if (connected) {
