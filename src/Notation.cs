@@ -362,7 +362,7 @@ public class Notation : MonoBehaviour
 	    var top = (curr_strip_idx % 2) == 0;
 	    // Strips are 150 units wide, so x is the fraction of the strip already played; 0.5 is the
 	    // half-way point where the other row switches to the next strip.
-	    var x = strip_x / 150.0f;
+	    var x = strip_x / strip_width;
 	    int strip_row0, strip_row1;
 	    if (top)
         {
@@ -401,7 +401,7 @@ public class Notation : MonoBehaviour
             // move bar number to top and swap top/bot strip when reaching end of strip
             if (x > 1.0f)
             {
-                strip_x -= 150.0f;
+                strip_x -= strip_width;
                 top = !top;
             }
             var y = top? m_strip_y[TOP] : m_strip_y[BOT];
@@ -445,13 +445,13 @@ public class Notation : MonoBehaviour
 
     public int[] GetHitCounts()
     {
-        var v2 = new int[6];
-        var total = 0;
+        var hit_counts = new int[6];
+        var total_mishits = 0;
         var total_misses = 0;
         var total_notes = 0;
         for (int k = 0; k < m_bars.Length; k++)
         {
-            total += m_bars[k].num_mishits;
+            total_mishits += m_bars[k].num_mishits;
             total_misses += m_bars[k].num_misses;
             foreach (var v in m_bars[k].notes)
             {
@@ -459,22 +459,23 @@ public class Notation : MonoBehaviour
                 var num = m_data[offset++];
                 for (var k2 = 0; k2 < num; k2++)
                 {
-                    // The high nibble is the grade; v2[1] to v2[4] count misses, early, late and
-                    // perfect, v2[0] holds total mishits and v2[5] the number of written notes.
+                    // The high nibble is the grade; hit_counts[1] to hit_counts[4] count misses, early,
+                    // late and perfect, hit_counts[0] holds total mishits and hit_counts[5] the number
+                    // of written notes.
                     var type = m_data[offset] >> 4;
                     if (type != 0)
                     {
-                        v2[type]++;
+                        hit_counts[type]++;
                     }
                     offset += 4;
                 }
                 total_notes += num;
             }
         }
-        v2[0] = total;
-        v2[5] = total_notes;
+        hit_counts[0] = total_mishits;
+        hit_counts[5] = total_notes;
 
-        return v2;
+        return hit_counts;
     }
 
     private const float barline_half_width = 0.095f;
@@ -642,14 +643,14 @@ public class Notation : MonoBehaviour
             {
                 var mid_x = (begin_x + bar_x) * 0.5f;
                 var bar_label = m_bar_labels.GetComponent<ObjectPool>().Borrow();
-                var mm = bar_label.GetComponent<TMP_Text>();
+                var label_text = bar_label.GetComponent<TMP_Text>();
                 var width = 200.0f;
                 SetRect( bar_label, mid_x - width, -m_strip_y[idx] + 8.0f - width, width * 2.0f, width * 2.0f );
                 // The font size scales from a 1080-pixel reference height so labels keep their
                 // proportion.
-                mm.fontSize = 20.0f * Elronia2.GetInstance().GetScreenScale().y / 1080.0f;
-                mm.color = new Color( 160.0f / 255.0f, 160.0f / 255.0f, 159.0f / 255.0f, 1.0f );
-                mm.text = m_bars[k].num_misses.ToString() + " MISSED";
+                label_text.fontSize = 20.0f * Elronia2.GetInstance().GetScreenScale().y / 1080.0f;
+                label_text.color = new Color( 160.0f / 255.0f, 160.0f / 255.0f, 159.0f / 255.0f, 1.0f );
+                label_text.text = m_bars[k].num_misses.ToString() + " MISSED";
             }
         }
     }
@@ -705,26 +706,26 @@ public class Notation : MonoBehaviour
         // copy current hit list
         var hit_queue = new List< Hit >();
         {
-            Hit hr1;
+            Hit hit;
             foreach (var v in Elronia2.GetInstance().GetHitQueue())
             {
                 if (v.speed >= m_hit_speed_threshold)
                 {
-                    hr1.time = v.timestamp;
-                    hr1.ti = Elronia2.GetInstance().GetTrackIndex(v.idx);
+                    hit.time = v.timestamp;
+                    hit.ti = Elronia2.GetInstance().GetTrackIndex(v.idx);
                     // null track found for the magic feet - turn that into a real (hi-hat) track as the notation expects values in 0-22.
-                    if(hr1.ti == 22) {
+                    if(hit.ti == 22) {
                         if(v.limb == Elronia2.Limb.LEFT_FOOT || v.limb == Elronia2.Limb.RIGHT_FOOT) {
-                            hr1.ti = (v.openness == 0 ? 10 : 11);
+                            hit.ti = (v.openness == 0 ? 10 : 11);
                         }
                     }
-                    hr1.openness = v.openness;
-                    hit_queue.Add( hr1 );
+                    hit.openness = v.openness;
+                    hit_queue.Add( hit );
                 }
             }
         }
 
-        var hn1 = new List<HittableNote>();
+        var hittable_notes = new List<HittableNote>();
         // Tracks whose bit is clear in m_tracks_bf hold no notes and are skipped; the loop covers
         // tracks 0 to 22.
         for (var track_index = 0; track_index < 23; track_index++)
@@ -733,7 +734,7 @@ public class Notation : MonoBehaviour
             {
                 continue;
             }
-            hn1.Clear();
+            hittable_notes.Clear();
             var t = offset_time_notes;
             var song_time = context_song_start;
             for (var bar_index = context_bar_start; bar_index <= context_bar_end; bar_index++)
@@ -771,10 +772,10 @@ public class Notation : MonoBehaviour
                             }
                             else if (note_time < time + m_hit_range * 2.0f)
                             {
-                                HittableNote hn5;
-                                hn5.time = note_time;
-                                hn5.si_offset = offset1;
-                                hn1.Add( hn5 );
+                                HittableNote hittable_note;
+                                hittable_note.time = note_time;
+                                hittable_note.si_offset = offset1;
+                                hittable_notes.Add( hittable_note );
                             }
                         }
                     }
@@ -789,12 +790,12 @@ public class Notation : MonoBehaviour
                 {
                     var min_dist = 1000000.0f;
                     var min_k2 = -1;
-                    for (var k2 = 0; k2 < hn1.Count; k2++)
+                    for (var k2 = 0; k2 < hittable_notes.Count; k2++)
                     {
                         // Each hit is matched to the nearest ungraded note on its own track, and
                         // that note is removed from the candidates so one note cannot take two
                         // hits.
-                        var d = Mathf.Abs(hn1[k2].time - hit_queue[k].time);
+                        var d = Mathf.Abs(hittable_notes[k2].time - hit_queue[k].time);
                         if (d < min_dist)
                         {
                             min_dist = d;
@@ -815,7 +816,7 @@ public class Notation : MonoBehaviour
                             }
                             else
                             {
-                                result = (byte)(hit_queue[k].time < hn1[min_k2].time ? 2 : 3);    // early : late
+                                result = (byte)(hit_queue[k].time < hittable_notes[min_k2].time ? 2 : 3);    // early : late
                             }
                         }
                         else
@@ -823,8 +824,8 @@ public class Notation : MonoBehaviour
                             result = 1;	   // miss
                             m_bars[curr_bar_idx].num_misses++;
                         }
-                        m_data[hn1[min_k2].si_offset] |= (byte)(result << 4);
-                        hn1.RemoveAt(min_k2);
+                        m_data[hittable_notes[min_k2].si_offset] |= (byte)(result << 4);
+                        hittable_notes.RemoveAt(min_k2);
                     }
                     else if (time >= 0.0f)
                     {
