@@ -294,8 +294,8 @@ public class Lesson : MonoBehaviour
         // Reparsing notation is skipped when consecutive pages share a strip collection.
         if(idx != m_last_loaded_strip_collection_idx) {
             // The stream covers only this collection's slice of the shared strip data buffer.
-            using(var reader = new MemoryStream(m_strip_data, m_strip_collections[idx].data_offset, m_strip_collections[idx].data_len)) {
-                using(var br = new BinaryReader(reader)) {
+            using(var stream = new MemoryStream(m_strip_data, m_strip_collections[idx].data_offset, m_strip_collections[idx].data_len)) {
+                using(var br = new BinaryReader(stream)) {
                     m_notation.Load(br);
                 }
             }
@@ -488,13 +488,13 @@ public class Lesson : MonoBehaviour
             // Perfect, early and late hits count toward the score; the NUM_TYPES slot holds the
             // total note count.
             int num_hits = hit_counts[(int)Notation.HitType.PERFECT] + hit_counts[(int)Notation.HitType.EARLY] + hit_counts[(int)Notation.HitType.LATE];
-            int num_extra_hits = hit_counts[(int)Notation.HitType.MISSED];
+            int num_missed = hit_counts[(int)Notation.HitType.MISSED];
             int num_notes = hit_counts[(int)Notation.HitType.NUM_TYPES];
             float hit_perc = (float) num_hits / (float) num_notes;
             bool success = (hit_perc * 100.0f) >= page.required_hit_perc;
             m_text.text += "<color=" + (success ? "#6AAB18" : "#CF1911") + ">";
             m_text.text += "\nReq: <size=120%>" + Mathf.Max(0.0f, page.required_hit_perc).ToString("0.00") + "%<size=100%>, Hit: <size=120%>" + (hit_perc * 100.0f).ToString("0.00") + "%<size=100%><color=\"black\">";
-            m_text.text += "\n(" + num_hits.ToString() + " + " + num_extra_hits.ToString() + " = " + (num_hits + num_extra_hits).ToString() + " vs " + num_notes.ToString() + ")\n";
+            m_text.text += "\n(" + num_hits.ToString() + " + " + num_missed.ToString() + " = " + (num_hits + num_missed).ToString() + " vs " + num_notes.ToString() + ")\n";
             // A negative requirement means the page is never judged, and its next button was
             // already enabled in SetPage.
             if(end_reached && (page.required_hit_perc >= 0.0f)) {
