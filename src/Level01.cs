@@ -148,13 +148,13 @@ public class Level01 : MonoBehaviour
         }
 
         // switching lesson pagess
-        int curr_pages = m_lesson.GetPage();
+        int curr_page = m_lesson.GetPage();
         // Page bounds are left to SetPage; this passes the current page minus or plus one,
         // unchecked.
         if (Input.GetKeyDown(KeyCode.Z))
-            m_lesson.SetPage(curr_pages - 1);
+            m_lesson.SetPage(curr_page - 1);
         else if (Input.GetKeyDown(KeyCode.X))
-            m_lesson.SetPage(curr_pages + 1);
+            m_lesson.SetPage(curr_page + 1);
     }
 
     void OnDestroy()
