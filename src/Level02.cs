@@ -60,10 +60,10 @@ public class Level02 : MonoBehaviour
 
     private const int NUM_BINS = 60; // 1 bin per "second"
     /// <summary>
-    /// The arrays are sized by a literal 60, which must stay equal to NUM_BINS.
+    /// One bin and one graph bar per second, NUM_BINS of each.
     /// </summary>
-    private int[] m_bins = new int[60];
-    private GameObject[] m_bars = new GameObject[60];
+    private int[] m_bins = new int[NUM_BINS];
+    private GameObject[] m_bars = new GameObject[NUM_BINS];
 
     private void BeginDrumkit(string a2s_name)
     {
@@ -248,7 +248,7 @@ public class Level02 : MonoBehaviour
         {
             float position = i*percent;
             pattern += "<pos=" + position + "%><color=";
-            if ((byte)m_patterns[m_pattern_idx][i] == (byte)Elronia2.Limb.LEFT_HAND ||
+            if (m_patterns[m_pattern_idx][i] == Elronia2.Limb.LEFT_HAND ||
                 m_patterns[m_pattern_idx][i] == Elronia2.Limb.RIGHT_HAND)
                 pattern += "#D7AF5180>";
             else
@@ -268,7 +268,7 @@ public class Level02 : MonoBehaviour
             {
                 pattern += "<size=100%>";
             }
-            if ((byte)m_patterns[m_pattern_idx][i] == (byte)Elronia2.Limb.LEFT_HAND ||
+            if (m_patterns[m_pattern_idx][i] == Elronia2.Limb.LEFT_HAND ||
                 m_patterns[m_pattern_idx][i] == Elronia2.Limb.LEFT_FOOT)
                 pattern += "L";
             else
@@ -322,13 +322,13 @@ public class Level02 : MonoBehaviour
         float w = 5.666667f;
         // 15 px per hit, so 20 hits in one second fill the 300 px panel height.
         float h = 0+m_bins[idx]*15.0f;
-        Vector2 oo = Elronia2.GetInstance().GetScreenOffset();
-        Vector2 os = Elronia2.GetInstance().GetScreenScale();
+        Vector2 screen_offset = Elronia2.GetInstance().GetScreenOffset();
+        Vector2 screen_scale = Elronia2.GetInstance().GetScreenScale();
         RectTransform rt = m_bars[idx].GetComponent<RectTransform>();
         // Positions are in a 1920x1080 reference with y measured from the top, normalised to 0..1,
         // then scaled and offset for the actual screen.
-        rt.anchoredPosition3D = (new Vector3(x/1920.0f, (1080.0f-y)/1080.0f, 0.0f))*os + oo;
-        rt.sizeDelta = new Vector2(w/1920.0f, h/1080.0f)*os;
+        rt.anchoredPosition3D = (new Vector3(x/1920.0f, (1080.0f-y)/1080.0f, 0.0f))*screen_scale + screen_offset;
+        rt.sizeDelta = new Vector2(w/1920.0f, h/1080.0f)*screen_scale;
         m_bars[idx].SetActive(true);
     }
 
@@ -357,16 +357,16 @@ public class Level02 : MonoBehaviour
 
     private void Awake()
     {
-        float xy = (float)Screen.width/(float)Screen.height;
-        float ar = 16.0f/9.0f;
+        float aspect_ratio = (float)Screen.width/(float)Screen.height;
+        float target_ratio = 16.0f/9.0f;
         // Screens narrower than 16:9 scale the canvas by width, and wider ones scale it by height.
-        m_canvas_scaler.matchWidthOrHeight = xy < ar ? 0.0f : 1.0f;
-        if (xy > ar) // wider than 16:9
+        m_canvas_scaler.matchWidthOrHeight = aspect_ratio < target_ratio ? 0.0f : 1.0f;
+        if (aspect_ratio > target_ratio) // wider than 16:9
         {
             Camera.main.gateFit = Camera.GateFitMode.Vertical;
             // On wider screens the sensor is reshaped to 16:9 and fitted vertically, so the
             // vertical view stays fixed and extra width shows more scene.
-            Camera.main.sensorSize = new Vector2(Camera.main.sensorSize.x, Camera.main.sensorSize.x/ar);
+            Camera.main.sensorSize = new Vector2(Camera.main.sensorSize.x, Camera.main.sensorSize.x/target_ratio);
         }
     }
 
@@ -399,12 +399,12 @@ public class Level02 : MonoBehaviour
             Image img = img_go.AddComponent<Image>();
             img.sprite = m_1x1_sprite;
             img.color = new Color(0.2f,0.2f,0.2f,0.2f);
-            Vector2 oo = Elronia2.GetInstance().GetScreenOffset();
-            Vector2 os = Elronia2.GetInstance().GetScreenScale();
+            Vector2 screen_offset = Elronia2.GetInstance().GetScreenOffset();
+            Vector2 screen_scale = Elronia2.GetInstance().GetScreenScale();
             // The panel's bottom-left corner matches the bars' origin (x 1425, y 600 from the top)
             // so the bars grow up inside it.
-            rt.anchoredPosition3D = (new Vector3(1425f/1920.0f, (1080.0f-600.0f)/1080.0f, 0.0f))*os + oo;
-            rt.sizeDelta = new Vector2(425.0f/1920.0f, 300.0f/1080.0f)*os;
+            rt.anchoredPosition3D = (new Vector3(1425f/1920.0f, (1080.0f-600.0f)/1080.0f, 0.0f))*screen_scale + screen_offset;
+            rt.sizeDelta = new Vector2(425.0f/1920.0f, 300.0f/1080.0f)*screen_scale;
         }
 
         Color col = new Color(0.39215687f, 0.654902f, 0.38431373f);
@@ -448,9 +448,9 @@ public class Level02 : MonoBehaviour
             HomePressed();
 
         // DEBUG: FPS
-        float ff = 0.1f;
+        float sensitivity = 0.1f;
         // Exponential smoothing of the frame time, with each frame contributing 10%.
-        m_fps_dt += (Time.deltaTime-m_fps_dt)*ff;
+        m_fps_dt += (Time.deltaTime-m_fps_dt)*sensitivity;
         m_text.text = "FPS: " + (1.0f/m_fps_dt).ToString("0.0");
 
         // Process hits
