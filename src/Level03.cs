@@ -48,10 +48,10 @@ public class Level03 : MonoBehaviour
         BinaryReader reader = SpriteKit.OpenA2s(a2s_name);
         if (reader != null)
         {
-            byte[] rgba = reader.ReadBytes(4);
+            byte[] header_bytes = reader.ReadBytes(4);
             // The header must start with the four bytes spelling A2S0; any other file is closed
             // without touching the camera offset.
-            if (rgba[0] == 65 && rgba[1] == 50 && rgba[2] == 83 && rgba[3] == 48) // A2S0
+            if (header_bytes[0] == 65 && header_bytes[1] == 50 && header_bytes[2] == 83 && header_bytes[3] == 48) // A2S0
             {
                 bool has_bg = reader.ReadByte() != 0;
                 bool has_cam_offset = reader.ReadByte() != 0;
@@ -137,7 +137,7 @@ public class Level03 : MonoBehaviour
         Camera.main.backgroundColor = m_use_spritekit ? Color.black : new Color(118.0f/255.0f, 118.0f/255.0f, 111.0f/255.0f, 1.0f);
         m_postprocessing.profile = m_use_spritekit ? m_spritekit_ppp : m_drumkit_ppp;
         RenderSettings.fog = !m_use_spritekit;
-        Elronia2.GetInstance().SetDrumkit(m_use_spritekit ? (BaseDrumkit)m_spritekit : (BaseDrumkit)m_drumkit);
+        Elronia2.GetInstance().SetDrumkit(m_use_spritekit ? (BaseDrumkit)m_spritekit : m_drumkit);
     }
 
     private IEnumerator WaitAndSetMeshKitCameraOffset()
@@ -184,15 +184,15 @@ public class Level03 : MonoBehaviour
         }
 
         // Only the first four strokes are shown as a hint before the run starts.
-        string kim_str = "";
+        string first_strokes_str = "";
         for (int i = 0; i < 4; i++)
-            kim_str += m_seq[i] == Elronia2.Limb.RIGHT_HAND ? "R" : m_seq[i] == Elronia2.Limb.LEFT_HAND ? "L" : "K";
+            first_strokes_str += m_seq[i] == Elronia2.Limb.RIGHT_HAND ? "R" : m_seq[i] == Elronia2.Limb.LEFT_HAND ? "L" : "K";
 
         m_start_button.GetComponentInChildren<TMP_Text>().text = "Restart";
         m_sticking_text.gameObject.SetActive(false);
         m_waiting_text.gameObject.SetActive(true);
         m_timer_text.gameObject.SetActive(false);
-        m_waiting_text.text = "Starts with " + kim_str + ", waiting for first hit...";
+        m_waiting_text.text = "Starts with " + first_strokes_str + ", waiting for first hit...";
 
         m_waiting_for_hit = true;
         m_elapsed_time = 0.0f;
