@@ -39,7 +39,7 @@ public class Level05 : MonoBehaviour
     void Start()
     {
         // Hand cylinder height scales with stick length; the default gives about 0.076.
-        float stick_diameter = m_stick_length*0.1875f;
+        float hand_length = m_stick_length*0.1875f;
 
         Shader lit_shader = Shader.Find("Universal Render Pipeline/Lit");
         Material red_material = new Material(lit_shader);
@@ -65,7 +65,7 @@ public class Level05 : MonoBehaviour
 
         // left hand
         m_lh_cyl = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-        m_lh_cyl.transform.localScale = new Vector3(0.0508f, stick_diameter*0.5f, 0.0508f);
+        m_lh_cyl.transform.localScale = new Vector3(0.0508f, hand_length*0.5f, 0.0508f);
         m_lh_cyl.GetComponent<Renderer>().material = skin_color_material;
         m_lh_cyl.name = "lh_cyl";
 
@@ -81,7 +81,7 @@ public class Level05 : MonoBehaviour
 
         // right hand
         m_rh_cyl = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-        m_rh_cyl.transform.localScale = new Vector3(0.0508f, stick_diameter*0.5f, 0.0508f);
+        m_rh_cyl.transform.localScale = new Vector3(0.0508f, hand_length*0.5f, 0.0508f);
         m_rh_cyl.GetComponent<Renderer>().material = skin_color_material;
         m_rh_cyl.name = "rh_cyl";
 
