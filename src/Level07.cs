@@ -108,10 +108,10 @@ public class Level07 : MonoBehaviour
         float current_beat_frac = (song_time - current_beat_int_idx * spb) / spb;
 
         m_countdown_text.gameObject.SetActive(true);
-        int delta = current_beat_int_idx;
+        int countdown = current_beat_int_idx;
         // The countdown cycles 1 to 4, e.g. beat index 6 shows 3.
-        delta = (delta % 4) + 1;
-        m_countdown_text.text = delta.ToString();
+        countdown = (countdown % 4) + 1;
+        m_countdown_text.text = countdown.ToString();
     }
 
     void OnDestroy()
