@@ -124,8 +124,8 @@ public class WamPipe : MonoBehaviour {
         if (m_animate_eyes) {
             // Pupils circle at 20 radians per second with a radius of 0.15.
             float alpha = Time.time * 20;
-            float x = TRANSITION_DURATION * Mathf.Cos(alpha);
-            float y = TRANSITION_DURATION * Mathf.Sin(alpha);
+            float x = 0.15f * Mathf.Cos(alpha);
+            float y = 0.15f * Mathf.Sin(alpha);
             l.x = x;
             l.y = 0.1f + y;
             r.x = x;
