@@ -156,8 +156,8 @@ public class LevelWfa : MonoBehaviour
         Elronia2.GetInstance().LoadSfx( "game_over.wav" );
         Elronia2.GetInstance().LoadSfx( "game_over_nhs.wav" );
         m_last_used_kit = Elronia2.GetInstance().GetDrumkitName();
-        string kig_name = currentMode == GameMode.Feet ? "hidden_game_feet.a2k" : "hidden_game_hands.a2k";
-        Elronia2.GetInstance().LoadDrumkit( kig_name );
+        string kit_name = currentMode == GameMode.Feet ? "hidden_game_feet.a2k" : "hidden_game_hands.a2k";
+        Elronia2.GetInstance().LoadDrumkit( kit_name );
         m_did_start = true;
     }
 
