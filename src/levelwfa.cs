@@ -867,15 +867,15 @@ public class LevelWfa : MonoBehaviour
         // Line spans both columns plus the border margins
         float markerVisualWidth = columnSpacing + blockSize.x + (towerBorderMargin * 2.0f);
 
-        GameObject scootObj = new GameObject($"BestLine_{score}");
-        scootObj.transform.SetParent(m_towerContainer);
-        scootObj.transform.position = new Vector3(0f, levelY, 0f);
+        GameObject markerObj = new GameObject($"BestLine_{score}");
+        markerObj.transform.SetParent(m_towerContainer);
+        markerObj.transform.position = new Vector3(0f, levelY, 0f);
 
         float linePixelHeight = 0.5f; 
 
         // 1. Line Visual (Sprite Renderer)
         GameObject lineObj = new GameObject("LineSprite");
-        lineObj.transform.SetParent(scootObj.transform);
+        lineObj.transform.SetParent(markerObj.transform);
         lineObj.transform.localPosition = Vector3.zero;
         lineObj.transform.localScale = new Vector3(markerVisualWidth, linePixelHeight, 1f);
         lineRenderer = lineObj.AddComponent<SpriteRenderer>();
@@ -884,7 +884,7 @@ public class LevelWfa : MonoBehaviour
 
         // 2. High Score Text, centred on the line
         GameObject textObj = new GameObject("LabelText");
-        textObj.transform.SetParent(scootObj.transform);
+        textObj.transform.SetParent(markerObj.transform);
         textObj.transform.localPosition = Vector3.zero;
         textComponent = textObj.AddComponent<TextMeshPro>();
         textComponent.rectTransform.pivot = new Vector2(0.5f, 0.5f);
