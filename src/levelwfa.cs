@@ -1058,10 +1058,10 @@ public class LevelWfa : MonoBehaviour
         block.transform.localScale = new Vector3( scaleX, scaleY, 1f );
 
         float totalFallDist = fallStart - targetY;
-        float heightOfBlockInWorld = 40f;
+        float fallSpeed = 40f;
         // The fall speed is set at 40 units per second on average. For example, an 8-unit drop
         // takes 0.2 s.
-        float duration = totalFallDist / heightOfBlockInWorld;
+        float duration = totalFallDist / fallSpeed;
 
         StartCoroutine( AnimateBlock( block.transform, startPos, targetPos, duration ) );
     }
