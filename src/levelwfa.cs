@@ -191,7 +191,7 @@ public class LevelWfa : MonoBehaviour
                 break;
         }
         // The start prompt is appended after the switch, so every mode's instructions end with it.
-        introInstructionsText.text += (string)"<size=60%>" + "<br>" + "<br>" + "<size=120%>" + "<color=#2B4C76>" + "Strike with your drumstick to start!";
+        introInstructionsText.text += "<size=60%>" + "<br>" + "<br>" + "<size=120%>" + "<color=#2B4C76>" + "Strike with your drumstick to start!";
 
         float currentAspect = (float)Screen.width / (float)Screen.height;
         // Screens narrower than 16:9 match the canvas to width, so the UI does not overflow
