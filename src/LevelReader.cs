@@ -886,7 +886,7 @@ public class LevelReader : MonoBehaviour
     /// </summary>
     void UpdateVisuals(RectTransform rect, Limb type)
     {
-        Image sprite = rect.GetComponent<Image>();
+        Image image = rect.GetComponent<Image>();
         TextMeshProUGUI label = rect.GetComponentInChildren<TextMeshProUGUI>();
         // GetChild(1) depends on the child order made in CreateProceduralUI: "Label" is child 0
         // and "SyllableHeader" is child 1. GetComponentInChildren above returns the label because
@@ -907,7 +907,7 @@ public class LevelReader : MonoBehaviour
                 // The already-hit first note of the current pair stays invisible.
                 if (index == 0 && m_leftHalfHitCleared && !m_gameEnded)
                 {
-                    sprite.color = Color.clear;
+                    image.color = Color.clear;
                     label.color = Color.clear;
                     sideHeader.color = Color.clear;
                     return;
@@ -976,17 +976,17 @@ public class LevelReader : MonoBehaviour
             }
         }
 
-        sprite.sprite = blockSprite;
+        image.sprite = blockSprite;
         // Keep sprite art unchanged: Image.color tints pixels on top of the sprite.
-        sprite.color = (blockSprite != null) ? Color.white : blockColor;
+        image.color = (blockSprite != null) ? Color.white : blockColor;
         label.color = Color.white;
 
         // Before "GO!" every block is drawn as a dimmed gate with hidden text. Update repaints the
         // sequence when play starts.
         if (!m_canPlay && !m_gameEnded)
         {
-            sprite.sprite = dimSprite;
-            sprite.color = (dimSprite != null) ? Color.white : new Color(0.44f, 0.49f, 0.56f, 1f);
+            image.sprite = dimSprite;
+            image.color = (dimSprite != null) ? Color.white : new Color(0.44f, 0.49f, 0.56f, 1f);
             label.color = Color.clear;
             sideHeader.color = Color.clear;
         }
