@@ -380,7 +380,7 @@ public class LevelReader : MonoBehaviour
             {
                 // Restart needs a hand strike of speed 2.0 or more, firmer than the 1.5 that
                 // counts as a note in HandsInput. Foot strikes never restart.
-                if ((h.limb == Limb.LEFT_HAND || h.limb == Limb.RIGHT_HAND) && h.speed >= 2.0f)
+                if ((h.limb == Limb.LEFT_HAND || h.limb == Limb.RIGHT_HAND) && h.speed >= Constants.FIRM_HIT_SPEED_THRESHOLD)
                 {
                     RestartGame();
                     return;

@@ -290,7 +290,7 @@ public class LevelWfa : MonoBehaviour
                         // Only hand hits of speed 2.0 or more restart, even in Feet mode. This is
                         // stricter than the 1.5 gameplay threshold.
                         if ( ( h.limb == Elronia2.Limb.LEFT_HAND || h.limb == Elronia2.Limb.RIGHT_HAND ) &&
-                             h.speed >= 2.0f )
+                             h.speed >= Constants.FIRM_HIT_SPEED_THRESHOLD )
                         {
                             RestartGame();
                             // Returns so the hits that triggered the restart are not also handled
