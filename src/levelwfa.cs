@@ -156,8 +156,8 @@ public class LevelWfa : MonoBehaviour
         Elronia2.GetInstance().LoadSfx( "game_over.wav" );
         Elronia2.GetInstance().LoadSfx( "game_over_nhs.wav" );
         m_last_used_kit = Elronia2.GetInstance().GetDrumkitName();
-        string kig_name = currentMode == GameMode.Feet ? "hidden_game_feet.a2k" : "hidden_game_hands.a2k";
-        Elronia2.GetInstance().LoadDrumkit( kig_name );
+        string kit_name = currentMode == GameMode.Feet ? "hidden_game_feet.a2k" : "hidden_game_hands.a2k";
+        Elronia2.GetInstance().LoadDrumkit( kit_name );
         m_did_start = true;
     }
 
@@ -191,7 +191,7 @@ public class LevelWfa : MonoBehaviour
                 break;
         }
         // The start prompt is appended after the switch, so every mode's instructions end with it.
-        introInstructionsText.text += (string)"<size=60%>" + "<br>" + "<br>" + "<size=120%>" + "<color=#2B4C76>" + "Strike with your drumstick to start!";
+        introInstructionsText.text += "<size=60%>" + "<br>" + "<br>" + "<size=120%>" + "<color=#2B4C76>" + "Strike with your drumstick to start!";
 
         float currentAspect = (float)Screen.width / (float)Screen.height;
         // Screens narrower than 16:9 match the canvas to width, so the UI does not overflow
@@ -290,7 +290,7 @@ public class LevelWfa : MonoBehaviour
                         // Only hand hits of speed 2.0 or more restart, even in Feet mode. This is
                         // stricter than the 1.5 gameplay threshold.
                         if ( ( h.limb == Elronia2.Limb.LEFT_HAND || h.limb == Elronia2.Limb.RIGHT_HAND ) &&
-                             h.speed >= 2.0f )
+                             h.speed >= Constants.FIRM_HIT_SPEED_THRESHOLD )
                         {
                             RestartGame();
                             // Returns so the hits that triggered the restart are not also handled
@@ -867,15 +867,15 @@ public class LevelWfa : MonoBehaviour
         // Line spans both columns plus the border margins
         float markerVisualWidth = columnSpacing + blockSize.x + (towerBorderMargin * 2.0f);
 
-        GameObject scootObj = new GameObject($"BestLine_{score}");
-        scootObj.transform.SetParent(m_towerContainer);
-        scootObj.transform.position = new Vector3(0f, levelY, 0f);
+        GameObject markerObj = new GameObject($"BestLine_{score}");
+        markerObj.transform.SetParent(m_towerContainer);
+        markerObj.transform.position = new Vector3(0f, levelY, 0f);
 
         float linePixelHeight = 0.5f; 
 
         // 1. Line Visual (Sprite Renderer)
         GameObject lineObj = new GameObject("LineSprite");
-        lineObj.transform.SetParent(scootObj.transform);
+        lineObj.transform.SetParent(markerObj.transform);
         lineObj.transform.localPosition = Vector3.zero;
         lineObj.transform.localScale = new Vector3(markerVisualWidth, linePixelHeight, 1f);
         lineRenderer = lineObj.AddComponent<SpriteRenderer>();
@@ -884,7 +884,7 @@ public class LevelWfa : MonoBehaviour
 
         // 2. High Score Text, centred on the line
         GameObject textObj = new GameObject("LabelText");
-        textObj.transform.SetParent(scootObj.transform);
+        textObj.transform.SetParent(markerObj.transform);
         textObj.transform.localPosition = Vector3.zero;
         textComponent = textObj.AddComponent<TextMeshPro>();
         textComponent.rectTransform.pivot = new Vector2(0.5f, 0.5f);
@@ -1058,10 +1058,10 @@ public class LevelWfa : MonoBehaviour
         block.transform.localScale = new Vector3( scaleX, scaleY, 1f );
 
         float totalFallDist = fallStart - targetY;
-        float heightOfBlockInWorld = 40f;
+        float fallSpeed = 40f;
         // The fall speed is set at 40 units per second on average. For example, an 8-unit drop
         // takes 0.2 s.
-        float duration = totalFallDist / heightOfBlockInWorld;
+        float duration = totalFallDist / fallSpeed;
 
         StartCoroutine( AnimateBlock( block.transform, startPos, targetPos, duration ) );
     }
