@@ -296,15 +296,15 @@ public class Level12 : MonoBehaviour
         // Do making of barlines and non-barlines
         cur_tick = 0;
         syncId = song.GetNextIdx(-1, "TS");
-        int barline_if = 0;
+        int beats_per_bar = 0;
         int num_beats_this_bar = 0;
 
         while (cur_tick <= last_note)
         {
-            if (num_beats_this_bar == barline_if)
+            if (num_beats_this_bar == beats_per_bar)
             {
                 // A bar starts when the beat count reaches the time signature's numerator; before
-                // the first signature barline_if is 0, so tick 0 is always a barline.
+                // the first signature beats_per_bar is 0, so tick 0 is always a barline.
                 m_barlines.Add(timepairs[(int)(cur_tick / res)].time);
                 num_beats_this_bar = 0;
             }
@@ -317,7 +317,7 @@ public class Level12 : MonoBehaviour
             // effect for the count that follows.
             if (syncId != -1 && cur_tick == song.data.syncTrack[syncId].timestamp)
             {
-                barline_if = (int)song.data.syncTrack[syncId].value;
+                beats_per_bar = (int)song.data.syncTrack[syncId].value;
                 syncId = song.GetNextIdx(syncId, "TS");
             }
 
