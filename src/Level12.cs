@@ -556,10 +556,9 @@ public class Level12 : MonoBehaviour
 
         // Move board depending on song position
         Vector3 pos = m_board.localPosition;
-        float SS = new_song_time * m_speed;
         // The board repeats every 2 seconds of song time, so z cycles from 4 down to just above 2;
         // for example, at 3.5 s, 3.5 % 2 = 1.5 and z = 2.5.
-        pos.z = (float)(SS % 2 * -1 + 4);
+        pos.z = new_song_time * m_speed % 2 * -1 + 4;
         m_board.localPosition = pos;
 
         List<BoardItem> items = new List<BoardItem>();
