@@ -520,9 +520,9 @@ public class Level12 : MonoBehaviour
         if (!Elronia2.GetInstance().IsConnected() || Input.GetKeyDown(KeyCode.Escape))
             HomePressed();
 
-        float dt = 0.1f;
+        float smoothing = 0.1f;
         // Exponential smoothing: each frame moves the average 10% toward the latest frame time.
-        m_fps_dt += (Time.deltaTime - m_fps_dt) * dt;
+        m_fps_dt += (Time.deltaTime - m_fps_dt) * smoothing;
         m_text.text = "FPS: " + (1 / m_fps_dt).ToString("0.0");
 
         // The home button is only visible on the song select screen, so gameplay updates stop
