@@ -479,8 +479,8 @@ public class LevelSwim : MonoBehaviour
             // t can exceed 1 on the last frame; SmoothStep clamps it, and the position is snapped
             // to the target afterwards.
             float t = elapsed / panelSlideDuration;
-            float edase = Mathf.SmoothStep(0f, 1f, t);
-            panel.anchoredPosition = Vector2.Lerp(startPos, targetPos, edase);
+            float smoothT = Mathf.SmoothStep(0f, 1f, t);
+            panel.anchoredPosition = Vector2.Lerp(startPos, targetPos, smoothT);
             yield return null;
         }
 
@@ -962,8 +962,8 @@ public class LevelSwim : MonoBehaviour
         while (elapsed < duration)
         {
             elapsed += Time.deltaTime;
-            float edase = Mathf.SmoothStep(0f, 1f, elapsed / duration);
-            SetHUDAlpha(Mathf.Lerp(startAlpha, targetAlpha, edase));
+            float smoothT = Mathf.SmoothStep(0f, 1f, elapsed / duration);
+            SetHUDAlpha(Mathf.Lerp(startAlpha, targetAlpha, smoothT));
             yield return null;
         }
         SetHUDAlpha(targetAlpha);
