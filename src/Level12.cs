@@ -590,7 +590,7 @@ public class Level12 : MonoBehaviour
         // Check for recent drum hits, and convert to score if hitting note
         foreach (Elronia2.Hit h in Elronia2.GetInstance().GetHitQueue())
         {
-            if (h.speed < 1.0f)
+            if (h.speed < Constants.SOFT_HIT_SPEED_THRESHOLD)
                 continue;
 
             int note = note_class[h.idx];

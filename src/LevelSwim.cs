@@ -200,7 +200,7 @@ public class LevelSwim : MonoBehaviour
                 {
                     foreach (Elronia2.Hit hit in Elronia2.GetInstance().GetHitQueue())
                     {
-                        if ((hit.limb == Elronia2.Limb.LEFT_HAND || hit.limb == Elronia2.Limb.RIGHT_HAND) && hit.speed >= 2f)
+                        if ((hit.limb == Elronia2.Limb.LEFT_HAND || hit.limb == Elronia2.Limb.RIGHT_HAND) && hit.speed >= Constants.FIRM_HIT_SPEED_THRESHOLD)
                         {
                             RestartGame();
                             return;
