@@ -296,15 +296,15 @@ public class Level12 : MonoBehaviour
         // Do making of barlines and non-barlines
         cur_tick = 0;
         syncId = song.GetNextIdx(-1, "TS");
-        int barline_if = 0;
+        int beats_per_bar = 0;
         int num_beats_this_bar = 0;
 
         while (cur_tick <= last_note)
         {
-            if (num_beats_this_bar == barline_if)
+            if (num_beats_this_bar == beats_per_bar)
             {
                 // A bar starts when the beat count reaches the time signature's numerator; before
-                // the first signature barline_if is 0, so tick 0 is always a barline.
+                // the first signature beats_per_bar is 0, so tick 0 is always a barline.
                 m_barlines.Add(timepairs[(int)(cur_tick / res)].time);
                 num_beats_this_bar = 0;
             }
@@ -317,7 +317,7 @@ public class Level12 : MonoBehaviour
             // effect for the count that follows.
             if (syncId != -1 && cur_tick == song.data.syncTrack[syncId].timestamp)
             {
-                barline_if = (int)song.data.syncTrack[syncId].value;
+                beats_per_bar = (int)song.data.syncTrack[syncId].value;
                 syncId = song.GetNextIdx(syncId, "TS");
             }
 
@@ -520,9 +520,9 @@ public class Level12 : MonoBehaviour
         if (!Elronia2.GetInstance().IsConnected() || Input.GetKeyDown(KeyCode.Escape))
             HomePressed();
 
-        float dt = 0.1f;
+        float smoothing = 0.1f;
         // Exponential smoothing: each frame moves the average 10% toward the latest frame time.
-        m_fps_dt += (Time.deltaTime - m_fps_dt) * dt;
+        m_fps_dt += (Time.deltaTime - m_fps_dt) * smoothing;
         m_text.text = "FPS: " + (1 / m_fps_dt).ToString("0.0");
 
         // The home button is only visible on the song select screen, so gameplay updates stop
@@ -556,10 +556,9 @@ public class Level12 : MonoBehaviour
 
         // Move board depending on song position
         Vector3 pos = m_board.localPosition;
-        float SS = new_song_time * m_speed;
         // The board repeats every 2 seconds of song time, so z cycles from 4 down to just above 2;
         // for example, at 3.5 s, 3.5 % 2 = 1.5 and z = 2.5.
-        pos.z = (float)(SS % 2 * -1 + 4);
+        pos.z = new_song_time * m_speed % 2 * -1 + 4;
         m_board.localPosition = pos;
 
         List<BoardItem> items = new List<BoardItem>();
@@ -591,7 +590,7 @@ public class Level12 : MonoBehaviour
         // Check for recent drum hits, and convert to score if hitting note
         foreach (Elronia2.Hit h in Elronia2.GetInstance().GetHitQueue())
         {
-            if (h.speed < 1.0f)
+            if (h.speed < Constants.SOFT_HIT_SPEED_THRESHOLD)
                 continue;
 
             int note = note_class[h.idx];
