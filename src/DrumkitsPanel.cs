@@ -56,7 +56,7 @@ public class DrumkitsPanel : MonoBehaviour
 		}
 		m_last_selected = null;
 
-		GameObject last_added = null;
+		GameObject current_kit_row = null;
 
 		foreach( Elronia2.DrumkitInfo info in Elronia2.GetInstance().GetDrumkitInfos() )
 		{
@@ -66,10 +66,10 @@ public class DrumkitsPanel : MonoBehaviour
 			else if( m_selected_tab == 2 && info.is_preset )
 				continue;
 
-			string drumkit_displayed_name = info.name;
+			string drumkit_file_name = info.name;
 			// Drops a 4-character extension such as ".a2k"; a name shorter than 4 characters
 			// throws.
-			string drumkit_name = drumkit_displayed_name.Substring(0, drumkit_displayed_name.Length - 4);
+			string drumkit_name = drumkit_file_name.Substring(0, drumkit_file_name.Length - 4);
 
 			GameObject go = Instantiate(m_prefab);
 			go.transform.SetParent(m_scroll_rect.content.transform, false);
@@ -117,21 +117,21 @@ public class DrumkitsPanel : MonoBehaviour
 				}
 			}
 
-			if( drumkit_displayed_name == Elronia2.GetInstance().GetDrumkitName() )
+			if( drumkit_file_name == Elronia2.GetInstance().GetDrumkitName() )
 			{
-				last_added = go;
+				current_kit_row = go;
 			}
 		}
 
 		// Load stays disabled until a kit is selected when the current kit is not in this tab.
-		UiHelpers.SetButtonInteractable(m_load_button, last_added != null);
+		UiHelpers.SetButtonInteractable(m_load_button, current_kit_row != null);
 
-		if( last_added != null )
+		if( current_kit_row != null )
 		{
-			HandleButtonPress(last_added);
-			RectTransform added_rt = last_added.GetComponent<RectTransform>();
+			HandleButtonPress(current_kit_row);
+			RectTransform current_kit_rt = current_kit_row.GetComponent<RectTransform>();
 
-			m_scroll_rect.GetComponent<CenterOnItem>().CenterVertically(added_rt);
+			m_scroll_rect.GetComponent<CenterOnItem>().CenterVertically(current_kit_rt);
 		}
 	}
 
@@ -161,8 +161,8 @@ public class DrumkitsPanel : MonoBehaviour
 
 		// The row shows the name without its extension, so ".a2k" is added back to compare with
 		// the loaded kit.
-		string to_add = go.GetComponentInChildren<TMP_Text>().text + ".a2k";
-		UiHelpers.SetButtonInteractable( m_load_button, to_add != Elronia2.GetInstance().GetDrumkitName() );
+		string file_name = go.GetComponentInChildren<TMP_Text>().text + ".a2k";
+		UiHelpers.SetButtonInteractable( m_load_button, file_name != Elronia2.GetInstance().GetDrumkitName() );
 	}
 
 	private void UpdateTabs()
@@ -187,8 +187,8 @@ public class DrumkitsPanel : MonoBehaviour
 	public void Load()
 	{
 		// Must not run before a row is selected, since m_last_selected is null until then.
-		string to_add = m_last_selected.GetComponentInChildren<TMP_Text>().text + ".a2k";
-		Elronia2.GetInstance().LoadDrumkit(to_add);
+		string file_name = m_last_selected.GetComponentInChildren<TMP_Text>().text + ".a2k";
+		Elronia2.GetInstance().LoadDrumkit(file_name);
 		m_loading = true;
 	}
 }
