@@ -81,9 +81,9 @@ public class FilesPanel_DrumkitsTab : MonoBehaviour
 		bool is_preset = false;
 		string file_name = go.GetComponentInChildren<TMP_Text>().text + ".a2k";
 		List<Elronia2.DrumkitInfo> drumkit_infos = Elronia2.GetInstance().GetDrumkitInfos();
-		foreach (Elronia2.DrumkitInfo device_info in drumkit_infos) {
-			if (device_info.name == file_name) {
-				is_preset = device_info.is_preset;
+		foreach (Elronia2.DrumkitInfo drumkit_info in drumkit_infos) {
+			if (drumkit_info.name == file_name) {
+				is_preset = drumkit_info.is_preset;
 				break;
 			}
 		}
@@ -93,9 +93,9 @@ public class FilesPanel_DrumkitsTab : MonoBehaviour
 		if (m_last_selected != null) {
 			bool last_is_preset = false;
 			string last_file_name = m_last_selected.GetComponentInChildren<TMP_Text>().text + ".a2k";
-			foreach (Elronia2.DrumkitInfo device_info in drumkit_infos) {
-				if (device_info.name == last_file_name) {
-					last_is_preset = device_info.is_preset;
+			foreach (Elronia2.DrumkitInfo drumkit_info in drumkit_infos) {
+				if (drumkit_info.name == last_file_name) {
+					last_is_preset = drumkit_info.is_preset;
 					break;
 				}
 			}

@@ -70,8 +70,8 @@ public class FilesPanel_GeneralTab : MonoBehaviour
 		// Capacity is used plus free space; if both are zero the percentages below divide by zero.
 		ulong total_capacity  = (ulong)(total_used + ms.free_space);
 		// For example 300 MB used of 1200 MB gives 25%.
-		int y_val = Mathf.RoundToInt((float)(ulong)total_used / (float)total_capacity * 100.0f);
-		m_memory_usage_title_text.text = "Memory Usage  (" + y_val.ToString() + "% used)";
+		int percent_used = Mathf.RoundToInt((float)(ulong)total_used / (float)total_capacity * 100.0f);
+		m_memory_usage_title_text.text = "Memory Usage  (" + percent_used.ToString() + "% used)";
 
 		float drumkits_ratio = ms.drumkits_size / (float)total_capacity;
 		float pieces_ratio   = ms.pieces_size / (float)total_capacity;
