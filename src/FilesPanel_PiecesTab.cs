@@ -27,7 +27,7 @@ public class FilesPanel_PiecesTab : MonoBehaviour
         }
         m_last_selected = null; // one of the old items, inactive now
         
-        GameObject obj = null;
+        GameObject first = null;
         List<Elronia2.PieceInfo> infos = Elronia2.GetInstance().GetPieceInfos();
         foreach(Elronia2.PieceInfo info in infos)
         {
@@ -45,19 +45,19 @@ public class FilesPanel_PiecesTab : MonoBehaviour
             }
             go.GetComponent<Button>().onClick.AddListener(delegate { HandleButtonPress(go); });
 
-            if(obj == null)
+            if(first == null)
             {
-                obj = go;
+                first = go;
             }
         }
 
         UiHelpers.SetButtonInteractable(m_delete_button, infos.Count != 0);
 
-        if(obj != null)
+        if(first != null)
         {
-            HandleButtonPress(obj);
+            HandleButtonPress(first);
 
-            RectTransform rt = obj.GetComponent<RectTransform>();
+            RectTransform rt = first.GetComponent<RectTransform>();
             m_scroll_rect.GetComponent<CenterOnItem>().CenterVertically(rt);
         }
     }
@@ -65,11 +65,11 @@ public class FilesPanel_PiecesTab : MonoBehaviour
     private void HandleButtonPress(GameObject go)
     {
         bool is_preset = false;
-        string name = go.GetComponentInChildren<TMP_Text>().text + ".a2p";
+        string full_name = go.GetComponentInChildren<TMP_Text>().text + ".a2p";
         List<Elronia2.PieceInfo> infos = Elronia2.GetInstance().GetPieceInfos();
         foreach(Elronia2.PieceInfo info in infos)
         {
-            if(info.name == name)
+            if(info.name == full_name)
             {
                 is_preset = info.is_preset;
                 break;

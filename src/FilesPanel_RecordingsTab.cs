@@ -20,7 +20,7 @@ public class FilesPanel_RecordingsTab : MonoBehaviour
 
     private void Start()
     {
-        GameObject obj = null;
+        GameObject first = null;
         List<Elronia2.RecordingInfo> infos = Elronia2.GetInstance().GetRecordingInfos();
         foreach(Elronia2.RecordingInfo info in infos)
         {
@@ -34,9 +34,9 @@ public class FilesPanel_RecordingsTab : MonoBehaviour
             labels[1].text = UiHelpers.GetHumanReadableFileSize(info.file_size);
             go.GetComponent<Button>().onClick.AddListener(delegate { HandleButtonPress(go); });
 
-            if(obj == null)
+            if(first == null)
             {
-                obj = go;
+                first = go;
             }
         }
 
@@ -46,11 +46,11 @@ public class FilesPanel_RecordingsTab : MonoBehaviour
         UiHelpers.SetButtonInteractable(m_save_mp4_button, have_recordings);
         UiHelpers.SetButtonInteractable(m_delete_button, have_recordings);
         
-        if(obj != null)
+        if(first != null)
         {
-            HandleButtonPress(obj);
+            HandleButtonPress(first);
 
-            RectTransform rt = obj.GetComponent<RectTransform>();
+            RectTransform rt = first.GetComponent<RectTransform>();
             m_scroll_rect.GetComponent<CenterOnItem>().CenterVertically(rt);
         }
     }

@@ -30,7 +30,7 @@ public class FilesPanel_SongsTab : MonoBehaviour
             Destroy(t.gameObject);
         }
 
-        GameObject obj = null;
+        GameObject first = null;
         foreach(Elronia2.SongInfo info in infos)
         {
             GameObject go = Instantiate(m_prefab);
@@ -40,9 +40,9 @@ public class FilesPanel_SongsTab : MonoBehaviour
             labels[1].text = UiHelpers.GetHumanReadableFileSize(info.file_size);
             go.GetComponent<Button>().onClick.AddListener(delegate { HandleButtonPress(go); });
 
-            if(obj == null)
+            if(first == null)
             {
-                obj = go;
+                first = go;
             }
         }
 
@@ -50,11 +50,11 @@ public class FilesPanel_SongsTab : MonoBehaviour
         UiHelpers.SetButtonInteractable(m_play_button, have_songs);
         UiHelpers.SetButtonInteractable(m_delete_button, have_songs);
 
-        if(obj != null)
+        if(first != null)
         {
-            HandleButtonPress(obj);
+            HandleButtonPress(first);
 
-            RectTransform rt = obj.GetComponent<RectTransform>();
+            RectTransform rt = first.GetComponent<RectTransform>();
             m_scroll_rect.GetComponent<CenterOnItem>().CenterVertically(rt);
         }
     }
