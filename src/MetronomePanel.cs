@@ -79,15 +79,15 @@ public class MetronomePanel : MonoBehaviour
         m_gap_bars_dragger.m_value = GetInstance().GetMetronomeGapBars();
         m_gap_bars_dragger.UpdateDisplay();
 
-        float beat_dropout_steps = GetInstance().GetMetronomeBeatDropout();
-        float beat_dropout_step_func =
+        float beat_dropout = GetInstance().GetMetronomeBeatDropout();
+        float beat_dropout_step =
             GetInstance().GetMetronomeBeatDropoutStep();
 
         m_beat_dropout_toggle.SetIsOnWithoutNotify(
             GetInstance().GetMetronomeBeatDropoutEnabled());
         // Stored dropout is a fraction from 0 to 1. The slider step is 5%, so 0.35 becomes 7.
         m_beat_dropout_slider.value =
-            Mathf.RoundToInt(beat_dropout_steps * 20);
+            Mathf.RoundToInt(beat_dropout * 20);
         SetBeatDropoutText();
         m_gradual_dropout_toggle.SetIsOnWithoutNotify(
             GetInstance().GetMetronomeGradualDropout());
@@ -95,7 +95,7 @@ public class MetronomePanel : MonoBehaviour
         // RestartMetronomeForBeatDropout. For example, 0.5 / (0.5 / 1200) / 120 = 10 minutes. The
         // result is clamped to 1..60.
         m_beat_dropout_mins_dragger.m_value = Mathf.Clamp(
-            Mathf.RoundToInt(beat_dropout_steps / beat_dropout_step_func /
+            Mathf.RoundToInt(beat_dropout / beat_dropout_step /
             GetInstance().GetMetronomeTempo()), 1, 60);
         m_beat_dropout_mins_dragger.UpdateDisplay();
 
@@ -128,7 +128,7 @@ public class MetronomePanel : MonoBehaviour
     //  After any change in metronome options - restart, of course.
     public void RestartMetronome()
     {
-        int clicks_per_bar = Mathf.RoundToInt(
+        int beats_per_bar = Mathf.RoundToInt(
             m_beats_per_bar_dragger.m_value);
         int clicks_per_beat = Mathf.RoundToInt(
             m_clicks_per_beat_dragger.m_value);
@@ -141,7 +141,7 @@ public class MetronomePanel : MonoBehaviour
             m_clicks_per_beat_dragger, !m_human_toggle.isOn);
 
         GetInstance().SetMetronomeTempo(m_bpm_slider.value);
-        GetInstance().SetMetronomeBeatsPerBar(clicks_per_bar);
+        GetInstance().SetMetronomeBeatsPerBar(beats_per_bar);
         GetInstance().SetMetronomeSubdivsPerBeat(clicks_per_beat);
         GetInstance().SetMetronomeHumanClick(m_human_toggle.isOn);
         // Inverse of the mapping in Start. For example, slider 50 gives 0.5 + 0.25 = 0.75.
@@ -176,13 +176,13 @@ public class MetronomePanel : MonoBehaviour
         // The step is the dropout spread across every beat in the chosen minutes. For example, 0.5
         // over 10 min at 120 bpm is 0.5 / 1200 per beat. The divisor rounds to 0 only if minutes ×
         // bpm is below 0.5.
-        float beat_dropout_step_func = beat_dropout /
+        float beat_dropout_step = beat_dropout /
             Mathf.RoundToInt(m_beat_dropout_mins_dragger.m_value *
             m_bpm_slider.value);
         GetInstance().SetMetronomeBeatDropout(beat_dropout);
         GetInstance().SetMetronomeGradualDropout(
             m_gradual_dropout_toggle.isOn);
-        GetInstance().SetMetronomeBeatDropoutStep(beat_dropout_step_func);
+        GetInstance().SetMetronomeBeatDropoutStep(beat_dropout_step);
         if (m_metronome_started && m_beat_dropout_toggle.isOn)
         {
             GetInstance().StartMetronome();
