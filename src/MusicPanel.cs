@@ -171,16 +171,16 @@ public class MusicPanel : MonoBehaviour
         m_selected_song = go;
         UiHelpers.SetButtonInteractable(m_play_button, true);
 
-        int enabled_song_count = 0;
+        int active_row_count = 0;
         for (int i = 0; i < m_scroll_rect.content.transform.childCount; i++)
         {
             if (m_scroll_rect.content.transform.GetChild(i).gameObject.activeSelf)
             {
-                enabled_song_count++;
+                active_row_count++;
             }
         }
         // Moving is pointless with one row, and the preview playlist can't be reordered.
-        bool move_buttons_interactable = m_selected_playlist != 0 && enabled_song_count > 1;
+        bool move_buttons_interactable = m_selected_playlist != 0 && active_row_count > 1;
         m_move_up_button.interactable = move_buttons_interactable;
         m_move_down_button.interactable = move_buttons_interactable;
 

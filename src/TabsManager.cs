@@ -48,14 +48,14 @@ public class TabsManager : MonoBehaviour {
 
   private void UpdateTabs() {
     for (int i = 0; i < m_tabs.Length; ++i) {
-      bool is_button_tab = m_tab_idx == i;
+      bool is_selected = m_tab_idx == i;
       // Measured before SetActive so callbacks fire only on real changes; Awake hid all content,
       // so at Start only the first tab is notified.
-      bool state_has_changed = m_tabs[i].content.activeSelf != is_button_tab;
-      m_tabs[i].button.GetComponent<Image>().color = new Color(1, 1, 1, is_button_tab ? 102 / 255.0f : 15 / 255.0f);
-      m_tabs[i].content.SetActive(is_button_tab);
+      bool state_has_changed = m_tabs[i].content.activeSelf != is_selected;
+      m_tabs[i].button.GetComponent<Image>().color = new Color(1, 1, 1, is_selected ? 102 / 255.0f : 15 / 255.0f);
+      m_tabs[i].content.SetActive(is_selected);
       if (state_has_changed) {
-        m_tabs[i].callback?.Invoke(is_button_tab);
+        m_tabs[i].callback?.Invoke(is_selected);
       }
     }
   }
