@@ -25,16 +25,16 @@ public class Popup : MonoBehaviour
         background_texture.Apply();
 
         m_background = new GameObject("popup_bg");
-        Image background_sprite = m_background.AddComponent<Image>();
-        background_sprite.material.mainTexture = background_texture;
-        background_sprite.sprite = Sprite.Create(background_texture, new Rect(0, 0, background_texture.width, background_texture.height), new Vector2(0.5f, 0.5f), 1.0f);
+        Image background_image = m_background.AddComponent<Image>();
+        background_image.material.mainTexture = background_texture;
+        background_image.sprite = Sprite.Create(background_texture, new Rect(0, 0, background_texture.width, background_texture.height), new Vector2(0.5f, 0.5f), 1.0f);
         // Starts invisible; the animation fades it in along with the scale.
-        background_sprite.canvasRenderer.SetAlpha(0.0f);
+        background_image.canvasRenderer.SetAlpha(0.0f);
 
-        GameObject Canvas = GameObject.Find("Canvas");
+        GameObject canvas = GameObject.Find("Canvas");
         m_background.transform.localScale = new Vector3(1.0f, 1.0f, 1.0f);
         m_background.GetComponent<RectTransform>().sizeDelta = new Vector2(1280.0f, 720.0f);
-        m_background.transform.SetParent(Canvas.transform, false);
+        m_background.transform.SetParent(canvas.transform, false);
         // Takes the popup's sibling index, which pushes the popup one place up so the backdrop
         // draws just below it.
         m_background.transform.SetSiblingIndex(this.transform.GetSiblingIndex());

@@ -16,8 +16,8 @@ public class PopupOpener : MonoBehaviour
         // A prefab asset (not part of a loaded scene) gets instantiated, while a scene object is used as is
         bool destroy_on_close = m_prefab.scene.rootCount == 0;
         GameObject new_popup = destroy_on_close ? Instantiate(m_prefab) : m_prefab;
-        Canvas C = GameObject.Find("Canvas").GetComponent<Canvas>();
-        new_popup.transform.SetParent(C.transform, false);
+        Canvas canvas = GameObject.Find("Canvas").GetComponent<Canvas>();
+        new_popup.transform.SetParent(canvas.transform, false);
         new_popup.transform.localPosition = m_offset;
         // Starts at zero scale so the first frame before the animation shows nothing.
         new_popup.transform.localScale = Vector3.zero;
