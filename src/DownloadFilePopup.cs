@@ -83,7 +83,7 @@ public class DownloadFilePopup : MonoBehaviour
 	private void UpdateUI(int perc)
 	{
 		// Before the request exists the size reads as 0 bytes.
-		ulong downloaded = (ulong)((m_uwr != null) ? m_uwr.downloadedBytes : 0);
+		ulong downloaded = (m_uwr != null) ? m_uwr.downloadedBytes : 0;
 		m_label_text.text = "Downloading " + m_downloading_what + " (" + UiHelpers.GetHumanReadableFileSize(downloaded) + ")... " + perc.ToString() + "%";
 
 		m_bar_image.fillAmount = perc * 0.01f;

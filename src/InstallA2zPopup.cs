@@ -346,13 +346,13 @@ public class InstallA2zPopup : MonoBehaviour
     {
         if(m_stage == Stage.DOWNLOADING)
         {
-            ulong dl_bytes = (ulong)(m_uwr != null ? m_uwr.downloadedBytes : 0);
+            ulong dl_bytes = m_uwr != null ? m_uwr.downloadedBytes : 0;
             m_label_text.text = "Downloading file (" + UiHelpers.GetHumanReadableFileSize(dl_bytes) + ")... " + perc.ToString() + "%";
         }
         else if(m_stage == Stage.INSTALLING)
         {
             m_label_text.text = "Installing file " + (m_command_idx + 1).ToString() + "/" + m_num_commands.ToString() + "... " + perc.ToString() + "%";
         }
-        m_bar_image.fillAmount = (float)perc / 100.0f;
+        m_bar_image.fillAmount = perc / 100.0f;
     }
 }

@@ -212,7 +212,7 @@ public class InstallSongPopup : MonoBehaviour
         if (m_stage == Stage.DOWNLOADING)
         {
             // m_uwr is null for local installs, so 0 bytes is shown in that case.
-            ulong bytes = (ulong)(m_uwr != null ? m_uwr.downloadedBytes : 0);
+            ulong bytes = m_uwr != null ? m_uwr.downloadedBytes : 0;
             m_label_text.text = "Downloading file (" +
                 UiHelpers.GetHumanReadableFileSize(bytes)
                 + ")... " + perc + "%";

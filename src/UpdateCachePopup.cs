@@ -66,6 +66,6 @@ public class UpdateCachePopup : MonoBehaviour {
 
     void UpdateUI(string stage_desc, int perc) {
         m_label_text.text = (m_stage + 1).ToString() + "/" + m_infos.Count.ToString() + " " + stage_desc + " " + perc.ToString() + "%";
-        m_bar_image.fillAmount = (float)perc * 0.01f;
+        m_bar_image.fillAmount = perc * 0.01f;
     }
 }
