@@ -22,7 +22,7 @@ public partial class DrumUnit
   readonly Stopwatch m_single_song_clock = new Stopwatch();
   float m_song_length;
   float m_song_time_scale = 1.0f;
-  int m_song_idx;
+  int m_song_run;
 
   void SeedSongs()
   {
@@ -48,8 +48,8 @@ public partial class DrumUnit
         m_song_time_scale = r.ReadSingle();
         m_single_song_clock.Restart();
       }
-      int idx = Interlocked.Increment(ref m_song_idx);
-      StreamMarkers(() => idx == m_song_idx, () => SongTime() >= 0, null);
+      int run = Interlocked.Increment(ref m_song_run);
+      StreamMarkers(() => run == m_song_run, () => SongTime() >= 0, null);
     }
     else if (type == SERVER_SONG_STOP)
       lock (m_lock) m_single_song_clock.Reset();
