@@ -56,7 +56,7 @@ namespace UnityEngine
             {
                 uint h = (uint)(ix * 374761393 + iy * 668265263);
                 h = (h ^ (h >> 13)) * 1274126177u;
-                float a = (h & 0xffff) / 65536f * 2f * (float)Math.PI;
+                float a = (h & 0xffff) / 65536f * 2f * PI;
                 return Cos(a) * dx + Sin(a) * dy;
             }
             float n = Lerp(Lerp(Grad(x0, y0, fx, fy), Grad(x0 + 1, y0, fx - 1, fy), u), Lerp(Grad(x0, y0 + 1, fx, fy - 1), Grad(x0 + 1, y0 + 1, fx - 1, fy - 1), u), v);
