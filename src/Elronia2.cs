@@ -2214,8 +2214,8 @@ public class Elronia2 : MonoBehaviour
   {
     if (connected)
     {
-      bool fw_compat = m_sockets.GetFirmwareVersion() >= 6;
-      bool app_compat = UnityEngine.XR.XRSettings.enabled ? 5 >= m_sockets.GetMinRequiredAppVersionVR() : 7 >= m_sockets.GetMinRequiredAppVersion();
+      bool fw_compat = m_sockets.GetFirmwareVersion() >= Constants.MIN_REQUIRED_FIRMWARE_VERSION;
+      bool app_compat = UnityEngine.XR.XRSettings.enabled ? Constants.APP_VERSION_VR >= m_sockets.GetMinRequiredAppVersionVR() : Constants.APP_VERSION >= m_sockets.GetMinRequiredAppVersion();
 
       if (fw_compat && app_compat)
         RequestSync();
@@ -3024,9 +3024,9 @@ public class Elronia2 : MonoBehaviour
         else
         {
           if (data.limb == Limb.LEFT_HAND || data.limb == Limb.RIGHT_HAND)
-            m_drumkit.HitHandDrum(data.idx, Mathf.Clamp01(data.speed / 10.0f), data.limb == Limb.LEFT_HAND);
+            m_drumkit.HitHandDrum(data.idx, Mathf.Clamp01(data.speed / Constants.MAX_HAND_SPEED), data.limb == Limb.LEFT_HAND);
           else
-            m_drumkit.HitFootDrum(data.idx, Mathf.Clamp01(data.speed / 10.0f), data.openness != 0);
+            m_drumkit.HitFootDrum(data.idx, Mathf.Clamp01(data.speed / Constants.MAX_FOOT_SPEED), data.openness != 0);
         }
       }
 
@@ -3046,22 +3046,22 @@ public class Elronia2 : MonoBehaviour
         switch (data.limb)
         {
           case Limb.LEFT_HAND:
-            if (data.speed >= 0.5f)
+            if (data.speed >= Constants.MIN_HAND_SPEED_FOR_STATS)
               ++m_num_lh_since_connecting;
             break;
 
           case Limb.RIGHT_HAND:
-            if (data.speed >= 0.5f)
+            if (data.speed >= Constants.MIN_HAND_SPEED_FOR_STATS)
               ++m_num_rh_since_connecting;
             break;
 
           case Limb.LEFT_FOOT:
-            if (data.speed >= 0.1f)
+            if (data.speed >= Constants.MIN_FOOT_SPEED_FOR_STATS)
               ++m_num_lf_since_connecting;
             break;
 
           case Limb.RIGHT_FOOT:
-            if (data.speed >= 0.1f)
+            if (data.speed >= Constants.MIN_FOOT_SPEED_FOR_STATS)
               ++m_num_rf_since_connecting;
             break;
         }
@@ -3120,7 +3120,7 @@ public class Elronia2 : MonoBehaviour
 
     m_last_recv_keep_alive_time = Time.unscaledTime;
     var crt_delay = (m_last_recv_keep_alive_time - m_last_sent_keep_alive_time) * 0.5f;
-    var ema_delay = 0.8f * m_network_latency + 0.19999999f * crt_delay;
+    var ema_delay = Constants.NETWORK_LATENCY_SMOOTHING * m_network_latency + 0.19999999f * crt_delay;
     m_network_latency = m_network_latency < 0.0f ? crt_delay : ema_delay;
   }
 
@@ -3129,7 +3129,7 @@ public class Elronia2 : MonoBehaviour
     if (!IsConnected())
       return;
 
-    if (Time.unscaledTime - m_last_sent_keep_alive_time > 0.5f)
+    if (Time.unscaledTime - m_last_sent_keep_alive_time > Constants.KEEP_ALIVE_SEND_INTERVAL)
     {
       KeepAlivePacket packet;
       packet.packet_type_a = (byte)'A';
@@ -3144,7 +3144,7 @@ public class Elronia2 : MonoBehaviour
 
     if (IsPairing())
       m_last_recv_keep_alive_time = Time.unscaledTime;
-    if (Time.unscaledTime - m_last_recv_keep_alive_time > 10.0f)
+    if (Time.unscaledTime - m_last_recv_keep_alive_time > Constants.DEAD_SERVER_TIMEOUT)
       m_sockets.Reconnect();
   }
 
