@@ -78,7 +78,7 @@ public class SceneFader : MonoBehaviour {
     Coroutine spin = StartCoroutine(DoSpin());
     image.color = color;
     float t = 0.0f;
-    float half_transition_time = 0.5f;
+    float half_transition_time = Constants.SCENE_FADE_DURATION;
     while (t < half_transition_time) {
       t += Time.deltaTime;
       float a = Mathf.Min(1.0f, t / half_transition_time);
@@ -97,7 +97,7 @@ public class SceneFader : MonoBehaviour {
     s_ready_to_go = !wait_until_scene_ready;
     AsyncOperation op = SceneManager.LoadSceneAsync(scene);
     float elapsed_load_time = 0.0f;
-    float min_transition_time = 0.5f;
+    float min_transition_time = Constants.MIN_SCENE_LOAD_TIME;
     float max_load_time = 15.0f;
     while (!op.isDone) {
       elapsed_load_time += Time.deltaTime;
@@ -132,7 +132,7 @@ public class SceneFader : MonoBehaviour {
   IEnumerator DoSpin() {
     while (true) {
       // 250 degrees per second, scaled by frame time so speed does not depend on frame rate.
-      s_spinner_go.transform.Rotate(0.0f, 0.0f, 100.0f * 2.5f * Time.deltaTime);
+      s_spinner_go.transform.Rotate(0.0f, 0.0f, Constants.SPINNER_ROTATION_SPEED * Time.deltaTime);
       yield return new WaitForEndOfFrame();
     }
   }
