@@ -1651,14 +1651,14 @@ public class Elronia2 : MonoBehaviour
     m_pairing_mode = false;
   }
 
-  public void StartRleStreaming(ProcessRleCallback callback, UpdateScreenspaceMarkersCallback callback2)
+  public void StartRleStreaming(ProcessRleCallback callback, UpdateScreenspaceMarkersCallback markers_callback)
   {
     if (!IsConnected())
       return;
 
     m_sockets.QueueMessage((byte)MessageType.SERVER_START_RLE_STREAMING);
     m_process_rle_callback = callback;
-    m_update_screenspace_markers_callback = callback2;
+    m_update_screenspace_markers_callback = markers_callback;
   }
 
   public void StopRleStreaming()
@@ -2546,8 +2546,8 @@ public class Elronia2 : MonoBehaviour
         case MessageType.CLIENT_ADD_FOOT_DRUM:
           {
             var data = Sockets.BytesToStruct<AddFootDrumData>(buf);
-            float x = UnityEngine.XR.XRSettings.enabled ? -m_drumkit.transform.position.y - 0.001f : data.fpy;
-            var pos = new Vector3(data.fpx * f, x, data.fpz);
+            float foot_y = UnityEngine.XR.XRSettings.enabled ? -m_drumkit.transform.position.y - 0.001f : data.fpy;
+            var pos = new Vector3(data.fpx * f, foot_y, data.fpz);
             var rot = Quaternion.Euler(data.frx, data.fry, data.frz);
             rot = new Quaternion(rot.x * f, rot.y, rot.z, rot.w * f);
             m_drumkit.AddFootDrum(data.id, (DrumType)(short)data.visual_drum_type, pos, rot);
@@ -2570,8 +2570,8 @@ public class Elronia2 : MonoBehaviour
             var hrot = Quaternion.Euler(data.hrx, data.hry, data.hrz);
             hrot = new Quaternion(hrot.x * f, hrot.y, hrot.z, hrot.w * f);
 
-            float x = UnityEngine.XR.XRSettings.enabled ? -m_drumkit.transform.position.y - 0.001f : data.fpy;
-            var fpos = new Vector3(data.fpx * f, x, data.fpz);
+            float foot_y = UnityEngine.XR.XRSettings.enabled ? -m_drumkit.transform.position.y - 0.001f : data.fpy;
+            var fpos = new Vector3(data.fpx * f, foot_y, data.fpz);
             var frot = Quaternion.Euler(data.frx, data.fry, data.frz);
             frot = new Quaternion(frot.x * f, frot.y, frot.z, frot.w * f);
 
