@@ -1932,17 +1932,17 @@ public class Elronia2 : MonoBehaviour
       else
         drumkit.AddHandDrum(id, type, hand_pos, Quaternion.Euler(hand_rot));
 
-      PieceData data2;
-      data2.hotspot = hotspot;
-      data2.hand_volume = 0.5f;
-      data2.foot_volume = 0.5f;
-      data2.hand_pan = 0.0f;
-      data2.foot_pan = 0.0f;
-      data2.hand_time_scale = 1.0f;
-      data2.foot_time_scale = 1.0f;
-      data2.a2p_name = file_name;
-      data2.track_idx = m_track_from_type[(short)type];
-      m_id_to_piece_data[id] = data2;
+      PieceData piece_data;
+      piece_data.hotspot = hotspot;
+      piece_data.hand_volume = 0.5f;
+      piece_data.foot_volume = 0.5f;
+      piece_data.hand_pan = 0.0f;
+      piece_data.foot_pan = 0.0f;
+      piece_data.hand_time_scale = 1.0f;
+      piece_data.foot_time_scale = 1.0f;
+      piece_data.a2p_name = file_name;
+      piece_data.track_idx = m_track_from_type[(short)type];
+      m_id_to_piece_data[id] = piece_data;
       m_num_kit_pieces++;
     }
     else if (cmd == EditKitCommand.COMMAND_REMOVE)
@@ -1956,9 +1956,9 @@ public class Elronia2 : MonoBehaviour
     else if (cmd == EditKitCommand.COMMAND_MOVE_HAND)
     {
       (m_drumkit as Drumkit).MoveDrum(idx_or_type, hand_pos, Quaternion.Euler(hand_rot));
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hotspot = hotspot;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hotspot = hotspot;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_MOVE_FOOT)
     {
@@ -1969,51 +1969,51 @@ public class Elronia2 : MonoBehaviour
       var drumkit = m_drumkit as Drumkit;
       drumkit.MovePedal(idx_or_type, foot_pos, Quaternion.Euler(foot_rot));
       drumkit.MoveDrum(idx_or_type, hand_pos, Quaternion.Euler(hand_rot));
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hotspot = hotspot;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hotspot = hotspot;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_HAND_VOLUME)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hand_volume = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hand_volume = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_FOOT_VOLUME)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.foot_volume = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.foot_volume = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_HAND_PAN)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hand_pan = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hand_pan = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_FOOT_PAN)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.foot_pan = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.foot_pan = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_HAND_TIME_SCALE)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hand_time_scale = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hand_time_scale = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_FOOT_TIME_SCALE)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.foot_time_scale = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.foot_time_scale = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_A2P)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.a2p_name = file_name;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.a2p_name = file_name;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SAVE_A2K)
     {
@@ -2531,14 +2531,14 @@ public class Elronia2 : MonoBehaviour
             var rot = Quaternion.Euler(data.hrx, data.hry, data.hrz);
             rot = new Quaternion(rot.x * f, rot.y, rot.z, rot.w * f);
             m_drumkit.AddHandDrum(data.id, (DrumType)(short)data.visual_drum_type, pos, rot);
-            var data2 = new PieceData();
-            data2.hotspot = new Vector3(data.hsx * f, data.hsy, data.hsz);
-            data2.hand_volume = data.hvol;
-            data2.hand_pan = data.hpan;
-            data2.hand_time_scale = data.hts;
-            data2.a2p_name = data.a2p_name;
-            data2.track_idx = m_track_from_type[data.visual_drum_type];
-            m_id_to_piece_data[data.id] = data2;
+            var piece_data = new PieceData();
+            piece_data.hotspot = new Vector3(data.hsx * f, data.hsy, data.hsz);
+            piece_data.hand_volume = data.hvol;
+            piece_data.hand_pan = data.hpan;
+            piece_data.hand_time_scale = data.hts;
+            piece_data.a2p_name = data.a2p_name;
+            piece_data.track_idx = m_track_from_type[data.visual_drum_type];
+            m_id_to_piece_data[data.id] = piece_data;
             m_num_kit_pieces++;
           }
           break;
@@ -2551,13 +2551,13 @@ public class Elronia2 : MonoBehaviour
             var rot = Quaternion.Euler(data.frx, data.fry, data.frz);
             rot = new Quaternion(rot.x * f, rot.y, rot.z, rot.w * f);
             m_drumkit.AddFootDrum(data.id, (DrumType)(short)data.visual_drum_type, pos, rot);
-            var data2 = new PieceData();
-            data2.foot_volume = data.fvol;
-            data2.foot_pan = data.fpan;
-            data2.foot_time_scale = data.fts;
-            data2.a2p_name = data.a2p_name;
-            data2.track_idx = m_track_from_type[data.visual_drum_type];
-            m_id_to_piece_data[data.id] = data2;
+            var piece_data = new PieceData();
+            piece_data.foot_volume = data.fvol;
+            piece_data.foot_pan = data.fpan;
+            piece_data.foot_time_scale = data.fts;
+            piece_data.a2p_name = data.a2p_name;
+            piece_data.track_idx = m_track_from_type[data.visual_drum_type];
+            m_id_to_piece_data[data.id] = piece_data;
             m_num_kit_pieces++;
           }
           break;
@@ -2577,17 +2577,17 @@ public class Elronia2 : MonoBehaviour
 
             m_drumkit.AddHandAndFootDrum(data.id, (DrumType)(short)data.visual_drum_type, hpos, hrot, fpos, frot);
 
-            var data2 = new PieceData();
-            data2.hotspot = new Vector3(data.hsx * f, data.hsy, data.hsz);
-            data2.hand_volume = data.hvol;
-            data2.foot_volume = data.fvol;
-            data2.hand_pan = data.hpan;
-            data2.foot_pan = data.fpan;
-            data2.hand_time_scale = data.hts;
-            data2.foot_time_scale = data.fts;
-            data2.a2p_name = data.a2p_name;
-            data2.track_idx = m_track_from_type[data.visual_drum_type];
-            m_id_to_piece_data[data.id] = data2;
+            var piece_data = new PieceData();
+            piece_data.hotspot = new Vector3(data.hsx * f, data.hsy, data.hsz);
+            piece_data.hand_volume = data.hvol;
+            piece_data.foot_volume = data.fvol;
+            piece_data.hand_pan = data.hpan;
+            piece_data.foot_pan = data.fpan;
+            piece_data.hand_time_scale = data.hts;
+            piece_data.foot_time_scale = data.fts;
+            piece_data.a2p_name = data.a2p_name;
+            piece_data.track_idx = m_track_from_type[data.visual_drum_type];
+            m_id_to_piece_data[data.id] = piece_data;
             m_num_kit_pieces++;
           }
           break;
