@@ -19,9 +19,9 @@ public class UiHelpers {
   public static string FormatTime(float time) {
     // Rounds to whole seconds first, so 59.6 shows as "01m : 00s".
     int total_seconds = Mathf.RoundToInt(time);
-    int days = (int)(total_seconds / (3600 * 24));
-    int hours = (int)(total_seconds - days * (3600 * 24)) / 3600;
-    int minutes = (int)(total_seconds - days * (3600 * 24) - hours * 3600) / 60;
+    int days = total_seconds / (3600 * 24);
+    int hours = (total_seconds - days * (3600 * 24)) / 3600;
+    int minutes = (total_seconds - days * (3600 * 24) - hours * 3600) / 60;
     // 90061 seconds gives 1 day, 1 hour, 1 minute, 1 second, shown as "1d : 01h : 01m : 01s".
     int seconds = total_seconds % 60;
     if (days > 0) {
