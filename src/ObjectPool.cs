@@ -14,7 +14,7 @@ public class ObjectPool : MonoBehaviour {
 
     public void AddObjects( int count ) {
         for(int i = 0; i < count; i++) {
-            var obj = (GameObject)Instantiate(m_prefab, this.gameObject.transform);
+            var obj = Instantiate(m_prefab, this.gameObject.transform);
             obj.SetActive( false );
             m_objs.Enqueue( obj );
         }
