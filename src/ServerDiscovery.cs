@@ -137,10 +137,10 @@ public class ServerDiscovery : MonoBehaviour
             // A reply is exactly 4 bytes: 'A', VR minimum, firmware version, app minimum.
             if (len == 4 && state.buf[0] == (byte)'A')
             {
-                m_firmware_version = (int)state.buf[2];
-                m_min_required_app_version = (int)state.buf[3];
+                m_firmware_version = state.buf[2];
+                m_min_required_app_version = state.buf[3];
                 // Firmware versions 2 and below do not supply a VR minimum, so 0 is used.
-                m_min_required_app_version_vr = m_firmware_version > 2 ? (int)state.buf[1] : 0;
+                m_min_required_app_version_vr = m_firmware_version > 2 ? state.buf[1] : 0;
                 Debug.Log("Discovery client received [A,"+m_min_required_app_version_vr+","+m_firmware_version+","+m_min_required_app_version+"] from " + state.ep);
                 // m_server_ip is written last, since a non-null value ends the wait loop and the
                 // other fields must already be set.
