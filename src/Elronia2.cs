@@ -1651,14 +1651,14 @@ public class Elronia2 : MonoBehaviour
     m_pairing_mode = false;
   }
 
-  public void StartRleStreaming(ProcessRleCallback callback, UpdateScreenspaceMarkersCallback callback2)
+  public void StartRleStreaming(ProcessRleCallback callback, UpdateScreenspaceMarkersCallback markers_callback)
   {
     if (!IsConnected())
       return;
 
     m_sockets.QueueMessage((byte)MessageType.SERVER_START_RLE_STREAMING);
     m_process_rle_callback = callback;
-    m_update_screenspace_markers_callback = callback2;
+    m_update_screenspace_markers_callback = markers_callback;
   }
 
   public void StopRleStreaming()
@@ -1932,17 +1932,17 @@ public class Elronia2 : MonoBehaviour
       else
         drumkit.AddHandDrum(id, type, hand_pos, Quaternion.Euler(hand_rot));
 
-      PieceData data2;
-      data2.hotspot = hotspot;
-      data2.hand_volume = 0.5f;
-      data2.foot_volume = 0.5f;
-      data2.hand_pan = 0.0f;
-      data2.foot_pan = 0.0f;
-      data2.hand_time_scale = 1.0f;
-      data2.foot_time_scale = 1.0f;
-      data2.a2p_name = file_name;
-      data2.track_idx = m_track_from_type[(short)type];
-      m_id_to_piece_data[id] = data2;
+      PieceData piece_data;
+      piece_data.hotspot = hotspot;
+      piece_data.hand_volume = 0.5f;
+      piece_data.foot_volume = 0.5f;
+      piece_data.hand_pan = 0.0f;
+      piece_data.foot_pan = 0.0f;
+      piece_data.hand_time_scale = 1.0f;
+      piece_data.foot_time_scale = 1.0f;
+      piece_data.a2p_name = file_name;
+      piece_data.track_idx = m_track_from_type[(short)type];
+      m_id_to_piece_data[id] = piece_data;
       m_num_kit_pieces++;
     }
     else if (cmd == EditKitCommand.COMMAND_REMOVE)
@@ -1956,9 +1956,9 @@ public class Elronia2 : MonoBehaviour
     else if (cmd == EditKitCommand.COMMAND_MOVE_HAND)
     {
       (m_drumkit as Drumkit).MoveDrum(idx_or_type, hand_pos, Quaternion.Euler(hand_rot));
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hotspot = hotspot;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hotspot = hotspot;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_MOVE_FOOT)
     {
@@ -1969,51 +1969,51 @@ public class Elronia2 : MonoBehaviour
       var drumkit = m_drumkit as Drumkit;
       drumkit.MovePedal(idx_or_type, foot_pos, Quaternion.Euler(foot_rot));
       drumkit.MoveDrum(idx_or_type, hand_pos, Quaternion.Euler(hand_rot));
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hotspot = hotspot;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hotspot = hotspot;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_HAND_VOLUME)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hand_volume = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hand_volume = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_FOOT_VOLUME)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.foot_volume = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.foot_volume = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_HAND_PAN)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hand_pan = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hand_pan = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_FOOT_PAN)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.foot_pan = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.foot_pan = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_HAND_TIME_SCALE)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.hand_time_scale = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.hand_time_scale = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_FOOT_TIME_SCALE)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.foot_time_scale = param;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.foot_time_scale = param;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SET_A2P)
     {
-      var data2 = m_id_to_piece_data[idx_or_type];
-      data2.a2p_name = file_name;
-      m_id_to_piece_data[idx_or_type] = data2;
+      var piece_data = m_id_to_piece_data[idx_or_type];
+      piece_data.a2p_name = file_name;
+      m_id_to_piece_data[idx_or_type] = piece_data;
     }
     else if (cmd == EditKitCommand.COMMAND_SAVE_A2K)
     {
@@ -2214,8 +2214,8 @@ public class Elronia2 : MonoBehaviour
   {
     if (connected)
     {
-      bool fw_compat = m_sockets.GetFirmwareVersion() >= 6;
-      bool app_compat = UnityEngine.XR.XRSettings.enabled ? 5 >= m_sockets.GetMinRequiredAppVersionVR() : 7 >= m_sockets.GetMinRequiredAppVersion();
+      bool fw_compat = m_sockets.GetFirmwareVersion() >= Constants.MIN_REQUIRED_FIRMWARE_VERSION;
+      bool app_compat = UnityEngine.XR.XRSettings.enabled ? Constants.APP_VERSION_VR >= m_sockets.GetMinRequiredAppVersionVR() : Constants.APP_VERSION >= m_sockets.GetMinRequiredAppVersion();
 
       if (fw_compat && app_compat)
         RequestSync();
@@ -2531,14 +2531,14 @@ public class Elronia2 : MonoBehaviour
             var rot = Quaternion.Euler(data.hrx, data.hry, data.hrz);
             rot = new Quaternion(rot.x * f, rot.y, rot.z, rot.w * f);
             m_drumkit.AddHandDrum(data.id, (DrumType)(short)data.visual_drum_type, pos, rot);
-            var data2 = new PieceData();
-            data2.hotspot = new Vector3(data.hsx * f, data.hsy, data.hsz);
-            data2.hand_volume = data.hvol;
-            data2.hand_pan = data.hpan;
-            data2.hand_time_scale = data.hts;
-            data2.a2p_name = data.a2p_name;
-            data2.track_idx = m_track_from_type[data.visual_drum_type];
-            m_id_to_piece_data[data.id] = data2;
+            var piece_data = new PieceData();
+            piece_data.hotspot = new Vector3(data.hsx * f, data.hsy, data.hsz);
+            piece_data.hand_volume = data.hvol;
+            piece_data.hand_pan = data.hpan;
+            piece_data.hand_time_scale = data.hts;
+            piece_data.a2p_name = data.a2p_name;
+            piece_data.track_idx = m_track_from_type[data.visual_drum_type];
+            m_id_to_piece_data[data.id] = piece_data;
             m_num_kit_pieces++;
           }
           break;
@@ -2546,18 +2546,18 @@ public class Elronia2 : MonoBehaviour
         case MessageType.CLIENT_ADD_FOOT_DRUM:
           {
             var data = Sockets.BytesToStruct<AddFootDrumData>(buf);
-            float x = UnityEngine.XR.XRSettings.enabled ? -m_drumkit.transform.position.y - 0.001f : data.fpy;
-            var pos = new Vector3(data.fpx * f, x, data.fpz);
+            float foot_y = UnityEngine.XR.XRSettings.enabled ? -m_drumkit.transform.position.y - 0.001f : data.fpy;
+            var pos = new Vector3(data.fpx * f, foot_y, data.fpz);
             var rot = Quaternion.Euler(data.frx, data.fry, data.frz);
             rot = new Quaternion(rot.x * f, rot.y, rot.z, rot.w * f);
             m_drumkit.AddFootDrum(data.id, (DrumType)(short)data.visual_drum_type, pos, rot);
-            var data2 = new PieceData();
-            data2.foot_volume = data.fvol;
-            data2.foot_pan = data.fpan;
-            data2.foot_time_scale = data.fts;
-            data2.a2p_name = data.a2p_name;
-            data2.track_idx = m_track_from_type[data.visual_drum_type];
-            m_id_to_piece_data[data.id] = data2;
+            var piece_data = new PieceData();
+            piece_data.foot_volume = data.fvol;
+            piece_data.foot_pan = data.fpan;
+            piece_data.foot_time_scale = data.fts;
+            piece_data.a2p_name = data.a2p_name;
+            piece_data.track_idx = m_track_from_type[data.visual_drum_type];
+            m_id_to_piece_data[data.id] = piece_data;
             m_num_kit_pieces++;
           }
           break;
@@ -2570,24 +2570,24 @@ public class Elronia2 : MonoBehaviour
             var hrot = Quaternion.Euler(data.hrx, data.hry, data.hrz);
             hrot = new Quaternion(hrot.x * f, hrot.y, hrot.z, hrot.w * f);
 
-            float x = UnityEngine.XR.XRSettings.enabled ? -m_drumkit.transform.position.y - 0.001f : data.fpy;
-            var fpos = new Vector3(data.fpx * f, x, data.fpz);
+            float foot_y = UnityEngine.XR.XRSettings.enabled ? -m_drumkit.transform.position.y - 0.001f : data.fpy;
+            var fpos = new Vector3(data.fpx * f, foot_y, data.fpz);
             var frot = Quaternion.Euler(data.frx, data.fry, data.frz);
             frot = new Quaternion(frot.x * f, frot.y, frot.z, frot.w * f);
 
             m_drumkit.AddHandAndFootDrum(data.id, (DrumType)(short)data.visual_drum_type, hpos, hrot, fpos, frot);
 
-            var data2 = new PieceData();
-            data2.hotspot = new Vector3(data.hsx * f, data.hsy, data.hsz);
-            data2.hand_volume = data.hvol;
-            data2.foot_volume = data.fvol;
-            data2.hand_pan = data.hpan;
-            data2.foot_pan = data.fpan;
-            data2.hand_time_scale = data.hts;
-            data2.foot_time_scale = data.fts;
-            data2.a2p_name = data.a2p_name;
-            data2.track_idx = m_track_from_type[data.visual_drum_type];
-            m_id_to_piece_data[data.id] = data2;
+            var piece_data = new PieceData();
+            piece_data.hotspot = new Vector3(data.hsx * f, data.hsy, data.hsz);
+            piece_data.hand_volume = data.hvol;
+            piece_data.foot_volume = data.fvol;
+            piece_data.hand_pan = data.hpan;
+            piece_data.foot_pan = data.fpan;
+            piece_data.hand_time_scale = data.hts;
+            piece_data.foot_time_scale = data.fts;
+            piece_data.a2p_name = data.a2p_name;
+            piece_data.track_idx = m_track_from_type[data.visual_drum_type];
+            m_id_to_piece_data[data.id] = piece_data;
             m_num_kit_pieces++;
           }
           break;
@@ -3024,9 +3024,9 @@ public class Elronia2 : MonoBehaviour
         else
         {
           if (data.limb == Limb.LEFT_HAND || data.limb == Limb.RIGHT_HAND)
-            m_drumkit.HitHandDrum(data.idx, Mathf.Clamp01(data.speed / 10.0f), data.limb == Limb.LEFT_HAND);
+            m_drumkit.HitHandDrum(data.idx, Mathf.Clamp01(data.speed / Constants.MAX_HAND_SPEED), data.limb == Limb.LEFT_HAND);
           else
-            m_drumkit.HitFootDrum(data.idx, Mathf.Clamp01(data.speed / 10.0f), data.openness != 0);
+            m_drumkit.HitFootDrum(data.idx, Mathf.Clamp01(data.speed / Constants.MAX_FOOT_SPEED), data.openness != 0);
         }
       }
 
@@ -3046,22 +3046,22 @@ public class Elronia2 : MonoBehaviour
         switch (data.limb)
         {
           case Limb.LEFT_HAND:
-            if (data.speed >= 0.5f)
+            if (data.speed >= Constants.MIN_HAND_SPEED_FOR_STATS)
               ++m_num_lh_since_connecting;
             break;
 
           case Limb.RIGHT_HAND:
-            if (data.speed >= 0.5f)
+            if (data.speed >= Constants.MIN_HAND_SPEED_FOR_STATS)
               ++m_num_rh_since_connecting;
             break;
 
           case Limb.LEFT_FOOT:
-            if (data.speed >= 0.1f)
+            if (data.speed >= Constants.MIN_FOOT_SPEED_FOR_STATS)
               ++m_num_lf_since_connecting;
             break;
 
           case Limb.RIGHT_FOOT:
-            if (data.speed >= 0.1f)
+            if (data.speed >= Constants.MIN_FOOT_SPEED_FOR_STATS)
               ++m_num_rf_since_connecting;
             break;
         }
@@ -3120,7 +3120,7 @@ public class Elronia2 : MonoBehaviour
 
     m_last_recv_keep_alive_time = Time.unscaledTime;
     var crt_delay = (m_last_recv_keep_alive_time - m_last_sent_keep_alive_time) * 0.5f;
-    var ema_delay = 0.8f * m_network_latency + 0.19999999f * crt_delay;
+    var ema_delay = Constants.NETWORK_LATENCY_SMOOTHING * m_network_latency + 0.19999999f * crt_delay;
     m_network_latency = m_network_latency < 0.0f ? crt_delay : ema_delay;
   }
 
@@ -3129,7 +3129,7 @@ public class Elronia2 : MonoBehaviour
     if (!IsConnected())
       return;
 
-    if (Time.unscaledTime - m_last_sent_keep_alive_time > 0.5f)
+    if (Time.unscaledTime - m_last_sent_keep_alive_time > Constants.KEEP_ALIVE_SEND_INTERVAL)
     {
       KeepAlivePacket packet;
       packet.packet_type_a = (byte)'A';
@@ -3144,7 +3144,7 @@ public class Elronia2 : MonoBehaviour
 
     if (IsPairing())
       m_last_recv_keep_alive_time = Time.unscaledTime;
-    if (Time.unscaledTime - m_last_recv_keep_alive_time > 10.0f)
+    if (Time.unscaledTime - m_last_recv_keep_alive_time > Constants.DEAD_SERVER_TIMEOUT)
       m_sockets.Reconnect();
   }
 
