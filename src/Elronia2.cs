@@ -13,8 +13,8 @@ public class Elronia2 : MonoBehaviour
 {
   private static Elronia2 s_instance;
 
-  // The app's version number: the one ConnectionHandler compares with the unit's app minimum.
-  public const int k_num_version = 7;
+  // The app's version number, the one ConnectionHandler compares with the unit's app minimum.
+  public const int k_num_version = Constants.APP_VERSION;
 
   private Sockets               m_sockets;
   private uint                  m_last_sent_keep_alive_packet_idx = 1;
